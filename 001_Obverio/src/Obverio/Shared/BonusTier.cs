@@ -1,0 +1,6 @@
+namespace Obverio.Shared;
+
+/// <summary>
+/// Bonus level for donations, from low to high.
+/// </summary>
+public enum BonusTier { Low, Mid, High }

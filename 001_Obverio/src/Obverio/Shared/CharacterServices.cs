@@ -1,0 +1,19 @@
+namespace Obverio.Shared;
+
+public sealed class KingdomChangeMsg : ClientMsg
+{
+    /// <summary>
+    /// Index chooses which character the service is applied to.
+    /// </summary>
+    public int Index { get; set; }
+    public string Kingdom { get; set; } = "";
+}
+
+public sealed class RenameMsg : ClientMsg
+{
+    /// <summary>
+    /// Index chooses which character is renamed.
+    /// </summary>
+    public int Index { get; set; }
+    public string Name { get; set; } = "";
+}

@@ -1,0 +1,12 @@
+namespace Obverio.Shared;
+
+/// <summary>
+/// Źródło danych tekstowych.
+/// </summary>
+public interface IDataSource
+{
+    /// <summary>
+    /// Czyta zawartość pliku danych.
+    /// </summary>
+    string? ReadText(string file);
+}

@@ -1,0 +1,4 @@
+namespace Obverio.Shared;
+
+/// Powód odrzucenia ruchu.
+public enum MoveRejectReason { Speed, Outside, Blocked }

@@ -1,0 +1,4 @@
+namespace Obverio.Shared;
+
+/// Tryb zachowania pioniera.
+public enum PioneerMode { Idle, Walk, Run, Attack, Horn }
