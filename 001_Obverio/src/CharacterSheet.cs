@@ -82,7 +82,7 @@ public sealed class CharacterSheet
     {
         // With no kingdom, every language book is added; with a kingdom, the book for that
         // kingdom's own language is left out.
-        foreach (var l in global::Languages.All.Where(l => kingdom == null || l.Id != global::Languages.OfKingdom(kingdom.Value)))
+        foreach (var l in Obverio.Shared.Languages.All.Where(l => kingdom == null || l.Id != Obverio.Shared.Languages.OfKingdom(kingdom.Value)))
             if (ItemDatabase.Get(l.Book) != null) inventory.Add(l.Book, 1);
         if (ItemDatabase.Get(TestStartMount) != null) inventory.Add(TestStartMount, 1);
         foreach (var item in ItemDatabase.All.Where(i =>

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using ObverioApi;
 
 /// <summary>
 /// A monster's drop list: an item id, the chance it drops, and how many. The count is a

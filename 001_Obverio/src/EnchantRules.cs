@@ -9,7 +9,7 @@ using System.Linq;
 public static class EnchantRules
 {
     public static bool IsTool(ItemInfo info) =>
-        info?.Use is ItemUse.ChangeBonuses or ItemUse.RerollBonuses;
+        info?.Use is ItemUse.AddBonus or ItemUse.RerollBonuses;
 
     /// <summary>
     /// Applies the stack at <paramref name="toolIndex"/> to the item at

@@ -23,7 +23,7 @@ public sealed class Equipment
     /// <summary>
     /// Midpoint of the magic range with integer division: Min 10 and Max 15 give 12.
     /// </summary>
-    public int TotalMagic => Sum((info, plus) => (info.MagicRangeAt(plus).Min + info.MagicRangeAt(plus).Max) / 2);
+    public int TotalMagic => Sum((info, plus) => (info.MagicRangeAt(plus).Low + info.MagicRangeAt(plus).High) / 2);
 
     // SP and crit-chance bonuses, from the pieces' base columns (BonusSp/BonusCrit).
     public int TotalSp => Sum((info, plus) => info.BonusSp);

@@ -2,6 +2,8 @@ using System.Collections.Generic;
 using System;
 using System.Linq;
 
+namespace Obverio.Server;
+
 /// <summary>
 /// The authoritative simulation: movement, combat, monster AI, loot, leveling and the town stays.
 /// </summary>
@@ -106,7 +108,7 @@ public sealed partial class GameWorld
         var kingdom = player.Sheet.Kingdom;
         // Map names take priority over player names; the first lookup is strict so a player name
         // that only loosely matches a map still finds the player.
-        var mode = MapPort.Resolve(argument, kingdom, free: false, out int map);
+        var mode = MapPort.Resolve(argument, kingdom, prefix: false, out int map);
         ServerPlayer target = null;
         if (mode == PortMapResult.None)
         {
@@ -115,7 +117,7 @@ public sealed partial class GameWorld
             // loose map lookup.
             if (ReferenceEquals(target, player)) target = null;
             // The loose map lookup runs only when neither a strict map nor another player matched.
-            if (target == null) mode = MapPort.Resolve(argument, kingdom, free: true, out map);
+            if (target == null) mode = MapPort.Resolve(argument, kingdom, prefix: true, out map);
         }
 
         float x, z;
@@ -135,10 +137,10 @@ public sealed partial class GameWorld
         {
             switch (mode)
             {
-                case PortMapResult.Map: break;
+                case PortMapResult.Ok: break;
                 case PortMapResult.Ambiguous: Fail(player, "port_ambiguous"); return;
-                case PortMapResult.OtherKingdom: Fail(player, "port_other_kingdom"); return;
-                case PortMapResult.Blocked: Fail(player, "port_blocked"); return;
+                case PortMapResult.Foreign: Fail(player, "port_other_kingdom"); return;
+                case PortMapResult.NotPortable: Fail(player, "port_blocked"); return;
                 default: Fail(player, "port_not_found"); return;
             }
             (x, z) = MapPortals.Arrival(kingdom, map, -1);
@@ -148,7 +150,7 @@ public sealed partial class GameWorld
         // Trade, mining and fishing end before Travel is set so none of them stays open on the map
         // being left.
         CancelTradeOf(player, "left");
-        CancelMining(player, reopenShop: false);
+        CancelMining(player, tell: false);
         player.Fishing = null;
         GameLog.Warning("Admin-Befehl: " + code);
         StaffAction?.Invoke(player, "gm.port", code);
@@ -259,7 +261,7 @@ public sealed partial class GameWorld
             z = target.Brain.Z;
         }
 
-        CancelMining(player, reopenShop: false);
+        CancelMining(player, tell: false);
         player.Fishing = null;
         // Marked before the move and only on success, so a refused teleport does not use up
         // today's allowance.
@@ -393,7 +395,7 @@ public sealed partial class GameWorld
         if (player.Dead) return;
         var result = CampfireRules.Place(player.Sheet.Inventory, message.Index, CampfireOf(player),
                                          player.X, player.Z, message.Yaw, _time, out var fire);
-        if (result != CampfirePlaceResult.Done)
+        if (result != CampfirePlaceResult.Ok)
         {
             var failure = CampfireRules.Code(result);
             if (!string.IsNullOrEmpty(failure)) Fail(player, failure);
@@ -411,7 +413,7 @@ public sealed partial class GameWorld
         var fire = CampfireOf(player);
         var result = CampfireRules.Grill(player.Sheet.Inventory, message.Fish, fire, player.X, player.Z,
                                          _time, out string _);
-        if (result is FishGrillResult.Done or FishGrillResult.Left)
+        if (result is FishGrillResult.Ok or FishGrillResult.FireOut)
         {
             player.SheetDirty = true;
             // The fire is read again because grilling can use up its last charge and end it.
@@ -453,12 +455,12 @@ public sealed partial class GameWorld
         var channel = chat.Channel;
         // Channel prefixes are parsed only from the local channel; other slash text in local chat
         // is treated as a command and is never sent out as chat.
-        if (channel == ChatChannel.Local && ChatParser.Parse(text, out var parsedChannel, out var parsedText))
+        if (channel == ChatChannel.Normal && ChatParser.Parse(text, out var parsedChannel, out var parsedText))
         {
             channel = parsedChannel;
             text = parsedText;
         }
-        else if (channel == ChatChannel.Local && text[0] == '/')
+        else if (channel == ChatChannel.Normal && text[0] == '/')
         {
             HandleAdminCommand(player, text);
             return;

@@ -1139,3 +1139,12 @@ public static class GuildLandSite
         return river >= bank ? height : MathF.Min(height, Lerp(bed, height, Smooth(half, bank, river)));
     }
 }
+
+/// <summary>One plot of guild land: its number from 1, centre, radius, the level it is flattened to and its group.</summary>
+public sealed record GuildPlot(int Number, float X, float Z, float Radius, float Height, string Group);
+
+/// <summary>
+/// A bridge deck over a low stretch of path: its centre, the unit direction from end A to end B,
+/// half its length and width, and the land heights at both ends.
+/// </summary>
+public sealed record GuildLandBridge(float X, float Z, float DirX, float DirZ, float HalfLength, float HalfWidth, float EndHeightA, float EndHeightB);

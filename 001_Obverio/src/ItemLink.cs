@@ -1,4 +1,3 @@
-using ObverioApi;
 
 /// <summary>A shared look at an item: the item, its "+N", its bonuses and the name of the
 /// character who linked it.</summary>

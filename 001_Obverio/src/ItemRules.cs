@@ -1,4 +1,3 @@
-using ObverioApi;
 
 /// <summary>Why an inventory item could not be put on.</summary>
 public enum EquipResult

@@ -1,5 +1,4 @@
 using System.Text.RegularExpressions;
-using ObverioApi;
 
 /// <summary>A group the item shop's entries sit under, in pos order.</summary>
 public sealed class ItemShopTab

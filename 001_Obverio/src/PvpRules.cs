@@ -73,6 +73,6 @@ public static class PvpRules
       return PvpVerdict.No("pvp_newbie_target");
 
     // Warring is reported only when war lifted the same-kingdom ban.
-    return PvpVerdict.Yes(war && attacker.Kingdom == target.Kingdom ? PvpReason.Warring : PvpReason.Default);
+    return PvpVerdict.Yes(war && attacker.Kingdom == target.Kingdom ? PvpReason.War : PvpReason.Kingdom);
   }
 }

@@ -116,7 +116,7 @@ public static class ForgeRules
     /// materials and gold are already spent and the item either holds its
     /// level (keepOnFail) or falls back one.
     /// </summary>
-    public static UpgradeOutcome Upgrade(Inventory inventory, Equipment equipment, bool equipped, ItemSlot slot, int index, IRandom rng, out string? itemId, out int newPlus, int chanceBonus = 0, bool keepOnFail = false)
+    public static UpgradeOutcome Upgrade(Inventory inventory, Equipment equipment, bool equipped, ItemSlot slot, int index, IRandom rng, out string? itemId, out int newPlus, int chanceBonus = 0, bool keepOnFail = false, bool consumeMaterial = true)
     {
         itemId = null;
         newPlus = 0;
@@ -138,8 +138,8 @@ public static class ForgeRules
         if (target > 9)
             return UpgradeOutcome.MaxLevel;
         // All materials are checked before any gold or material is taken, so a shortfall costs
-        // nothing.
-        foreach (var (materialId, amount) in info.MaterialsFor(target))
+        // nothing. Without consumeMaterial no material is asked or taken.
+        foreach (var (materialId, amount) in consumeMaterial ? info.MaterialsFor(target) : [])
         {
             if (inventory.CountOf(materialId) < amount)
                 return UpgradeOutcome.NoMaterial;
@@ -148,7 +148,7 @@ public static class ForgeRules
         // materials untouched.
         if (!inventory.TrySpendGold(info.UpgradeCost(target)))
             return UpgradeOutcome.NoGold;
-        foreach (var (materialId, amount) in info.MaterialsFor(target))
+        foreach (var (materialId, amount) in consumeMaterial ? info.MaterialsFor(target) : [])
             inventory.RemoveItems(materialId, amount);
         // The roll runs from 1 to 100 and wins when it is at most the chance, capped at 100.
         // Example: a draw of 0.42 rolls 43, so it succeeds at a 43% chance. A negative bonus is

@@ -14,7 +14,7 @@ public sealed class TradeOffer
     /// <summary>Offered item inventory indexes (0-179) with the stacks that left them, which
     /// may be partial. Checked at confirm: a stack that shifted since the offer
     /// was locked makes the trade void rather than swap a different item.</summary>
-    public List<(int Slot, ItemStack Stack)> Items { get; } = new();
+    public List<(int Index, ItemStack Stack)> Items { get; } = new();
 
     /// <summary>Gold offered into the trade.</summary>
     public long Gold { get; set; }

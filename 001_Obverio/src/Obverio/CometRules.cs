@@ -104,7 +104,7 @@ public static class CometRules
 
         WeaponKind weapon = CombatRules.WeaponKindOf(hero.Equipment);
 
-        int attack = CombatRules.EffectiveAttack(stats, hero.Class, weapon);
+        int attack = CombatRules.EffectiveAttack(stats, hero.Class, weapon, false);
         float interval = CombatRules.AttackInterval(hero.Class,
             hero.Equipment.BonusTotal("attack_speed"),
             CombatRules.IsTwoHanded(hero.Equipment), weapon);

@@ -9,10 +9,115 @@ public sealed class ItemsFile
     public List<ItemDto> Items { get; set; } = new();
 }
 
+public sealed class ItemDto
+{
+    public string Id { get; set; } = null!;
+    public string NameKey { get; set; } = null!;
+    public string Slot { get; set; } = "None";
+    public int Attack { get; set; }
+    public int Defense { get; set; }
+    public string Use { get; set; } = "None";
+    public int UseAmount { get; set; }
+    public int MaxStack { get; set; } = 1;
+    public string Color { get; set; } = "#ffffff";
+    public string Icon { get; set; } = null!;
+    public int MinLevel { get; set; }
+    public int Price { get; set; }
+    public string? Class { get; set; }
+    public int BonusSp { get; set; }
+    public int BonusCrit { get; set; }
+    /// <summary>Gear tier of a class item; with a class and a tier above 0 it answers the
+    /// gear:&lt;slot&gt;:&lt;tier&gt; placeholders.</summary>
+    public int Tier { get; set; }
+    public string? Model { get; set; }
+    public string? WeaponKind { get; set; }
+    public int Cells { get; set; }
+    public int No { get; set; }
+    public int Sockets { get; set; }
+    public List<UpgradeStepDto>? Upgrades { get; set; }
+    public string? Ground { get; set; }
+    public string? HeroModel { get; set; }
+    public string? Boost { get; set; }
+    public int BoostSeconds { get; set; }
+    public int RegenSeconds { get; set; }
+    public bool NoTrade { get; set; }
+    public string? Gem { get; set; }
+    public int ShopAmount { get; set; }
+}
+
 public sealed class MonstersFile
 {
     public List<MonsterDto> Monsters { get; set; } = new();
     public List<ZoneDto> Zones { get; set; } = new();
+}
+
+public sealed class MonsterDto
+{
+    public string Id { get; set; } = null!;
+    public string NameKey { get; set; } = null!;
+    public string Model { get; set; } = null!;
+    public float Height { get; set; }
+    public float Speed { get; set; }
+    public int Level { get; set; } = 1;
+    /// <summary>Hp and attack at rank 1; the rank scales them when read.</summary>
+    public int MaxHp { get; set; }
+    public int Attack { get; set; }
+    public int Rank { get; set; } = 1;
+    public int Exp { get; set; }
+    public bool Aggressive { get; set; }
+    public float AggroRange { get; set; }
+    public int GoldMin { get; set; }
+    public int GoldMax { get; set; }
+    public List<DropDto> Drops { get; set; } = new();
+    public string? Tint { get; set; }
+    public float RespawnSeconds { get; set; }
+    public string Race { get; set; } = "";
+    public string AttackType { get; set; } = "";
+    public int No { get; set; }
+    public float AttackRange { get; set; }
+    public float BurnOnDeath { get; set; }
+    public float Detail { get; set; }
+    public bool Released { get; set; }
+    public float SlamRange { get; set; }
+    public float SlamInterval { get; set; }
+    public float SlamKnockback { get; set; }
+    public int SlamDamage { get; set; }
+    /// <summary>0 means the default of one second.</summary>
+    public float SlamWindup { get; set; }
+}
+
+public sealed class DropDto
+{
+    public string Item { get; set; } = null!;
+    public float Chance { get; set; }
+    public int Min { get; set; } = 1;
+    public int Max { get; set; } = 1;
+    public int Plus { get; set; }
+    public int PlusMax { get; set; }
+    public int? MaxAbove { get; set; }
+    public int? MaxBelow { get; set; }
+}
+
+public sealed class ZoneDto
+{
+    public string Monster { get; set; } = null!;
+    /// <summary>Comma-separated monster ids of a team; empty for a plain pack.</summary>
+    public string? Team { get; set; }
+    public string BaseName { get; set; } = "";
+    public int Count { get; set; }
+    public float WanderRadius { get; set; }
+    public float MinDistance { get; set; }
+    public float MaxDistance { get; set; }
+    public int PackMin { get; set; } = 1;
+    public int PackMax { get; set; } = 1;
+    public int Level { get; set; }
+    public float CenterX { get; set; }
+    public float CenterZ { get; set; }
+    public float AreaMinX { get; set; }
+    public float AreaMaxX { get; set; }
+    public float AreaMinZ { get; set; }
+    public float AreaMaxZ { get; set; }
+    public bool RoamAnywhere { get; set; }
 }
 
 public sealed class SkillDto
@@ -76,6 +181,15 @@ public sealed class QuestDto
     public int RewardExp { get; set; }
     public int RewardGold { get; set; }
     public List<QuestItemDto> RewardItems { get; set; } = new();
+}
+
+public sealed class QuestSpotDto
+{
+    public string Quest { get; set; } = null!;
+    public string? Kingdom { get; set; }
+    public float X { get; set; }
+    public float Z { get; set; }
+    public float Radius { get; set; }
 }
 
 public sealed class QuestsFile

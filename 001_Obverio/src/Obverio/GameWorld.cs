@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace Obverio;
+namespace Obverio.Server;
 
 public sealed partial class GameWorld
 {
@@ -32,7 +32,7 @@ public sealed partial class GameWorld
         {
             Name = target?.Sheet.Name ?? (message.Name ?? "").Trim(),
             Online = exists,
-            Kingdom = exists ? target!.Sheet.Kingdom : KingdomId.None,
+            Kingdom = exists ? target!.Sheet.Kingdom : default,
             HasKingdom = exists,
         });
     }
@@ -721,7 +721,7 @@ public sealed partial class GameWorld
     {
         if (player.Dead) return;
         var result = FishPrepRules.Grill(player.Sheet.Inventory, message.Fish, message.Fire, out _);
-        player.SheetDirty |= result is FishGrillResult.Cooked or FishGrillResult.Burnt;
+        player.SheetDirty |= result is FishGrillResult.Ok or FishGrillResult.FireOut;
         var code = FishPrepRules.Code(result);
         if (!string.IsNullOrEmpty(code)) Fail(player, code);
     }
@@ -796,7 +796,7 @@ public sealed partial class GameWorld
         session.StateIn -= dt;
         // State is sent on every phase change, and at most every 0.1 seconds while biting or
         // hooked.
-        if (game.Phase != phaseBefore || (game.Phase is FishingPhase.Biting or FishingPhase.Hooked && session.StateIn <= 0f))
+        if (game.Phase != phaseBefore || (game.Phase is FishingPhase.Bite or FishingPhase.Reeling && session.StateIn <= 0f))
         {
             session.StateIn = 0.1f;
             SendFishState(player, game);

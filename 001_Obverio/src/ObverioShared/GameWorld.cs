@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using ObverioData;
 
-namespace ObverioShared;
+namespace Obverio.Server;
 
 public sealed partial class GameWorld
 {
@@ -278,7 +278,7 @@ public sealed partial class GameWorld
         player.Send(new MineStartOkMsg { VeinId = vein.Id, Seconds = Mining.AttemptSeconds });
     }
 
-    private void CancelMining(ServerPlayer player, bool tell)
+    private void CancelMining(ServerPlayer player, bool tell = false)
     {
         if (player.Mining == null)
             return;
@@ -447,7 +447,7 @@ public sealed partial class GameWorld
         }
         switch (MountRules.CanRide(player.Sheet.Mounts, message.Id))
         {
-            case MountResult.NoTime:
+            case MountResult.Tired:
                 Fail(player, "mount_no_time");                       // 시간이 없으면 못 탄다(잠금 전까지)
                 return;
             case MountResult.Ok:
@@ -572,14 +572,14 @@ public sealed partial class GameWorld
             case MountCallResult.NoGold:
                 Fail(player, "mount_call_no_gold");
                 return;
-            case MountCallResult.Failed:
+            case MountCallResult.Missed:
                 // A failed call costs the same 3 s cooldown as a success and marks the sheet
                 // dirty, since the call may have spent gold.
                 player.MountCallWait = 3f;
                 player.SheetDirty = true;
                 Fail(player, "mount_call_fail");
                 return;
-            case MountCallResult.Come:
+            case MountCallResult.Ok:
                 break;
             default:
                 return;
@@ -767,7 +767,7 @@ public sealed partial class GameWorld
             // 가까운 것만 보낸다
             if (_nearby.Count > 72)
             {
-                _nearby.Sort((a, b) => a.Distance.CompareTo(b.Distance));
+                _nearby.Sort((a, b) => a.D.CompareTo(b.D));
                 _nearby.RemoveRange(72, _nearby.Count - 72);
             }
             foreach ((float _, ServerMonster monster) in _nearby)

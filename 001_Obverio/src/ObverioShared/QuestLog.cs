@@ -40,7 +40,7 @@ public sealed class QuestLog
         // Order matters: a finished quest reports Done even if an active copy was restored.
         if (IsDone(info.Id)) return QuestStatus.Done;
         Quest? active = Find(info.Id);
-        if (active != null) return active.IsComplete ? QuestStatus.Complete : QuestStatus.InProgress;
+        if (active != null) return active.IsComplete ? QuestStatus.Ready : QuestStatus.Active;
         // A null RequiresId means there is no prerequisite.
         return ExpTable.MeetsMinLevel(playerLevel, info.MinLevel) && (info.RequiresId == null || IsDone(info.RequiresId))
             ? QuestStatus.Available : QuestStatus.Locked;

@@ -307,7 +307,7 @@ public sealed partial class GameWorld
         // A slot name that does not parse is ignored without any reply.
         if (message.Equipped && slot == ItemSlot.None) return;
         // Items cannot be shown in party or global chat. Those requests fall back to normal chat.
-        ChatChannel channel = message.Channel is ChatChannel.Party or ChatChannel.Global
+        ChatChannel channel = message.Channel is ChatChannel.Party or ChatChannel.King
             ? ChatChannel.Normal : message.Channel;
         if (player.ChatTokens < 1f)
         {
@@ -401,10 +401,10 @@ public sealed partial class GameWorld
         }
         var duelRelation = DuelRelation.None;
         // The duel relation is only worked out when one of the two is in an active duel.
-        // OwnPropose means the same duel has not yet reached the fight phase.
+        // Countdown means the same duel has not yet reached the fight phase.
         if (InActiveDuel(attacker) || InActiveDuel(target))
             duelRelation = attacker.Duel != null && attacker.Duel == target.Duel
-                ? attacker.Duel.Phase == DuelPhase.Fight ? DuelRelation.OwnFight : DuelRelation.OwnPropose
+                ? attacker.Duel.Phase == DuelPhase.Fight ? DuelRelation.Fighting : DuelRelation.Countdown
                 : DuelRelation.Other;
         string attackerGuild = Guilds.GuildOf(attacker);
         var context = new PvpContext(
@@ -493,10 +493,10 @@ public sealed partial class GameWorld
         PvpHitResult result = CombatRules.PvpHit(attack,
             multiplier * damageVsClass * TransformRules.DamageFactor(sheet.Transform),
             stats.CritChance, sheet.Class, isSkill, ninjaBowBackstab,
-            hasShieldMastery: !ranged,
+            isMelee: !ranged,
             victim.Sheet.Stats, victim.Sheet.Equipment, _rng,
-            buffDefenseMul: BuffRules.DefenseBonus(victim.Effects),
-            piercePercent: sheet.Equipment.BonusTotal("block_pierce"));
+            targetDefenseBuff: BuffRules.DefenseBonus(victim.Effects),
+            attackerBlockPierce: sheet.Equipment.BonusTotal("block_pierce"));
         // Dodges and blocks both reach the client as Dodged.
         if (result.Dodged || result.Blocked)
         {

@@ -9,7 +9,7 @@ public static class ItemToolRules
 
     public static bool IsTool(ItemInfo? info)
         => EnchantRules.IsTool(info)
-           || info?.Use is ItemUse.Refiner or ItemUse.ForgeScroll or ItemUse.ForgeHammer or ItemUse.ChestKey or ItemUse.ForgeKit or ItemUse.Polish;
+           || info?.Use is ItemUse.Refiner or ItemUse.ForgeScroll or ItemUse.ForgeStone or ItemUse.ChestKey or ItemUse.ForgeKit or ItemUse.Polish;
 
     public static ToolOutcome Apply(Inventory inventory, int toolIndex, int targetIndex, IRandom rng)
     {
@@ -40,7 +40,7 @@ public static class ItemToolRules
         }
         // Forge scrolls and hammers are handled here; other tools, such as forge kits and polish,
         // fall through to the default outcome.
-        if (tool.Use is ItemUse.ForgeScroll or ItemUse.ForgeHammer) return Forge(inventory, toolIndex, tool, targetIndex, rng);
+        if (tool.Use is ItemUse.ForgeScroll or ItemUse.ForgeStone) return Forge(inventory, toolIndex, tool, targetIndex, rng);
         return default;
     }
 

@@ -152,14 +152,14 @@ public sealed class CharacterStats
     public int EquipCrit { get; private set; }
 
     // The attribute that drives damage, depending on class (Part 2.4):
-    // warrior/ninja use strength, mage (class 2) and shaman (class 3)
+    // warrior/ninja use strength, mage and necromancer
     // use intelligence as their primary stat.
     public int PrimaryStat
     {
         get
         {
-            // Every class other than Mage and Shaman, including classes not listed, uses strength.
-            return _classId == ClassId.Mage || _classId == ClassId.Shaman
+            // Every class other than Mage and Necromancer, including classes not listed, uses strength.
+            return _classId == ClassId.Mage || _classId == ClassId.Necromancer
                 ? TotalIntelligence
                 : Strength + GearStrength;
         }

@@ -1,11 +1,5 @@
 namespace Obverio.Shared;
 
-/// Klasa postaci.
-public enum ClassId { Warrior, Ninja, Mage, Necromancer }
-
-/// Wynik wyboru gałęzi klasy.
-public enum ClassChoiceResult { Ok, UnknownBranch, WrongBase, LowLevel, AlreadyChosen }
-
 /// Atrybut postaci.
 public enum StatAttribute { Strength, Intelligence, Defense, Vitality }
 

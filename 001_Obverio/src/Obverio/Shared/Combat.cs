@@ -2,16 +2,6 @@ using System.Text.Json.Serialization;
 
 namespace Obverio.Shared;
 
-public enum MonsterStatus
-{
-    Reflector,
-    InstaKill,
-    LargeTreasure,
-    ContainsLegends,
-    ContainsSynthesisItem,
-    IsSummonable,
-}
-
 /// <summary>Ergebnis eines Schlags: Schaden und ob er kritisch war.</summary>
 public readonly record struct HitResult(int Damage, bool Crit);
 

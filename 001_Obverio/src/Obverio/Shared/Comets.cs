@@ -60,10 +60,10 @@ public static class CometData
         {
             if (string.IsNullOrEmpty(dto.Id)) continue;
             var loot = new MonsterInfo(
-                Id: dto.Id, NameKey: dto.NameKey, Model: dto.Model,
+                Id: dto.Id, NameKey: dto.NameKey, ModelPath: dto.Model,
                 Height: dto.Height, Speed: 0f,
                 Level: dto.Level, MaxHp: Math.Max(1, dto.MaxHp),
-                Attack: 0, Exp: dto.Exp, Skeleton: false, Reflect: 0f, GoldMin: dto.GoldMin,
+                Attack: 0, Exp: dto.Exp, Aggressive: false, AggroRange: 0f, GoldMin: dto.GoldMin,
                 GoldMax: Math.Max(dto.GoldMin, dto.GoldMax),
                 Drops: dto.Drops.Select(d => new DropEntry(
                     d.Item, d.Chance, d.Min, d.Max, d.Plus, d.PlusMax, d.MaxAbove, d.MaxBelow)).ToArray(),

@@ -1,6 +1,6 @@
 using System.Collections.Concurrent;
 
-namespace Obverio.Shared;
+namespace Obverio.Server;
 
 public sealed partial class GameWorld
 {
@@ -253,7 +253,7 @@ public sealed partial class GameWorld
         }
         Strike(player, 0.1f);
         var result = Guilds.SkillApply(player, message, out int guildId,
-            allowMana: message is GuildSkillUseMsg && Wars.IsFighting(player));
+            inWar: message is GuildSkillUseMsg && Wars.IsFighting(player));
         if (result == GuildSkillResult.Ok && message is GuildSkillUseMsg use)
             ApplyGuildSkillBuff(player, use.Skill, guildId);
         if (guildId != 0)
@@ -580,7 +580,7 @@ public sealed partial class GameWorld
                 }
                 var buyResult = ItemShopRules.Check(ItemShopCatalog.Current, buy.EntryId,
                     buy.PurchaseId, ShopStorageOf(player).Grid, out var entry);
-                if (buyResult != ItemShopResult.Success)
+                if (buyResult != ItemShopResult.Ok)
                 {
                     player.Send(new ItemShopResultMsg { PurchaseId = buy.PurchaseId ?? "", EntryId = buy.EntryId, Code = ItemShopRules.ErrorCode(buyResult) });
                     return;
@@ -654,7 +654,7 @@ public sealed partial class GameWorld
             player.Id.ToString(), member.Id.ToString(), role,
             !string.IsNullOrEmpty(member.Sheet.ClassBranch));
         // 잘못된 요청을 반복하는 것으로 초당 횟수 제한을 우회하지 못하게 한다.
-        if (result is not (LeadAssignResult.Ok or LeadAssignResult.Cleared)) Strike(player, BlockedCorrectionInterval);
+        if (result is not (LeadAssignResult.Ok or LeadAssignResult.Removed)) Strike(player, BlockedCorrectionInterval);
         Fail(player, LeadershipRules.Code(result));
         RefreshLeadership(party);
         SendPartyState(party);
@@ -704,7 +704,7 @@ public sealed partial class GameWorld
             Rank = sheet.Leadership.Rank,
         });
         // 바뀐 칭호 보너스를 파티 멤버들에게 다시 폄친다.
-        if (outcome.Result == LeadReadResult.Ok && player.Party is { } party)
+        if (outcome.Result == LeadReadResult.Advanced && player.Party is { } party)
         {
             RefreshLeadership(party);
             SendPartyState(party);

@@ -47,3 +47,14 @@ public sealed class GuildWarLive
     /// </summary>
     public GuildWarSide? Other(GuildWarSide? side) => ReferenceEquals(side, A) ? B : A;
 }
+
+/// <summary>
+/// Whether guild skills work: during a fight, or anywhere while <see cref="Active"/> is on.
+/// </summary>
+public static class GuildWarState
+{
+    /// <summary>Lets guild skills work outside a fight. Off by default.</summary>
+    public static bool Active { get; set; }
+
+    public static bool IsActive(bool inWar) => inWar || Active;
+}

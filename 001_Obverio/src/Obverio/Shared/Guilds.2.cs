@@ -37,12 +37,3 @@ public enum GuildSkillResult
     Ok, NotInGuild, NoRight, NotLeader, Far, MaxLevel, NoGold, NoPoints, MaxPoints,
     Unknown, ManaFull, BadAmount, NoMana, Cooldown, NoWar, NotLearned,
 }
-
-/// Podaje gildię gracza.
-public interface IGuildDirectory
-{
-    /// <summary>
-    /// Returns the guild of the given player.
-    /// </summary>
-    string GuildOf(ServerPlayer player);
-}

@@ -40,6 +40,16 @@ public sealed class GuildRankView
     public int Permissions { get; set; }
 }
 
+public sealed class GuildMemberView
+{
+    public string Name { get; set; } = "";
+    public int Level { get; set; }
+    public ClassId Class { get; set; }
+    public int Rank { get; set; }
+    public bool Leader { get; set; }
+    public bool Online { get; set; }
+}
+
 public sealed class GuildView
 {
     public string Name { get; set; } = "";
@@ -155,6 +165,17 @@ public sealed class GuildSkillPointMsg : GuildSkillMsg { public string Skill { g
 /// </summary>
 public sealed class GuildManaFillMsg : GuildSkillMsg { public long Amount { get; set; } }
 public sealed class GuildSkillUseMsg : GuildSkillMsg { public string Skill { get; set; } = ""; }
+
+public sealed class GuildSkillsView
+{
+    public int Level { get; set; }
+    public long Mana { get; set; }
+    public long RankPoints { get; set; }
+    /// <summary>
+    /// Points put into each skill, by skill id.
+    /// </summary>
+    public Dictionary<string, int> Points { get; set; } = new();
+}
 
 public sealed class BuffStateMsg : ServerMsg
 {

@@ -38,3 +38,16 @@ public static class HitShapes
         return false;
     }
 }
+
+// The server's swing box around a yaw: the same half width as the client's swing.
+public static class MeleeHitbox
+{
+    public const float HalfWidth = HitShapes.SwingHalfWidth;
+
+    // An offset from the swinger into its frame: forward along (-sin, -cos), right across it.
+    public static void WorldToLocal(float dx, float dz, float sin, float cos, out float forward, out float right)
+    {
+        forward = -(dx * sin + dz * cos);
+        right = dx * cos - dz * sin;
+    }
+}

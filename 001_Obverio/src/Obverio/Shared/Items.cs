@@ -13,6 +13,7 @@ public enum ItemSlot
 public enum WeaponKind
 {
     None, OneHand, TwoHand, Staff, Dagger, Bow, Sickle, ShortStaff, Rod, Pickaxe,
+    Watering, Scythe, Sword, Club, Spear, Axe, Crossbow, Rope, FishingRod, Pair, Magic, Holy, Dark, Unarmed, Wand,
 }
 
 /// Działanie przedmiotu po użyciu.
@@ -28,11 +29,8 @@ public enum ItemUse
     CometCall, ForgeScroll, ForgeStone, SkillResetAll, SkillResetOne, KingdomChange,
     KingdomChangeSpecial, WarHorn, Chest, ChestKey, LanguageRing, SkillChange, Rename,
     FirstAid, TeleportScroll, ProfessionBook, ToggleBoost, TeleportScrollMarked, Gem,
-    Refiner, GemArmor, GemOre, RebirthRespec, BestiaryCard,
+    Refiner, GemArmor, GemOre, RebirthRespec, BestiaryCard, ForgeKit, Polish,
 }
-
-/// Wynik założenia przedmiotu.
-public enum EquipResult { Ok, NotFound, WrongClass, NeedLevel, NoRoom }
 
 /// Wynik powiększenia ekwipunku.
 public enum InventoryExpandResult { Ok, NotExpansion, MaxPages }

@@ -6,5 +6,3 @@ public enum KingdomId { Yellow, Red, Blue, Black }
 /// Wynik zmiany królestwa.
 public enum KingdomChangeResult { Ok, NotItem, Same, Unknown, InGuild, InParty }
 
-/// Czyj jest teren.
-public enum Territory { Neutral, Own, Foreign }

@@ -29,7 +29,7 @@ public static class LootOwnership
         if (!IsReserved(owner, age) || IsOwner(owner, picker))
             return LootPickup.Take;
 
-        return pickerInOwnerParty ? LootPickup.PartyReject : LootPickup.SoloReject;
+        return pickerInOwnerParty ? LootPickup.ForOwner : LootPickup.NotYours;
     }
 
     /// <summary>Shares of a sum, first member taking the remainder so nothing is lost to rounding.</summary>

@@ -6,6 +6,16 @@ public abstract class MailMsg : ClientMsg { }
 /// <summary>Open (or refresh) the mailbox.</summary>
 public sealed class MailOpenMsg : MailMsg { }
 
+/// <summary>Send a letter with the inventory Slots and Gold attached.</summary>
+public sealed class MailSendMsg : MailMsg
+{
+    public string To { get; set; } = "";
+    public string Subject { get; set; } = "";
+    public string Text { get; set; } = "";
+    public List<int> Slots { get; set; } = new();
+    public long Gold { get; set; }
+}
+
 /// <summary>Read one letter.</summary>
 public sealed class MailReadMsg : MailMsg { public long Id { get; set; } }
 

@@ -1,4 +1,3 @@
-using Obverio.Domain;
 
 namespace Obverio.Shared;
 

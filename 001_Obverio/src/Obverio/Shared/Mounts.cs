@@ -1,5 +1,8 @@
 namespace Obverio.Shared;
 
+// The client's whole block list (names); replaces the one the server holds.
+public sealed class BlockListMsg : ClientMsg
+{ public List<string> Names { get; set; } = new(); }
 public sealed class DmSendMsg : ClientMsg
 { public string To { get; set; } = ""; public string Text { get; set; } = ""; }
 public sealed class DmQueryMsg : ClientMsg

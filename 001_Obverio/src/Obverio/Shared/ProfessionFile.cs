@@ -1,15 +1,5 @@
 namespace Obverio.Shared;
 
-/// One training tier (entry 541): a tag plus the two book pools it draws
-/// from (NPCs.json book ids, each a small cookbook panel).
-/// Out-of-range tags clamp to the nearest entry client-side, mirroring the
-/// server's own clamp.
-public sealed class SkillTierDto
-{
-    public string Tier { get; set; } = "";
-    public List<string> Books { get; set; } = [];
-}
-
 /// One book line inside a training tier: the buy form's exact fields
 /// (option text, expense-item database name, cost count, exp cost).
 public sealed class ProfessionTrainingDto

@@ -211,6 +211,16 @@ public sealed class HurtMsg : ServerMsg  // damage taken
     public bool Dodged { get; set; }
 }
 
+// A chat line; Link is an item shown in chat.
+public sealed class ChatMsg : ServerMsg
+{
+    public string From { get; set; } = "";
+    public int FromId { get; set; }
+    public ChatChannel Channel { get; set; }
+    public string Text { get; set; } = "";
+    public ItemLink? Link { get; set; }
+}
+
 // Correction after server rejects
 public sealed class CorrectMsg : ServerMsg
 {
@@ -260,6 +270,29 @@ public sealed class PartyPingRecvMsg : ServerMsg
     public float X { get; set; }
     public float Z { get; set; }
 }  // shared position
+
+// ── Whisper / DM ──
+// Sent to both sides of a whisper.
+public sealed class WhisperMsg : ServerMsg
+{
+    public string From { get; set; } = "";
+    public string To { get; set; } = "";
+    public string Text { get; set; } = "";
+}
+public sealed class DmMsg : ServerMsg
+{
+    public string From { get; set; } = "";
+    public string Text { get; set; } = "";
+    public KingdomId Kingdom { get; set; }
+    public bool HasKingdom { get; set; }
+}
+// The sender's own line back; Delivered false = no such player online (or oneself).
+public sealed class DmSentMsg : ServerMsg
+{
+    public string To { get; set; } = "";
+    public string Text { get; set; } = "";
+    public bool Delivered { get; set; }
+}
 
 // ── Upgrading ──
 public sealed class UpgradeResultMsg : ServerMsg

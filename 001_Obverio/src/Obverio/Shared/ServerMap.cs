@@ -100,3 +100,13 @@ public sealed class ServerMap
         return false;
     }
 }
+
+/// <summary>
+/// Walk-grid cell kinds as the bake writes them near water: below the waterline a cell is blocked
+/// (water), on the shore it is walkable by players only (the pond's edge).
+/// </summary>
+public static class WalkCell
+{
+    public const byte Water = WalkGrid.Blocked;
+    public const byte Pond = WalkGrid.PlayerOnly;
+}

@@ -67,7 +67,7 @@ public sealed class ServerPlayer
     public TravelRequest? Travel { get; set; }
     public bool TravelStarted { get; set; }
     public bool WarTransfer { get; set; }
-    public (float x, float z)? WarMoveTo { get; set; }
+    public (float X, float Z)? WarMoveTo { get; set; }
     public bool WarRestore { get; set; }
     public ItemShopMsg? ItemShopRequest { get; set; }
     public bool ItemShopBusy { get; set; }

@@ -1,7 +1,7 @@
 namespace Obverio.Shared;
 
 /// Wynik wojny.
-public enum WarOutcome { WinA, WinB, Draw, Cancelled }
+public enum WarOutcome { A, B, Draw, Cancelled }
 
 /// Powód, dla którego walka między graczami jest dozwolona.
 public enum PvpReason { None, Duel, Kingdom, War }

@@ -29,3 +29,13 @@ public sealed class WarObjectivesMsg : ServerMsg
     public int OwnSide { get; set; }
     public List<WarObjectiveView> Items { get; set; } = new();
 }
+
+// One event of a running war (flag, target, round, spectator); Own = it concerns the receiver's side.
+public sealed class WarNoticeMsg : ServerMsg
+{
+    public long Id { get; set; }
+    public string Code { get; set; } = "";
+    public string Name { get; set; } = "";
+    public int Value { get; set; }
+    public bool Own { get; set; }
+}

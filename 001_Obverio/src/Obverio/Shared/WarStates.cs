@@ -122,6 +122,15 @@ public sealed class WarLeftMsg : ServerMsg
     public string Reason { get; set; } = "";
 }
 
+// A guild-skill bonus that now runs on the player.
+public sealed class WarBuffMsg : ServerMsg
+{
+    public string Skill { get; set; } = "";
+    public string Kind { get; set; } = "";
+    public double Percent { get; set; }
+    public int Seconds { get; set; }
+}
+
 public sealed class WarKindView
 {
     public WarKind Kind { get; set; }
@@ -163,4 +172,21 @@ public sealed class WarOverviewMsg : ServerMsg
     public List<WarKindView> Kinds { get; set; } = new();
     public List<WarFighterView> Fighters { get; set; } = new();
     public List<WarHistoryView> History { get; set; } = new();
+}
+
+public sealed class WarHistoryView
+{
+    public long At { get; set; }
+    public WarKind Kind { get; set; }
+    public string Opponent { get; set; } = "";
+    /// <summary>
+    /// Own and Opp are seen from the guild the overview was built for.
+    /// </summary>
+    public int ScoreOwn { get; set; }
+    public int ScoreOpp { get; set; }
+    /// <summary>
+    /// "won", "lost" or "draw".
+    /// </summary>
+    public string Result { get; set; } = "";
+    public int RankDelta { get; set; }
 }

@@ -1,25 +1,6 @@
 namespace Obverio.Shared;
 
 /// <summary>
-/// Die Art einer Waffe oder eines Werkzeugs.
-/// </summary>
-public enum WeaponKind
-{
-    Watering,
-    OneHand,
-    TwoHand,
-    Dagger,
-    Bow,
-    Staff,
-    Sickle,
-    /// <summary>
-    /// Pinned to 8; the value 7 has no member.
-    /// </summary>
-    Pickaxe = 8,
-    Scythe,
-}
-
-/// <summary>
 /// Welche Waffenart welche Klasse fuehren darf.
 /// <para/>
 /// - Krieger: Einhand- und Zweihandwaffen

@@ -48,7 +48,7 @@ public static class MapLevels
     public static string GridFile(KingdomId kingdom, int level)
         => IsSharedRoom(level) ? $"walk_shared_{level}.json" : $"walk_{kingdom.ToString().ToLowerInvariant()}_{level}.json";
     public static string? LegacyGridFile(KingdomId kingdom, int level)
-        => kingdom == KingdomId.Green && !IsSharedRoom(level) ? $"walk_green_{level}.json" : null;
+        => kingdom == KingdomId.Yellow && !IsSharedRoom(level) ? $"walk_green_{level}.json" : null;
     public static bool PortalTargetAllowed(int level)
         => IsKnown(level) && !GuildArenaSite.Is(level) && !BlackKingdomSite.Is(level);
     public static bool CanResume(int level, bool staff, KingdomId? kingdom = null)

@@ -38,8 +38,8 @@ public static class GuildWarRank
     /// <summary>Rank changes for guild A and guild B for the outcome.</summary>
     public static (int winner, int loser) For(WarOutcome outcome) => outcome switch
     {
-        WarOutcome.WinA => (GuildWarConfig.RankWin, GuildWarConfig.RankLoss),
-        WarOutcome.WinB => (GuildWarConfig.RankLoss, GuildWarConfig.RankWin),
+        WarOutcome.A => (GuildWarConfig.RankWin, GuildWarConfig.RankLoss),
+        WarOutcome.B => (GuildWarConfig.RankLoss, GuildWarConfig.RankWin),
         WarOutcome.Draw => (GuildWarConfig.RankDraw, GuildWarConfig.RankDraw),
         _ => (0, 0),
     };

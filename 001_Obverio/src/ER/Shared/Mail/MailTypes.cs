@@ -1,4 +1,3 @@
-using ER.Shared.Inventory;
 
 namespace ER.Shared.Mail;
 

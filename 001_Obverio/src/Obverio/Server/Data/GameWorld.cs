@@ -1,7 +1,6 @@
 using System.Runtime.CompilerServices;
-using Obverio.Protocol;
 
-namespace Obverio.Server.Data;
+namespace Obverio.Server;
 
 public sealed partial class GameWorld
 {
@@ -421,17 +420,7 @@ public sealed partial class GameWorld
     /// <summary>
     /// Weak references let this static list name worlds without keeping them alive.
     /// </summary>
-    private static readonly List<(WeakReference<GameWorld>, string, float, float)> RoamSites = new();
-
-    private sealed class Roamer
-    {
-        public ServerMonster Monster;
-        public string Key;
-        public SpawnZone Zone;
-        public float LastX;
-        public float LastZ;
-        public bool HasLast;
-    }
+    private static readonly List<(WeakReference<GameWorld> World, string Key, float X, float Z)> RoamSites = new();
 }
 
 #region Duel

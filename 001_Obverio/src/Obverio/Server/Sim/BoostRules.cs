@@ -2,57 +2,6 @@ using Obverio.Client.State;
 
 namespace Obverio.Server.Sim;
 
-/// <summary>Kinds of drinkable boost items.</summary>
-/// <remarks>
-/// A boost is an item that is drunk: it ticks down on the character and scales
-/// one thing while it is active. One of each kind at a time; the timer is plain
-/// seconds.
-/// </remarks>
-public enum BoostKind
-{
-    /// <summary>
-    /// None means "not a boost"; Start and Import both reject it.
-    /// </summary>
-    None = 0,
-
-    /// <summary>Bonus experience from kill rewards.</summary>
-    Exp,
-
-    /// <summary>Chance that an awarded drop doubles.</summary>
-    Drop,
-
-    /// <summary>Attack up.</summary>
-    Attack,
-
-    /// <summary>Defense up.</summary>
-    Defense,
-
-    /// <summary>Intelligence up.</summary>
-    Intelligence,
-
-    /// <summary>
-    /// Bonus experience while the party is together: the strongest charm
-    /// anyone in the group carries lifts kill experience for every party
-    /// member.
-    /// </summary>
-    PartyExp,
-
-    /// <summary>Movement speed.</summary>
-    Speed,
-
-    /// <summary>Gold pickup.</summary>
-    GoldPickup,
-}
-
-public enum BoostResult
-{
-    Ok,
-    NotBoost,
-
-    /// <summary>That boost is already running; its timer is not reset.</summary>
-    AlreadyActive,
-}
-
 public static class BoostRules
 {
     public static BoostResult Use(BoostBook book, Inventory inventory, int index)

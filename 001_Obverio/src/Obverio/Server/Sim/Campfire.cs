@@ -92,10 +92,10 @@ public static class CampfireRules
         var result = FishPrepRules.GrillFish(inventory, fishIndex, out grilledId);
         if (result != FishGrillResult.Ok) return result;
 
-        // A charge is burned only after the fish has been grilled; Burnout tells the caller the
+        // A charge is burned only after the fish has been grilled; FireOut tells the caller the
         // last charge was used.
         fire.Charges--;
-        return fire.Charges <= 0 ? FishGrillResult.Burnout : FishGrillResult.Ok;
+        return fire.Charges <= 0 ? FishGrillResult.FireOut : FishGrillResult.Ok;
     }
 
     public static string Code(CampfirePlaceResult result) => result switch

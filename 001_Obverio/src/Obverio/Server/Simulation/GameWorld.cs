@@ -2,7 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Linq;
 
-namespace Obverio.Server.Simulation;
+namespace Obverio.Server;
 
 public sealed partial class GameWorld
 {
@@ -713,7 +713,7 @@ public sealed partial class GameWorld
                 || !Within(victim.X, victim.Z, 0.5f)) continue;
             PvpVerdict verdict = CheckPvp(player, victim);
             if (!verdict.Allowed) continue;
-            ResolvePvpHit(player, victim, verdict, multiplier);
+            ResolvePvpHit(player, victim, verdict, multiplier, false);
             hits++;
         }
         if (_comets != null)

@@ -67,3 +67,13 @@ public static class BlackKingdomSite
     /// </summary>
     public static byte GridCell(float x, float z) => IsWalkable(x, z) ? CellType.Red : CellType.None;
 }
+
+/// <summary>
+/// Walk-grid cell values for the level's grid: None is not walkable, Red is open to players and
+/// monsters alike.
+/// </summary>
+public static class CellType
+{
+    public const byte None = WalkGrid.Blocked;
+    public const byte Red = WalkGrid.Open;
+}

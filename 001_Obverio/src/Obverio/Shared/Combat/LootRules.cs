@@ -94,7 +94,7 @@ public static class LootRules
             var item = ItemDatabase.Get(itemId);
             // Equippable items are added one per stack entry, each with its own bonus and plus
             // roll, so a doubled count of 3 yields 6 entries.
-            if (item is not null && item.Slot is not EquipSlot.None)
+            if (item is not null && item.Slot is not ItemSlot.None)
                 for (var i = 0; i < single * count; i++) drops.Add(new LootDrop(itemId, 1, ItemBonusDatabase.Roll(item.Slot, rng), drop.RollPlus(rng), gate));
             else
                 drops.Add(new LootDrop(itemId, count * single, null, 0, gate));

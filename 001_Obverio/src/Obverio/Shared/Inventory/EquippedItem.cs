@@ -1,6 +1,5 @@
-using Obverio.Shared.Messaging;
 
-namespace Obverio.Shared.Inventory;
+namespace Obverio.Shared;
 
 /// <summary>
 /// Was ein Spieler an einem Körperplatz trägt: das Stück, seine

@@ -1,4 +1,4 @@
-namespace Obverio.Shared.Inventory;
+namespace Obverio.Shared;
 
 /// <summary>
 /// <see cref="Pages"/> Seiten zu je <see cref="PageSize"/> Slots (neun Reihen
@@ -247,7 +247,7 @@ public sealed class Inventory
 
     /// <summary>Fügt Items hinzu (erst an Stacks, dann in freie Slots).
     /// Gibt die nicht untergebrachte Menge zurück.</summary>
-    public int Add(string itemId, int count)
+    public int Add(string itemId, int count = 1)
     {
         var info = ItemDatabase.Get(itemId);
         // Unknown items and counts of zero or less add nothing; the whole count comes back as left

@@ -1,6 +1,5 @@
-using Obverio.Shared.Messaging;
 
-namespace Obverio.Shared.Inventory;
+namespace Obverio.Shared;
 
 /// <summary>Schaltet mit einem Erweiterungs-Item weitere Seiten des
 /// Gepäcks frei.</summary>

@@ -1,4 +1,4 @@
-namespace Obverio.Shared.Inventory;
+namespace Obverio.Shared;
 
 /// <summary>
 /// Ein Bonus, der auf einem Ausrüstungsstück sitzt. <see cref="Tier"/> ist

@@ -1,6 +1,5 @@
-using Obverio.Shared.Messaging;
 
-namespace Obverio.Shared.Inventory;
+namespace Obverio.Shared;
 
 /// <summary>Ein Bonus aus der JSON-Tabelle mit seinen drei Stufenwerten.</summary>
 public sealed class ItemBonusDto

@@ -1,4 +1,4 @@
-namespace Obverio.Shared.Inventory;
+namespace Obverio.Shared;
 
 /// <summary>
 /// Ein Stapel Items in einem Slot. Bei Waffen, Rüstung und Schmuck ist
@@ -33,7 +33,7 @@ public sealed class ItemStack
     /// </summary>
     public ItemStack(
         string itemId,
-        int count,
+        int count = 1,
         int plus = 0,
         IReadOnlyList<ItemBonus>? bonuses = null)
     {

@@ -169,7 +169,7 @@ public sealed class MountBook
         _left.Clear();
         foreach (var (id, seconds) in saved ?? new())
         {
-            var info = Items.ItemDatabase.Get(id);
+            var info = ItemDatabase.Get(id);
             // Ids the item data no longer knows as CallMount are dropped, so an old save cannot
             // unlock arbitrary items.
             if (info?.Use != ItemUse.CallMount) continue; // nur Mounts gehören ins Buch

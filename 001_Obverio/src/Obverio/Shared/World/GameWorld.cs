@@ -1,7 +1,7 @@
 using Obverio.Shared;
 using Obverio.Shared.Activities;
 
-namespace Obverio.Shared.World;
+namespace Obverio.Server;
 
 /// <summary>Authoritative world simulation: one per instance.</summary>
 public sealed partial class GameWorld
