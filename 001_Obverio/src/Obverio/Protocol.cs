@@ -209,7 +209,8 @@ public sealed class RescueMsg : ClientMsg { }
 /// <summary>
 /// T is echoed back in the pong, so the sender can measure round-trip time.
 /// </summary>
-public sealed class PingMsg : ClientMsg { public long T { get; set; } }
+// T goes on the wire as "ts": "t" is the discriminator.
+public sealed class PingMsg : ClientMsg { [JsonPropertyName("ts")] public long T { get; set; } }
 public sealed class PartyInviteMsg : ClientMsg { public string Name { get; set; } = ""; }
 public sealed class PartyAnswerMsg : ClientMsg { public bool Accept { get; set; } }
 public sealed class PartyLeaveMsg : ClientMsg { }

@@ -237,7 +237,7 @@ public sealed class ErrorMsg : ServerMsg
 }
 public sealed class PongMsg : ServerMsg
 {
-    public long T { get; set; }
+    [JsonPropertyName("ts")] public long T { get; set; }  // "t" is the discriminator
     public long ServerTime { get; set; }   // server clock (UTC) for day/night telling
 }
 

@@ -1,0 +1,68 @@
+using Obverio.Shared;
+
+namespace Obverio.Server.Host;
+
+/// <summary>Characters as SaveJson files: one folder per account, one file per slot.</summary>
+public sealed class CharacterStore
+{
+    private readonly string _folder;
+    private readonly object _gate = new();
+    // Every saved character's name key, so a new name can be checked against all accounts.
+    private readonly Dictionary<string, (int Account, int Slot)> _names = new();
+
+    public CharacterStore(string folder)
+    {
+        _folder = folder;
+        Directory.CreateDirectory(folder);
+        foreach (var path in Directory.GetFiles(folder, "*.json", SearchOption.AllDirectories))
+            if (int.TryParse(Path.GetFileName(Path.GetDirectoryName(path)), out int account)
+                && int.TryParse(Path.GetFileNameWithoutExtension(path), out int slot)
+                && SaveJson.Deserialize(File.ReadAllText(path)) is { } save)
+                _names[NameRules.Key(save.CharacterName)] = (account, slot);
+    }
+
+    private string PathOf(int account, int slot) => Path.Combine(_folder, account.ToString(), slot + ".json");
+
+    public bool NameTaken(string name)
+    {
+        lock (_gate) return _names.ContainsKey(NameRules.Key(name));
+    }
+
+    public SaveData? Load(int account, int slot)
+    {
+        var path = PathOf(account, slot);
+        return File.Exists(path) ? SaveJson.Deserialize(File.ReadAllText(path)) : null;
+    }
+
+    public IEnumerable<(int Slot, SaveData Save)> All(int account)
+    {
+        for (int slot = 0; slot < Net.MaxCharacters; slot++)
+            if (Load(account, slot) is { } save) yield return (slot, save);
+    }
+
+    public void Save(int account, int slot, SaveData save)
+    {
+        save.AccountId = account;
+        save.SavedAt = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        var path = PathOf(account, slot);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        lock (_gate)
+        {
+            // A rename frees the old name.
+            foreach (var old in _names.Where(n => n.Value == (account, slot)).Select(n => n.Key).ToList())
+                _names.Remove(old);
+            _names[NameRules.Key(save.CharacterName)] = (account, slot);
+            File.WriteAllText(path, SaveJson.Serialize(save));
+        }
+    }
+
+    public void Delete(int account, int slot)
+    {
+        lock (_gate)
+        {
+            foreach (var old in _names.Where(n => n.Value == (account, slot)).Select(n => n.Key).ToList())
+                _names.Remove(old);
+            File.Delete(PathOf(account, slot));
+        }
+    }
+}

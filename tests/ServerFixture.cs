@@ -1,0 +1,127 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Http.Json;
+using System.Net.Sockets;
+using System.Net.WebSockets;
+using System.Text;
+using System.Text.Json;
+using Obverio;
+using Obverio.Shared;
+using Xunit;
+
+namespace Obverio.Tests;
+
+/// <summary>The world server started as its own process on loopback, with a fresh saves folder.</summary>
+public sealed class ServerFixture : IDisposable
+{
+    public static readonly string Root = FindRoot();
+    public readonly string Url;
+    public readonly string Saves = Directory.CreateTempSubdirectory("obverio-saves").FullName;
+    public readonly HttpClient Http = new();
+    private readonly Process _server;
+
+    public ServerFixture()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        Url = $"http://127.0.0.1:{port}";
+        var start = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "ObverioServer.dll"))
+        {
+            RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = Root,
+        };
+        start.Environment["OBVERIO_PORT"] = port.ToString();
+        start.Environment["OBVERIO_SAVES"] = Saves;
+        _server = Process.Start(start)!;
+        _server.OutputDataReceived += (_, _) => { };
+        _server.ErrorDataReceived += (_, _) => { };
+        _server.BeginOutputReadLine();
+        _server.BeginErrorReadLine();
+        for (int i = 0; i < 100; i++)
+        {
+            try { Http.GetAsync(Url + "/api/me").Wait(); return; }
+            catch (AggregateException) { Thread.Sleep(100); }
+        }
+        throw new InvalidOperationException("the server did not start");
+    }
+
+    private static string FindRoot()
+    {
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(dir.FullName, "Obverio.slnx"))) dir = dir.Parent!;
+        return dir.FullName;
+    }
+
+    /// <summary>Logs in (registering a new name) and returns the token.</summary>
+    public async Task<string> LoginAsync(string name, string password = "secret")
+    {
+        var response = await Http.PostAsJsonAsync(Url + "/api/login", new { name, password });
+        response.EnsureSuccessStatusCode();
+        return JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement.GetProperty("token").GetString()!;
+    }
+
+    public async Task<Client> ConnectAsync(HelloMsg hello)
+    {
+        var socket = new ClientWebSocket();
+        await socket.ConnectAsync(new Uri(Url.Replace("http://", "ws://") + "/ws"), default);
+        var client = new Client(socket);
+        await client.SendAsync(hello);
+        return client;
+    }
+
+    /// <summary>Logs in a new account and enters the world with a new character.</summary>
+    public async Task<(Client Client, WelcomeMsg Welcome)> EnterNewAsync(string name, ClassId classId = ClassId.Warrior,
+        KingdomId kingdom = KingdomId.Yellow)
+    {
+        var client = await ConnectAsync(new HelloMsg
+        {
+            Token = await LoginAsync(name), Create = new CreateRequest { Name = name, Class = classId, Kingdom = kingdom },
+        });
+        return (client, await client.ExpectAsync<WelcomeMsg>());
+    }
+
+    public void Dispose()
+    {
+        _server.Kill(true);
+        _server.WaitForExit();
+        Directory.Delete(Saves, true);
+    }
+
+    public sealed class Client(ClientWebSocket socket) : IDisposable
+    {
+        public Task SendAsync(ClientMsg message)
+            => socket.SendAsync(Encoding.UTF8.GetBytes(Net.ToJson(message)), WebSocketMessageType.Text, true, default);
+
+        /// <summary>The next message of type T, skipping others; fails after a few seconds.</summary>
+        public async Task<T> ExpectAsync<T>(Func<T, bool>? match = null) where T : ServerMsg
+        {
+            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(5));
+            var buffer = new byte[1 << 20];
+            while (true)
+            {
+                int count = 0;
+                WebSocketReceiveResult result;
+                do
+                {
+                    result = await socket.ReceiveAsync(new ArraySegment<byte>(buffer, count, buffer.Length - count), timeout.Token);
+                    count += result.Count;
+                } while (!result.EndOfMessage);
+                Assert.NotEqual(WebSocketMessageType.Close, result.MessageType);
+                if (Net.ParseServer(Encoding.UTF8.GetString(buffer, 0, count)) is T message && (match == null || match(message)))
+                    return message;
+            }
+        }
+
+        public async Task CloseAsync()
+        {
+            await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "bye", default);
+            socket.Dispose();
+        }
+
+        public void Dispose() => socket.Dispose();
+    }
+}
+
+[CollectionDefinition("server")]
+public sealed class ServerCollection : ICollectionFixture<ServerFixture> { }
