@@ -1,6 +1,7 @@
 // Stand-in for the sign-in service, which is not available here: it keeps accounts (name and a
 // salted password hash) in one JSON file, registers a new name at its first login, and issues the
-// login tokens that HelloMsg carries. Tokens come from SecurityTokenRules and only their hashes are
+// login tokens that HelloMsg carries. A new account gets its character delete code once, in the
+// answer to its first login (a real service would mail it). Tokens come from SecurityTokenRules and only their hashes are
 // kept; repeated wrong passwords are slowed down by AttemptLimiter.
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -16,6 +17,7 @@ public sealed class SignIn(string file)
         public string Name { get; set; } = "";
         public string Salt { get; set; } = "";
         public string Hash { get; set; } = "";
+        public string DeleteCodeHash { get; set; } = "";
     }
 
     private readonly object _gate = new();
@@ -24,8 +26,9 @@ public sealed class SignIn(string file)
     private readonly Dictionary<string, Account> _tokens = new();
     private readonly AttemptLimiter _limiter = new();
 
-    /// <summary>The account and its new token, or null with "locked" or "wrong" as the reason.</summary>
-    public (Account Account, string Token)? Login(string name, string password, out string reason)
+    /// <summary>The account, its new token and, for a new account, its delete code; or null with
+    /// "locked" or "wrong" as the reason.</summary>
+    public (Account Account, string Token, string? DeleteCode)? Login(string name, string password, out string reason)
     {
         reason = "wrong";
         var now = DateTime.UtcNow;
@@ -35,10 +38,16 @@ public sealed class SignIn(string file)
             if (_limiter.IsLocked(key, now)) { reason = "locked"; return null; }
             if (!NameRules.ValidCharacterName(name) || password.Length == 0) return null;
             var account = _accounts.Find(a => NameRules.Key(a.Name) == key);
+            string? deleteCode = null;
             if (account == null)
             {
                 var salt = RandomNumberGenerator.GetBytes(16);
-                account = new Account { Id = _accounts.Count + 1, Name = name, Salt = Convert.ToHexString(salt), Hash = Hash(password, salt) };
+                deleteCode = DeleteCodeRules.Generate();
+                account = new Account
+                {
+                    Id = _accounts.Count + 1, Name = name, Salt = Convert.ToHexString(salt), Hash = Hash(password, salt),
+                    DeleteCodeHash = DeleteCodeRules.Hash(deleteCode),
+                };
                 _accounts.Add(account);
                 File.WriteAllText(file, JsonSerializer.Serialize(_accounts));
             }
@@ -49,7 +58,7 @@ public sealed class SignIn(string file)
             }
             var token = SecurityTokenRules.NewToken();
             _tokens[SecurityTokenRules.HashToken(token)] = account;
-            return (account, token);
+            return (account, token, deleteCode);
         }
     }
 

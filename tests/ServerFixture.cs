@@ -53,12 +53,26 @@ public sealed class ServerFixture : IDisposable
         return dir.FullName;
     }
 
-    /// <summary>Logs in (registering a new name) and returns the token.</summary>
-    public async Task<string> LoginAsync(string name, string password = "secret")
+    /// <summary>Logs in (registering a new name) and returns the answer.</summary>
+    public async Task<JsonElement> LoginJsonAsync(string name, string password = "secret")
     {
         var response = await Http.PostAsJsonAsync(Url + "/api/login", new { name, password });
         response.EnsureSuccessStatusCode();
-        return JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement.GetProperty("token").GetString()!;
+        return JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement;
+    }
+
+    public async Task<string> LoginAsync(string name, string password = "secret")
+        => (await LoginJsonAsync(name, password)).GetProperty("token").GetString()!;
+
+    /// <summary>A GET or POST with the account's token, answering the parsed body.</summary>
+    public async Task<(HttpStatusCode Status, JsonElement Body)> CallAsync(HttpMethod method, string path, string token, object? body = null)
+    {
+        var request = new HttpRequestMessage(method, Url + path);
+        request.Headers.Authorization = new("Bearer", token);
+        if (body != null) request.Content = JsonContent.Create(body);
+        var response = await Http.SendAsync(request);
+        var text = await response.Content.ReadAsStringAsync();
+        return (response.StatusCode, text.Length > 0 ? JsonDocument.Parse(text).RootElement : default);
     }
 
     public async Task<Client> ConnectAsync(HelloMsg hello)
@@ -94,9 +108,9 @@ public sealed class ServerFixture : IDisposable
             => socket.SendAsync(Encoding.UTF8.GetBytes(Net.ToJson(message)), WebSocketMessageType.Text, true, default);
 
         /// <summary>The next message of type T, skipping others; fails after a few seconds.</summary>
-        public async Task<T> ExpectAsync<T>(Func<T, bool>? match = null) where T : ServerMsg
+        public async Task<T> ExpectAsync<T>(Func<T, bool>? match = null, int seconds = 5) where T : ServerMsg
         {
-            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(5));
+            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(seconds));
             var buffer = new byte[1 << 20];
             while (true)
             {

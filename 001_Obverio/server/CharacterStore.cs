@@ -56,6 +56,19 @@ public sealed class CharacterStore
         }
     }
 
+    private string AskPath(int account, int slot) => Path.ChangeExtension(PathOf(account, slot), ".delete");
+
+    /// <summary>When the character's deletion was asked for; null when it was not.</summary>
+    public DateTime? DeleteAsked(int account, int slot)
+        => File.Exists(AskPath(account, slot)) ? DateTime.Parse(File.ReadAllText(AskPath(account, slot))).ToUniversalTime() : null;
+
+    /// <summary>Asks for the deletion at the given time, or withdraws it with null.</summary>
+    public void AskDelete(int account, int slot, DateTime? when)
+    {
+        if (when is { } at) File.WriteAllText(AskPath(account, slot), at.ToString("O"));
+        else File.Delete(AskPath(account, slot));
+    }
+
     public void Delete(int account, int slot)
     {
         lock (_gate)
@@ -63,6 +76,7 @@ public sealed class CharacterStore
             foreach (var old in _names.Where(n => n.Value == (account, slot)).Select(n => n.Key).ToList())
                 _names.Remove(old);
             File.Delete(PathOf(account, slot));
+            File.Delete(AskPath(account, slot));
         }
     }
 }

@@ -1,4 +1,5 @@
 using System.Net.WebSockets;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using Obverio;
@@ -7,17 +8,21 @@ using Obverio.Server.Host;
 using Obverio.Shared;
 
 // The world server: the game data from a folder, the worlds ticking, /ws for the game and the
-// HTTP calls that ServerClient makes. Settings: OBVERIO_PORT, OBVERIO_DATA, OBVERIO_SAVES.
+// HTTP calls that ServerClient makes. Settings: OBVERIO_PORT, OBVERIO_DATA, OBVERIO_SAVES, OBVERIO_NAME.
 var port = int.TryParse(Environment.GetEnvironmentVariable("OBVERIO_PORT"), out var p) ? p : 5080;
 var dataFolder = Environment.GetEnvironmentVariable("OBVERIO_DATA") ?? Path.Combine("002_GalbeTec", "data");
 var savesFolder = Environment.GetEnvironmentVariable("OBVERIO_SAVES") ?? "saves";
+var serverName = Environment.GetEnvironmentVariable("OBVERIO_NAME") ?? "Obverio";
 
 DataStore.Source = new FolderSource(dataFolder);
 GameLog.Warning = message => Console.WriteLine("warning: " + message);
 GameLog.Error = message => Console.Error.WriteLine("error: " + message);
+ItemShopCatalog.Current = DataFiles.Read<ItemShopCatalog>("itemshop.json");
 
-var host = new WorldHost(new CharacterStore(Path.Combine(savesFolder, "characters")));
+var store = new CharacterStore(Path.Combine(savesFolder, "characters"));
+var host = new WorldHost(store, new Billing());
 var signIn = new SignIn(Path.Combine(savesFolder, "accounts.json"));
+var deleteTries = new AttemptLimiter();
 
 var builder = WebApplication.CreateBuilder(args);
 builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
@@ -26,8 +31,8 @@ var app = builder.Build();
 app.UseWebSockets();
 _ = host.RunAsync(app.Lifetime.ApplicationStopping);
 
-string? Bearer(HttpRequest request)
-    => request.Headers.Authorization.ToString() is { } value && value.StartsWith("Bearer ") ? value["Bearer ".Length..] : null;
+SignIn.Account? Bearer(HttpRequest request)
+    => request.Headers.Authorization.ToString() is { } value && value.StartsWith("Bearer ") ? signIn.Find(value["Bearer ".Length..]) : null;
 
 app.MapPost("/api/login", async (HttpRequest request) =>
 {
@@ -36,11 +41,85 @@ app.MapPost("/api/login", async (HttpRequest request) =>
     string password = body.TryGetProperty("password", out var w) ? w.GetString() ?? "" : "";
     if (signIn.Login(name, password, out var reason) is not { } login)
         return Results.StatusCode(reason == "locked" ? 429 : 401);
-    return Results.Json(new { token = login.Token, id = login.Account.Id, name = login.Account.Name, role = "player" });
+    return Results.Json(new { token = login.Token, id = login.Account.Id, name = login.Account.Name, role = "player", deleteCode = login.DeleteCode });
 });
 app.MapGet("/api/me", (HttpRequest request)
-    => signIn.Find(Bearer(request)) is { } account ? Results.Json(new { name = account.Name }) : Results.StatusCode(401));
-app.MapPost("/api/logout", (HttpRequest request) => { signIn.Logout(Bearer(request)); return Results.Ok(); });
+    => Bearer(request) is { } account ? Results.Json(new { name = account.Name }) : Results.StatusCode(401));
+app.MapPost("/api/logout", (HttpRequest request) =>
+{
+    signIn.Logout(request.Headers.Authorization.ToString().Replace("Bearer ", ""));
+    return Results.Ok();
+});
+
+app.MapGet("/api/status", () =>
+{
+    int[] channels;
+    lock (host.Gate) channels = Enumerable.Range(1, Net.Channels).Select(host.PlayersOn).ToArray();
+    return Results.Json(new { name = serverName, channels, channelCapacity = Net.ChannelCapacity, time = DateTime.UtcNow });
+});
+
+app.MapGet("/api/characters", (HttpRequest request) =>
+{
+    if (Bearer(request) is not { } account) return Results.StatusCode(401);
+    var list = new List<object>();
+    foreach (var (slot, save) in store.All(account.Id))
+    {
+        var asked = store.DeleteAsked(account.Id, slot);
+        // A deletion whose day has come removes the character.
+        if (DeleteCodeRules.CharacterDeleteDue(asked, DateTime.UtcNow)) { store.Delete(account.Id, slot); continue; }
+        var stats = save.Stats;
+        list.Add(new
+        {
+            slot, name = save.CharacterName, @class = (int)save.Class, kingdom = (int)save.Kingdom, level = stats.Level,
+            stats = new { strength = stats.Strength, intelligence = stats.Intelligence, defense = stats.Defense, vitality = stats.Vitality },
+            branch = save.ClassBranch, guild = save.Guild.Name,
+            deleteAt = asked + DeleteCodeRules.CharacterDeleteDelay,
+        });
+    }
+    return Results.Json(list);
+});
+
+app.MapGet("/api/characters/{slot:int}", (HttpRequest request, int slot)
+    => Bearer(request) is { } account && store.Load(account.Id, slot) is { } save
+        ? Results.Text(SaveJson.Serialize(save), "application/json") : Results.NotFound());
+
+app.MapPost("/api/characters/{slot:int}/delete", async (HttpRequest request, int slot) =>
+{
+    if (Bearer(request) is not { } account || store.Load(account.Id, slot) is not { } save) return Results.StatusCode(401);
+    var key = account.Id.ToString();
+    if (deleteTries.IsLocked(key, DateTime.UtcNow)) return Results.Json(new { error = "too_many_attempts" }, statusCode: 429);
+    var body = await JsonSerializer.DeserializeAsync<JsonElement>(request.Body);
+    string? code = body.TryGetProperty("code", out var c) ? c.GetString() : null;
+    string? error = DeleteCodeRules.Gate(account.DeleteCodeHash.Length > 0, null);
+    if (error == null && !DeleteCodeRules.Verify(account.DeleteCodeHash, code))
+    {
+        deleteTries.Fail(key, DateTime.UtcNow);
+        error = "delete_code_wrong";
+    }
+    lock (host.Gate)
+        error ??= host.Worlds.Any(w => w.Players.Any(pl => pl.AccountId == account.Id && pl.Slot == slot)) ? "char_in_world"
+            : AccountDeleteRules.Blocker(new AccountDeleteFacts(false, false, host.Guilds.InGuild(save.CharacterName),
+                save.PendingWrenches.Count, save.ShopDeliveries.Count));
+    if (error != null) return Results.Json(new { error }, statusCode: 400);
+    store.AskDelete(account.Id, slot, DateTime.UtcNow);
+    return Results.Ok();
+});
+
+app.MapPost("/api/characters/{slot:int}/delete/cancel", (HttpRequest request, int slot) =>
+{
+    if (Bearer(request) is not { } account) return Results.StatusCode(401);
+    store.AskDelete(account.Id, slot, null);
+    return Results.Ok();
+});
+
+// The game data, each file with a version that changes with its content.
+app.MapGet("/data/index", () => Directory.GetFiles(dataFolder, "*.json").Select(path => new
+{
+    name = Path.GetFileName(path),
+    version = BitConverter.ToInt32(SHA256.HashData(File.ReadAllBytes(path))) & int.MaxValue,
+}));
+app.MapGet("/data/{name}", (string name) => DataStore.Source.ReadText(name) is { } text && !name.Contains("..")
+    ? Results.Text(text, "application/json") : Results.NotFound());
 
 app.Map("/ws", async (HttpContext context) =>
 {
@@ -71,7 +150,13 @@ sealed class Session(WebSocket socket, WorldHost host, SignIn signIn)
     public async Task RunAsync(CancellationToken cancel)
     {
         if (Net.ParseClient(await ReceiveAsync(cancel) ?? "") is not HelloMsg hello) return;
-        var error = Enter(hello);
+        var account = signIn.Find(hello.Token);
+        string? error = account == null ? "auth"
+            : hello.Version != Net.Version ? "version"
+            : hello.Slot is < 0 or >= Net.MaxCharacters ? "slot"
+            : null;
+        if (error == null)
+            lock (host.Gate) error = host.Enter(this, account!.Id, hello, out _world, out _player);
         if (error != null)
         {
             await SendAsync(new ErrorMsg { Code = error }, cancel);
@@ -83,68 +168,27 @@ sealed class Session(WebSocket socket, WorldHost host, SignIn signIn)
         {
             while (await ReceiveAsync(cancel) is { } text)
                 if (Net.ParseClient(text) is { } message and not HelloMsg)
-                    lock (host.Gate) _world.Handle(_player, message);
+                    lock (host.Gate)
+                        if (host.Plays(this, _world, _player)) _world.Handle(_player, message);
         }
         catch (Exception e) when (e is WebSocketException or OperationCanceledException) { }
-        lock (host.Gate)
-        {
-            if (!_world.TryBeginLinger(_player)) _world.Leave(_player);
-            host.Save(_player);
-        }
+        lock (host.Gate) host.Disconnect(this, _world, _player);
         await pump;
         if (socket.State == WebSocketState.CloseReceived)
             await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "bye", CancellationToken.None);
     }
 
-    /// <summary>Signs the hello in and joins its character to a world; an error code or null.</summary>
-    private string? Enter(HelloMsg hello)
-    {
-        if (signIn.Find(hello.Token) is not { } account) return "auth";
-        if (hello.Version != Net.Version) return "version";
-        if (hello.Slot is < 0 or >= Net.MaxCharacters) return "slot";
-        lock (host.Gate)
-        {
-            CharacterSheet sheet;
-            float[]? position = null;
-            if (hello.Create is { } create)
-            {
-                if (!NameRules.ValidCharacterName(create.Name)) return "name_invalid";
-                if (host.Store.NameTaken(create.Name)) return "name_taken";
-                sheet = CharacterSheet.CreateNew(create.Name, create.Class, create.Kingdom);
-            }
-            else if (host.Store.Load(account.Id, hello.Slot) is { } save)
-            {
-                sheet = CharacterSheet.FromSave(save);
-                position = save.Position;
-            }
-            else return "no_character";
-
-            int channel = SessionRules.IsChannel(hello.Channel) ? hello.Channel : 1;
-            // A full channel sends the player to the first one with room.
-            if (SessionRules.IsFull(host.PlayersOn(channel)))
-                channel = Enumerable.Range(1, Net.Channels).FirstOrDefault(c => !SessionRules.IsFull(host.PlayersOn(c)), channel);
-            var (x, z) = position is [var px, _, var pz] ? (px, pz) : MapLevels.TownStart;
-            _world = host.WorldFor(sheet.MapLevel, sheet.Kingdom, channel);
-            _player = _world.Join(account.Id, sheet, x, z);
-            _player.Slot = hello.Slot;
-            host.Save(_player);
-            _player.Send(new WelcomeMsg
-            {
-                PlayerId = _player.Id, Sheet = sheet.ToSave(_player.X, _player.Z), X = _player.X, Z = _player.Z,
-                MapLevel = sheet.MapLevel, MapKingdom = (int)sheet.Kingdom,
-                ServerTime = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
-            });
-        }
-        return null;
-    }
-
-    /// <summary>Sends what the world leaves in the player's outbox until the socket closes.</summary>
+    /// <summary>Sends what the world leaves in the player's outbox until the socket closes or
+    /// another connection takes the player over.</summary>
     private async Task PumpAsync(CancellationToken cancel)
     {
         try
         {
             while (socket.State == WebSocketState.Open)
             {
+                bool takenOver;
+                lock (host.Gate) takenOver = host.TakenFrom(this, _player);
+                if (takenOver) { socket.Abort(); return; }
                 while (_player.Outbox.TryDequeue(out var message)) await SendAsync(message, cancel);
                 await Task.Delay(10, cancel);
             }

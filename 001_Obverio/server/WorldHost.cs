@@ -4,14 +4,19 @@ namespace Obverio.Server.Host;
 
 /// <summary>
 /// The running worlds: one <see cref="GameWorld"/> per map level, kingdom room and channel, made
-/// when first needed and ticked together. Everything that touches a world holds <see cref="Gate"/>.
+/// when first needed and ticked together, and what a world leaves on a player for its host.
+/// Everything that touches a world holds <see cref="Gate"/>.
 /// </summary>
-public sealed class WorldHost(CharacterStore store)
+public sealed class WorldHost(CharacterStore store, Billing billing)
 {
     public const float TickSeconds = 0.05f;
 
     public readonly object Gate = new();
     private readonly Dictionary<(int Level, KingdomId Room, int Channel), GameWorld> _worlds = new();
+    // The kingdom a character travelled to visit, until it enters again.
+    private readonly Dictionary<(int Account, int Slot), KingdomId> _visits = new();
+    // The connection that plays each player; a new login of the same character takes it over.
+    private readonly Dictionary<ServerPlayer, object> _owners = new();
 
     // What players share across worlds.
     public FriendDirectory Friends { get; } = new();
@@ -44,11 +49,167 @@ public sealed class WorldHost(CharacterStore store)
     /// <summary>Players on a channel, over all its worlds.</summary>
     public int PlayersOn(int channel) => _worlds.Where(w => w.Key.Channel == channel).Sum(w => w.Value.Players.Count);
 
+    /// <summary>
+    /// Puts the character of a hello into its world for the connection <paramref name="owner"/>;
+    /// an error code, or null with the world and the player.
+    /// </summary>
+    public string? Enter(object owner, int account, HelloMsg hello, out GameWorld world, out ServerPlayer player)
+    {
+        world = null!;
+        player = null!;
+        // The same character still in a world, lingering or on another connection, is taken over.
+        foreach (var w in _worlds.Values)
+            foreach (var p in w.Players)
+                if (p.AccountId == account && p.Slot == hello.Slot && hello.Create == null)
+                {
+                    p.TakenOver = true;
+                    w.ResumeAfterLinger(p);
+                    (world, player) = (w, p);
+                }
+        if (player == null)
+        {
+            CharacterSheet sheet;
+            float[]? position = null;
+            if (hello.Create is { } create)
+            {
+                if (!NameRules.ValidCharacterName(create.Name)) return "name_invalid";
+                if (store.NameTaken(create.Name)) return "name_taken";
+                sheet = CharacterSheet.CreateNew(create.Name, create.Class, create.Kingdom);
+            }
+            else if (store.Load(account, hello.Slot) is { } save)
+            {
+                sheet = CharacterSheet.FromSave(save);
+                position = save.Position;
+            }
+            else return "no_character";
+
+            int channel = SessionRules.IsChannel(hello.Channel) ? hello.Channel : 1;
+            // A full channel sends the player to the first one with room.
+            if (SessionRules.IsFull(PlayersOn(channel)))
+                channel = Enumerable.Range(1, Net.Channels).FirstOrDefault(c => !SessionRules.IsFull(PlayersOn(c)), channel);
+            var (x, z) = position is [var px, _, var pz] ? (px, pz) : MapLevels.TownStart;
+            _visits.Remove((account, hello.Slot), out var visit);
+            world = WorldFor(sheet.MapLevel, visit == default || visit == sheet.Kingdom ? sheet.Kingdom : visit, channel);
+            player = world.Join(account, sheet, x, z);
+            player.Slot = hello.Slot;
+            Save(player);
+        }
+        _owners[player] = owner;
+        player.Send(new WelcomeMsg
+        {
+            PlayerId = player.Id, Sheet = player.Sheet.ToSave(player.X, player.Z), X = player.X, Z = player.Z,
+            MapLevel = player.Sheet.MapLevel,
+            MapKingdom = (int)(MapLevels.IsSharedRoom(world.Level) ? player.Sheet.Kingdom : world.Kingdom),
+            ServerTime = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
+        });
+        return null;
+    }
+
+    /// <summary>Whether the connection still plays the player in the world.</summary>
+    public bool Plays(object owner, GameWorld world, ServerPlayer player)
+        => _owners.GetValueOrDefault(player) == owner && world.Players.Contains(player);
+
+    /// <summary>Whether a newer connection plays the player now.</summary>
+    public bool TakenFrom(object owner, ServerPlayer player)
+        => _owners.TryGetValue(player, out var current) && current != owner;
+
+    /// <summary>A closed connection: a fighting body lingers, any other leaves; both are saved.</summary>
+    public void Disconnect(object owner, GameWorld world, ServerPlayer player)
+    {
+        if (!Plays(owner, world, player)) return;
+        if (!world.TryBeginLinger(player)) Remove(world, player);
+        else Save(player);
+    }
+
     public void Tick()
     {
         lock (Gate)
             foreach (var world in _worlds.Values.ToList())
+            {
                 world.Tick(TickSeconds);
+                foreach (var player in world.Players.ToList()) CarryOut(world, player);
+            }
+    }
+
+    /// <summary>What the world left on the player for its host.</summary>
+    private void CarryOut(GameWorld world, ServerPlayer player)
+    {
+        if (player.Lingering && player.LingerDue) { Remove(world, player); return; }
+        if (player.Exit.Due is { Length: > 0 } kind)
+        {
+            player.Exit.Due = "";
+            Remove(world, player);
+            player.Send(new LeaveDoneMsg { Kind = kind });
+            return;
+        }
+        if (player.Travel is { } travel)
+        {
+            player.Travel = null;
+            if (!MapLevels.IsKnown(travel.Level))
+            {
+                player.Sheet.Inventory.AddGold(travel.RefundGold);
+                player.SheetDirty = true;
+            }
+            else Move(world, player, travel.Level, travel.X, travel.Z, world.Channel, travel.Visit);
+        }
+        else if (player.Exit.ChannelRequest is > 0 and var channel)
+        {
+            player.Exit.ChannelRequest = 0;
+            if (SessionRules.IsFull(PlayersOn(channel))) player.Send(new ErrorMsg { Code = "channel_full" });
+            else Move(world, player, world.Level, player.X, player.Z, channel, world.Kingdom);
+        }
+        if (player.ItemShopRequest is { } request)
+        {
+            player.ItemShopRequest = null;
+            ItemShop(world, player, request);
+        }
+        if (player.WrenchCreditDue)
+        {
+            player.WrenchCreditDue = false;
+            if (player.Sheet.PendingWrenches.RemoveAll(credit => billing.Credit(player.AccountId, credit)) > 0)
+                player.SheetDirty = true;
+        }
+    }
+
+    /// <summary>Takes the player out of its world and sends it to enter the target world again.</summary>
+    private void Move(GameWorld world, ServerPlayer player, int level, float x, float z, int channel, KingdomId? visit)
+    {
+        player.TravelStarted = true;
+        world.Leave(player);
+        _owners.Remove(player);
+        player.Sheet.MapLevel = level;
+        store.Save(player.AccountId, player.Slot, player.Sheet.ToSave(x, z));
+        if (visit is { } kingdom && kingdom != player.Sheet.Kingdom) _visits[(player.AccountId, player.Slot)] = kingdom;
+        player.Send(new TravelMsg { Level = level, X = x, Z = z, Channel = channel });
+    }
+
+    private void ItemShop(GameWorld world, ServerPlayer player, ItemShopMsg request)
+    {
+        int account = player.AccountId;
+        switch (request)
+        {
+            case ItemShopBuyMsg buy:
+                player.ItemShopBusy = false;
+                var entry = ItemShopCatalog.Current.Find(buy.EntryId)!;
+                string code = !billing.TryCharge(account, entry.Price) ? "itemshop_not_enough"
+                    : world.DeliverItemShop(player, entry, buy.PurchaseId) ? "ok" : "inventory_full";
+                if (code == "inventory_full") billing.Refund(account, entry.Price);
+                player.Send(new ItemShopResultMsg { EntryId = buy.EntryId, PurchaseId = buy.PurchaseId, Code = code, Balance = billing.Balance(account) });
+                if (code == "ok") player.Send(world.ShopStorageState(player));
+                break;
+            default:
+                // Opening and claiming: billing holds no purchase to hand out, so both show the shop.
+                player.ItemShopOpenBusy = false;
+                player.Send(new ItemShopStateMsg { Catalog = ItemShopCatalog.Current.ForPlayers(), Balance = billing.Balance(account) });
+                break;
+        }
+    }
+
+    private void Remove(GameWorld world, ServerPlayer player)
+    {
+        world.Leave(player);
+        _owners.Remove(player);
+        Save(player);
     }
 
     public void Save(ServerPlayer player)

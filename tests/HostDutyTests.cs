@@ -1,0 +1,110 @@
+using System.Net;
+using System.Text.Json;
+using Obverio;
+using Obverio.Shared;
+using Xunit;
+
+namespace Obverio.Tests;
+
+[Collection("server")]
+public class HostDutyTests(ServerFixture server)
+{
+    [Fact]
+    public async Task PortalTravelLandsInTheOtherWorld()
+    {
+        var (client, _) = await server.EnterNewAsync("Portia");
+        await client.SendAsync(new PortalMsg { Index = 0 });
+        var travel = await client.ExpectAsync<TravelMsg>();
+        Assert.Equal(2, travel.Level);
+        await client.CloseAsync();
+
+        var again = await server.ConnectAsync(new HelloMsg { Token = await server.LoginAsync("Portia") });
+        var welcome = await again.ExpectAsync<WelcomeMsg>();
+        Assert.Equal(2, welcome.MapLevel);
+        Assert.Equal((travel.X, travel.Z), (welcome.X, welcome.Z));
+        await again.CloseAsync();
+    }
+
+    [Fact]
+    public async Task LogoutOutOfCombatEndsTheSessionAndSaves()
+    {
+        var (client, _) = await server.EnterNewAsync("Lou");
+        await client.SendAsync(new MoveMsg { Seq = 1, X = 1f, Z = 22f });
+        await client.SendAsync(new LeaveRequestMsg { Kind = SessionRules.Logout });
+        Assert.Equal(SessionRules.Logout, (await client.ExpectAsync<LeaveDoneMsg>(seconds: 10)).Kind);
+        await client.CloseAsync();
+
+        var save = (await server.CallAsync(HttpMethod.Get, "/api/characters/0", await server.LoginAsync("Lou"))).Body;
+        Assert.Equal("Lou", save.GetProperty("CharacterName").GetString());
+        Assert.Equal(1f, save.GetProperty("Position")[0].GetSingle());
+    }
+
+    [Fact]
+    public async Task ChannelSwitchMovesThePlayer()
+    {
+        var (client, _) = await server.EnterNewAsync("Chan");
+        await client.SendAsync(new ChannelSwitchMsg { Channel = 2 });
+        Assert.Equal(2, (await client.ExpectAsync<TravelMsg>()).Channel);
+        await client.CloseAsync();
+
+        var again = await server.ConnectAsync(new HelloMsg { Token = await server.LoginAsync("Chan"), Channel = 2 });
+        await again.ExpectAsync<WelcomeMsg>();
+        var status = (await server.CallAsync(HttpMethod.Get, "/api/status", "")).Body;
+        Assert.True(status.GetProperty("channels")[1].GetInt32() >= 1);
+        await again.CloseAsync();
+    }
+
+    [Fact]
+    public async Task ItemShopIsAnsweredUnpaid()
+    {
+        var (client, _) = await server.EnterNewAsync("Shoppy");
+        await client.SendAsync(new ItemShopOpenMsg());
+        var state = await client.ExpectAsync<ItemShopStateMsg>();
+        Assert.Equal(0, state.Balance);
+        Assert.Equal(2, state.Catalog.Entries.Count);
+
+        await client.SendAsync(new ItemShopBuyMsg { EntryId = 1, PurchaseId = "p0123456789abcdef01234567" });
+        var result = await client.ExpectAsync<ItemShopResultMsg>();
+        Assert.Equal("itemshop_not_enough", result.Code);
+        await client.CloseAsync();
+    }
+
+    [Fact]
+    public async Task StatusCharactersDeleteAndDataAnswerAsTheClientReadsThem()
+    {
+        var status = (await server.CallAsync(HttpMethod.Get, "/api/status", "")).Body;
+        Assert.Equal(6, status.GetProperty("channels").GetArrayLength());
+        Assert.Equal(Net.ChannelCapacity, status.GetProperty("channelCapacity").GetInt32());
+        Assert.True(status.GetProperty("time").TryGetDateTime(out _));
+
+        var login = await server.LoginJsonAsync("Delia");
+        string token = login.GetProperty("token").GetString()!, code = login.GetProperty("deleteCode").GetString()!;
+        var client = await server.ConnectAsync(new HelloMsg
+        {
+            Token = token, Create = new CreateRequest { Name = "Delia", Class = ClassId.Ninja, Kingdom = KingdomId.Blue },
+        });
+        await client.ExpectAsync<WelcomeMsg>();
+        Assert.Equal("char_in_world", (await server.CallAsync(HttpMethod.Post, "/api/characters/0/delete", token, new { code })).Body.GetProperty("error").GetString());
+        await client.CloseAsync();
+        await Task.Delay(200);
+
+        var list = (await server.CallAsync(HttpMethod.Get, "/api/characters", token)).Body;
+        var entry = Assert.Single(list.EnumerateArray());
+        Assert.Equal((0, "Delia", (int)ClassId.Ninja, (int)KingdomId.Blue),
+            (entry.GetProperty("slot").GetInt32(), entry.GetProperty("name").GetString(), entry.GetProperty("class").GetInt32(), entry.GetProperty("kingdom").GetInt32()));
+        Assert.Equal(JsonValueKind.Null, entry.GetProperty("deleteAt").ValueKind);
+
+        Assert.Equal("delete_code_wrong", (await server.CallAsync(HttpMethod.Post, "/api/characters/0/delete", token, new { code = "AAAAAAAA" })).Body.GetProperty("error").GetString());
+        Assert.Equal(HttpStatusCode.OK, (await server.CallAsync(HttpMethod.Post, "/api/characters/0/delete", token, new { code })).Status);
+        var deleteAt = (await server.CallAsync(HttpMethod.Get, "/api/characters", token)).Body[0].GetProperty("deleteAt").GetDateTime();
+        Assert.InRange(deleteAt - DateTime.UtcNow, TimeSpan.FromHours(23), TimeSpan.FromHours(24));
+        await server.CallAsync(HttpMethod.Post, "/api/characters/0/delete/cancel", token);
+        Assert.Equal(JsonValueKind.Null, (await server.CallAsync(HttpMethod.Get, "/api/characters", token)).Body[0].GetProperty("deleteAt").ValueKind);
+
+        var index = (await server.CallAsync(HttpMethod.Get, "/data/index", "")).Body;
+        var items = index.EnumerateArray().Single(e => e.GetProperty("name").GetString() == "items.json");
+        Assert.True(items.GetProperty("version").GetInt32() > 0);
+        var body = await server.Http.GetStringAsync(server.Url + "/data/items.json");
+        Assert.Equal(File.ReadAllText(Path.Combine(ServerFixture.Root, "002_GalbeTec", "data", "items.json")), body);
+    }
+}
