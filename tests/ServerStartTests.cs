@@ -1,9 +1,3 @@
-using System.Net;
-using System.Net.Http.Json;
-using Obverio;
-using Obverio.Shared;
-using Xunit;
-
 namespace Obverio.Tests;
 
 [Collection("server")]

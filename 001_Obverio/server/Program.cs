@@ -130,16 +130,6 @@ app.Map("/ws", async (HttpContext context) =>
 
 app.Run();
 
-/// <summary>The data folder the game reads, as the client's res://data/.</summary>
-sealed class FolderSource(string folder) : IDataSource
-{
-    public string? ReadText(string file)
-    {
-        var path = Path.Combine(folder, file);
-        return File.Exists(path) ? File.ReadAllText(path) : null;
-    }
-}
-
 /// <summary>One /ws connection: hello, welcome, then client messages into the world and the
 /// player's outbox back out.</summary>
 sealed class Session(WebSocket socket, WorldHost host, SignIn signIn)

@@ -1,0 +1,14 @@
+global using System.Net.Http.Json;
+global using System.Net;
+global using System.Text.Json;
+global using Obverio;
+global using Obverio.Server;
+global using Obverio.Server.Host;
+global using Obverio.Shared;
+global using Obverio.Shared.Activities;
+global using Obverio.Shared.Items;
+global using Obverio.Shared.Mounts;
+global using ObverioData;
+global using ObverioServer.Shared;
+global using ObverioShared;
+global using Xunit;
