@@ -133,11 +133,11 @@ public static class AdventureGround
         float patch = Patch(x, z);
         // The rim test comes first, so steep ground within 18 m of the extent is lava-lit even on
         // bridges or shores.
-        if (Mathf.Max(Mathf.Abs(x), Mathf.Abs(z)) > OrcValleyTerrain.Extent - 18f && slope > 0.3f)
+        if (Mathf.Max(Mathf.Abs(x), Mathf.Abs(z)) > OrcValleySite.HalfSize - 18f && slope > 0.3f)
         {
             return (LavaId, RockId, 0.4f + (Fine.GetNoise2D(x, z) * 0.3f));
         }
-        if (OrcValleySite.BridgeDistance(x, z, out _) < OrcValleyTerrain.BridgeWidth / 2f + 1.2f)
+        if (OrcValleySite.BridgeDistance(x, z, out _) < OrcValleySite.BridgeHalf + 1.2f)
         {
             return (DirtId, GravelId, 0.25f);
         }
@@ -147,7 +147,7 @@ public static class AdventureGround
         {
             return (GravelId, ZuberaRetreat.Open ? RockId : SandId, 0.4f + (patch * 0.3f));
         }
-        if (land < OrcValleyTerrain.ShoreWidth || slope > 0.55f)
+        if (land < OrcValleySite.BankWidth || slope > 0.55f)
         {
             return (SandId, RockId, Mathf.SmoothStep(0.5f, 1.4f, slope) * 0.6f + (Fine.GetNoise2D(x, z) * 0.15f));
         }
@@ -180,7 +180,7 @@ public static class AdventureGround
         }
         // SmoothStep with the edges reversed rises as land falls, so cells nearer the edge than a
         // third of RimRunWidth lose up to 0.5 of the dirt blend.
-        float lava = Mathf.SmoothStep(OrcValleyTerrain.RimRunWidth, OrcValleyTerrain.RimRunWidth / 3f, land) * 0.5f;
+        float lava = Mathf.SmoothStep((OrcValleySite.HalfSize - OrcValleySite.RimStart), (OrcValleySite.HalfSize - OrcValleySite.RimStart) / 3f, land) * 0.5f;
         return (GrassId, DirtId, Mathf.Clamp(0.82f + (patch * 0.18f) - lava, 0f, 1f));
     }
 
@@ -268,11 +268,11 @@ public static class AdventureGround
         }
         if (level == 16)
         {
-            if (OrcValleySite.BridgeDistance(x, z, out _) < OrcValleyTerrain.BridgeWidth / 2f + 1.2f)
+            if (OrcValleySite.BridgeDistance(x, z, out _) < OrcValleySite.BridgeHalf + 1.2f)
             {
                 return new Color(0.55f, 0.4f, 0.24f, 1f);
             }
-            if (OrcValleySite.LandDistance(x, z) < OrcValleyTerrain.ShoreWidth || slope > 0.6f)
+            if (OrcValleySite.LandDistance(x, z) < OrcValleySite.BankWidth || slope > 0.6f)
             {
                 return new Color(0.66f, 0.56f, 0.4f, 1f).Lerp(new Color(0.42f, 0.36f, 0.28f, 1f), Mathf.SmoothStep(0.6f, 1.6f, slope) * 0.6f);
             }
@@ -296,7 +296,7 @@ public static class AdventureGround
             return colour;
         }
         float lava = FireLandSite.LavaDistance(x, z);
-        if (FireLandSite.BridgeDistance(x, z, out _) < FireLandTerrain.BridgeWidth / 2f + 1.2f)
+        if (FireLandSite.BridgeDistance(x, z, out _) < FireLandSite.BridgeHalf + 1.2f)
         {
             return new Color(0.55f, 0.53f, 0.5f, 1f);
         }
@@ -305,7 +305,7 @@ public static class AdventureGround
             return new Color(1f, 0.5f, 0.1f, 1f);
         }
         Color ground = new Color(0.3f, 0.26f, 0.23f, 1f).Lerp(new Color(0.2f, 0.17f, 0.16f, 1f), patch * 0.6f);
-        if (lava < FireLandTerrain.ShoreWidth + 2f)
+        if (lava < FireLandSite.Clearance + 2f)
         {
             ground = ground.Lerp(new Color(0.55f, 0.22f, 0.08f, 1f), 0.5f);
         }
@@ -314,7 +314,7 @@ public static class AdventureGround
             ground = ground.Lerp(new Color(0.55f, 0.53f, 0.5f, 1f), 0.6f);
         }
         var toCamp = new Vector2(x - FireLandSite.CampCenter.Item1, z - FireLandSite.CampCenter.Item2);
-        if (toCamp.Length() < FireLandTerrain.CampDiameter / 2f)
+        if (toCamp.Length() < FireLandSite.CampRadius)
         {
             ground = ground.Lerp(new Color(0.5f, 0.5f, 0.48f, 1f), 0.5f);
         }

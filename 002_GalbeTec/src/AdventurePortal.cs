@@ -73,7 +73,7 @@ public partial class AdventurePortal : GmPortal
 
 	/// <summary>The swirl is tinted to the level, like the Magic / Market labels'
 	///    groups - the rings keep their own shades against it.</summary>
-	protected override void AddSwirl(Aabb bounds) { PortalAnimation.Swirl(this, bounds, tint: _spot.Swirl, light: _spot.Light); }
+	protected override void AddSwirl(Aabb bounds) { PortalAnimation.Swirl(this, bounds, 0f, _spot.Swirl, _spot.Light); }
 
 	/// <summary>Test build only: put the free Spider Land portal in the middle
 	///    of EVERY town's square (just outside its Magic Label) so any kingdom /
@@ -92,7 +92,7 @@ public partial class AdventurePortal : GmPortal
 			// Some levels are for everyone, the rest stay Magic Isle's own. And
 			// not in multiplayer - there's no lobby to come back through, so the
 			// first player through would strand the others.
-			if (!spot.Everyone && (kingdom != KingdomId.MagicIsle || Online.Active
+			if (!spot.Everyone && (kingdom != KingdomId.Blue || Online.Active
 				|| WalkBaker.Baking))
 				continue;
 			// The town centre plus the level's offset gives the ground position; Y is left at 0

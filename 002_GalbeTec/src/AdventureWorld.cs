@@ -17,7 +17,7 @@ public static class AdventureWorld
 	{
 		// The safe circle is centred on this level's own arrival point, so a new level only needs
 		// an arrival entry in AdventureMaps to stay clear where players come in.
-		var (arrivalX, arrivalZ) = AdventureMaps.Arrival(GameSession.MapLevel);
+		var (arrivalX, arrivalZ) = AdventureMaps.Arrival(GameSession.MapLevel, 0);
 		return new MapLayoutData
 		{
 			SafeZone = new SafeZoneData

@@ -98,7 +98,7 @@ public partial class AnimalMotion : SkeletonModifier3D
                 _clips = clips
             };
             // The modifier has to be a child of the skeleton to receive
-            // _ProcessModificationWithDelta.
+            // _ProcessModification.
             skeleton.AddChild(motion);
             motion.Bind(skeleton);
             return motion;
@@ -159,12 +159,12 @@ public partial class AnimalMotion : SkeletonModifier3D
         Enum.TryParse(DebugEnv.Get("OBVERIO_ANIMALACT"), out _forced);
     }
 
-    public override void _ProcessModificationWithDelta(double delta)
+    public override void _ProcessModification()
     {
         // A near-zero body length means the head and hips share a position, and normalising
         // forward would yield NaN.
         if (_skeleton == null || _bodyLength < 1e-4f) return;
-        float step = (float)delta;
+        float step = (float)GetProcessDeltaTime();
         _time += step;
         UpdateAct(step);
 

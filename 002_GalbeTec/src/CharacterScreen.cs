@@ -125,7 +125,7 @@ public partial class CharacterScreen : Control
 		_busy = true;
 		Refresh();
 		_infoText.Text = TKeys.Tr("ONLINE_CONNECTING");
-		LoadingOverlay.Show(false, dim: 45);
+		LoadingOverlay.Show(false, 45);
 		string error = await Online.EnterAsync();
 		if (error == null)
 		{
@@ -185,15 +185,15 @@ public partial class CharacterScreen : Control
 		_chars.Clear();
 		if (DebugEnv.Get("OBVERIO_SHOWCHARS") == "1")
 		{
-			_chars.Add(new CharacterEntry(0, "Arthas", ClassId.DeathKnight, KingdomId.Dragon, 75,
+			_chars.Add(new CharacterEntry(0, "Arthas", ClassId.Warrior, KingdomId.Red, 75,
 				Sample(75, 40, 5, 20, 25), string.Empty, "Drachen"));
-			_chars.Add(new CharacterEntry(1, "Kaelthas", ClassId.Mage, KingdomId.Elf, 42,
+			_chars.Add(new CharacterEntry(1, "Kaelthas", ClassId.Mage, KingdomId.Blue, 42,
 				Sample(42, 2, 30, 8, 12)));
-			_chars.Add(new CharacterEntry(2, "Yuna", ClassId.Cleric, KingdomId.Human, 42,
+			_chars.Add(new CharacterEntry(2, "Yuna", ClassId.Necromancer, KingdomId.Yellow, 42,
 				Sample(42, 0, 36, 6, 10)));
-			_chars.Add(new CharacterEntry(3, "Shadow", ClassId.Assassin, KingdomId.Elf, 18,
+			_chars.Add(new CharacterEntry(3, "Shadow", ClassId.Ninja, KingdomId.Blue, 18,
 				Sample(18, 9, 2, 3, 4)));
-			_chars.Add(new CharacterEntry(4, "Mira", ClassId.Assassin, KingdomId.Human, 9,
+			_chars.Add(new CharacterEntry(4, "Mira", ClassId.Ninja, KingdomId.Yellow, 9,
 				Sample(9, 3, 0, 1, 2)));
 		}
 		else if (Online.Wanted)

@@ -195,7 +195,7 @@ public partial class CharacterSelect : Control
         _nameEdit.AddThemeColorOverride("font_color", Cream);
         _nameEdit.AddThemeColorOverride("font_placeholder_color",
             new Color(0.70f, 0.64f, 0.52f, 0.7f));
-        NameInput.Attach(_nameEdit, online: false);
+        NameInput.Attach(_nameEdit, false);
         _nameEdit.TextChanged += _ => UpdateStartButton();
         _nameEdit.TextSubmitted += _ => TryStart();
         AddChild(_nameEdit);

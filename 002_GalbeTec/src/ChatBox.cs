@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Obverio.Systems;
-using Obverio.Shared.Systems;
 using Godot;
 
 /// <summary>
@@ -456,11 +454,11 @@ public partial class ChatBox : VBoxContainer
         // A channel prefix wins; otherwise a bare line goes to the channel chosen on the chip.
         ChatChannel parsed = default;
         string body = default;
-        var hasChannel = ChatParser.Parse(text, ref parsed, ref body);
+        var hasChannel = ChatParser.Parse(text, out parsed, out body);
 
         // Slash lines keep going to the command path and never take the chip's channel; General on
         // the chip means no channel is forced.
-        if (!hasChannel && !text.StartsWith('/') && _channel is { Channel: not ChatChannel.General })
+        if (!hasChannel && !text.StartsWith('/') && _channel is { Channel: not ChatChannel.Normal })
         {
             hasChannel = true;
             parsed = _channel.Channel;
@@ -472,11 +470,11 @@ public partial class ChatBox : VBoxContainer
             if (body.Length == 0) return;
             // Only these channels become sticky; every other parsed channel is used for this one
             // line only.
-            if (parsed is ChatChannel.Party or ChatChannel.Guild or ChatChannel.Local)
+            if (parsed is ChatChannel.Party or ChatChannel.Guild or ChatChannel.Kingdom)
                 CurrentChannel = parsed;
         }
         // A main-line message clears the sticky channel.
-        else if (!text.StartsWith('/')) CurrentChannel = ChatChannel.General;
+        else if (!text.StartsWith('/')) CurrentChannel = ChatChannel.Normal;
 
         // Transform commands are tried first, both online and offline, and only on lines without a
         // channel.
@@ -495,29 +493,29 @@ public partial class ChatBox : VBoxContainer
             }
             // Lines without a channel go out as General, with the full text including any leading
             // slash.
-            Online.Send(new ChatSendMsg { Text = hasChannel ? body : text, Channel = hasChannel ? parsed : ChatChannel.General });
+            Online.Send(new ChatSendMsg { Text = hasChannel ? body : text, Channel = hasChannel ? parsed : ChatChannel.Normal });
             return;
         }
         if (!hasChannel && ChatCommands.TryRun(text)) return;
         // Staff-only channels: a private refusal, nothing broadcast.
-        if (hasChannel && parsed is ChatChannel.GuildNotice or ChatChannel.Crown && !GameSession.IsAdmin)
+        if (hasChannel && parsed is ChatChannel.Gm or ChatChannel.King && !GameSession.IsAdmin)
         {
             GameSession.Chat.AddSystem(TKeys.Tr("CHAT_ERR_NOT_STAFF"));
             return;
         }
         // Offline with no character name, a placeholder speaker is shown instead.
         var speaker = string.IsNullOrEmpty(GameSession.CharacterName) ? TKeys.Tr("TEST_HERO") : GameSession.CharacterName;
-        ChatPresenter.Show(new ChatMessage(ChatKind.Message, speaker, hasChannel ? body : text, null, hasChannel ? parsed : ChatChannel.General), 0);
+        ChatPresenter.Show(new ChatMessage(ChatKind.Normal, speaker, hasChannel ? body : text, null, hasChannel ? parsed : ChatChannel.Normal), 0);
     }
 
     /// <summary>Where an item link goes: the current channel, or Party while that is General.</summary>
-    public static ChatChannel LinkChannel => CurrentChannel == ChatChannel.General ? ChatChannel.Party
+    public static ChatChannel LinkChannel => CurrentChannel == ChatChannel.Normal ? ChatChannel.Party
         : CurrentChannel;
 
     /// <summary>
     /// Static, so it outlives the box and LinkChannel can read it without an instance.
     /// </summary>
-    public static ChatChannel CurrentChannel { get; private set; } = ChatChannel.General;
+    public static ChatChannel CurrentChannel { get; private set; } = ChatChannel.Normal;
 
     private static readonly string[] ServiceCommands = ["invite", "leave", "kick", "party", "gcreate", "ginvite",
         "gaccept", "gdecline", "gleave", "gkick", "grank", "gnotice", "gdisband", "ghelp"];
@@ -533,7 +531,7 @@ public partial class ChatBox : VBoxContainer
 
         var previewColor = message.Kind == ChatKind.System
             ? new Color("ffd966")
-            : (message.Channel == ChatChannel.General ? new Color("dbe9f5") : ChatStyle.ColorOf(message.Channel));
+            : (message.Channel == ChatChannel.Normal ? new Color("dbe9f5") : ChatStyle.ColorOf(message.Channel));
 
         AddFeed(preview, previewColor);
     }

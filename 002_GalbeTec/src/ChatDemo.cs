@@ -12,12 +12,12 @@ public static class ChatDemo
         {
             // OBVERIO_TESTPLAYER names one of the test players who also speaks in the demo
             string line = DebugEnv.Get("OBVERIO_TESTPLAYER");
-            Show(ChatChannel.Realm, "Rosa", "Hallo ins Reich!");
+            Show(ChatChannel.Kingdom, "Rosa", "Hallo ins Reich!");
             Show(ChatChannel.Party, "Gero", "Treffen am Marktplatz");
-            Show(ChatChannel.Raid, "Bernd", "Ich heile gleich");
-            Show(ChatChannel.System, "Hüter", "Wartung um acht Uhr");
+            Show(ChatChannel.Guild, "Bernd", "Ich heile gleich");
+            Show(ChatChannel.King, "Hüter", "Wartung um acht Uhr");
             // Falls back to the translated test name when no character name is set.
-            ChatPresenter.Show(new ChatMessage(ChatKind.Chat,
+            ChatPresenter.Show(new ChatMessage(ChatKind.Normal,
                 string.IsNullOrEmpty(GameSession.CharacterName) ? TKeys.Tr("TEST_HERO") : GameSession.CharacterName, "Guten Tag zusammen!"), 0);
             // the named test player gets a speech bubble and a line in the chat log
             RemotePlayer? bubble = TestPlayers.Find(line);
@@ -26,16 +26,16 @@ public static class ChatDemo
                 SpeechBubble.Show(bubble, 1.2f, "Hallo wie geht es euch");
                 // Added straight to the session log, unlike the other lines shown through
                 // ChatPresenter.
-                GameSession.Chat.Add(new ChatMessage(ChatKind.Chat, line,
+                GameSession.Chat.Add(new ChatMessage(ChatKind.Normal, line,
                     "Höre, Mädchen! Grüßt die Stadt von Herzen."));
             }
-            ChatPresenter.Show(new ChatMessage(ChatKind.Chat, "Hüter",
-                "Das Fest beginnt jetzt auf dem Marktplatz!", Channel: ChatChannel.Global), 0);
+            ChatPresenter.Show(new ChatMessage(ChatKind.Normal, "Hüter",
+                "Das Fest beginnt jetzt auf dem Marktplatz!", Channel: ChatChannel.Gm), 0);
             // Called with the empty string, so the input field starts empty.
             ChatBox.Instance?.Prefill(string.Empty);
         };
     }
 
     static void Show(ChatChannel channel, string sender, string text) =>
-        ChatPresenter.Show(new ChatMessage(ChatKind.Chat, sender, text, Channel: channel), 0);
+        ChatPresenter.Show(new ChatMessage(ChatKind.Normal, sender, text, Channel: channel), 0);
 }

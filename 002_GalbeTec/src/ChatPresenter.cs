@@ -13,7 +13,7 @@ public static class ChatPresenter
     public static void Receive(ChatMsg message)
     {
         // Blocking never applies to System messages, so server announcements always get through.
-        if (message.Channel != ChatChannel.System && PlayerBlocks.IsBlocked(message.From))
+        if (message.Channel != ChatChannel.King && PlayerBlocks.IsBlocked(message.From))
         {
             return;
         }
@@ -31,7 +31,7 @@ public static class ChatPresenter
         }
         // Cleaned before display; the result may be null, which later allows a bubble.
         ItemLink link = ItemLinkRules.Clean(message.Link);
-        Show(new ChatMessage(ChatKind.Player, message.From, message.Text ?? "", link, message.Channel), message.FromId);
+        Show(new ChatMessage(ChatKind.Normal, message.From, message.Text ?? "", link, message.Channel), message.FromId);
     }
 
     private static string RollText(string raw)
@@ -59,11 +59,11 @@ public static class ChatPresenter
     {
         // System messages go to the log as a single pre-tagged line with no sender plus a banner,
         // and never a bubble.
-        if (message.Channel == ChatChannel.System)
+        if (message.Channel == ChatChannel.King)
         {
             // Server-Heroldsruf (König-System): systemweit, mit Banderole über dem Bildschirm.
             GameSession.Chat.Add(new ChatMessage(ChatKind.System, "",
-                ChatStyle.Tag(ChatChannel.System) + message.Sender + " : " + message.Text, null, ChatChannel.System));
+                ChatStyle.Tag(ChatChannel.King) + message.Sender + " : " + message.Text, null, ChatChannel.King));
             KingBanner.Show(message.Text);
             return;
         }

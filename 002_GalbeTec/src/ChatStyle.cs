@@ -18,7 +18,7 @@ public static class ChatStyle
         ChatChannel.Guild => "8fe58f",
         ChatChannel.Party => "86b4ff",
         ChatChannel.Gm => "ffe94a",
-        ChatChannel.System => SystemHex,
+        ChatChannel.King => SystemHex,
         _ => "9fd3ff",
     };
 
@@ -31,7 +31,7 @@ public static class ChatStyle
         ChatChannel.Guild => "[" + TKeys.Tr("CHAT_CH_GUILD") + "] ",
         ChatChannel.Party => "[" + TKeys.Tr("CHAT_CH_PARTY") + "] ",
         ChatChannel.Gm => "[" + TKeys.Tr("CHAT_CH_GM") + "] ",
-        ChatChannel.System => "[" + TKeys.Tr("CHAT_CH_KING") + "] ",
+        ChatChannel.King => "[" + TKeys.Tr("CHAT_CH_KING") + "] ",
         _ => "",
     };
 

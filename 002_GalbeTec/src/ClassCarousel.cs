@@ -239,7 +239,7 @@ public partial class ClassCarousel : Control
         _heroHolder = new Node3D();
         _heroView.AddChild(_heroHolder);
         ModelInstance instance = CharacterModel.Create(_heroHolder, GameData.HeroModelPath(classId.Value),
-            HeroModelHeight, overlay: true, GameData.HeroTint(classId.Value));
+            HeroModelHeight, true, GameData.HeroTint(classId.Value));
         instance.Animator.SetMoving(false);
         // Turning the model by half a turn makes it face the camera, which is on +Z.
         instance.Root.Rotation += new Vector3(0, Mathf.Pi, 0); // face the camera
@@ -258,7 +258,7 @@ public partial class ClassCarousel : Control
 
     // Fills each pedestal, left to right, from the item at its offset from index; the sign shows
     // on an empty pedestal that holds signItem.
-    public void Refresh(int index, int itemCount, Func<int, ClassId?> classAt, int signItem)
+    public void Refresh(int index, int itemCount, Func<int, ClassId?> classAt, int signItem = -1)
     {
         for (int i = 0; i < Positions.Length; i++)
         {

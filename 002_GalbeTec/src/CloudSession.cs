@@ -12,7 +12,7 @@ public static class ServerSheet
     private static string _bagPrint = "";
     private static string _gearPrint = "";
 
-    public static void Apply(SaveData data, bool initial)
+    public static void Apply(SaveData data, bool initial = false)
     {
         // Welche Seite sich tatsaechlich geaendert hat - denn nur dann ist sie neu zu verrechnen.
         string bagPrint = System.Text.Json.JsonSerializer.Serialize(
@@ -346,7 +346,7 @@ public static class TestPlayers
         {
             Id = -1 - All.Count,
             Name = name,
-            Class = ClassId.Knight,
+            Class = ClassId.Warrior,
             Level = 5 + All.Count,
             X = local.GlobalPosition.X + offset.X,
             Z = local.GlobalPosition.Z + offset.Z,

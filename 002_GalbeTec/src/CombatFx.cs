@@ -8,7 +8,7 @@ public static class CombatFx
     const float TextTime = 1.0f;
 
     /// <summary>A short-lived quad above <paramref name="anchor"/>; rises and fades.</summary>
-    public static void FloatingText(Node3D anchor, string text, Color color, float height,
+    public static void FloatingText(Node3D anchor, string text, Color color, float height = 2f,
         float size = 0.006f)
     {
         // TopLevel detaches the label from the anchor's transform, so it does not move with the
@@ -57,7 +57,7 @@ public static class CombatFx
         {
             // The ring grows from 0.2 to the skill range in the fade time; its thin Y scale keeps
             // it flat.
-            case SkillShape.Ring:
+            case SkillShape.Circle:
                 marker.Mesh = new TorusMesh { InnerRadius = 0.9f, OuterRadius = 1f,
                     Rings = 48, RingSegments = 6 };
                 marker.Position = new GVector3(0, 0.15f, 0);
@@ -65,7 +65,7 @@ public static class CombatFx
                 marker.CreateTween().TweenProperty(marker, "scale",
                     new GVector3(skill.Range, 0.05f, skill.Range), fade);
                 break;
-            case SkillShape.SelfRing:
+            case SkillShape.Buff:
                 marker.Mesh = new TorusMesh { InnerRadius = 0.7f, OuterRadius = 0.85f,
                     Rings = 32, RingSegments = 6 };
                 marker.Position = new GVector3(0, 0.1f, 0);

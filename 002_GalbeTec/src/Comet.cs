@@ -140,7 +140,7 @@ public partial class Comet : Node3D
 
         _overhead = new Node3D { Name = "Overhead", Position = new Vector3(0, Info.Height + Hover + 0.5f, 0) };
         AddChild(_overhead);
-        _overhead.AddChild(NameTag.ForMonster(TKeys.Tr(Info.NameKey), $"{TKeys.Tr("HUD_LEVEL")} {Info.Level}"));
+        _overhead.AddChild(NameTag.ForMonster(TKeys.Tr(Info.NameKey), $"{TKeys.Tr("HUD_LEVEL")} {Info.Level}", true));
         _bar = new Label3D { Position = new Vector3(0, -0.28f, 0), Modulate = new Color("ff6a4a") };
         NameTag.Style(_bar);
         _overhead.AddChild(_bar);

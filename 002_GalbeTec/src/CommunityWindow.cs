@@ -50,7 +50,7 @@ public partial class CommunityWindow : DarkWindow
     public override void _Ready()
     {
         var content = BuildDarkLayout(TKeys.Tr("COMMUNITY_TITLE"), LayoutPreset.CenterRight,
-                                      withClose: true, minWidthOverride: 150f);
+                                      true);
         // Gives the content a fixed minimum width of 350 so the columns do not shift with the
         // content.
         content.CustomMinimumSize = new Vector2(ContentWidth, 0f);
@@ -398,6 +398,41 @@ public partial class CommunityWindow : DarkWindow
         label.CustomMinimumSize = new Vector2(0, 70);
         label.VerticalAlignment = VerticalAlignment.Center;
         _list.AddChild(label);
+    }
+
+    // Eine Zeile: Online-Punkt, Name, Königreich und Status. Ein Klick auf die Zeile öffnet
+    // die Nachricht, die Schaltfläche rechts führt die Aktion aus; null lässt beides weg.
+    private Control BuildRow(string name, bool? online, KingdomId? kingdom, string status,
+        Action open, string actionKey, Action action)
+    {
+        var row = new HBoxContainer { CustomMinimumSize = new Vector2(0, RowHeight) };
+        row.AddThemeConstantOverride("separation", 6);
+        if (online.HasValue)
+            row.AddChild(Cell("●", 14, online.Value ? OnlineColor : OfflineColor, false));
+        row.AddChild(Cell(name, 13, DarkStyle.Text, true));
+        if (kingdom.HasValue)
+        {
+            KingdomInfo info = GameData.GetKingdom(kingdom.Value);
+            row.AddChild(Cell(TKeys.Tr(info.NameKey), 12, info.Color, false));
+        }
+        if (status.Length > 0)
+            row.AddChild(Cell(status, 12, DarkStyle.Text, false));
+        if (open != null)
+        {
+            row.MouseFilter = MouseFilterEnum.Stop;
+            row.GuiInput += @event =>
+            {
+                if (@event is InputEventMouseButton { Pressed: true, ButtonIndex: MouseButton.Left }) open();
+            };
+        }
+        if (actionKey != null)
+        {
+            var button = new Button { Text = TKeys.Tr(actionKey), FocusMode = FocusModeEnum.None };
+            DarkStyle.Button(button, 12);
+            button.Pressed += action;
+            row.AddChild(button);
+        }
+        return row;
     }
 
     private static Label Cell(string text, int size, Color color, bool expand)

@@ -17,7 +17,7 @@ public abstract partial class DarkWindow : GameWindow
 	/// Places the window on screen, styles its frame, and adds the title bar and a body
 	/// container. Subclasses fill the returned container with their content.
 	/// </summary>
-	protected VBoxContainer BuildDarkLayout(string title, LayoutPreset preset, bool fromRight, float margin = 24f)
+	protected VBoxContainer BuildDarkLayout(string title, LayoutPreset preset = LayoutPreset.Center, bool fromRight = false, float margin = 24f)
 	{
 		// Placement and the frame override come before children are added, so the body sits inside
 		// the frame's content margins.

@@ -16,7 +16,7 @@ public partial class DeathWindow : PaintedWindow
     public override void _Ready()
     {
         Build("res://assets/ui/death/window.png",
-              size: new Vector2(390, 485), into: new Vector2(1225, 525));
+              new Vector2(390, 485), new Vector2(1225, 525));
         GrowVertical = GrowDirection.End;
         OffsetTop = 118; OffsetBottom = 118;     // ниже верхней полоски
 

@@ -191,7 +191,7 @@ public partial class DebugWindow : GameWindow
 
         AddButton(row, "Testmitglied", () =>
         {
-            var classes = new[] { ClassId.Paladin, ClassId.Knight, ClassId.Priest, ClassId.Wizard };
+            var classes = new[] { ClassId.Shovel, ClassId.Warrior, ClassId.Necromancer, ClassId.Mage };
             // The new member's number and class both come from the current member count. The
             // classes repeat every four; for example, a count of 5 gives Test5 as a Knight.
             var index = GameSession.Party.Members.Count;

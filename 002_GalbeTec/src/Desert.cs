@@ -22,7 +22,7 @@ public static class Desert
         var teleporterSpot = new Vector3(teleporterX, 0f, teleporterZ);
         // The facing angle comes from the direction from the spot back toward the world origin.
         Npc.Create(root, terrain, teleporterSpot, Mathf.Atan2(-teleporterSpot.X, -teleporterSpot.Z),
-            NpcKind.GuildTeleporter, DialogWindow.NpcNameKey(NpcKind.GuildTeleporter), new Color("7fb6e8"));
+            NpcKind.Teleporter, DialogWindow.NpcNameKey(NpcKind.Teleporter), new Color("7fb6e8"));
         int portalIndex = PortalData.IndexTo(GameSession.Kingdom, 8, 15);
         root.AddChild(DesertCave.Create(caveAt, caveYaw, portalIndex));
     }

@@ -65,7 +65,7 @@ public static class DesertCavePortal
         root.Ready += () =>
         {
             PortalAnimation.Swirl(root, bounds, 0f, teal, soft,
-                openingWidth: 0.44f, bottom: 0.5f, center: 0.37f, drop: 1f);
+                0.44f, 0.5f, 0.37f, 1f);
             root.GetNode<Node3D>("Swirl").Position =
                 new Vector3(bounds.GetCenter().X, bounds.Position.Y + bounds.Size.Y * 0.37f, bounds.GetCenter().Z);
         };

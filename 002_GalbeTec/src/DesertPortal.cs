@@ -22,14 +22,14 @@ public partial class DesertPortal : GmPortal
     {
         PortalAnimation.Swirl(this, bounds, 0f,
             new Color(0.15f, 0.75f, 0.65f), new Color(0.85f, 1, 0.9f),
-            openingWidth: 0.62f, bottom: 0.78f, center: 0.47f, drop: 1f);
+            0.62f, 0.78f, 0.47f, 1f);
     }
 
     /// <summary>Places the portal only for the Korrigan kingdom on map level 1.</summary>
     public static void CreateIfTest(Node parent, Terrain3D terrain, KingdomId kingdom)
     {
         // This test portal only exists for Korrigan on map level 1.
-        if (kingdom != KingdomId.Korrigan || GameSession.MapLevel != 1) return;
+        if (kingdom != KingdomId.Blue || GameSession.MapLevel != 1) return;
         var portal = Place(new DesertPortal { Name = "DesertPortal" },
             parent, terrain, new Vector3(MapShape.Town.X + PlazaOffset.X, 0, MapShape.Town.Y + PlazaOffset.Y));
         // With the debug variable set to "1", the portal is entered by itself after 1.5 seconds.

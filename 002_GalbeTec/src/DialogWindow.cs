@@ -74,7 +74,7 @@ public partial class DialogWindow : PaintedWindow
         foreach (QuestInfo info in QuestDatabase.For(npc.Kind))
         {
             QuestStatus status = GameSession.Quests.StatusOf(info, GameSession.Stats.Level);
-            if (status is QuestStatus.Available or QuestStatus.Active or QuestStatus.Done)
+            if (status is QuestStatus.Available or QuestStatus.Active or QuestStatus.Ready)
             {
                 return true;
             }
@@ -202,13 +202,13 @@ public partial class DialogWindow : PaintedWindow
             QuestStatus status = GameSession.Quests.StatusOf(quest, level);
             // Quests locked by class, or already completed, get no entry. This matches HasQuests,
             // which counts only Available, Active and Done.
-            if (status == QuestStatus.LockedByClass || status == QuestStatus.Completed)
+            if (status == QuestStatus.Locked || status == QuestStatus.Done)
             {
                 continue;
             }
             // "!" marks a quest that can be accepted and "?" marks one ready to turn in. Active
             // quests show progress after the title instead.
-            string mark = status switch { QuestStatus.Available => "!  ", QuestStatus.Done => "?  ", _ => string.Empty };
+            string mark = status switch { QuestStatus.Available => "!  ", QuestStatus.Ready => "?  ", _ => string.Empty };
             string tail = status == QuestStatus.Active ? $"   ({GameSession.Quests.Find(quest.Id).Progress} / {quest.Goal})" : string.Empty;
             QuestInfo captured = quest;
             entries.Add((mark + TKeys.Tr(quest.TitleKey) + tail, () => ShowQuestPage(captured)));
@@ -264,7 +264,7 @@ public partial class DialogWindow : PaintedWindow
         QuestStatus status = GameSession.Quests.StatusOf(quest, GameSession.Stats.Level);
         // A finished quest shows its completion text, an active one a shared "not done" text, and
         // anything else its offer text.
-        string body = status == QuestStatus.Done ? quest.DoneKey : status == QuestStatus.Active ? "DIALOG_NOT_DONE" : quest.OfferKey;
+        string body = status == QuestStatus.Ready ? quest.DoneKey : status == QuestStatus.Active ? "DIALOG_NOT_DONE" : quest.OfferKey;
         _topic.Text = TKeys.Tr(quest.TitleKey);
         _text.Text = TKeys.Tr(body);
         // Active quests show raw progress, such as "3 / 10". Other states show the reward.
@@ -278,7 +278,7 @@ public partial class DialogWindow : PaintedWindow
             SetButton(0, TKeys.Tr("DIALOG_ACCEPT"), () => { QuestActions.Accept(quest); ShowNpcPage(); });
             SetButton(1, TKeys.Tr("DIALOG_DECLINE"), ShowNpcPage);
         }
-        else if (status == QuestStatus.Done)
+        else if (status == QuestStatus.Ready)
         {
             SetButton(0, TKeys.Tr("DIALOG_TURN_IN"), () => { QuestActions.TurnIn(quest); ShowNpcPage(); });
             SetButton(1, TKeys.Tr("COMMON_BACK"), ShowNpcPage);
@@ -328,7 +328,7 @@ public partial class DialogWindow : PaintedWindow
         NpcKind.Biologist => "NPC_BIOLOGIST",
         NpcKind.Teacher => "NPC_TEACHER",
         NpcKind.Angler => "NPC_ANGLER",
-        NpcKind.CityGuard => "NPC_GUARD",
+        NpcKind.Guard => "NPC_GUARD",
         NpcKind.GuildGuard => "NPC_GUILD_GUARD",
         NpcKind.Doctor => "NPC_DOCTOR",
         NpcKind.Teleporter => "NPC_TELEPORTER",
@@ -347,7 +347,7 @@ public partial class DialogWindow : PaintedWindow
         NpcKind.Biologist => "DIALOG_GREET_BIOLOGIST",
         NpcKind.Teacher => "DIALOG_GREET_TEACHER",
         NpcKind.Angler => "DIALOG_GREET_ANGLER",
-        NpcKind.CityGuard => "DIALOG_GREET_CITY_GUARD",
+        NpcKind.Guard => "DIALOG_GREET_CITY_GUARD",
         NpcKind.GuildGuard => "DIALOG_GREET_GUILD_GUARD",
         NpcKind.Doctor => "DIALOG_GREET_DOCTOR",
         NpcKind.Teleporter => "DIALOG_GREET_TELEPORTER",

@@ -51,7 +51,7 @@ public partial class DmLayer : Control
     /// <summary>DEBUG: fakes a few messages and opens the window.</summary>
     private static void Demo()
     {
-        DmClient.Handle(new DmMsg { From = "Carla", Text = "Hallo! Kommst du heute zum Gildenkrieg?", Kingdom = KingdomId.Dante, HasKingdom = true });
+        DmClient.Handle(new DmMsg { From = "Carla", Text = "Hallo! Kommst du heute zum Gildenkrieg?", Kingdom = KingdomId.Yellow, HasKingdom = true });
         DmClient.Handle(new DmSentMsg { To = "Carla", Text = "Ja klar, ich bin in 5 Minuten da.", Delivered = true });
         DmClient.Handle(new DmMsg { From = "Carla", Text = "Super, wir treffen uns bei der Burg." });
         DmClient.Handle(new DmSentMsg { To = "Dirk", Text = "Bist du da?", Delivered = false });

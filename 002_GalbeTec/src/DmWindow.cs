@@ -30,7 +30,7 @@ public partial class DmWindow : DarkWindow
 
     public override void _Ready()
     {
-        VBoxContainer content = BuildDarkLayout(_conversation.Name, LayoutPreset.TopRight, closable: true);
+        VBoxContainer content = BuildDarkLayout(_conversation.Name, LayoutPreset.TopRight, true);
         content.CustomMinimumSize = new Vector2(ContentWidth, 0);
 
         GrowVertical = GrowDirection.End;

@@ -40,7 +40,7 @@ public static class DoctorActions
             // Whole seconds since the message arrived; the remaining time is clamped at zero so it
             // never shows negative.
             long elapsed = (long)((Time.GetTicksMsec() - _stateAt) / 1000UL);
-            BoostKind kind = DataFiles.ParseEnum(_state.BuffKind, BoostKind.Atk);
+            BoostKind kind = DataFiles.ParseEnum(_state.BuffKind, BoostKind.Attack);
             return new DoctorInfo(_state.Count, _state.Needed, Math.Max(0L, _state.Seconds - elapsed),
                 _state.Done, _state.Item, kind, _state.BuffPercent);
         }

@@ -11,10 +11,10 @@ public static class EffectItemActions
     {
         switch (info.Use)
         {
-            case ItemUse.MigrationChange:
+            case ItemUse.KingdomChange:
                 EffectItemPrompt.ChooseKingdom(index);
                 return true;
-            case ItemUse.RandomLook:
+            case ItemUse.KingdomChangeSpecial:
                 // A random look sends no kingdom, which goes out as "Black".
                 SendKingdom(index, null);
                 return true;

@@ -10,7 +10,7 @@ public static class EffectItemPrompt
     public static void ChooseKingdom(int index)
     {
         var box = Begin(TKeys.Tr("EFFECT_KINGDOM_PROMPT"));
-        foreach (var k in new[] { KingdomId.Aurelia, KingdomId.Drakanos, KingdomId.Verdantis })
+        foreach (var k in new[] { KingdomId.Yellow, KingdomId.Red, KingdomId.Blue })
         {
             // The player's current kingdom is never offered, leaving two choices.
             if (k == GameSession.Kingdom) continue;

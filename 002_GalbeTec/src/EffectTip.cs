@@ -13,7 +13,7 @@ public static class EffectTip
             ? string.Format(TKeys.Tr("EFFECT_TIP_DRAGON_SCROLL"), info.UseAmount)
             : TKeys.Tr("EFFECT_TIP_FORGE_SCROLL"),
         ItemUse.ForgeStone => TKeys.Tr("EFFECT_TIP_FORGE_STONE"),
-        ItemUse.WeaponGem or ItemUse.ArmorGem or ItemUse.GemOre => GemHint(info),
+        ItemUse.Gem or ItemUse.GemArmor or ItemUse.GemOre => GemHint(info),
         ItemUse.Refiner => TKeys.Tr("EFFECT_TIP_REFINER"),
         ItemUse.RebirthRespec => TKeys.Tr("EFFECT_TIP_REBIRTH_RESPEC"),
         ItemUse.SkillResetAll => TKeys.Tr("EFFECT_TIP_SKILL_RESET_ALL"),
@@ -31,9 +31,9 @@ public static class EffectTip
         ItemUse.SkillChange => TKeys.Tr("EFFECT_TIP_SKILL_CHANGE"),
         ItemUse.Rename => TKeys.Tr("EFFECT_TIP_RENAME"),
         ItemUse.FirstAid => TKeys.Tr("EFFECT_TIP_FIRST_AID"),
-        ItemUse.TeleportBlank => TKeys.Tr("EFFECT_TIP_TELEPORT_BLANK"),
-        ItemUse.TeleportMarked => TKeys.Tr("EFFECT_TIP_TELEPORT_MARKED"),
-        ItemUse.Toggle => ToggleHint(info),
+        ItemUse.TeleportScroll => TKeys.Tr("EFFECT_TIP_TELEPORT_BLANK"),
+        ItemUse.TeleportScrollMarked => TKeys.Tr("EFFECT_TIP_TELEPORT_MARKED"),
+        ItemUse.ToggleBoost => ToggleHint(info),
         _ => null
     };
 
@@ -46,8 +46,8 @@ public static class EffectTip
         string effect = SocketTip.GemEffect(info);
         string kind = TKeys.Tr(info.Use switch
         {
-            ItemUse.WeaponGem => "EFFECT_TIP_GEM_WEAPON",
-            ItemUse.ArmorGem => "EFFECT_TIP_GEM_ARMOR",
+            ItemUse.Gem => "EFFECT_TIP_GEM_WEAPON",
+            ItemUse.GemArmor => "EFFECT_TIP_GEM_ARMOR",
             _ => "EFFECT_TIP_GEM_ORE"
         });
         // An empty effect string leaves only the kind line, so no blank line leads the tip.
@@ -86,8 +86,8 @@ public static class EffectTip
         int map = 0;
         float x = 0f, y = 0f;
         // Unpack fills the out values only when it succeeds; on failure no place line is shown.
-        if (info != null && info.Use == ItemUse.TeleportMarked
-            && TeleportScrollRules.Unpack(stack.Charge, ref kingdom, ref map, ref x, ref y))
+        if (info != null && info.Use == ItemUse.TeleportScrollMarked
+            && TeleportScrollRules.Unpack(stack.Charge, out kingdom, out map, out x, out y))
         {
             // Assumes MapCoords.Format joins x and y with " / "; coords[1] would be out of range
             // otherwise.

@@ -47,7 +47,7 @@ public partial class EquipmentPanel : CenterContainer
         {
             // Non-archers get no arrow tile or picture, so _slots and _pictures lack that key and
             // Refresh never touches it.
-            if (slot == ItemSlot.Arrows && GameSession.Class != ClassId.Archer)
+            if (slot == ItemSlot.Arrows && GameSession.Class != ClassId.Ninja)
                 continue;   // only archers carry arrows
 
             // The icon size is the shorter side of the tile, so a tall weapon slot still gets a

@@ -63,7 +63,7 @@ void fragment() {
         {
             // The pool radius is 0.8 m larger than the vent radius, so the lava overlaps the vent
             // edge.
-            AddPool(root, terrain, lava, vent.X, vent.Z, vent.R + 0.8f);
+            AddPool(root, terrain, lava, vent.X, vent.Z, vent.Radius + 0.8f);
         }
         AddPool(root, terrain, lava, FireLandSite.CraterCenter.X, FireLandSite.CraterCenter.Z, 9f);
 
@@ -174,8 +174,8 @@ void fragment() {
         var walls = new System.Collections.Generic.List<Transform3D>();
         foreach (var br in FireLandSite.Bridges)
         {
-            var from = new Vector2(br.From.X, br.From.Z);
-            var to = new Vector2(br.To.X, br.To.Z);
+            var from = new Vector2(br.A.X, br.A.Z);
+            var to = new Vector2(br.B.X, br.B.Z);
             var axis = (to - from).Normalized();
             var side = new Vector2(-axis.Y, axis.X);
             float span = from.DistanceTo(to);
@@ -287,7 +287,7 @@ void fragment() {
         foreach (var spot in FireLandSite.SpawnSpots)
             if (spot.Kind == "camp")
                 AdventureKit.AddCampfire(root, new Vector3(spot.X, AdventureKit.Ground(terrain, spot.X, spot.Z), spot.Z),
-                    lit: fires++ < 2);
+                    fires++ < 2);
 
         // Ein loser Pferch um das Lager
         for (int i = 0; i < 18; i++)
@@ -323,7 +323,7 @@ void fragment() {
         {
             // Indices 1, 3 and 5 are read directly, so the site must define at least six bridges.
             var br = FireLandSite.Bridges[i];
-            float x = (br.From.X + br.To.X) * 0.5f, z = (br.From.Z + br.To.Z) * 0.5f;
+            float x = (br.A.X + br.B.X) * 0.5f, z = (br.A.Z + br.B.Z) * 0.5f;
             AdventureKit.AddLight(root, $"LavaLight{i}",
                 new Vector3(x, AdventureKit.Ground(terrain, x, z) + 4f, z),
                 new Color(1f, 0.5f, 0.2f), 1.4f, 26f);

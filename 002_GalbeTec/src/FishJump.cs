@@ -1,4 +1,3 @@
-using Obverio.Godot.Data;
 using System.Linq;
 using Godot;
 

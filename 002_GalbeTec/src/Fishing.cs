@@ -63,13 +63,13 @@ public static class FishingActions
         _offline = null;
         var res = FishingCatchRules.Reel(session, success, Now, position.X, position.Z,
             GameSession.Inventory, GameSession.Equipment, GameBootstrap.Random, out var rodPoint);
-        if (res == ReelResult.Early) return; // zu früh: nichts melden
+        if (res == ReelResult.TooFast) return; // zu früh: nichts melden
         var result = new FishResultMsg
         {
             Result = res switch
             {
                 ReelResult.Caught => "caught", ReelResult.Nothing => "nothing",
-                ReelResult.RodFull => "full", _ => "escaped",
+                ReelResult.Full => "full", _ => "escaped",
             },
             ItemId = res == ReelResult.Caught ? session!.Catch : "",
             RodPoint = rodPoint,
@@ -103,17 +103,17 @@ public static class FishingActions
         // Toter oder ausgenommener Fisch auf ein Feuer im Beutel
         int fire = GameSession.Inventory.OwnerOf(target);
         if (fire < 0 || FishingData.FishOf(GameSession.Inventory[fish]?.ItemId).Item2
-            is not (FishState.Dead or FishState.Cleaned)
+            is not (FishState.Dead or FishState.Live)
             || !FishPrepRules.IsCampfire(GameSession.Inventory[fire]?.ItemId)) return false;
         // Online, true only means the request was sent. The server decides the result.
         if (Online.Active) { Online.Send(new FishGrillMsg { Fish = fish, Fire = fire }); return true; }
         var result = FishPrepRules.Grill(GameSession.Inventory, fish, fire, out var dish);
-        if (result is FishGrillResult.Grilled or FishGrillResult.Out)
+        if (result is FishGrillResult.Ok or FishGrillResult.FireOut)
         {
             GameSession.Chat.AddSystem(Tr("FISH_GRILLED") + ": " + FishingUi.Name(dish!));
             Sfx.Play("pickup", 1f, 0.06f);
             // Out still counts as grilled: the fish is cooked, and the fire is used up as well.
-            if (result == FishGrillResult.Out) FishingUi.Report("fish_fire_out");
+            if (result == FishGrillResult.FireOut) FishingUi.Report("fish_fire_out");
         }
         else FishingUi.Report(FishPrepRules.Code(result));
         return true;
@@ -124,7 +124,7 @@ public static class FishingActions
     {
         switch (info.Use)
         {
-            case ItemUse.FishLive:
+            case ItemUse.Fish:
                 // Zuerst an einem Feuer grillen, sonst töten
                 if (!CampfireActions.GrillHere(index) && !Kill(index))
                     FishingUi.Report("fish_grill_how");
@@ -133,7 +133,7 @@ public static class FishingActions
                 CampfireActions.Place(index);
                 return true;
             case ItemUse.FishBook: FishingUi.Report("fish_book"); return true;
-            case ItemUse.FishOrb: return true;
+            case ItemUse.Bait: return true;
             default: return false;
         }
     }

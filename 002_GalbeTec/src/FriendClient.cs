@@ -144,13 +144,13 @@ public static class FriendClient
     {
         _friends = new List<FriendView>
         {
-            new() { Name = "Carla",    Kingdom = KingdomId.Gruene, Online = true },
-            new() { Name = "Rotfuchs", Kingdom = KingdomId.Rote,   Online = true },
-            new() { Name = "Dirk",     Kingdom = KingdomId.Blaue,  Online = false },
-            new() { Name = "Mira",     Kingdom = KingdomId.Gruene, Online = false },
+            new() { Name = "Carla",    Kingdom = KingdomId.Yellow, Online = true },
+            new() { Name = "Rotfuchs", Kingdom = KingdomId.Red,   Online = true },
+            new() { Name = "Dirk",     Kingdom = KingdomId.Blue,  Online = false },
+            new() { Name = "Mira",     Kingdom = KingdomId.Yellow, Online = false },
         };
         Requests.Clear();
-        if (withRequest) Requests.Add(new Request { From = "Azurwolf", Kingdom = KingdomId.Blaue, Left = 60 });
+        if (withRequest) Requests.Add(new Request { From = "Azurwolf", Kingdom = KingdomId.Blue, Left = 60 });
         Changed?.Invoke();
     }
 }

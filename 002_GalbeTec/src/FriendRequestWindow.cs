@@ -15,7 +15,7 @@ public partial class FriendRequestWindow : PaintedWindow
     {
         Build("res://assets/ui/death/window.png",
             new Vector2(390f, 485f), new Vector2(1225f, 525f), 0.32f);
-        GrowVertical = GrowDirection.Down;
+        GrowVertical = GrowDirection.End;
         // Equal top and bottom offsets with downward growth keep the top edge fixed and let taller
         // text extend the window downward.
         OffsetTop = TopOffset; OffsetBottom = TopOffset;

@@ -312,8 +312,8 @@ public static class GameSession
 
         // Starter gear is equipped before items are added; a class without gear for a slot passes
         // a null id.
-        Equipment.Set(ItemSlot.Weapon, ItemDatabase.GearFor(classId, ItemSlot.Weapon)?.Id);
-        Equipment.Set(ItemSlot.Armor, ItemDatabase.GearFor(classId, ItemSlot.Armor)?.Id);
+        Equipment.Set(ItemSlot.Weapon, ItemDatabase.GearFor(classId, ItemSlot.Weapon, 1)?.Id);
+        Equipment.Set(ItemSlot.Armor, ItemDatabase.GearFor(classId, ItemSlot.Armor, 1)?.Id);
         Inventory.AddGold(2500);  // starting bundle
         Inventory.Add("potion_hp", 5);
         Inventory.Add("potion_sp", 3);

@@ -1,4 +1,3 @@
-using Obverio.Shared.Core;
 using Godot;
 
 /// <summary>

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Obverio.Shared.Core;
 using Godot;
 
 /// <summary>Lesen und Schreiben einzelner Dateien unter Godots res:// und user://.</summary>

@@ -64,7 +64,7 @@ public partial class GraphicsApplier : Node
             // Routing through SetDisplay saves the mode and raises Changed, which reapplies it via
             // ApplyAll.
             GraphicsSettings.SetDisplay(GraphicsSettings.Display == DisplayMode.Fullscreen
-                ? DisplayMode.Windowed : DisplayMode.Fullscreen);
+                ? DisplayMode.Window : DisplayMode.Fullscreen);
             GetViewport().SetInputAsHandled();
         }
     }
@@ -120,6 +120,21 @@ public partial class GraphicsApplier : Node
         var node = WorldMap.Current?.GetNodeOrNull<WorldEnvironment>("Sky3D");
         if (node != null)
             ApplySky(node);
+    }
+
+    /// <summary>
+    /// Pulls Sky3D's fog in to the chosen view distance, so the far plane stays hidden in it
+    /// (as MediaCamera.WidenView pushes it out for flights).
+    /// </summary>
+    private static void ApplySky(WorldEnvironment node)
+    {
+        var sky = node.Get("sky").As<GodotObject>();
+        if (sky == null)
+            return;
+        float view = GraphicsSettings.ViewDistanceMeters;
+        sky.Set("fog_start", view * WorldMood.FogStartFactor);
+        sky.Set("fog_end", view);
+        sky.Set("fog_density", WorldMood.FogStrength / view);
     }
 
     /// <summary>

@@ -140,7 +140,7 @@ public static class GraphicsSettings
         // Only the stored value 1 means windowed; anything else, including a missing key, gives
         // fullscreen.
         Display = (int)file.GetValue(Section, "display_mode", (int)DisplayMode.Fullscreen) == 1
-            ? DisplayMode.Windowed
+            ? DisplayMode.Window
             : DisplayMode.Fullscreen;
         var language = (string)file.GetValue(Section, "language", DetectLanguage());
         // An unknown stored code falls back to "en" rather than being kept.

@@ -73,7 +73,7 @@ public static class GuildArena
 					AddBox(solids, new Vector3(obstacle.X, ground + height * 0.5f, obstacle.Z), new Vector3(obstacle.A * 2f, height, obstacle.B * 2f));
 					break;
 				}
-				case ArenaShape.Boulder:
+				case ArenaShape.Tree:
 				{
 					float scale = 0.5f + Hash01(index + 90) * 0.25f;
 					// Boulder obstacles are placed as trees, not rocks, and get no collision
@@ -81,13 +81,13 @@ public static class GuildArena
 					trees.Add(new Transform3D(new Basis(Vector3.Up, angle).Scaled(Vector3.One * scale), new Vector3(obstacle.X, ground - Sink * scale, obstacle.Z)));
 					break;
 				}
-				case ArenaShape.Stone:
+				case ArenaShape.Rock:
 				{
 					float scale = obstacle.A * 0.2f;
 					(Hash01(index + 110) < 0.5f ? stones : boulders).Add(new Transform3D(new Basis(Vector3.Up, angle).Scaled(new Vector3(scale, scale, scale)), new Vector3(obstacle.X, ground - Sink * scale, obstacle.Z)));
 					break;
 				}
-				case ArenaShape.LavaPool:
+				case ArenaShape.Lava:
 					AddLavaPool(root, solids, obstacle, ground, ref lavaLights);
 					break;
 			}
@@ -243,7 +243,7 @@ public static class GuildArena
 
 	static void AddCenterMarker(Node3D root, Terrain3D terrain, int level)
 	{
-		GuildArenaSite site = GuildArenaSite.For(level);
+		GuildArenaSite.Config site = GuildArenaSite.For(level);
 		float radius = site.CenterRadius;
 		float ground = Ground(terrain, 0, 0);
 		Color color = new(1f, 0.82f, 0.35f, 1f);

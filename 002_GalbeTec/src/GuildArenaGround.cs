@@ -103,7 +103,7 @@ public static class GuildArenaGround
         // means the point lies inside a channel's radius A.
         float d = 99f;
         foreach (var o in GuildArenaSite.Obstacles(level))
-            if (o.Shape == ArenaShape.LavaChannel)
+            if (o.Shape == ArenaShape.Lava)
                 d = Mathf.Min(d, new Vector2(x - o.X, z - o.Z).Length() - o.A);
         return d;
     }

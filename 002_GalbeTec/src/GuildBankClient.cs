@@ -32,7 +32,7 @@ public static class GuildBankClient
 
     /// Actions are allowed for a guild member with the right.
     public static bool CanUse => Online.Active && GameSession.Guild.InGuild
-        && GameSession.Guild.Can(GuildPermission.BankUse);
+        && GameSession.Guild.Can(GuildPermission.Bank);
 
     public static void Apply(GuildBankView view)
     {

@@ -75,7 +75,7 @@ public partial class GuildBankWindow : DarkWindow
 
     private Control BuildGridPage()
     {
-        _grid = new ItemGrid(() => GuildBankClient.Grid, "gbk", 40f, 2f, scrollable: true)
+        _grid = new ItemGrid(() => GuildBankClient.Grid, "gbk", 40f, 2f)
         {
             Clicked = cell => GuildBankClient.Withdraw(cell),
             Accepts = data => (string)data["kind"] == "inv" || (string)data["kind"] == "gbk",

@@ -23,7 +23,7 @@ public static class GuildDemo
                 new GuildMemberSave { Name = self, Level = 48, Class = GameSession.Class, Rank = 0, IsLeader = true },
                 new GuildMemberSave { Name = "Anna", Level = 52, Class = ClassId.Mage, Rank = 1 },
                 new GuildMemberSave { Name = "Bernd", Level = 40, Class = ClassId.Warrior, Rank = 2 },
-                new GuildMemberSave { Name = "Clara", Level = 17, Class = ClassId.Rogue, Rank = 14 }
+                new GuildMemberSave { Name = "Clara", Level = 17, Class = ClassId.Ninja, Rank = 14 }
             }
         };
         // Fills fifteen rank slots so that every member's Rank index, up to 14, exists. Only ranks

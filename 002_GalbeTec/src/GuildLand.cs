@@ -195,7 +195,7 @@ public static class GuildLand
     /// <summary>Bis zu vier Bäume um jedes Grundstück, abseits der Wege und mit Abstand zueinander; bei den Frauen Felsen statt Bäumen.</summary>
     private static void AddGroves(Node3D root, GalbeTec.Terrain3D terrain, KingdomId kingdom)
     {
-        bool stone = kingdom == KingdomId.Women;
+        bool stone = kingdom == KingdomId.Red;
         var spots = new System.Collections.Generic.List<Vector2>();
         var transforms = new System.Collections.Generic.List<Transform3D>();
         foreach (GuildPlot plot in GuildLandSite.Plots(kingdom))

@@ -13,8 +13,8 @@ public static class GuildLandGround
 
     public static void AddTextures(GalbeTec.Terrain3DAssets assets, KingdomId kingdom)
     {
-        Color wet = kingdom switch { KingdomId.Women => new Color(0.50f, 0.41f, 0.38f), KingdomId.Children => new Color(0.66f, 0.60f, 0.50f), _ => new Color(0.62f, 0.54f, 0.40f) };
-        assets.SetTextureAsset(SandId, TerrainBuilder.CreateTexture("Sand", "res://assets/terrain/stylized_sand_alb_ht.png", "res://assets/terrain/stylized_sand_nrm_rgh.png", wet));
+        Color wet = kingdom switch { KingdomId.Red => new Color(0.50f, 0.41f, 0.38f), KingdomId.Blue => new Color(0.66f, 0.60f, 0.50f), _ => new Color(0.62f, 0.54f, 0.40f) };
+        assets.SetTextureAsset(SandId, TerrainBuilder.CreateTexture("Sand", "res://assets/terrain/stylized_sand_alb_ht.png", "res://assets/terrain/stylized_sand_nrm_rgh.png", wet, 0.10f));
     }
 
     public static void Paint(GalbeTec.Terrain3D terrain, KingdomId kingdom, int dirtId, int grassId)
@@ -46,7 +46,7 @@ public static class GuildLandGround
                 float shore = 1f - Mathf.SmoothStep(1.7f, 3.1f + noise * 0.5f, height); // am Meer oberhalb der Wasserlinie
                 if (shore > 0.05f) { Set(data, position, SandId, grassId, 1f - shore); continue; }
                 float feld = GuildLandSite.ClearingAmount(kingdom, px, pz) * (0.55f + noise * 0.20f); // Lichtungen
-                if (kingdom == KingdomId.Women) feld = Mathf.Max(feld, 0.30f + noise * 0.30f); // überall durchsetzt mit Erde
+                if (kingdom == KingdomId.Red) feld = Mathf.Max(feld, 0.30f + noise * 0.30f); // überall durchsetzt mit Erde
                 if (feld > 0.06f) Set(data, position, dirtId, grassId, Mathf.Clamp(1f - feld, 0f, 1f));
             }
     }
@@ -55,10 +55,10 @@ public static class GuildLandGround
     public static Color MapColor(float x, float z, float height, float slope)
     {
         KingdomId kingdom = MapShape.CurrentKingdom;
-        if (height < MapShape.WaterLevel + 0.1f)
-            return new Color(0.22f, 0.40f, 0.52f).Lerp(new Color(0.16f, 0.30f, 0.44f), Mathf.Clamp((MapShape.WaterLevel - height) / 3f, 0f, 1f));
+        if (height < GuildLandSite.WaterLevel + 0.1f)
+            return new Color(0.22f, 0.40f, 0.52f).Lerp(new Color(0.16f, 0.30f, 0.44f), Mathf.Clamp((GuildLandSite.WaterLevel - height) / 3f, 0f, 1f));
         Color grass = new Color(0.30f, 0.43f, 0.20f).Lerp(new Color(0.40f, 0.52f, 0.24f), Patches.GetNoise2D(x, z) * 0.5f + 0.5f);
-        if (kingdom == KingdomId.Women)
+        if (kingdom == KingdomId.Red)
             grass = grass.Lerp(new Color(0.52f, 0.44f, 0.30f), 0.35f + Mathf.Clamp(height / 40f, 0f, 0.3f));
         Color color = grass.Lerp(new Color(0.50f, 0.50f, 0.30f), GuildLandSite.ClearingAmount(kingdom, x, z) * 0.6f);
         color = color.Lerp(new Color(0.70f, 0.62f, 0.44f), 1f - Mathf.SmoothStep(1.7f, 3.1f, height));

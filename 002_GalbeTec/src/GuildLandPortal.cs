@@ -20,7 +20,7 @@ public partial class GuildLandPortal : GmPortal
     public static void CreateIfTest(Node parent, GalbeTec.Terrain3D terrain, KingdomId kingdom)
     {
         // Appears only on the first map of the Children kingdom.
-        if (kingdom != KingdomId.Children || GameSession.MapLevel != 1) return;
+        if (kingdom != KingdomId.Blue || GameSession.MapLevel != 1) return;
         var portal = GmPortal.Place(new GuildLandPortal { Name = "GuildLandPortal" }, parent, terrain, new Vector3(MapShape.Town.X + PlazaOffset.X, 0, MapShape.Town.Y + PlazaOffset.Y));
         // The 1.5-second delay leaves time after loading before the portal enters itself.
         if (DebugEnv.Get("OBVERIO_USEGUILDLANDPORTAL") == "1") portal.GetTree().CreateTimer(1.5).Timeout += portal.Interact;

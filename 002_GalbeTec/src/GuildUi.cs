@@ -94,7 +94,7 @@ public static class GuildUi
 	/// <summary>Reihenfolge der Rechte in der Oberfläche.</summary>
 	public static readonly GuildPermission[] AllPermissions =
 	{
-		GuildPermission.Invite, GuildPermission.Kick, GuildPermission.Write,
+		GuildPermission.Invite, GuildPermission.Kick, GuildPermission.Notice,
 		GuildPermission.Skills, GuildPermission.Fighter, GuildPermission.Bank,
 	};
 
@@ -103,7 +103,7 @@ public static class GuildUi
 	{
 		GuildPermission.Invite => "GUILD_INVITE",
 		GuildPermission.Kick => "GUILD_KICK",
-		GuildPermission.Write => "GUILD_RIGHT_WRITE",
+		GuildPermission.Notice => "GUILD_RIGHT_WRITE",
 		GuildPermission.Skills => "GUILD_RIGHT_SKILLS",
 		GuildPermission.Fighter => "GUILD_RIGHT_FIGHTER",
 		_ => "GUILD_RIGHT_BANK",

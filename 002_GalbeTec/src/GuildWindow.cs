@@ -324,7 +324,7 @@ public partial class GuildWindow : GameWindow
 		bool author = guild.IsLeader
 			|| string.Equals(guild.NoticeBy, guild.SelfName, StringComparison.OrdinalIgnoreCase);
 
-		if (guild.Can(GuildPermission.EditGuildNotice))
+		if (guild.Can(GuildPermission.Notice))
 		{
 			var edit = new LineEdit
 			{
@@ -637,9 +637,9 @@ public partial class GuildWindow : GameWindow
 	{
 		GuildSkillState skills = guild.Skills;
 		int cap = GuildSkillConfig.MaxLevel;
-		bool canPoint = guild.Can(GuildPermission.GuildSkill);
+		bool canPoint = guild.Can(GuildPermission.Skills);
 		// Filling mana needs both rights, the skill right and the mana right.
-		bool canManageMana = canPoint && guild.Can(GuildPermission.ManageMana);
+		bool canManageMana = canPoint && guild.Can(GuildPermission.Bank);
 
 		_content.AddChild(new Label
 		{
@@ -872,7 +872,7 @@ public partial class GuildWindow : GameWindow
 			fighting.AddThemeColorOverride("font_color", WarHud.Own);
 			_content.AddChild(fighting);
 		}
-		else if ((s.Phase == "join" || s.Phase == "running") && guild.Can(GuildPermission.War))
+		else if ((s.Phase == "join" || s.Phase == "running") && guild.Can(GuildPermission.Fighter))
 		{
 			_content.AddChild(MakeButton("WAR_JOIN_BTN", () => WarClient.JoinWar(s.Id, true)));
 		}
@@ -906,7 +906,7 @@ public partial class GuildWindow : GameWindow
 		// form is never empty.
 		List<WarKindView> views = WarClient.Overview?.Kinds ?? new List<WarKindView>
 		{
-			new WarKindView { Kind = WarKind.Clash, Enabled = true, DefaultMinutes = 30, MinMinutes = 5, MaxMinutes = 120, MaxPointLimit = 100000 },
+			new WarKindView { Kind = WarKind.Field, Enabled = true, DefaultMinutes = 30, MinMinutes = 5, MaxMinutes = 120, MaxPointLimit = 100000 },
 		};
 		foreach (WarKindView view in views)
 		{

@@ -34,7 +34,7 @@ public partial class HandGrip : SkeletonModifier3D
         Active = _hands.Count > 0;
     }
 
-    public override void _ProcessModificationWithDelta(double delta)
+    public override void _ProcessModification()
     {
         // The skeleton is looked up only once and then kept. If the lookup returns null, it is
         // retried on the next frame.

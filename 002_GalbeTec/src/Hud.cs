@@ -1,4 +1,5 @@
 using Godot;
+using static Godot.Control;
 
 /// <summary>
 /// The game UI: a bottom bar with orb, menu buttons and quick bar, corner
@@ -392,7 +393,7 @@ public partial class Hud : CanvasLayer
         string dbg = DebugEnv.Get("OBVERIO_SHOWSHOP");
         if (dbg == "1" || dbg == "angler")
         {
-            GetTree().CreateTimer(0.5, true, false, false).Timeout += delegate { _shop.SetShop(DebugEnv.Get("OBVERIO_SHOWSHOP") == "angler" ? NpcKind.Angler : NpcKind.Shopkeeper); _shop.Show(); ShowInventory(); };
+            GetTree().CreateTimer(0.5, true, false, false).Timeout += delegate { _shop.SetShop(DebugEnv.Get("OBVERIO_SHOWSHOP") == "angler" ? NpcKind.Angler : NpcKind.Merchant); _shop.Show(); ShowInventory(); };
         }
 
         if (DebugEnv.Get("OBVERIO_SHOWQUESTS") == "1")
@@ -1093,7 +1094,7 @@ public partial class Hud : CanvasLayer
     public void ShowCharacterTab(int tab) { _character.OpenTab(tab); }
     public void ShowGuild() { _guild.Show(); }
     public void ShowGuildFounding() { _guild.OpenFounding(); }
-    public void ShowGuildDebug(bool ranks, string select, bool pick) { _guild.DebugOpen(ranks, select, pick); }
+    public void ShowGuildDebug(bool debugRanks, string debugMember, bool debugPick) { _guild.DebugOpen(debugRanks, debugMember, debugPick); }
     public void ShowGuildSkillsDebug() { _guild.DebugSkills(); }
     public void ShowGuildWarDebug() { _guild.DebugWar(); }
 
@@ -1173,15 +1174,12 @@ public partial class Hud : CanvasLayer
         // These kinds, and any NPC with quests, go through the dialog window, whose events open
         // storage, doctor, teleporter and the rest. Every other kind opens a trade window
         // directly.
-        if (npc.Kind is NpcKind.Storage
-                or NpcKind.Pickaxe
-                or NpcKind.GuildBank
+        if (npc.Kind is NpcKind.Storekeeper
+                or NpcKind.GuildGuard
                 or NpcKind.Blacksmith
                 or NpcKind.Teleporter
                 or NpcKind.Doctor
-                or NpcKind.ClassTrainer
-                or NpcKind.Postman
-                or NpcKind.GuildMaster
+                or NpcKind.Teacher
                 or NpcKind.Guard
             || DialogWindow.HasQuests(npc))
         {
@@ -1200,7 +1198,7 @@ public partial class Hud : CanvasLayer
         _activeNpc = npc;
         // Only Shopkeeper and Angler count as shops; every other kind opens the upgrade window.
         // The two are mutually exclusive, so the other one is hidden first.
-        bool isShop = npc.Kind == NpcKind.Shopkeeper || npc.Kind == NpcKind.Angler;
+        bool isShop = npc.Kind == NpcKind.Merchant || npc.Kind == NpcKind.Angler;
         GameWindow next = isShop ? _shop : _smith;
         GameWindow other = isShop ? _smith : _shop;
         if (isShop)

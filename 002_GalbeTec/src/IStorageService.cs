@@ -7,8 +7,8 @@ public interface IStorageService
     /// </summary>
     string Create(string pin);
     string Unlock(string pin);
-    string Deposit(int inventoryIndex, int to);
-    string Withdraw(int storageIndex, int to);
+    string Deposit(int inventoryIndex, int to = -1);
+    string Withdraw(int storageIndex, int to = -1);
     string Move(int from, int to);
     string Expand();
 }

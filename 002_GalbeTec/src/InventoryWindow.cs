@@ -18,7 +18,7 @@ public partial class InventoryWindow : DarkWindow
 
     public override void _Ready()
     {
-        var col = BuildDarkLayout(TKeys.Tr("INVENTORY_TITLE"), LayoutPreset.CenterRight);
+        var col = BuildDarkLayout(TKeys.Tr("INVENTORY_TITLE"), LayoutPreset.CenterRight, true);
         bool touch = TouchUi.Active;
         VBoxContainer area = col;
         // In touch mode the page tabs sit in the side column built there, so they are not added

@@ -47,7 +47,7 @@ public static class ItemActions
         // Offline, an item with a slot always equips, even if it also has a use.
         if (item.Slot != ItemSlot.None) Equip(index);
         else if (PremiumActions.UseOffline(index, item)) { }
-        else if (item.Use == ItemUse.MountDeed)
+        else if (item.Use == ItemUse.CallMount)
         {
             // Results other than Ok and AlreadyUnlocked produce no chat line.
             var unlock = MountRules.Unlock(GameSession.Mounts, GameSession.Inventory, index);
@@ -56,7 +56,7 @@ public static class ItemActions
             else if (unlock == MountResult.AlreadyUnlocked)
                 GameSession.Chat.AddSystem(TKeys.Tr("MOUNT_ALREADY"));
         }
-        else if (item.Use == ItemUse.InventoryExpansion)
+        else if (item.Use == ItemUse.ExpandInventory)
         {
             // A null text means nothing is reported.
             string expanded = ItemShopUi.Text(InventoryExpansion.Code(
@@ -85,14 +85,14 @@ public static class ItemActions
             case EquipResult.WrongClass:
                 GameSession.Chat.AddSystem(TKeys.Tr("ITEM_WRONG_CLASS"));
                 break;
-            case EquipResult.TooLowLevel:
+            case EquipResult.NeedLevel:
                 // The level shown is the one required at the stack's current plus, so +0 reads
                 // MinLevelAt(0).
                 GameSession.Chat.AddSystem(TKeys.Tr("ITEM_NEED_LEVEL") + " " +
                     ItemDatabase.Get(GameSession.Inventory[index]?.ItemId)
                         ?.MinLevelAt(GameSession.Inventory[index]?.Plus ?? 0));
                 break;
-            case EquipResult.InventoryFull:
+            case EquipResult.NoRoom:
                 GameSession.Chat.AddSystem(TKeys.Tr("INVENTORY_FULL"));
                 break;
         }
@@ -225,7 +225,7 @@ public static class ItemActions
         if (player != null)
         {
             // Heals float in green; other effects float in blue.
-            bool heals = drunk.Use == ItemUse.Heal || drunk.Use == ItemUse.HealOverTime;
+            bool heals = drunk.Use == ItemUse.HealHp || drunk.Use == ItemUse.RegenHp;
             CombatFx.FloatingText(player, $"+{drunk.UseAmount}",
                                   new Color(heals ? "6fe06f" : "6fb0ff"), 2.2f, 0.006f);
         }

@@ -154,7 +154,7 @@ public partial class ItemGrid : Control
             _pictures.AddChild(picture);
             tileAt[owner] = picture;
             // An active slot skill gets a red frame.
-            if (st.Active && info.Use == ItemUse.SlotSkill)
+            if (st.Active && info.Use == ItemUse.ToggleBoost)
                 _pictures.AddChild(ActiveFrame(area));
             // Selected is compared with the stack index, so the frame is drawn once, around the
             // whole item.

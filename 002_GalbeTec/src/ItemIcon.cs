@@ -53,8 +53,8 @@ public static class ItemIcon
             ItemSlot.Necklace => "necklace",
             ItemSlot.Earring => "earring",
             ItemSlot.Belt => "belt",
-            ItemSlot.Ammo => "arrows",
-            _ => info.Use is ItemUse.Potion or ItemUse.OpenTaming ? "potion" : "material",
+            ItemSlot.Arrows => "arrows",
+            _ => info.Use is ItemUse.HealHp or ItemUse.RestoreSp ? "potion" : "material",
         };
         return "res://assets/icons/item_" + name + ".svg";
     }

@@ -16,6 +16,20 @@ public partial class ItemShopWindow : DarkWindow
     private int _confirmEntry = -1;
     private float _confirmLeft;
 
+    /// <summary>Adds the window under <paramref name="root"/>; a click on the orb opens and
+    /// closes it.</summary>
+    public static ItemShopWindow Attach(Node root, Control orb)
+    {
+        var window = new ItemShopWindow();
+        root.AddChild(window);
+        orb.GuiInput += @event =>
+        {
+            if (@event is InputEventMouseButton { Pressed: true, ButtonIndex: MouseButton.Left })
+                window.Toggle();
+        };
+        return window;
+    }
+
     /// <summary>
     /// Builds the layout once and subscribes to ItemShopClient; every visible change afterwards
     /// goes through Refresh, which rebuilds tabs and rows from scratch.

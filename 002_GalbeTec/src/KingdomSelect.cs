@@ -37,7 +37,7 @@ public partial class KingdomSelect : Control
     /// OnChoose never read index 3, because the neutral region only opens the "coming soon" frame.
     /// </summary>
     private static readonly KingdomId[] Ids =
-        { KingdomId.PilzreichGelb, KingdomId.WiesenseeBlau, KingdomId.VulkanRot, KingdomId.PilzreichGelb };
+        { KingdomId.Yellow, KingdomId.Blue, KingdomId.Red, KingdomId.Yellow };
     private static readonly Color[] GlowColors =
     {
         new Color("ffc828"), new Color("46a0ff"), new Color("ff4632"),

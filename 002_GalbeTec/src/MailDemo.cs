@@ -41,8 +41,8 @@ public static class MailDemo
 
                 // The draft is opened first, and then the items and gold are attached to it.
                 compose.Open("Anna", "Re: Hallo");
-                RealItem drink = bag.Find("potion_hp");
-                RealItem sword = bag.Find("sword_plain");
+                int drink = bag.Find("potion_hp");
+                int sword = bag.Find("sword_plain");
                 MailClient.ToggleAttachment(drink);
                 MailClient.ToggleAttachment(sword);
                 MailClient.DraftGold = 250;
@@ -151,7 +151,7 @@ public static class MailDemo
         {
             long id = MailClient.Letters[0].Id;
             MailClient.Read(id);
-            GD.Print("[MAIL] gelesen: Text '" + MailUi.Resolve(MailClient.BodyOf(id)?.Text) + "'");
+            GD.Print("[MAIL] gelesen: Text '" + MailUi.Resolve(MailClient.BodyOf(id)?.Text, MailClient.Letters[0].System) + "'");
             MailClient.Take(id);
             GD.Print($"[MAIL] Anhang genommen: Gold {bagGold} -> {GameSession.Inventory.Gold}, Tränke {GameSession.Inventory.CountOf("potion_hp")}");
         }

@@ -70,7 +70,7 @@ public static class MailOffline
         var saved = Load(out bool existed);
         _dir.Restore(saved, new[]
         {
-            (name, GameSession.Kingdom), (TestRecipient, KingdomId.Neutral),
+            (name, GameSession.Kingdom), (TestRecipient, KingdomId.Black),
         });
         // The welcome letter goes out only when no file existed and nothing was restored, so it is
         // not sent twice.

@@ -398,7 +398,7 @@ public partial class MainMenu : Control
 	{
 		Block(true);
 		_accountLabel.Text = TKeys.Tr("ONLINE_CONNECTING");
-		LoadingOverlay.Show(false, 45f, showWaiting: false);
+		LoadingOverlay.Show(false, 45f);
 		string error = await Online.EnterAsync(create);
 		// Released before checking the result, so the buttons unlock on failure and the error
 		// stays readable.
@@ -425,7 +425,7 @@ public partial class MainMenu : Control
 		}
 		if (SaveGame.Load())
 		{
-			LoadingOverlay.Show(false, 45f, showWaiting: false);
+			LoadingOverlay.Show(false, 45f);
 			GetTree().ChangeSceneToFile(GameSession.MapScenePath);
 		}
 	}

@@ -50,7 +50,7 @@ public static class MapCatalog
         if (category == CategoryMarker)
         {
             // Quests, die man dort annimmt.
-            foreach (QuestInfo quest in QuestDatabase.All.Where(quest => quest.Type == QuestType.XpReward))
+            foreach (QuestInfo quest in QuestDatabase.All.Where(quest => quest.Type == QuestType.Explore))
                 entries.Add(new CatalogEntry(category, TKeys.Tr(quest.TitleKey), "marker", quest.Id));
             return entries;
         }

@@ -222,7 +222,7 @@ public partial class MapEditor : CanvasLayer
         // The normal, non-editable objects are freed and rebuilt with editing helpers. Close
         // reverses this, so the two sets never exist together.
         map.Objects?.Root.QueueFree();
-        _builder = MapObjectsBuilder.Build(map, map.Terrain, _layout, editable: true);
+        _builder = MapObjectsBuilder.Build(map, map.Terrain, _layout, true);
 
         // Eigene Kamera.
         _camera = new Camera3D { Name = "EditorCamera", Fov = 60, Far = 600, Near = 0.1f };
@@ -268,7 +268,7 @@ public partial class MapEditor : CanvasLayer
         _camera.QueueFree();
 
         // Objekte ohne Editier-Hilfen neu aufbauen und die Schutzzone uebernehmen.
-        _map.Objects = MapObjectsBuilder.Build(_map, _map.Terrain, _layout, editable: false);
+        _map.Objects = MapObjectsBuilder.Build(_map, _map.Terrain, _layout, false);
         SafeZone.Set(new Vector3(_layout.SafeZone.X, 0.0f, _layout.SafeZone.Z), _layout.SafeZone.Radius);
 
         if (_hud is CanvasLayer hudLayer)

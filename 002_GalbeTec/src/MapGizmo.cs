@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Godot;
-using Sub;
 using BCol = Godot.Collections.Dictionary;
 
 /// <summary>Move / size / turn handles shown on the selected thing; client-only (picking its own box

@@ -109,7 +109,7 @@ public static class MapLayoutDefaults
         AddGroup(layout, spawn + new Vector3(-13f, 0f, -17f), spawn, new[] { new Item("Dummy", 0f, 0f, 25f, Solid: true) });
 
         AddNpc(layout, spawn + MerchantOffset, spawn, NpcKind.Merchant);
-        AddNpc(layout, spawn + SmithOffset, spawn, NpcKind.Smith);
+        AddNpc(layout, spawn + SmithOffset, spawn, NpcKind.Blacksmith);
         AddNpc(layout, spawn + ElderOffset, spawn, NpcKind.Elder);
 
         layout.Objects.Add(new MapObject

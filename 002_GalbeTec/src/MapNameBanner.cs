@@ -1,5 +1,4 @@
 using Godot;
-using Sub;
 
 /// <summary>Names the map when it first opens: big warm text at the top of the screen, held,
 /// then faded away.</summary>

@@ -181,7 +181,7 @@ public sealed class MapObjectsBuilder
         var color = kind switch
         {
             NpcKind.Elder => new Color("d6a935"),
-            NpcKind.Aeik => new Color("c8372d"),
+            NpcKind.Blacksmith => new Color("c8372d"),
             _ => new Color("b48cff"),
         };
         return Npc.Create(Root, _terrain, new Vector3(obj.X, 0, obj.Z), Mathf.DegToRad(obj.Yaw),

@@ -352,7 +352,7 @@ public partial class MediaCamera : Node3D
             if (released.Count == 0) return;
             CometInfo pick = released[_cometCount % released.Count];
             _cometCount++;
-            field.AddCalled(pick, x, z);
+            field.AddCalled(pick, x, z, "");
             GD.Print($"[MEDIA] Komet {pick.Id} bei {x:0}/{z:0}");
         }
     }

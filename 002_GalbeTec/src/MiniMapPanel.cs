@@ -1,5 +1,4 @@
 using System;
-using Obverio.Localization;
 using Godot;
 
 /// <summary>Panneau de mini-carte, avec un bouton qui l'ouvre ou la masque.</summary>
@@ -38,7 +37,7 @@ public sealed class MiniMapPanel
 		};
 		// ClipOnly clips the map view to the mask texture's shape, which turns the rectangular
 		// view into the round opening.
-		mask.ClipChildren = CanvasItem.ClipChildrenMode.ClipOnly;
+		mask.ClipChildren = CanvasItem.ClipChildrenMode.Only;
 		// Stop keeps clicks on the map area from passing through to the game behind it, while the
 		// surrounding containers ignore the mouse.
 		mask.MouseFilter = Control.MouseFilterEnum.Stop;

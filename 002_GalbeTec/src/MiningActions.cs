@@ -66,14 +66,14 @@ public static class MiningActions
         // On success the portion is taken from the vein too, so another hit
         // never counts twice.
         int left = vein.Left;
-        if (attempt.Outcome == MineOutcome.Success)
+        if (attempt.Outcome == MineOutcome.Ore)
         {
             // Clamped so a negative return from Take is never reported as the vein's remainder.
             left = Math.Max(0, field.Take(vein.Id));
         }
         OnResult(new MineResultMsg
         {
-            Result = attempt.Outcome == MineOutcome.Success ? "ore"
+            Result = attempt.Outcome == MineOutcome.Ore ? "ore"
                 : attempt.Outcome == MineOutcome.Full ? "full" : "miss",
             Ore = attempt.Ore,
             Amount = attempt.Amount,
@@ -122,7 +122,7 @@ public static class MiningActions
             return "mine_riding";
         }
         MineBegin begin = MiningRules.Begin(GameSession.Stats.Level, GameSession.Equipment);
-        if (begin != MineBegin.None)
+        if (begin != MineBegin.Ok)
         {
             return MiningRules.Code(begin);
         }

@@ -126,7 +126,7 @@ public partial class MiningDemoRunner : Node
             charge = PickaxeMastery.Pack(int.Parse(parts[0]),
                 parts.Length > 1 ? long.Parse(parts[1]) : 0L);
         }
-        GameSession.Equipment.Set(ItemSlot.RightHand, "pickaxe", 0, null, charge);
+        GameSession.Equipment.Set(ItemSlot.Weapon, "pickaxe", 0, null, charge);
 
         // Three mining books in the bag.
         GameSession.Inventory.Add("mining_book", 3);

@@ -1,7 +1,4 @@
 using System.Collections.Generic;
-using Obverio.Shared.Enums.Monster;
-using Obverio.Shared.Enums.StatusEffect;
-using Obverio.Shared.WorldEvents;
 using GodotRandom = Godot.RandomNumberGenerator;
 using Godot;
 using GalbeTec;
@@ -83,7 +80,7 @@ public partial class Monster : Node3D
     /// <summary>
     /// Remote copies never report combat, since their state lives on the server.
     /// </summary>
-    public bool InCombat => !_remote && _brain.State == MonsterBrain.Mode.Combat;
+    public bool InCombat => !_remote && _brain.State == MonsterBrain.Mode.Chase;
     public int RemoteId => _remoteId;
     public bool IsRemote => _remote;
     public int PackId { get; set; }
@@ -177,7 +174,7 @@ public partial class Monster : Node3D
     // Attack clip first, then an animal strike, else a plain lunge.
     private void ShowStrike()
     {
-        if (!_animator.PlayMonsterAttack() && !PlayAnimalAttack())
+        if (!_animator.PlayMonsterAttack(MonsterBrain.AttackInterval) && !PlayAnimalAttack())
             CombatFx.Lunge(_model);
     }
 
@@ -295,7 +292,7 @@ public partial class Monster : Node3D
             : new PlayerTarget(player.GlobalPosition.X, player.GlobalPosition.Z, player.IsDead,
                 SafeZone.Contains(player.GlobalPosition)), _canWalk);
         // Combat call: anyone who sees me fighting wakes up with me.
-        if (_brain.State == MonsterBrain.Mode.Combat)
+        if (_brain.State == MonsterBrain.Mode.Chase)
         {
             if (!_packCalled) { _packCalled = true; AlertPack(); }
         }

@@ -19,7 +19,7 @@ public static class MonsterDebugVillage
     public static void Place(Node3D root, Terrain3D terrain)
     {
         // Only runs in debug builds on map 2 of Feracore, where the hard-coded centre applies.
-        if (!OS.IsDebugBuild() || GameSession.MapLevel != 2 || GameSession.Kingdom != KingdomId.Feracore)
+        if (!OS.IsDebugBuild() || GameSession.MapLevel != 2 || GameSession.Kingdom != KingdomId.Blue)
             return;
         if (DebugEnv.Get("OBVERIO_MONSTERPARADE") != "1")
             return;

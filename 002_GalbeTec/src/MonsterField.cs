@@ -30,7 +30,7 @@ public partial class MonsterField : Node
     /// <summary>Billig-Gang: so viele Figuren gleichzeitig.</summary>
     private const int LowCap = 24;
     /// <summary>Höchstzahl lebender Figuren in den Feldern.</summary>
-    private static int Cap => GraphicsSettings.Preset == GfxPreset.Low ? LowCap : 72;
+    private static int Cap => GraphicsSettings.Preset == QualityPreset.Low ? LowCap : 72;
 
     private readonly List<Pack> _packs = new();
     private readonly List<Pack> _active = new();

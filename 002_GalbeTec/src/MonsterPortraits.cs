@@ -111,7 +111,7 @@ public partial class MonsterPortraits : Node
         try
         {
             Color? tint = job.Info.Tint.HasValue ? GameBootstrap.ToGodot(job.Info.Tint.Value) : (Color?)null;
-            CharacterModel model = CharacterModel.Create(_holder, job.Info.ModelPath,
+            ModelInstance model = CharacterModel.Create(_holder, job.Info.ModelPath,
                 Mathf.Max(0.3f, job.Info.Height), false, tint);
             // Turns the model half a turn so its front faces the camera.
             model.Root.Rotation += new Vector3(0, Mathf.Pi, 0);   // front on

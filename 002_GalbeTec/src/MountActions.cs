@@ -33,8 +33,8 @@ public static class MountActions
         return result switch
         {
             MountResult.Ok => TKeys.Tr("MOUNT_CAGED"),
-            MountResult.CageNotFull => TKeys.Tr("MOUNT_CAGE_NOT_FULL"),
-            MountResult.InventoryFull => TKeys.Tr("INVENTORY_FULL"),
+            MountResult.NotFull => TKeys.Tr("MOUNT_CAGE_NOT_FULL"),
+            MountResult.NoRoom => TKeys.Tr("INVENTORY_FULL"),
             _ => string.Empty,
         };
     }

@@ -48,12 +48,12 @@ public static class MountCallActions
                                                      glyphRide, Rng);
         // Only rolled outcomes start the 3000 ms wait; lacking gold or a mount can be retried at
         // once.
-        if (result == MountCallResult.Success || result == MountCallResult.Fail)
+        if (result == MountCallResult.Ok || result == MountCallResult.Missed)
             _nextOffline = now + CallCooldownMsec;
         Notice(result switch
         {
-            MountCallResult.Success => "mount_call_ok",
-            MountCallResult.Fail => "mount_call_fail",
+            MountCallResult.Ok => "mount_call_ok",
+            MountCallResult.Missed => "mount_call_fail",
             MountCallResult.NoGold => "mount_call_no_gold",
             _ => "mount_call_no_mount"
         });

@@ -70,8 +70,8 @@ public partial class MountainBackdrop : Node3D
     /// </summary>
     private static (Color haze, Color peak) Palette(KingdomId kingdom) => kingdom switch
     {
-        KingdomId.Ferlas => (new Color(0.82f, 0.68f, 0.62f), new Color(0.60f, 0.45f, 0.42f)),
-        KingdomId.Feracore => (new Color(0.62f, 0.74f, 0.86f), new Color(0.42f, 0.56f, 0.72f)),
+        KingdomId.Red => (new Color(0.82f, 0.68f, 0.62f), new Color(0.60f, 0.45f, 0.42f)),
+        KingdomId.Blue => (new Color(0.62f, 0.74f, 0.86f), new Color(0.42f, 0.56f, 0.72f)),
         _ => (new Color(0.64f, 0.72f, 0.78f), new Color(0.44f, 0.54f, 0.60f)),
     };
 }

@@ -33,7 +33,7 @@ public partial class MuteButton : Button
         // Offset 11 insets the icon on every side, leaving a 34 pixel area inside the 56 pixel
         // button.
         _icon.SetAnchorsAndOffsetsPreset(Control.LayoutPreset.FullRect,
-            Control.LayoutPresetMode.MinSize, 11);
+            Control.LayoutPresetMode.Minsize, 11);
         AddChild(_icon);
         // Refresh runs here and again through Changed, so the icon updates even if SetMuted raises
         // no event.

@@ -19,10 +19,10 @@ public partial class Npc : Node3D
     {
         NpcKind.Merchant => "res://assets/npcs/haendlerin.glb",
         NpcKind.Blacksmith => "res://assets/npcs/schmied.glb",
-        NpcKind.Clerk => "res://assets/npcs/lagerverwalter.glb",
+        NpcKind.Storekeeper => "res://assets/npcs/lagerverwalter.glb",
         NpcKind.Biologist => "res://assets/npcs/biologe.glb",
         NpcKind.Teacher => "res://assets/npcs/lehrer.glb",
-        NpcKind.Fisherman => "res://assets/npcs/angler.glb",
+        NpcKind.Angler => "res://assets/npcs/angler.glb",
         _ => "res://assets/npcs/general.glb",
     };
 
@@ -76,7 +76,7 @@ public partial class Npc : Node3D
         foreach (QuestInfo q in QuestDatabase.For(Kind))
         {
             QuestStatus status = GameSession.Quests.StatusOf(q, level);
-            ready |= status == QuestStatus.ReadyToTurnIn;
+            ready |= status == QuestStatus.Ready;
             available |= status == QuestStatus.Available;
         }
         _marker.Visible = ready || available;
@@ -92,7 +92,7 @@ public partial class Npc : Node3D
         string model = ModelFor(Kind);
 
         NpcKind k = Kind;
-        bool fire = k == NpcKind.Teacher || k == NpcKind.Fisherman || k == NpcKind.Quest09 || k == NpcKind.Quest10 || k == NpcKind.Quest11;
+        bool fire = k == NpcKind.Teacher || k == NpcKind.Angler || k == NpcKind.Elder || k == NpcKind.Pioneer || k == NpcKind.Rebirth;
         ModelInstance visual = CharacterModel.Create(this, model, Height, false, null, fire);
         FigureStyle.Apply(visual.Root, GroundContact.FigureGrade);
 

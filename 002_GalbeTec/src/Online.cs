@@ -60,7 +60,7 @@ public static class Online
     /// Connects, says hello and waits for the welcome or an error. Null
     /// means the player is in; otherwise the error code comes back.
     /// </summary>
-    public static async Task<string> EnterAsync(CreateRequest create)
+    public static async Task<string> EnterAsync(CreateRequest create = null)
     {
         // Any earlier connection is closed first, and its tasks are cancelled through the old
         // token.
@@ -94,7 +94,7 @@ public static class Online
             }
             _socket = socket;
             PlayerId = welcome.PlayerId;
-            ServerSheet.Apply(welcome.Sheet, fresh: true);
+            ServerSheet.Apply(welcome.Sheet, initial: true);
             GameSession.MapLevel = Math.Clamp(welcome.MapLevel, 1, 22);
             // Only kingdoms 0 to 2 other than the player's own count as a visit; anything else
             // means home.

@@ -409,7 +409,7 @@ public partial class OnlineWorld : Node
         // A block drops the message entirely; your own echoed messages are never dropped
         var own = string.Equals(whisper.From, GameSession.CharacterName, System.StringComparison.OrdinalIgnoreCase);
         if (!own && PlayerBlocks.IsBlocked(whisper.From)) return;
-        GameSession.Chat.Add(new ChatMessage(ChatKind.Whisper,
+        GameSession.Chat.Add(new ChatMessage(ChatKind.Normal,
             own ? "-> " + whisper.To : whisper.From + " [w]", whisper.Text));
     }
 

@@ -99,9 +99,9 @@ public partial class PioneerFigure : Node3D
 
         switch ((PioneerMode)state.Mode)
         {
-            case PioneerMode.Walking: PlayClip(_walkClip); break;
-            case PioneerMode.Resolve: PlayClip(_runClip); break;
-            case PioneerMode.Strike:
+            case PioneerMode.Walk: PlayClip(_walkClip); break;
+            case PioneerMode.Run: PlayClip(_runClip); break;
+            case PioneerMode.Attack:
                 PlayClip(_idleClip);
                 _lunge = 1f;                 // forward thrust
                 break;
@@ -112,7 +112,7 @@ public partial class PioneerFigure : Node3D
             default: PlayClip(_idleClip); break;
         }
 
-        if (prev == (int)PioneerMode.Strike && _mode == (int)PioneerMode.Strike)
+        if (prev == (int)PioneerMode.Attack && _mode == (int)PioneerMode.Attack)
             _lunge = 1f;
     }
 

@@ -181,7 +181,7 @@ public partial class Player : CharacterBody3D
 
     private static string WantedModelPath()
     {
-        EquippedItem cape = GameSession.Equipment.GetItem(ItemSlot.Cloak);
+        EquippedItem cape = GameSession.Equipment.GetItem(ItemSlot.Armor);
         var capeInfo = cape != null ? ItemDatabase.Get(cape.Id) : null;
         return HeroLook.ModelPath(GameSession.Class, capeInfo);
     }
@@ -414,12 +414,12 @@ public partial class Player : CharacterBody3D
         if (!Online.Active || !_fishing.Active) return;
         FishingPhase phase = result.Result switch
         {
-            "caught" or "nothing" or "full" => FishingPhase.Success,
+            "caught" or "nothing" or "full" => FishingPhase.Caught,
             "too_late" => FishingPhase.TooLate,
-            _ => FishingPhase.Failed,
+            _ => FishingPhase.Escaped,
         };
         _fishing.Finish(phase, result.Result == "too_early");
-        if (phase != FishingPhase.Success)
+        if (phase != FishingPhase.Caught)
             GameSession.Chat.AddSystem(TKeys.Tr(phase == FishingPhase.TooLate ? "FISH_TOOLATE" : _fishing.EarlyPull ? "FISH_TOOEARLY" : "FISH_ESCAPED"));
         _fishResultTimer = 1.4f;
     }
@@ -515,7 +515,7 @@ public partial class Player : CharacterBody3D
 
     private void FinishFishing()
     {
-        bool success = _fishing.Phase == FishingPhase.Success;
+        bool success = _fishing.Phase == FishingPhase.Caught;
         FishingActions.Reel(success, GlobalPosition);
         if (!success) GameSession.Chat.AddSystem(TKeys.Tr(_fishing.Phase == FishingPhase.TooLate ? "FISH_TOOLATE" : _fishing.EarlyPull ? "FISH_TOOEARLY" : "FISH_ESCAPED"));
         _fishResultTimer = 1.4f;
@@ -634,12 +634,12 @@ public partial class Player : CharacterBody3D
         }
         // Party members of the loot owner may take the loot too.
         LootPickup gate = LootOwnership.Check(item.LootOwner, item.OwnerAge, GameSession.CharacterName, GameSession.Party.Contains(item.LootOwner));
-        if (gate == LootPickup.Denied)
+        if (gate == LootPickup.NotYours)
         {
             if (!quiet) GameSession.Chat.AddSystem(TKeys.Tr("LOOT_NOT_YOURS"));
             return false;
         }
-        if (gate == LootPickup.Expired)
+        if (gate == LootPickup.ForOwner)
         {
             // Expired owner loot is removed without being given to anyone.
             GameSession.Chat.AddSystem(TKeys.Tr("LOOT_FOR_OWNER") + " (" + item.LootOwner + ")");
@@ -742,7 +742,7 @@ public partial class Player : CharacterBody3D
         // Ignores a new start while one is running or awaiting an answer.
         if (_mineActive || _mineAnswerWait >= 0f) return;
         MineBegin refused = MiningRules.Begin(GameSession.Stats.Level, GameSession.Equipment);
-        if (refused != MineBegin.Started) { MiningUi.Report(MiningRules.Code(refused)); return; }
+        if (refused != MineBegin.Ok) { MiningUi.Report(MiningRules.Code(refused)); return; }
         _mineVein = vein;
         _mineFrom = GlobalPosition;
         _mineAnswerWait = 0f;

@@ -33,6 +33,9 @@ public partial class Player : CharacterBody3D
 
     public bool Riding { get; private set; }
 
+    /// <summary>Item id of the called mount; empty while none is called.</summary>
+    public string MountId { get; private set; } = string.Empty;
+
     // Reiten und Speed-Boost beschleunigen.
     private float MoveSpeedFactor => (Riding ? 1.6f : 1f) * BoostRules.SpeedFactor(GameSession.Boosts);
 
@@ -628,7 +631,7 @@ public partial class Player : CharacterBody3D
 
     private void PlaySkillMotion(SkillInfo skill)
     {
-        if (ShowSkill(skill) || skill.Shape == SkillShape.Self) return;
+        if (ShowSkill(skill) || skill.Shape == SkillShape.Buff) return;
         CombatFx.Lunge(_model);
     }
 
@@ -667,14 +670,14 @@ public partial class Player : CharacterBody3D
         _sinceCombat = 0f;
         Sfx.Play(SkillDatabase.ProjectileOf(skill.Id) != null ? "shot" : "cast", 1f, 0.06f);
 
-        if (skill.Shape == SkillShape.Self)
+        if (skill.Shape == SkillShape.Buff)
         {
             ApplyBuff(skill, level);
             if (!ShowSkill(skill)) CombatFx.SkillEffect(this, skill, GameBootstrap.ToGodot(skill.Color), 1.6f);
             return true;
         }
 
-        float castRange = skill.Shape == SkillShape.Directional ? skill.Range : 6f;
+        float castRange = skill.Shape == SkillShape.Line ? skill.Range : 6f;
         // Auto-aim looks no farther than 6 units, even for long directional skills.
         var target = NearestMonster(Mathf.Min(castRange, 6f));
         if (target != null) { FaceFlat(target.GlobalPosition); Target = target; }
@@ -685,7 +688,7 @@ public partial class Player : CharacterBody3D
         // Geschosssprüche fliegen als Projektil; mit Verzögerung erst nach dem Ausholen.
         if (SkillDatabase.ProjectileOf(skill.Id) is var shot && shot != null)
         {
-            var spec = new ProjectileSpec(shot.Value.Speed, skill.Range, damage, shot.Value.Hits, shot.Value.Spread,
+            var spec = new ProjectileSpec(shot.Value.speed, skill.Range, damage, shot.Value.pierce, shot.Value.splash,
                                           GameBootstrap.ToGodot(skill.Color), AttackMoveFactor);
             // A delayed shot is skipped if the hero has died in the meantime.
             if (_releaseDelay > 0f)

@@ -18,7 +18,7 @@ public partial class Player : CharacterBody3D
 	private void BeginObjectiveAttack(WarObjectiveNode node)
 	{
 		// Banners cannot be attacked; offline there is no objective to attack at all.
-		if (!Online.Active || IsDead || node == null || node.Type == WarObjectiveType.Banner)
+		if (!Online.Active || IsDead || node == null || node.Type == WarObjectiveType.Flag)
 			return;
 		// Claiming the objective drops every other target, so only one pursuit drives movement at
 		// a time.
@@ -92,7 +92,7 @@ public partial class Player : CharacterBody3D
 		_sinceCombat = 0;
 		Sfx.Play(SkillDatabase.ProjectileOf(skill.Id).HasValue ? "shot" : "cast", 1f, 0.06f);
 
-		float reach = skill.Shape == SkillShape.Projectile ? skill.Range : 6f;
+		float reach = skill.Shape == SkillShape.Line ? skill.Range : 6f;
 		// Auto-aim never looks further than 6 m, even for long projectile ranges.
 		var monster = NearestMonster(Mathf.Min(reach, 6f));
 		if (monster != null)
@@ -102,7 +102,7 @@ public partial class Player : CharacterBody3D
 		}
 		PlaySkillMotion(skill);
 		CombatFx.SkillEffect(this, skill, skill.Color.ToGodot(),
-			skill.Shape == SkillShape.Area ? skill.Range : skill.Range * 0.5f);
+			skill.Shape == SkillShape.Circle ? skill.Range : skill.Range * 0.5f);
 
 		// Only a remote monster has an id the server knows; a local one sends 0, which lets a
 		// comet be tried next.
@@ -206,7 +206,7 @@ public partial class Player : CharacterBody3D
 			case "fireball":
 			{
 				// Returning false here lets the caller fall back to the generic effect.
-				if (!_animator.PlaySkill("Skill_Bolt", loop: false))
+				if (!_animator.PlaySkill("Skill_Bolt", false))
 					return false;
 				// The bolt releases 55 of 60 frames in, about 0.92 s.
 				_releaseDelay = 55f / 60f;
@@ -217,7 +217,7 @@ public partial class Player : CharacterBody3D
 			}
 			case "frostnova":
 			{
-				if (!_animator.PlaySkill("Skill_Nova", loop: false))
+				if (!_animator.PlaySkill("Skill_Nova", false))
 					return false;
 				SkillFx.Pillar(this, SkillFx.Blue, 25f / 60f, 0.7f, 0.5f);
 				SkillFx.Orb(this, SkillFx.Blue, new Vector3(0, MountAttackFactor, 0), skill.Range * FishWalkAwayDistance, 25f / 60f, 0.45f);
@@ -227,7 +227,7 @@ public partial class Player : CharacterBody3D
 			}
 			case "whirl":
 			{
-				if (!_animator.PlaySkill("Skill_Whirl", loop: false))
+				if (!_animator.PlaySkill("Skill_Whirl", false))
 					return false;
 				SkillMotion.Spin(_model, WhirlDelay, WhirlSeconds, 0,
 					() => { _whirling = true; }, () => { _whirling = false; });
@@ -238,14 +238,14 @@ public partial class Player : CharacterBody3D
 			}
 			case "aura":
 			{
-				if (!_animator.PlaySkill("Skill_Aura", loop: false))
+				if (!_animator.PlaySkill("Skill_Aura", false))
 					return false;
 				AddChild(WeaponFx.AuraBurst(new Color("ffb347"), new Color("ff5fa2")));
 				return true;
 			}
 			case "warcry":
 			{
-				if (!_animator.PlaySkill("Skill_Rage", loop: false))
+				if (!_animator.PlaySkill("Skill_Rage", false))
 					return false;
 				SkillFx.Sparks(this, SkillFx.Blue, WhirlDelay, 1f, 0.9f);
 				SkillFx.Orb(this, SkillFx.Blue, new Vector3(0, 1.2f, 0), 2.2f,70f/60f, 0.4f);
@@ -256,7 +256,7 @@ public partial class Player : CharacterBody3D
 			case "quake":
 			{
 				// Dash, then a ground effect at impact.
-				if (!_animator.PlaySkill("Skill_Dash", loop: false))
+				if (!_animator.PlaySkill("Skill_Dash", false))
 					return false;
 				SkillFx.Orb(this, SkillFx.Blue, new Vector3(0, 2.1f, -0.2f), 0.7f, 0.75f, 1.5f);
 				SkillFx.Streak(this, SkillFx.Blue, skill.Range, SlamDelay, 0.45f);

@@ -37,6 +37,10 @@ public partial class Player : CharacterBody3D
     const float QuickAttackReach = 3.5f;
     const float RegenDelay = 6f;
     const float ReviveShield = 3f;
+    const float Speed = GameWorld.PlayerSpeed;
+    static readonly float MinPitch = Mathf.DegToRad(-70f);
+    static readonly float MaxPitch = Mathf.DegToRad(10f);
+    static readonly Color BurnColor = new("ff7a30");
 
     Node3D _cameraPivot;
     Camera3D _camera;
@@ -53,7 +57,13 @@ public partial class Player : CharacterBody3D
     float _spRegenCarry;
     float _deadTime;
     float _shield;
+    float _sinceCombat;
     float _yaw;
+    float _pitch = Mathf.DegToRad(DefaultPitchDegrees);
+    float _distance = DefaultDistance;
+    float _distanceTarget = DefaultDistance;
+    string _heroName;
+    string _transformMonster = string.Empty;
     TargetRing _targetRing;
     Node3D _selected;
     Node3D _ringShown;
@@ -73,6 +83,9 @@ public partial class Player : CharacterBody3D
     const float FishWalkAwayDistance = 1.2f;
     const float CastAnswerTimeout = 5f;
     FishingWindow _fishUi;
+    readonly FishingGame _fishing = new();
+    float _castPending = -1f;
+    float _fishDebugDelay = -1f;
     MeshInstance3D _bobber;
     Vector3 _castFrom;
     Vector3 _castSpot;
@@ -95,6 +108,7 @@ public partial class Player : CharacterBody3D
     float _mineDuration;
     float _mineHitTimer;
     bool _mineActive;
+    float _mineAnswerWait = -1f;
 
     const float MountSpeedFactor = 1.6f;
     const float MountReach = 5f;
@@ -881,7 +895,7 @@ public partial class Player : CharacterBody3D
         var weapons = HeroLook.AttachWeapons(_model, _animator, weapon);
         _gearWeapon = weapons.Main;
         _gearOffhand = weapons.Off;
-        EquippedItem shieldItem = GameSession.Equipment.GetItem(ItemSlot.OffHand);
+        EquippedItem shieldItem = GameSession.Equipment.GetItem(ItemSlot.Shield);
         ItemInfo offhand = shieldItem != null ? ItemDatabase.Get(shieldItem.Id) : null;
         _gearArmor = null;
         // The off-hand item is only shown when ArmorFit is enabled.

@@ -17,7 +17,7 @@ public static class PremiumActions
     {
         switch (info.Use)
         {
-            case ItemUse.Boost:
+            case ItemUse.ToggleBoost:
                 PremiumUi.Report(BoostRules.Code(
                     BoostRules.Toggle(GameSession.Boosts, GameSession.Inventory, index)));
                 return true;
@@ -25,15 +25,15 @@ public static class PremiumActions
                 // Only when the result is Opened are drop and amount used in the report.
                 ChestOpenResult closed = ChestRules.OpenPlain(GameSession.Inventory, index,
                     GameBootstrap.Random, out string drop, out int amount);
-                PremiumUi.Report(closed == ChestOpenResult.Opened
+                PremiumUi.Report(closed == ChestOpenResult.Ok
                     ? $"chest_opened:{drop}:{amount}" : ChestRules.Code(closed));
                 return true;
-            case ItemUse.Tool:
-            case ItemUse.ToolBlessing:
-            case ItemUse.MagicCube:
-            case ItemUse.MagicCrystal:
-            case ItemUse.ToolReroll:
-            case ItemUse.ToolAddBonus:
+            case ItemUse.ForgeScroll:
+            case ItemUse.ForgeStone:
+            case ItemUse.Gem:
+            case ItemUse.GemArmor:
+            case ItemUse.Refiner:
+            case ItemUse.GemOre:
             case ItemUse.ChestKey:
                 // Diese Ziel-Items arbeiten per Ziehen; die Regeln bleiben rein (online
                 // autoritativ), nur der Klick auf das Quell-Item öffnet den Ziehmodus.
@@ -43,11 +43,11 @@ public static class PremiumActions
             case ItemUse.FirstAid:
                 PremiumUi.Report("first_aid_how");
                 return true;
-            case ItemUse.Rebirth:
+            case ItemUse.RebirthRespec:
                 RebirthResult reborn = RebirthRules.Respec(GameSession.Stats,
                     GameSession.Inventory, index);
                 // Failure codes are turned into upper-case translation keys.
-                GameSession.Chat.AddSystem(TKeys.Tr(reborn == RebirthResult.Success
+                GameSession.Chat.AddSystem(TKeys.Tr(reborn == RebirthResult.Ok
                     ? "REBIRTH_RESPEC_OK" : RebirthRules.Code(reborn).ToUpperInvariant()));
                 return true;
             case ItemUse.ExpJar:
@@ -67,28 +67,28 @@ public static class PremiumActions
                 // Offline, a fresh GUID is used as the reference, so each opening has its own.
                 if (WrenchChestRules.Open(GameSession.Inventory, index, credits,
                         WrenchChestRules.RefFor(0, Guid.NewGuid().ToString("N")),
-                        out WrenchCredit credit) == ChestResult.Success)
+                        out WrenchCredit credit) == ChestResult.Ok)
                 {
                     // Only success is shown; on failure nothing is reported.
                     GameSession.Chat.AddSystem($"{TKeys.Tr("CHEST_OFFLINE")} (+{credit.Amount})");
                 }
                 return true;
-            case ItemUse.EnchantAdd:
-            case ItemUse.EnchantChange:
+            case ItemUse.AddBonus:
+            case ItemUse.RerollBonuses:
                 PremiumUi.Report("enchant_drag");
                 return true;
-            case ItemUse.Link:
+            case ItemUse.Inspect:
                 PremiumUi.Report("link_how");
                 return true;
         }
 
         // EXP and drop potions start a boost through Use, unlike boost items, which Toggle.
-        if (info.Use != ItemUse.PotionExp && info.Use != ItemUse.PotionDrop)
+        if (info.Use != ItemUse.Boost && info.Use != ItemUse.LanguageRing)
         {
             return false;
         }
         BoostResult boost = BoostRules.Use(GameSession.Boosts, GameSession.Inventory, index);
-        if (boost == BoostResult.Success)
+        if (boost == BoostResult.Ok)
         {
             Sfx.Play("potion", 1.0f, 0.06f);
             GameSession.Chat.AddSystem(TKeys.Tr(info.NameKey) + ": " + TKeys.Tr("BOOST_STARTED"));
@@ -159,10 +159,10 @@ public static class PremiumActions
             ? TKeys.Tr("TEST_HERO") : GameSession.CharacterName;
         LinkResult link = ItemLinkRules.Make(GameSession.Inventory, GameSession.Equipment,
             equipped, slot, index, who, out ItemLink item);
-        if (link == LinkResult.Success)
+        if (link == LinkResult.Ok)
         {
             GameSession.Chat.Add(new ChatMessage(
-                ChatKind.Character, who, "", item, ChatChannel.World));
+                ChatKind.Normal, who, "", item, ChatChannel.Normal));
         }
         else
         {

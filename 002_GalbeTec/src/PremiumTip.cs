@@ -21,17 +21,17 @@ public static class PremiumTip
             return "\n" + FishingUi.RodLine(item.Id, stack.Charge);
         if (item != null && item.Kind == WeaponKind.Pickaxe)
             return "\n" + MiningUi.PickLine(stack.Charge);
-        if (item?.Use == ItemUse.ProfessionBook || item?.Use == ItemUse.ProfessionCounseling)
+        if (item?.Use == ItemUse.ProfessionBook || item?.Use == ItemUse.MiningBook)
         {
             var profession = Professions.OfItem(stack.ItemId);
             if (profession != null)
             {
-                var book = GameSession.Profession(profession.Value.Id);
+                var book = GameSession.Profession(profession.Value.Profession);
                 if (book != null)
                 {
-                    var text = $"\n{TKeys.Tr("PROF_BOOK_TIP")}\n{ProfessionActions.Name(profession.Value.Id)}: {ProfessionActions.RankLines(book)}";
+                    var text = $"\n{TKeys.Tr("PROF_BOOK_TIP")}\n{ProfessionActions.Name(profession.Value.Profession)}: {ProfessionActions.RankLines(book)}";
                     // Mining books get one more rank line after the shared rank text.
-                    return profession.Value.Id == "mining"
+                    return profession.Value.Profession == "mining"
                         ? text + "\n" + MiningUi.RankLine()
                         : text;
                 }
@@ -39,13 +39,13 @@ public static class PremiumTip
         }
         var cometLine = CometCallActions.TipLine(item);
         if (cometLine != null) return "\n" + cometLine;
-        if (item != null && item.Use == ItemUse.HeavenFire)
+        if (item != null && item.Use == ItemUse.Campfire)
             return $"\n{System.Math.Max(0L, item.UseAmount - stack.Charge)} / {item.UseAmount}\n{TKeys.Tr("FISH_GRILL_HOW")}\n{TKeys.Tr("FISH_FIRE_HINT")}";
 
-        var kind = FishingData.FishOf(item?.Id).Kind;
-        if (kind == FishState.Raw)
+        var kind = FishingData.FishOf(item?.Id).KindOf;
+        if (kind == FishState.Live)
             return "\n" + TKeys.Tr("FISH_KILL_HINT") + "\n" + TKeys.Tr("FISH_GRILL_HOW");
-        if (kind == FishState.Killed)
+        if (kind == FishState.Dead)
             return "\n" + TKeys.Tr("FISH_GRILL_HOW");
 
         var capacity = ExpJarRules.Capacity(item);

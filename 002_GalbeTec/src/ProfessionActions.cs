@@ -25,7 +25,7 @@ public static class ProfessionActions
     {
         // Only the two book uses are handled here; every other item use returns false, so the
         // caller can treat it another way.
-        if (info.Use != ItemUse.MineBook && info.Use != ItemUse.ProfBook) return false;
+        if (info.Use != ItemUse.MiningBook && info.Use != ItemUse.ProfessionBook) return false;
         // Indices outside the 180 inventory slots give no stack, so Professions.OfItem sees null
         // and the method returns false.
         var stack = index >= 0 && index < 180 ? GameSession.Inventory[index] : null;

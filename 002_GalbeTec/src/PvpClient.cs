@@ -1,5 +1,4 @@
 using System;
-using Obverio.Shared.Net;
 
 /// <summary>PvP po stronie klienta: info z protokołu PvP do czatu.</summary>
 public static class PvpClient

@@ -42,7 +42,7 @@ public static class QuestActions
         if (q == null || !q.IsComplete) return false;
 
         // Only an item collection quest takes its items back from the bag.
-        if (info.Type == QuestType.ItemCollect)
+        if (info.Type == QuestType.Collect)
             GameSession.Inventory.RemoveItems(info.Target, info.Goal);
         GameSession.Quests.Complete(info.Id);
         Sfx.Play("quest", 1f, 0f);

@@ -18,7 +18,7 @@ public partial class QuestWindow : PaintedWindow
     public override void _Ready()
     {
         Build("res://assets/ui/quests/window.png",
-            new Vector2(27, 48), new Vector2(1063, 1907), scale: 0.33f, picker: false);
+            new Vector2(27, 48), new Vector2(1063, 1907), scale: 0.33f);
 
         Title(TKeys.Tr("QUEST_TITLE"), 390, 62, 380, 75, 15);
         CloseButton(1018, 80);

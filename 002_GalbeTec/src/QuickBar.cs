@@ -80,7 +80,7 @@ public sealed class QuickBar : IDisposable
     {
         QuickEntry entry = GameSession.QuickSlots[index];
         // All potions share one "potion" cooldown key; each skill is keyed by its own id.
-        string key = entry?.Kind == QuickKind.Potion ? "potion"
+        string key = entry?.Kind == QuickKind.Item ? "potion"
             : entry?.Kind == QuickKind.Skill ? entry.Id : null;
         return key == null ? 0f : GameSession.Cooldowns.Fraction(key);
     }
@@ -92,7 +92,7 @@ public sealed class QuickBar : IDisposable
     public static bool Describe(int index, out Texture2D icon, out Color tint, out int count, out string tip)
     {
         QuickEntry entry = GameSession.QuickSlots[index];
-        if (entry?.Kind == QuickKind.Potion && ItemDatabase.Get(entry.Id) is ItemInfo info)
+        if (entry?.Kind == QuickKind.Item && ItemDatabase.Get(entry.Id) is ItemInfo info)
         {
             count = GameSession.Inventory.CountOf(entry.Id);
             icon = ItemIcon.Load(info);
@@ -134,7 +134,7 @@ public sealed class QuickBar : IDisposable
                 // Only an occupied inventory cell is assigned; dropping an empty cell leaves the
                 // slot unchanged.
                 if (GameSession.Inventory[(int)data["index"]]?.ItemId is string itemId)
-                    GameSession.QuickSlots.Set(index, new QuickEntry(QuickKind.Potion, itemId));
+                    GameSession.QuickSlots.Set(index, new QuickEntry(QuickKind.Item, itemId));
                 break;
             case "skill":
                 GameSession.QuickSlots.Set(index, new QuickEntry(QuickKind.Skill, (string)data["id"]));

@@ -35,7 +35,7 @@ public static class RavineVillage
             // square.
             var away = Center - at;
             TownLandmarks.PlaceModelWide(root, terrain, model, at,
-                Mathf.Atan2(away.X, away.Z), halfBase, smooth: true);
+                Mathf.Atan2(away.X, away.Z), halfBase, true);
         }
 
         foreach (var (kind, offX, offZ) in RavineVillageSite.Npcs)
@@ -52,9 +52,9 @@ public static class RavineVillage
     /// <summary>Each villager wears the colour of his station.</summary>
     static Color ColorOf(NpcKind kind) => kind switch
     {
-        NpcKind.Forge    => new Color("c8372d"),
-        NpcKind.Shop     => new Color("d6a935"),
-        NpcKind.Teleport => new Color("4fa3d9"),
+        NpcKind.Blacksmith    => new Color("c8372d"),
+        NpcKind.Merchant     => new Color("d6a935"),
+        NpcKind.Teleporter => new Color("4fa3d9"),
         _                => new Color("7fb6e8"),
     };
 }

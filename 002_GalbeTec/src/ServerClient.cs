@@ -8,6 +8,7 @@ using System.Text.Json.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
 using Godot;
+using HttpClient = System.Net.Http.HttpClient;
 
 /// <summary>Die Verbindung zum Obverio-Server: Anmelden, Abmelden, Spielstand.</summary>
 public static class ServerClient
@@ -110,12 +111,12 @@ public static class ServerClient
         // Called again after a successful resume or login, this returns at once without asking the
         // server.
         if (Account.LoggedIn)
-            return ResumeOutcome.Ok;
+            return ResumeOutcome.Valid;
         var saved = ReadSavedAccount();
         if (saved == null)
         {
             DeleteAccountFiles();   // weder gemerkt noch zurückgewiesen
-            return ResumeOutcome.NoneSaved;
+            return ResumeOutcome.None;
         }
         try
         {
@@ -132,17 +133,17 @@ public static class ServerClient
                 Account.Name = me.RootElement.GetProperty("name").GetString() ?? saved.Name;
                 Account.Role = saved.Role;
                 SaveAccount();      // mit dem Namen, unter dem das Konto gerade geführt wird
-                return ResumeOutcome.Ok;
+                return ResumeOutcome.Valid;
             }
             // Any non-success status, not only 401, discards the remembered session.
             DeleteAccountFiles();
-            return ResumeOutcome.Rejected;
+            return ResumeOutcome.Invalid;
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
         {
             // Only transport failures keep the file; a malformed reply body throws out of this
             // method uncaught.
-            return ResumeOutcome.Unreachable;   // nicht löschen — der Server war nur kurz weg
+            return ResumeOutcome.NoConnection;   // nicht löschen — der Server war nur kurz weg
         }
     }
 

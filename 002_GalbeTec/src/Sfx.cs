@@ -5,7 +5,7 @@ using Godot;
 /// Klangeffekte und Musik. Ohne Spielabhängigkeiten, damit Menü und Spiel
 /// dieselbe Stelle nutzen.
 /// </summary>
-public static class Sfx
+public static partial class Sfx
 {
 	public const string Hit = "hit";
 	public const string Swing = "swing";

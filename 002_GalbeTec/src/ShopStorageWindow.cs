@@ -95,8 +95,7 @@ public partial class ShopStorageWindow : DarkWindow
 
         box.AddChild(BuildPageTabs(_tabs, i => { _page = i; Refresh(); }));
 
-        _grid = new ItemGrid(() => GameSession.ShopStorage.Grid, "shs", cellBase: 40, spacing: 2,
-                             drawsItems: true)
+        _grid = new ItemGrid(() => GameSession.ShopStorage.Grid, "shs", 40, 2)
         {
             Clicked = cell => StorageUi.Report(ShopStorageService.Withdraw(cell, -1)),
             // Reordered only when dragging within the storage.

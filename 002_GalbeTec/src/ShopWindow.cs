@@ -7,7 +7,7 @@ public partial class ShopWindow : DarkWindow
 {
     const int Columns = 5, Rows = 8;
     const float RightMargin = 528f;
-    static float Pitch => IconSlot.Size + 2;
+    static float Pitch => DarkStyle.SlotSize + 2;
 
     readonly List<(ItemInfo info, IconSlot slot, int page)> _items = new();
     readonly List<Button> _tabs = new();
@@ -28,7 +28,7 @@ public partial class ShopWindow : DarkWindow
     public override void _Ready()
     {
         var box = BuildDarkLayout(TKeys.Tr("NPC_MERCHANT"), Control.LayoutPreset.CenterRight, true,
-            marginRight: RightMargin);
+            RightMargin);
         DockInRightRow(ReopenSlot.Shop);
 
         var tabPanel = new PanelContainer();
@@ -49,7 +49,7 @@ public partial class ShopWindow : DarkWindow
         // Background cells are added before any item slots so the items draw on top of them.
         AddEmptySlots();
 
-        _info = DarkStyle.Label(string.Empty, 12, alignment: HorizontalAlignment.Center);
+        _info = DarkStyle.Label(string.Empty, 12, align: HorizontalAlignment.Center);
         _info.AutowrapMode = TextServer.AutowrapMode.WordSmart;
         _info.CustomMinimumSize = new Vector2(Columns * Pitch, 34);
         box.AddChild(_info);
@@ -137,7 +137,7 @@ public partial class ShopWindow : DarkWindow
                 var slot = new Panel
                 {
                     Position = new Vector2(column * Pitch, row * Pitch),
-                    Size = new Vector2(IconSlot.Size, IconSlot.Size),
+                    Size = new Vector2(DarkStyle.SlotSize, DarkStyle.SlotSize),
                     MouseFilter = Control.MouseFilterEnum.Ignore
                 };
                 slot.AddThemeStyleboxOverride("panel", DarkStyle.EmptySlot());
@@ -190,7 +190,7 @@ public partial class ShopWindow : DarkWindow
     {
         // A multi-cell item spans the gaps between its cells, e.g. 2 wide gives 2 * Pitch - 2.
         var size = new Vector2(wide * Pitch - 2, tall * Pitch - 2);
-        var slot = new IconSlot(IconSlot.Size)
+        var slot = new IconSlot(DarkStyle.SlotSize)
         {
             Position = new Vector2(column * Pitch, row * Pitch),
             CustomMinimumSize = size,
@@ -201,7 +201,7 @@ public partial class ShopWindow : DarkWindow
         DarkStyle.Slot(slot);
         var icon = ItemIcon.Load(info);
         slot.SetCovered(icon, UiStyle.ItemTint(info), string.Empty, TipText.Item(info));
-        var tile = ItemTile.Build(new Rect2(Vector2.Zero, size), icon, UiStyle.ItemTint(info));
+        var tile = ItemTile.Build(new Rect2(Vector2.Zero, size), icon, UiStyle.ItemTint(info), string.Empty, 0);
         slot.AddChild(tile);
         slot.AddChild(PriceLabel(info.ShopCost, info.BuyAmount, size));
         slot.MouseEntered += () => ItemTile.SetHover(tile, true);

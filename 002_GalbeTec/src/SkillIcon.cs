@@ -1,6 +1,5 @@
 using Obverio.Shared;
 using Godot;
-using GodotBridge;
 
 /// <summary>The two ways a skill can draw: the hand-painted chip that
 /// ships with it, or the flat glyph filled in with its colour when no

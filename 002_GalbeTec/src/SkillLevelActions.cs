@@ -25,10 +25,10 @@ public static class SkillLevelActions
 
     /// <summary>Ob der Gegenstand ein Skillitem ist.</summary>
     public static bool IsSkillItem(ItemInfo info) =>
-        info?.Use is ItemUse.SkillPeddle or ItemUse.SkillFortitude or ItemUse.SkillArcane
-            or ItemUse.SkillCleric or ItemUse.SkillPaladin or ItemUse.SkillArcher
-            or ItemUse.SkillTarspider
-            or ItemUse.ChangeClassScroll or ItemUse.SkillRecoveryDust;
+        info?.Use is ItemUse.SkillBook or ItemUse.SkillStone or ItemUse.SkillForget
+            or ItemUse.SkillReset or ItemUse.SkillResetOne or ItemUse.SkillResetAll
+            or ItemUse.SkillFocus
+            or ItemUse.SkillChange or ItemUse.SkillWaitClear;
 
     /// <summary>
     /// Lernt eine Stufe: online über den Server, offline direkt.
@@ -118,7 +118,7 @@ public static class SkillLevelActions
         if (OS.IsDebugBuild() && DebugEnv.Get("OBVERIO_SKILLNOWAIT") == "1")
             GameSession.Skills.ClearWaits();
         // A class change resets the branch, so the next learn call passes an empty branch.
-        if (outcome.Result == SkillItemResult.Change) GameSession.ClassBranch = string.Empty;
+        if (outcome.Result == SkillItemResult.ClassReset) GameSession.ClassBranch = string.Empty;
         SkillLevelUi.Report(outcome);
     }
 

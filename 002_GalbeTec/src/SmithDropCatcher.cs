@@ -84,6 +84,6 @@ public partial class SmithDropCatcher : Control
         // The collider is expected to be a direct child of the Npc node; a deeper collider yields
         // no smith.
         return hit.Count > 0 && hit["collider"].As<Node>()?.GetParent() is Npc trader
-            && trader.Kind == NpcKind.Smith ? trader : null;
+            && trader.Kind == NpcKind.Blacksmith ? trader : null;
     }
 }

@@ -489,8 +489,8 @@ public static class SpriteScatter
     /// </summary>
     private static Color KingdomTint(KingdomId kingdom) => kingdom switch
     {
-        KingdomId.Karminrot => new Color(1.0f, 1.0f, 0.88f),
-        KingdomId.Azurblau => new Color(0.88f, 0.95f, 1.0f),
+        KingdomId.Red => new Color(1.0f, 1.0f, 0.88f),
+        KingdomId.Blue => new Color(0.88f, 0.95f, 1.0f),
         _ => Colors.White,
     };
 }

@@ -1,4 +1,3 @@
-using Obverio.Shared.Localization;
 using Godot;
 using System;
 using System.Linq;
@@ -98,7 +97,7 @@ public partial class StorageWindow : DarkWindow
         // locked.
         page.AddChild(BuildPageTabs(_tabs, index => { _page = index; Refresh(); }));
 
-        _grid = new ItemGrid(() => GameSession.Storage.Grid, "sto", cell: 40f, gap: 2f, withStackCount: true)
+        _grid = new ItemGrid(() => GameSession.Storage.Grid, "sto", 40f, 2f)
         {
             Clicked = cell => StorageUi.Report(GameSession.StorageService.Withdraw(cell)),
             Accepts = data =>

@@ -1,6 +1,5 @@
 using Godot;
 using GalbeTec;
-using static WorldMath;
 
 /// <summary>Summit Abyss scene pieces — a sunken chasm that spirals down into a magma
 /// depth. SummitAbyssSite holds the geometry and terrain field; this class builds the

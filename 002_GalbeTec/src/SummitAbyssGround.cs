@@ -1,6 +1,5 @@
 using Godot;
 using GalbeTec;
-using static WorldMath;
 
 /// <summary>Summit Abyss ground: texture slots and painting. Slots: 0 grass, 1 light rock,
 /// 2 dirt, 3 snow, 4 ash, 5 dark rock, 6 gravel, 7 lava cracks.</summary>
@@ -96,7 +95,7 @@ public static class SummitAbyssGround
                 return (DirtId, GrassId, Mathf.SmoothStep(waterHeight, waterHeight + 0.9f, height));
             }
             var hit = default(SummitAbyssSite.Pond);
-            float pondD = SummitAbyssSite.PondDistance(x, z, ref hit);
+            float pondD = SummitAbyssSite.PondDistance(x, z, out hit);
             // Negative pond distance is inside the pond; the gravel overlay fades in across the
             // outer 4 m to at most 0.7.
             if (pondD < 0f)

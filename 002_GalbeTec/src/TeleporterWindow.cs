@@ -20,7 +20,7 @@ public partial class TeleporterWindow : PaintedWindow
             new Vector2(1063, 1907),
             Zoom,
             Control.LayoutPreset.Center,
-            includeFooterBar: false);
+            false);
 
         // The painted panel is forced to the window's scaled size, ignoring the texture's own
         // size.

@@ -53,7 +53,7 @@ public static class TempleBridges
         Vector2 hermitPos = TempleLayout.Island2Center + TempleLayout.Direction * 1.5f;
         Npc.Create(root, terrain, new Vector3(hermitPos.X, 0f, hermitPos.Y),
             Mathf.Atan2(TempleLayout.Direction.X, TempleLayout.Direction.Y),
-            NpcKind.Hermit, DialogWindow.NpcNameKey(NpcKind.Hermit), new Color("5fc0d6"));
+            NpcKind.Elder, DialogWindow.NpcNameKey(NpcKind.Elder), new Color("5fc0d6"));
         float facing = Mathf.Atan2(TempleLayout.Direction.Y, TempleLayout.Direction.X);
         AddFence(root, MapShape.TempleIsland, 7.65f, 12f,
             (Mathf.Pi, 32f), (facing, 30f));
@@ -129,7 +129,7 @@ public static class TempleBridges
         Vector2 pos = MapShape.TempleIsland + north * 3.9f;
         float facing = Mathf.Atan2(-north.X, -north.Y);
         TownLandmarks.PlaceModel(root, terrain, FisherHouseModel,
-            new Vector3(pos.X, 0f, pos.Y), facing, 0.068f);
+            new Vector3(pos.X, 0f, pos.Y), facing, 0.068f, true);
     }
 
     private static void AddBridge(Node3D root, string path, Vector3 start, Vector3 end,

@@ -20,6 +20,39 @@ public static class TempleGate
     private const float WingInset = 0.3f;
 
     /// <summary>
+    /// Setzt das Tor auf seinen Platz: Bogenmodell, Kollision, Wirbel in der Öffnung und ein
+    /// Auslöser, der durch Portal <paramref name="portalIndex"/> reist.
+    /// </summary>
+    public static void Create(Node3D root, Terrain3D terrain, int portalIndex)
+    {
+        var gate = new Node3D { Name = "TempleGate" };
+        root.AddChild(gate);
+        Aabb box = TownLandmarks.PlaceModel(gate, terrain, ModelPath,
+            new Vector3(TempleGateSite.CenterX, 0f, TempleGateSite.CenterZ), 0f, TempleGateSite.Scale, false);
+        float floorY = box.Position.Y + box.Size.Y * OpeningFloorShare + FloorLift;
+        AddSolids(gate, box, floorY);
+        PortalAnimation.Swirl(gate, box, 0f, SwirlColor, SwirlLight,
+            OpeningWidthShare, OpeningHeightShare, OpeningCenterShare, 1f);
+        // Only the player starts the travel; every other body is ignored.
+        var trigger = new Area3D
+        {
+            Name = "Trigger",
+            CollisionLayer = 0,
+            CollisionMask = uint.MaxValue,
+            Position = new Vector3(box.GetCenter().X, floorY + box.Size.Y * OpeningHeightShare * 0.5f, TempleGateSite.Gate.Z),
+        };
+        trigger.AddChild(new CollisionShape3D
+        {
+            Shape = new CylinderShape3D { Radius = box.Size.X * OpeningWidthShare * 0.45f, Height = box.Size.Y * OpeningHeightShare },
+        });
+        trigger.BodyEntered += (Node3D hit) =>
+        {
+            if (hit is Player) PortalTravel.Use(portalIndex);
+        };
+        gate.AddChild(trigger);
+    }
+
+    /// <summary>
     /// Kollision: zwei Seitenwände neben der Öffnung und eine Querwand über
     /// der Durchfahrt hinter dem Bogen.
     /// </summary>

@@ -456,8 +456,8 @@ public static class TempleIsle
         StandardMaterial3D floor = isle.Kind switch
         {
             TempleIsleSite.IsleKind.Garden => materials.Gravel,
-            TempleIsleSite.IsleKind.Shrine => materials.Brick,
-            TempleIsleSite.IsleKind.Outpost => materials.TerraceFloors[2],
+            TempleIsleSite.IsleKind.Plaza => materials.Brick,
+            TempleIsleSite.IsleKind.Start => materials.TerraceFloors[2],
             _ => null,
         };
 

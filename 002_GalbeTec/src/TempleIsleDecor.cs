@@ -1,5 +1,4 @@
 using Godot;
-using Obverio.Core.World;
 using GalbeTec;
 
 /// <summary>
@@ -17,6 +16,9 @@ internal static class TempleIsleDecor
 
     /// <summary>Walled clear channel behind each stairway, along its run.</summary>
     private const float StairClear = 9.0f;
+
+    /// <summary>Flat ground kept clear before a stairway's foot and past its top.</summary>
+    private const float StairFlatRun = 4.0f;
 
     /// <summary>A square stone broken to a point - the Shogunate's
     /// finial over a pavilion.</summary>
@@ -351,7 +353,7 @@ internal static class TempleIsleDecor
         var deck = isle.Height;
         switch (isle.Kind)
         {
-            case TempleIsleSite.IsleKind.Concourse:
+            case TempleIsleSite.IsleKind.Start:
                 // Lanterns on each side, one at the far end, one near.
                 foreach (float side in new[] { -1.0f, 1.0f })
                 {
@@ -361,7 +363,7 @@ internal static class TempleIsleDecor
                     Lantern(group, materials, new Vector3(isle.X + 6.0f, deck, isle.Z + side * 6.5f));
                 }
                 return;
-            case TempleIsleSite.IsleKind.NorthWater:
+            case TempleIsleSite.IsleKind.Wild:
                 // A pillar at each corner of the isle's walk.
                 foreach (float x in new[] { -1.0f, 1.0f })
                     foreach (float side in new[] { -1.0f, 1.0f })
@@ -369,21 +371,21 @@ internal static class TempleIsleDecor
                             new Vector3(isle.X + x * (isle.HalfX - 3.0f), deck,
                                 isle.Z + side * 6.5f), 3.0f);
                 return;
-            case TempleIsleSite.IsleKind.Market:
+            case TempleIsleSite.IsleKind.Lanterns:
                 // Her lanterns down each side, along the isle's length.
                 for (float x = isle.X - isle.HalfX + 4.0f; x <= isle.X + isle.HalfX - 3.9f; x += 8.0f)
                     foreach (float side in new[] { -1.0f, 1.0f })
                         Lantern(group, materials,
                             new Vector3(x, deck, isle.Z + side * 6.0f));
                 return;
-            case TempleIsleSite.IsleKind.HeartPond:
+            case TempleIsleSite.IsleKind.Plaza:
                 // The monument on its corner, and braziers round the heart.
                 Monument(group, materials, new Vector3(isle.X + 14f, deck, isle.Z + 14f));
                 Brazier(group, materials, new Vector3(isle.X + 6.5f, deck, isle.Z + 6.5f), true);
                 Brazier(group, materials, new Vector3(isle.X - 6.5f, deck, isle.Z + 6.5f), false);
                 Brazier(group, materials, new Vector3(isle.X + 6.5f, deck, isle.Z - 6.5f), false);
                 return;
-            case TempleIsleSite.IsleKind.TownRoad:
+            case TempleIsleSite.IsleKind.Guardians:
                 // Guardians in rows along both roads, facing the way.
                 for (float x = 8.0f; x <= isle.HalfZ - 4.0f; x += 9.0f)
                 {
@@ -471,8 +473,8 @@ internal static class TempleIsleDecor
             // A point is blocked when it lies within the clear channel and along the run,
             // including the flat run at both ends.
             if (Mathf.Abs(across) < StairClear
-                && along > -TempleIsleSite.StairFlatRun
-                && along < TempleIsleSite.StairRun + TempleIsleSite.StairFlatRun)
+                && along > -StairFlatRun
+                && along < TempleIsleSite.StairRun + StairFlatRun)
             {
                 return true;
             }

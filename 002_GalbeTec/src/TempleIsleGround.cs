@@ -1,5 +1,4 @@
 using Godot;
-using Obverio.Core.World;
 using GalbeTec;
 
 /// <summary>

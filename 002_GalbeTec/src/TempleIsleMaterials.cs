@@ -1,5 +1,4 @@
 using Godot;
-using Obverio.Core.Settlements;
 
 /// <summary>
 /// Temple Isle's stones, tinted from the settlement's per-kingdom

@@ -33,7 +33,7 @@ public partial class TempleIslePortal : GmPortal
     {
         // Only the Wizards kingdom gets this portal, and only on map level 1, so every other call
         // returns without placing anything.
-        if (kingdom != KingdomId.Wizards) return;
+        if (kingdom != KingdomId.Blue) return;
         if (GameSession.MapLevel != 1) return;
 
         var portal = Place(new TempleIslePortal { Name = "TempleIslePortal" }, parent, terrain,

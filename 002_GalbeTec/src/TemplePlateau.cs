@@ -236,7 +236,7 @@ public static class TemplePlateau
         var center = MapShape.TempleCenter;
         return TownLandmarks.PlaceModelWide(root, terrain, TempleModel,
             new Vector3(center.X + TempleOffset, 0, center.Y),
-            -Mathf.Pi / 2f, TempleWidth, wallMount: true);
+            -Mathf.Pi / 2f, TempleWidth, true);
     }
 
     /// <summary>Places the teacher just west of the temple building's

@@ -507,8 +507,8 @@ public static class TerrainBuilder
         switch (kingdom) {
             // Channels above 1 brighten the albedo, so every kingdom's grass is pushed toward red
             // and away from blue.
-            case KingdomId.Ignis: return new Color(1.36f, 0.86f, 0.52f, 1.0f);
-            case KingdomId.Terra: return new Color(1.20f, 0.88f, 0.60f, 1.0f);
+            case KingdomId.Red: return new Color(1.36f, 0.86f, 0.52f, 1.0f);
+            case KingdomId.Blue: return new Color(1.20f, 0.88f, 0.60f, 1.0f);
             default: return new Color(1.30f, 0.88f, 0.56f, 1.0f);
         }
     }
@@ -538,8 +538,8 @@ public static class TerrainBuilder
 
     public static Color RockColor(KingdomId kingdom)
     {
-        if (kingdom == KingdomId.Ignis) return new Color(0.80f, 0.72f, 0.64f, 1.0f);
-        if (kingdom == KingdomId.Terra) return new Color(0.72f, 0.74f, 0.74f, 1.0f);
+        if (kingdom == KingdomId.Red) return new Color(0.80f, 0.72f, 0.64f, 1.0f);
+        if (kingdom == KingdomId.Blue) return new Color(0.72f, 0.74f, 0.74f, 1.0f);
         return new Color(0.78f, 0.74f, 0.66f, 1.0f);
     }
 

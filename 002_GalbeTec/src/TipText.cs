@@ -77,11 +77,11 @@ public static class TipText
             builder.Append($"\n{TKeys.Tr("STAT_CRIT")}: +{info.BonusCrit} %");
         }
 
-        if (info.Use == ItemUse.Heal)
+        if (info.Use == ItemUse.HealHp)
         {
             builder.Append($"\n{TKeys.Tr("STAT_HP")}: +{info.UseAmount}");
         }
-        else if (info.Use == ItemUse.Mana)
+        else if (info.Use == ItemUse.RestoreSp)
         {
             builder.Append($"\n{TKeys.Tr("STAT_SP")}: +{info.UseAmount}");
         }

@@ -1,4 +1,5 @@
 using Godot;
+using static Godot.Control;
 
 /// <summary>
 /// Kleine „Griffe" für die Knopf-Bildschirme: große Bedienknöpfe.

@@ -242,8 +242,8 @@ public static class TownBuilder {
         }
 
         static Color RoofColor(KingdomId kingdom) => kingdom switch {
-            KingdomId.Berenor => new Color(0.74f, 0.20f, 0.14f),
-            KingdomId.Mistwood => new Color(0.26f, 0.42f, 0.72f),
+            KingdomId.Red => new Color(0.74f, 0.20f, 0.14f),
+            KingdomId.Blue => new Color(0.26f, 0.42f, 0.72f),
             _ => new Color(0.82f, 0.38f, 0.20f),
         };
 

@@ -42,7 +42,7 @@ public static class TransformActions
     public static bool UseOffline(int index, ItemInfo info)
     {
         var builder = GameSession.Transform;
-        if (info.Use == ItemUse.TransformOrb)
+        if (info.Use == ItemUse.Transform)
         {
             Report(TransformRules.Code(TransformRules.Start(builder,
                 GameSession.Inventory, index, GameSession.Stats.Level)));

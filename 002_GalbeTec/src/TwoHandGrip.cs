@@ -40,7 +40,7 @@ public partial class TwoHandGrip : SkeletonModifier3D
         }
     }
 
-    public override void _ProcessModificationWithDelta(double delta)
+    public override void _ProcessModification()
     {
         // The weapon node can be freed while it is still assigned; this check stops the pass
         // without clearing Weapon.

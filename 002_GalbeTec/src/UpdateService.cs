@@ -9,6 +9,7 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using Godot;
+using HttpClient = System.Net.Http.HttpClient;
 
 /// <summary>
 /// One downloadable resource pack listed in the update manifest.

@@ -7,22 +7,22 @@ using Godot.Collections;
 /// <summary>Input-free formatter kept apart from Godot UI so it can be tested directly.</summary>
 public static class UpgradePreview
 {
-    public static string Text(Data.ItemInfo info, int plus, int next)
+    public static string Text(ItemInfo info, int plus, int next)
     {
         System.Text.StringBuilder builder = new($"{TKeys.Tr(info.NameKey)} +{next}");
         // Tools pass the slot and kind check but get no usable-class line.
-        if (info.Slot == Data.ItemSlot.Sword && info.Kind != WeaponKind.None) // only actual combat weapons
+        if (info.Slot == ItemSlot.Weapon && info.Kind != WeaponKind.None) // only actual combat weapons
         {
             if (!ClassWeapons.IsTool(info.Kind) &&
                 ClassWeapons.ClassesFor(info.Kind).Count > 0)
                 builder.Append("\n[" + TKeys.Tr("UPGRADE_USABLE") + "] " +
                     string.Join(" / ",
                         ClassWeapons.ClassesFor(info.Kind)
-                            .Select(c => TKeys.Tr(Data.GameData.GetClass(c).NameKey))));
+                            .Select(c => TKeys.Tr(GameData.GetClass(c).NameKey))));
         }
         else if (info.Class is { } stickClass) // wood staffs and wands
             builder.Append("\n[" + TKeys.Tr("UPGRADE_USABLE") + "] " +
-                TKeys.Tr(Data.GameData.GetClass(stickClass).NameKey));
+                TKeys.Tr(GameData.GetClass(stickClass).NameKey));
         var (aMin, aMax) = info.AttackRangeAt(plus);
         var (bMin, bMax) = info.AttackRangeAt(next);
         // Attack and magic lines appear only when the next level has a positive maximum; e.g.
@@ -42,16 +42,16 @@ public static class UpgradePreview
             builder.Append($"\n{TKeys.Tr("HUD_LEVEL")}: {Change(info.MinLevelAt(plus).ToString(), info.MinLevelAt(next).ToString())}");
         // Keep item-specific economy bonuses visible, because several gear pieces
         // (such as rings) are popular exactly for those bonuses.
-        foreach (var id in info.BaseBonuses(plus).Select(b => b.Stat)
-                 .Concat(info.BaseBonuses(next).Select(b => b.Stat)).Distinct())
+        foreach (var id in info.BaseBonuses(plus).Select(b => b.Bonus)
+                 .Concat(info.BaseBonuses(next).Select(b => b.Bonus)).Distinct())
         {
-            var definition = Data.ItemBonusDatabase.All.FirstOrDefault(d => d.Id == id);
+            var definition = ItemBonusDatabase.All.FirstOrDefault(d => d.Id == id);
             // A stat with no entry in ItemBonusDatabase yields a default definition whose Id is
             // null; it is skipped.
             if (definition.Id is null)
                 continue;
-            var suffix = definition.Percent ? "%" : string.Empty;
-            builder.Append($"\n{TKeys.Tr(definition.Key)}: {Change(Signed(info.BaseBonus(plus, id), suffix), Signed(info.BaseBonus(next, id), suffix))}");
+            var suffix = definition.IsPercent ? "%" : string.Empty;
+            builder.Append($"\n{TKeys.Tr(definition.NameKey)}: {Change(Signed(info.BaseBonus(plus, id), suffix), Signed(info.BaseBonus(next, id), suffix))}");
         }
         return builder.ToString();
     }
@@ -96,7 +96,7 @@ public partial class UpgradeWindow : PaintedWindow
     {
         var read = target.Read();
         // Rejected targets leave the current target and display unchanged.
-        if (read == null || Data.ItemDatabase.Get(read.Value.Item1) is not { } info ||
+        if (read == null || ItemDatabase.Get(read.Value.Item1) is not { } info ||
             !UpgradeTarget.CanUpgrade(info))
             return false;
         _target = target;
@@ -117,7 +117,7 @@ public partial class UpgradeWindow : PaintedWindow
         // The drop is also refused when the slot is empty, the item is unknown or CanUpgrade says
         // no, so DropFilter and DropHandler agree.
         var read = target.Read();
-        return read != null && Data.ItemDatabase.Get(read.Value.Item1) is { } info &&
+        return read != null && ItemDatabase.Get(read.Value.Item1) is { } info &&
             UpgradeTarget.CanUpgrade(info);
     }
 
@@ -209,7 +209,7 @@ public partial class UpgradeWindow : PaintedWindow
         // A target that still reads but whose id is unknown to ItemDatabase also lands here, so
         // the window falls back to the empty state rather than showing stale content.
         if (_target is not { } item || item.Read() is not { } read ||
-            Data.ItemDatabase.Get(read.Item1) is not { } info)
+            ItemDatabase.Get(read.Item1) is not { } info)
         {
             _main.SetEmpty(GD.Load<Texture2D>("res://assets/icons/item_sword.svg"), TKeys.Tr("UPGRADE_DROP_HINT"));
             for (int index = 0; index < _materials.Length; index++)
@@ -253,7 +253,7 @@ public partial class UpgradeWindow : PaintedWindow
         for (int index = 0; index < _materials.Length; index++)
         {
             if (index < needed.Count)
-                affordable &= ShowMaterial(index, needed[index].Id, needed[index].Count);
+                affordable &= ShowMaterial(index, needed[index].Name, needed[index].Amount);
             else
                 ShowMaterial(index, null, 0);
         }
@@ -267,7 +267,7 @@ public partial class UpgradeWindow : PaintedWindow
         _go.Disabled = !affordable || !payable;
     }
 
-    private void ShowPreview(Data.ItemInfo? item, int plus, int next)
+    private void ShowPreview(ItemInfo? item, int plus, int next)
     {
         bool visible = item is not null;
         _previewBack.Visible = visible;
@@ -279,7 +279,7 @@ public partial class UpgradeWindow : PaintedWindow
     private bool ShowMaterial(int index, string? itemId, int needed)
     {
         IconSlot slot = _materials[index];
-        var infoResult = itemId == null ? default : Data.ItemDatabase.Get(itemId);
+        var infoResult = itemId == null ? default : ItemDatabase.Get(itemId);
         if (infoResult is not { } info)
         {
             slot.SetEmpty(null, string.Empty);

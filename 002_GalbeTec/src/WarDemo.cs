@@ -40,11 +40,11 @@ public static class WarDemo
             switch (mode)
             {
                 case "invite":
-                    WarClient.Handle(new WarInviteMsg { Id = 1, From = "Woelfe", Kind = WarKind.Skirmish, Minutes = 30, PointLimit = 500, Seconds = 240f });
+                    WarClient.Handle(new WarInviteMsg { Id = 1, From = "Woelfe", Kind = WarKind.Field, Minutes = 30, PointLimit = 500, Seconds = 240f });
                     return;
                 case "join":
-                    WarClient.Handle(new WarJoinCallMsg { Id = 1, Opponent = "Woelfe", Kind = WarKind.Skirmish, Minutes = 30, Seconds = 25f });
-                    WarClient.Handle(new WarAnnounceMsg { Id = 1, GuildA = "Drachen", GuildB = "Woelfe", Kind = WarKind.Skirmish, SecondsLeft = 120 });
+                    WarClient.Handle(new WarJoinCallMsg { Id = 1, Opponent = "Woelfe", Kind = WarKind.Field, Minutes = 30, Seconds = 25f });
+                    WarClient.Handle(new WarAnnounceMsg { Id = 1, GuildA = "Drachen", GuildB = "Woelfe", Kind = WarKind.Field, SecondsLeft = 120 });
                     return;
                 case "hud":
                     // Only what the overlay renders; the open shop/panel would
@@ -56,7 +56,7 @@ public static class WarDemo
                     }, GameSession.CharacterName);
                     WarClient.Handle(new WarStateMsg
                     {
-                        Id = 1, Phase = "running", Kind = WarKind.Skirmish,
+                        Id = 1, Phase = "running", Kind = WarKind.Field,
                         Opponent = "Woelfe", ScoreOwn = 65, ScoreOpp = 40,
                         SecondsLeft = 1234, PointLimit = 500,
                         Participating = true, OwnCount = 3, OppCount = 4,
@@ -92,11 +92,11 @@ public static class WarDemo
                     RankPoints = 23, MinFighters = 1, FighterCount = 2,
                     Kinds =
                     {
-                        new WarKindView { Kind = WarKind.Skirmish, Enabled = true, DefaultMinutes = 30, MinMinutes = 5, MaxMinutes = 120 },
+                        new WarKindView { Kind = WarKind.Field, Enabled = true, DefaultMinutes = 30, MinMinutes = 5, MaxMinutes = 120 },
+                        new WarKindView { Kind = WarKind.Arena },
+                        new WarKindView { Kind = WarKind.Flags },
+                        new WarKindView { Kind = WarKind.Shield },
                         new WarKindView { Kind = WarKind.Annihilation },
-                        new WarKindView { Kind = WarKind.Fortress },
-                        new WarKindView { Kind = WarKind.Attackers },
-                        new WarKindView { Kind = WarKind.Keepers },
                         new WarKindView { Kind = WarKind.TimeAttack },
                     },
                     Fighters =
@@ -141,15 +141,15 @@ public static class WarDemo
             {
                 var s0 = GuildArenaSite.StartPoint(map, 0);
                 var s1 = GuildArenaSite.StartPoint(map, 1);
-                objs.Items.Add(Obj(WarObjectiveType.Relic, 0, s0.x, 0f));
-                objs.Items.Add(Obj(WarObjectiveType.Relic, 1, s1.x, 0f));
+                objs.Items.Add(Obj(WarObjectiveType.Flag, 0, s0.X, 0f));
+                objs.Items.Add(Obj(WarObjectiveType.Flag, 1, s1.X, 0f));
                 break;
             }
             case 12:
             {
                 // The gate sits 14 units toward lower x from side 1's start point.
-                float base0 = GuildArenaSite.StartPoint(map, 1).x - 14f;
-                objs.Items.Add(Obj(WarObjectiveType.Gate, 1, base0, 0f, 4200, 6000));
+                float base0 = GuildArenaSite.StartPoint(map, 1).X - 14f;
+                objs.Items.Add(Obj(WarObjectiveType.Shield, 1, base0, 0f, 4200, 6000));
                 break;
             }
             case 13:
@@ -170,7 +170,7 @@ public static class WarDemo
             case 14: // each side's trade posts
                 for (int side = 0; side < 2; side++)
                     foreach (var spot in GuildArenaSite.TimeAttackSpots(map, side))
-                        objs.Items.Add(Obj(WarObjectiveType.TradePost, side, spot.x, spot.z, 3333, 5000));
+                        objs.Items.Add(Obj(WarObjectiveType.Tower, side, spot.X, spot.Z, 3333, 5000));
                 break;
         }
 
@@ -182,7 +182,7 @@ public static class WarDemo
         }, GameSession.CharacterName);
         WarClient.Handle(new WarStateMsg
         {
-            Id = 1, Phase = "running", Kind = map == 10 ? WarKind.Annihilation : map == 11 ? WarKind.Fortress : map == 12 ? WarKind.Attackers : map == 13 ? WarKind.Keepers : WarKind.TimeAttack,
+            Id = 1, Phase = "running", Kind = map == 10 ? WarKind.Arena : map == 11 ? WarKind.Flags : map == 12 ? WarKind.Shield : map == 13 ? WarKind.Annihilation : WarKind.TimeAttack,
             Opponent = "Woelfe", ScoreOwn = 2, ScoreOpp = 1, SecondsLeft = 1200,
             Participating = true, MapLevel = map, Round = map == 12 ? 1 : 0, Rounds = map == 12 ? 2 : 0,
             Role = map == 12 ? "attack" : "",

@@ -1,4 +1,3 @@
-using ObverioShared.Models;
 using Godot;
 
 /// <summary>Tek bir savaş hedefinin sahnedeki görünümü.</summary>
@@ -75,7 +74,7 @@ public partial class WarObjectiveNode : Node3D
 				_body.AddChild(Part(new CylinderMesh { TopRadius = 1.6f, BottomRadius = 2.1f, Height = 6.5f, RadialSegments = 10, Rings = 1 }, stone, new Vector3(0, 3.25f, 0)));
 				_body.AddChild(Part(new CylinderMesh { TopRadius = 0f, BottomRadius = 2.3f, Height = 2.2f, RadialSegments = 10, Rings = 1 }, colored, new Vector3(0, 7.6f, 0)));
 				break;
-			case WarObjectiveType.Hail:
+			case WarObjectiveType.HailCannon:
 				height = 3.6f;
 				_body.AddChild(Part(new BoxMesh { Size = new Vector3(3f, 1f, 2.2f) }, stone, new Vector3(0, 0.5f, 0)));
 				for (int i = -1; i <= 1; i++)
@@ -137,7 +136,7 @@ public partial class WarObjectiveNode : Node3D
 			WarObjectiveType.Flag => "WAR_OBJ_FLAG",
 			WarObjectiveType.Shield => "WAR_OBJ_SHIELD",
 			WarObjectiveType.Tower => "WAR_OBJ_TOWER",
-			WarObjectiveType.Hail => "WAR_OBJ_HAIL",
+			WarObjectiveType.HailCannon => "WAR_OBJ_HAIL",
 			_ => "WAR_OBJ_CANNON",
 		};
 		string name = TKeys.Tr(key);

@@ -210,7 +210,7 @@ public static class WeaponFx
                     ShadingMode = BaseMaterial3D.ShadingModeEnum.Unshaded,
                     Transparency = BaseMaterial3D.TransparencyEnum.Alpha,
                     BlendMode = BaseMaterial3D.BlendModeEnum.Add,
-                    BillboardMode = BaseMaterial3D.BillboardModeEnum.ParticleBillboard,
+                    BillboardMode = BaseMaterial3D.BillboardModeEnum.Particles,
                     BillboardKeepScale = true,
                     VertexColorUseAsAlbedo = true,
                     AlbedoTexture = Puff(),

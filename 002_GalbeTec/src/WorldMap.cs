@@ -92,9 +92,9 @@ public partial class WorldMap : Node3D
         LoadingOverlay.Progress(0.3f);
 
         if (DebugEnv.Get("OBVERIO_BAKEWALK") == "1")
-            WalkBaker.BakeWhenReady(this, terrain, Kingdom, currentLevel: levelNow);
+            WalkBaker.BakeWhenReady(this, terrain, Kingdom, levelNow);
         if (OS.IsDebugBuild() && DebugEnv.Get("OBVERIO_CHECKWALK") == "1")
-            WalkCheck.RunWhenReady(this, terrain, Kingdom, currentLevel: levelNow);
+            WalkCheck.RunWhenReady(this, terrain, Kingdom, levelNow);
 
         bool arena = GuildArenaSite.Is(levelNow);
         // Tower-like levels skip water and both scatter passes because they build their own
@@ -179,7 +179,7 @@ public partial class WorldMap : Node3D
         LoadingOverlay.Progress(0.62f);
 
         //레이아웃 객체(건물)를 놓는다.
-        Objects = MapObjectsBuilder.Build(this, terrain, Layout, forEdit: false);
+        Objects = MapObjectsBuilder.Build(this, terrain, Layout, false);
         if (DebugEnv.Get("OBVERIO_OBJDEBUG") == "1")
         {
             var pieceNode = Objects.Root.GetNodeOrNull<MeshInstance3D>("MapMesh_2_-3");

@@ -8,7 +8,7 @@ public partial class WorldMapWindow : GameWindow
 
     public override void _Ready()
     {
-        Place(LayoutPreset.Center);
+        Place(LayoutPreset.Center, false);
         // Growing both ways keeps the window centred when its content is wider than the preset
         // size.
         GrowHorizontal = GrowDirection.Both;  // grows both ways from the centre

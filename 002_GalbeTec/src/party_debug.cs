@@ -66,7 +66,7 @@ public sealed class LocalPartyService : IPartyService
         }
         CharacterStats stats = GameSession.Stats;
         string ownName = string.IsNullOrEmpty(GameSession.CharacterName) ? "Held" : GameSession.CharacterName;
-        Party.Add(new PartyMember(invite.FromId, invite.From, 1, 100, 100, ClassId.Path, false, true));
+        Party.Add(new PartyMember(invite.FromId, invite.From, 1, 100, 100, ClassId.Scout, false, true));
         // Your own entry uses the fixed id "self", and ListParty and AddTestMember depend on that
         // id.
         Party.Add(new PartyMember("self", ownName, stats.Level, stats.Hp, stats.MaxHp, GameSession.Class, true, true));
@@ -248,7 +248,7 @@ public static class ChatCommands
             RemotePlayer target = TestPlayers.Find(parts[0]);
             if (target != null)
             {
-                GameSession.Chat.Add(new ChatMessage(ChatKind.Own, "-> " + target.PlayerName, parts[1]));
+                GameSession.Chat.Add(new ChatMessage(ChatKind.Normal, "-> " + target.PlayerName, parts[1]));
                 return;
             }
         }
@@ -284,7 +284,7 @@ public static class ChatCommands
             string[] tokens = parts[1].Split(' ', System.StringSplitOptions.RemoveEmptyEntries);
             // Test members are always level 10 Tower, and they have a branch unless the second
             // word is "nobranch".
-            LocalPartyService.AddTestMember(tokens[0], 10, ClassId.Tower, tokens.Length < 2 || tokens[1] != "nobranch");
+            LocalPartyService.AddTestMember(tokens[0], 10, ClassId.Warrior, tokens.Length < 2 || tokens[1] != "nobranch");
         }
     }
 

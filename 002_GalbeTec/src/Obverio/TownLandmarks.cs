@@ -24,10 +24,10 @@ public static class TownLandmarks
 
     static readonly Spec[] Specs =
     {
-        new("res://assets/buildings/markt.glb", 9.5f, Vector3.Forward, NpcKind.Marktausrufer, new Color("d6a935")),
-        new("res://assets/buildings/schmiede.glb", 11f, Vector3.Right, NpcKind.SchmiedTwo, new Color("c8372d")),
-        new("res://assets/buildings/lager.glb", 12f, Vector3.Back, NpcKind.GildenVerwalter, new Color("4fa3d9")),
-        new("res://assets/buildings/zelt.glb", 10f, Vector3.Left, NpcKind.Haendler, new Color("5fbf6a")),
+        new("res://assets/buildings/markt.glb", 9.5f, Vector3.Forward, NpcKind.Elder, new Color("d6a935")),
+        new("res://assets/buildings/schmiede.glb", 11f, Vector3.Right, NpcKind.Blacksmith, new Color("c8372d")),
+        new("res://assets/buildings/lager.glb", 12f, Vector3.Back, NpcKind.GuildGuard, new Color("4fa3d9")),
+        new("res://assets/buildings/zelt.glb", 10f, Vector3.Left, NpcKind.Merchant, new Color("5fbf6a")),
     };
 
     /// <summary>
@@ -60,8 +60,8 @@ public static class TownLandmarks
         var toMarket = new Vector3(MapShape.Town.X, 0f, 22f) - position;
         // Atan2 of the negated direction gives the yaw at which the NPC's front, along -Z, points
         // at the market.
-        Npc.Create(root, terrain, position, Mathf.Atan2(-toMarket.X, -toMarket.Z), NpcKind.SchmiedTwo,
-            DialogWindow.NpcNameKey(NpcKind.SchmiedTwo), new Color("c8372d"));
+        Npc.Create(root, terrain, position, Mathf.Atan2(-toMarket.X, -toMarket.Z), NpcKind.Blacksmith,
+            DialogWindow.NpcNameKey(NpcKind.Blacksmith), new Color("c8372d"));
     }
 
     /// <summary>Je ein Hafenmeister und ein Milizmann, Blick zum Markt, links und rechts vor der Mitte.</summary>
@@ -73,14 +73,14 @@ public static class TownLandmarks
         var position = center + new Vector3(9f, 0f, 19f);
         var toMarket2 = toMarket - position;
         Npc.Create(root, terrain, position, Mathf.Atan2(-toMarket2.X, -toMarket2.Z),
-            NpcKind.Hafenmeister, DialogWindow.NpcNameKey(NpcKind.Hafenmeister), new Color("8fa8c8"));
+            NpcKind.Guard, DialogWindow.NpcNameKey(NpcKind.Guard), new Color("8fa8c8"));
 
         // Same offset mirrored across X, so both guards stand symmetric about the center and face
         // the same point.
         var mirrored = center + new Vector3(-9f, 0f, 19f);
         var toMarket3 = toMarket - mirrored;
         Npc.Create(root, terrain, mirrored, Mathf.Atan2(-toMarket3.X, -toMarket3.Z),
-            NpcKind.Miliz, DialogWindow.NpcNameKey(NpcKind.Miliz), new Color("8fa8c8"));
+            NpcKind.Guard, DialogWindow.NpcNameKey(NpcKind.Guard), new Color("8fa8c8"));
     }
 
     /// <summary>Gebäude auf den Ring setzen: Fassade zur Mitte, Mitte aufs Terrain geklebt, Kastenkollision.</summary>

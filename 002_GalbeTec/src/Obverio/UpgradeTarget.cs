@@ -1,5 +1,4 @@
 using Godot;
-using Obverio.Content;
 
 namespace Obverio
 {

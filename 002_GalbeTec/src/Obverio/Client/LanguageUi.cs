@@ -40,7 +40,7 @@ public static class LanguageUi
 
     public static bool UseOffline(int index, ItemInfo info)
     {
-        if (info.Use != ItemUse.Language)
+        if (info.Use != ItemUse.LanguageBook)
             return false;
         var book = GameSession.Languages;
         var outcome = LanguageRules.Read(

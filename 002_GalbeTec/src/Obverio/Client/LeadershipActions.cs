@@ -90,7 +90,7 @@ public static class LeadershipActions
 
     public static bool UseOffline(int index, ItemInfo info)
     {
-        if (info.Use != ItemUse.LeadershipText)
+        if (info.Use != ItemUse.LeadershipBook)
             return false;
         var outcome = LeadershipRules.Read(GameSession.Leadership, GameSession.Stats,
             GameSession.Inventory, index, GameSession.ClassBranch,

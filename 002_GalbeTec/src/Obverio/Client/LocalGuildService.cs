@@ -276,7 +276,7 @@ public sealed class LocalGuildService : IGuildService
             return;
         // An out-of-range index yields null, which then fails the item check below rather than
         // throwing.
-        var stack = itemIndex >= 0 && itemIndex < GameSession.Inventory.Capacity
+        var stack = itemIndex >= 0 && itemIndex < Inventory.Size
             ? GameSession.Inventory[itemIndex]
             : null;
         var target = _record.Find(name);
