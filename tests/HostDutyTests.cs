@@ -34,6 +34,21 @@ public class HostDutyTests(ServerFixture server)
     }
 
     [Fact]
+    public async Task AFloodOfForgedMessagesKicksThePlayer()
+    {
+        var (client, _) = await server.EnterNewAsync("Flo");
+        for (int i = 0; i < 45; i++) await client.SendAsync(new PortalMsg { Index = 99 });
+        await Task.Delay(300);
+        await Assert.ThrowsAnyAsync<Exception>(async () =>
+        {
+            await client.SendAsync(new PingMsg { T = 1 });
+            await client.ExpectAsync<PongMsg>();
+        });
+        var status = (await server.CallAsync(HttpMethod.Get, "/api/characters", await server.LoginAsync("Flo"))).Body;
+        Assert.Equal("Flo", status[0].GetProperty("name").GetString());
+    }
+
+    [Fact]
     public async Task ChannelSwitchMovesThePlayer()
     {
         var (client, _) = await server.EnterNewAsync("Chan");
@@ -100,5 +115,45 @@ public class HostDutyTests(ServerFixture server)
         Assert.True(items.GetProperty("version").GetInt32() > 0);
         var body = await server.Http.GetStringAsync(server.Url + "/data/items.json");
         Assert.Equal(File.ReadAllText(Path.Combine(ServerFixture.Root, "002_GalbeTec", "data", "items.json")), body);
+    }
+}
+
+public class RestartTests
+{
+    [Fact]
+    public void MailFriendsAndStorageSurviveARestart()
+    {
+        _ = new TestWorld();   // points the data source at the shipped data
+        var saves = Directory.CreateTempSubdirectory("obverio-restart").FullName;
+        WorldHost Start()
+        {
+            var host = new WorldHost(new CharacterStore(Path.Combine(saves, "characters")), new Billing());
+            host.LoadSocial(Path.Combine(saves, "social"));
+            return host;
+        }
+        var before = Start();
+        before.Enter(this, 1, new HelloMsg { Create = new CreateRequest { Name = "Mara" } }, out var world, out var mara);
+        before.Enter(this, 2, new HelloMsg { Create = new CreateRequest { Name = "Nils" } }, out _, out var nils);
+        world.Handle(mara, new FriendAddMsg { Name = "Nils" });
+        world.Handle(nils, new FriendAnswerMsg { Name = "Mara", Accept = true });
+        world.Handle(mara, new MailSendMsg { To = "Nils", Subject = "Hi", Text = "See you", Gold = 100 });
+        world.Handle(mara, new StorageCreateMsg { Pin = "1357" });
+        world.Handle(mara, new StorageDepositMsg { From = mara.Sheet.Inventory.Find("potion_hp") });
+        for (int i = 0; i < 20; i++) before.Tick();
+        before.Disconnect(this, world, mara);
+        before.Disconnect(this, world, nils);
+
+        var after = Start();
+        after.Enter(this, 2, new HelloMsg(), out var town, out nils);
+        TestWorld.Drain(nils);
+        town.Handle(nils, new MailOpenMsg());
+        town.Handle(nils, new FriendOpenMsg());
+        var sent = TestWorld.Drain(nils);
+        Assert.Equal("Hi", Assert.Single(sent.OfType<MailListMsg>().Last().Letters).Subject);
+        Assert.Equal("Mara", Assert.Single(sent.OfType<FriendListMsg>().Last().Friends).Name);
+        after.Enter(this, 1, new HelloMsg(), out _, out mara);
+        town.Handle(mara, new StorageUnlockMsg { Pin = "1357" });
+        var view = TestWorld.Drain(mara).OfType<StorageStateMsg>().Last().View;
+        Assert.Equal("potion_hp", Assert.Single(view.Items).ItemId);
     }
 }

@@ -1,3 +1,4 @@
+using System.Text.Json;
 using Obverio.Shared;
 
 namespace Obverio.Server.Host;
@@ -33,6 +34,24 @@ public sealed class CharacterStore
         var path = PathOf(account, slot);
         return File.Exists(path) ? SaveJson.Deserialize(File.ReadAllText(path)) : null;
     }
+
+    /// <summary>Every saved character's name and kingdom.</summary>
+    public List<(string Name, KingdomId Kingdom)> Characters()
+    {
+        lock (_gate)
+            return _names.Values.Select(c => Load(c.Account, c.Slot)).OfType<SaveData>()
+                .Select(save => (save.CharacterName, save.Kingdom)).ToList();
+    }
+
+    /// <summary>A part kept beside the character's save, such as its storage; null when none.</summary>
+    public T? LoadPart<T>(int account, int slot, string part) where T : class
+    {
+        var path = Path.ChangeExtension(PathOf(account, slot), part + ".json");
+        return File.Exists(path) ? JsonSerializer.Deserialize<T>(File.ReadAllText(path)) : null;
+    }
+
+    public void SavePart<T>(int account, int slot, string part, T value)
+        => File.WriteAllText(Path.ChangeExtension(PathOf(account, slot), part + ".json"), JsonSerializer.Serialize(value));
 
     public IEnumerable<(int Slot, SaveData Save)> All(int account)
     {
@@ -75,8 +94,8 @@ public sealed class CharacterStore
         {
             foreach (var old in _names.Where(n => n.Value == (account, slot)).Select(n => n.Key).ToList())
                 _names.Remove(old);
-            File.Delete(PathOf(account, slot));
-            File.Delete(AskPath(account, slot));
+            foreach (var path in Directory.GetFiles(Path.GetDirectoryName(PathOf(account, slot))!, slot + ".*"))
+                File.Delete(path);
         }
     }
 }

@@ -21,6 +21,8 @@ ItemShopCatalog.Current = DataFiles.Read<ItemShopCatalog>("itemshop.json");
 
 var store = new CharacterStore(Path.Combine(savesFolder, "characters"));
 var host = new WorldHost(store, new Billing());
+host.LoadGuilds(Path.Combine(savesFolder, "guilds"));
+host.LoadSocial(Path.Combine(savesFolder, "social"));
 var signIn = new SignIn(Path.Combine(savesFolder, "accounts.json"));
 var deleteTries = new AttemptLimiter();
 
@@ -72,7 +74,7 @@ app.MapGet("/api/characters", (HttpRequest request) =>
         {
             slot, name = save.CharacterName, @class = (int)save.Class, kingdom = (int)save.Kingdom, level = stats.Level,
             stats = new { strength = stats.Strength, intelligence = stats.Intelligence, defense = stats.Defense, vitality = stats.Vitality },
-            branch = save.ClassBranch, guild = save.Guild.Name,
+            branch = save.ClassBranch, guild = host.Guilds.NameOf(save.CharacterName),
             deleteAt = asked + DeleteCodeRules.CharacterDeleteDelay,
         });
     }
@@ -169,7 +171,7 @@ sealed class Session(WebSocket socket, WorldHost host, SignIn signIn)
     }
 
     /// <summary>Sends what the world leaves in the player's outbox until the socket closes or
-    /// another connection takes the player over.</summary>
+    /// another connection takes the player over or the world kicks it.</summary>
     private async Task PumpAsync(CancellationToken cancel)
     {
         try
@@ -177,7 +179,7 @@ sealed class Session(WebSocket socket, WorldHost host, SignIn signIn)
             while (socket.State == WebSocketState.Open)
             {
                 bool takenOver;
-                lock (host.Gate) takenOver = host.TakenFrom(this, _player);
+                lock (host.Gate) takenOver = host.TakenFrom(this, _player) || _player.Kicked;
                 if (takenOver) { socket.Abort(); return; }
                 while (_player.Outbox.TryDequeue(out var message)) await SendAsync(message, cancel);
                 await Task.Delay(10, cancel);

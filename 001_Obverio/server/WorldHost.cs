@@ -1,4 +1,5 @@
 using Obverio.Shared;
+using ObverioServer.Shared;
 
 namespace Obverio.Server.Host;
 
@@ -22,6 +23,7 @@ public sealed class WorldHost(CharacterStore store, Billing billing)
     public FriendDirectory Friends { get; } = new();
     public GuildDirectory Guilds { get; } = new();
     public MailDirectory Mail { get; } = new();
+    public ChatHub Chat { get; } = new();
     public CharacterStore Store => store;
 
     public IEnumerable<GameWorld> Worlds => _worlds.Values;
@@ -38,8 +40,10 @@ public sealed class WorldHost(CharacterStore store, Billing billing)
         world = new GameWorld(map, new SystemRandom())
         {
             Level = level, Kingdom = room, Channel = channel,
-            Friends = Friends, Guilds = Guilds, Mail = Mail, NameTaken = store.NameTaken,
+            Friends = Friends, Guilds = Guilds, Mail = Mail, Chat = Chat, NameTaken = store.NameTaken,
         };
+        world.MoveRejected += (player, reason, x, z) =>
+            GameLog.Warning($"move rejected ({reason}): {player.Sheet.Name} to {x:0.#}/{z:0.#} on level {level}");
         world.SpawnMonsters();
         world.SpawnPioneers();
         _worlds[(level, room, channel)] = world;
@@ -87,11 +91,15 @@ public sealed class WorldHost(CharacterStore store, Billing billing)
             // A full channel sends the player to the first one with room.
             if (SessionRules.IsFull(PlayersOn(channel)))
                 channel = Enumerable.Range(1, Net.Channels).FirstOrDefault(c => !SessionRules.IsFull(PlayersOn(c)), channel);
+            // A fighter of a war with its own map enters that war's room of the arena.
+            if (GuildArenaSite.Is(sheet.MapLevel) && Guilds.Wars.RoomChannelOf(sheet.Name) is > 0 and var room) channel = room;
             var (x, z) = position is [var px, _, var pz] ? (px, pz) : MapLevels.TownStart;
             _visits.Remove((account, hello.Slot), out var visit);
             world = WorldFor(sheet.MapLevel, visit == default || visit == sheet.Kingdom ? sheet.Kingdom : visit, channel);
             player = world.Join(account, sheet, x, z);
             player.Slot = hello.Slot;
+            if (store.LoadPart<StorageSave>(account, hello.Slot, "storage") is { } storage) player.Storage = StorageData.FromSave(storage);
+            if (store.LoadPart<StorageSave>(account, hello.Slot, "shop_storage") is { } shop) player.ShopStorage = StorageData.FromSave(shop);
             Save(player);
         }
         _owners[player] = owner;
@@ -123,18 +131,66 @@ public sealed class WorldHost(CharacterStore store, Billing billing)
 
     public void Tick()
     {
+        // Friend requests wait on players in any world, so the host ages them once a tick.
+        lock (Gate) Friends.Tick(TickSeconds);
         lock (Gate)
             foreach (var world in _worlds.Values.ToList())
             {
                 world.Tick(TickSeconds);
                 foreach (var player in world.Players.ToList()) CarryOut(world, player);
             }
+        // Guild invites and handovers run out on time; once a second leaders long away hand over
+        // and the guilds' changes are saved.
+        lock (Gate)
+        {
+            Guilds.Expire();
+            if (++_guildTicks % 20 == 0)
+            {
+                Guilds.Maintain();
+                _guildFiles?.Save(Guilds);
+                Mail.Maintain();
+                SaveSocial(_worlds.Values.SelectMany(w => w.Players));
+            }
+        }
+    }
+
+    private SocialFiles? _socialFiles;
+
+    /// <summary>Saves the letters and friendships, with the letters these players changed.</summary>
+    private void SaveSocial(IEnumerable<ServerPlayer> players)
+    {
+        var letters = new List<long>();
+        foreach (var player in players)
+        {
+            letters.AddRange(player.MailSave);
+            player.MailSave.Clear();
+            player.MailSaveDue = false;
+        }
+        _socialFiles?.Save(Mail, Friends, letters);
+    }
+
+    /// <summary>Restores the letters and friendships saved in the folder and from then on saves them there.</summary>
+    public void LoadSocial(string folder)
+    {
+        _socialFiles = new SocialFiles(folder);
+        lock (Gate) _socialFiles.Load(Mail, Friends, store.Characters());
+    }
+
+    private GuildFiles? _guildFiles;
+    private int _guildTicks;
+
+    /// <summary>Restores the guilds saved in the folder and from then on saves them there.</summary>
+    public void LoadGuilds(string folder)
+    {
+        _guildFiles = new GuildFiles(folder);
+        lock (Gate) _guildFiles.Load(Guilds);
     }
 
     /// <summary>What the world left on the player for its host.</summary>
     private void CarryOut(GameWorld world, ServerPlayer player)
     {
-        if (player.Lingering && player.LingerDue) { Remove(world, player); return; }
+        // A body whose linger is over, or a player struck out for flooding, leaves the world.
+        if (player.Lingering && player.LingerDue || player.Kicked) { Remove(world, player); return; }
         if (player.Exit.Due is { Length: > 0 } kind)
         {
             player.Exit.Due = "";
@@ -158,6 +214,19 @@ public sealed class WorldHost(CharacterStore store, Billing billing)
             if (SessionRules.IsFull(PlayersOn(channel))) player.Send(new ErrorMsg { Code = "channel_full" });
             else Move(world, player, world.Level, player.X, player.Z, channel, world.Kingdom);
         }
+        // Mail that moved items or gold is saved with the character at once, so neither is doubled.
+        if (player.MailSaveDue)
+        {
+            SaveSocial([player]);
+            Save(player);
+        }
+        // Both sides of a finished trade are saved together, so neither save holds the goods twice.
+        if (player.TradeSaveWith is { } partner)
+        {
+            player.TradeSaveWith = partner.TradeSaveWith = null;
+            Save(player);
+            Save(partner);
+        }
         if (player.ItemShopRequest is { } request)
         {
             player.ItemShopRequest = null;
@@ -178,9 +247,10 @@ public sealed class WorldHost(CharacterStore store, Billing billing)
         world.Leave(player);
         _owners.Remove(player);
         player.Sheet.MapLevel = level;
-        store.Save(player.AccountId, player.Slot, player.Sheet.ToSave(x, z));
+        SaveAt(player, x, z);
         if (visit is { } kingdom && kingdom != player.Sheet.Kingdom) _visits[(player.AccountId, player.Slot)] = kingdom;
-        player.Send(new TravelMsg { Level = level, X = x, Z = z, Channel = channel });
+        // Leaving a war's room, the client keeps the channel it came from (0 names none).
+        player.Send(new TravelMsg { Level = level, X = x, Z = z, Channel = GuildWarMaps.IsRoomChannel(channel) ? 0 : channel });
     }
 
     private void ItemShop(GameWorld world, ServerPlayer player, ItemShopMsg request)
@@ -209,11 +279,19 @@ public sealed class WorldHost(CharacterStore store, Billing billing)
     {
         world.Leave(player);
         _owners.Remove(player);
+        SaveSocial([player]);
         Save(player);
     }
 
-    public void Save(ServerPlayer player)
-        => store.Save(player.AccountId, player.Slot, player.Sheet.ToSave(player.X, player.Z));
+    public void Save(ServerPlayer player) => SaveAt(player, player.X, player.Z);
+
+    /// <summary>The character's save, with its storages beside it, as standing at the spot.</summary>
+    private void SaveAt(ServerPlayer player, float x, float z)
+    {
+        store.Save(player.AccountId, player.Slot, player.Sheet.ToSave(x, z));
+        if (player.Storage is { } storage) store.SavePart(player.AccountId, player.Slot, "storage", storage.ToSave());
+        if (player.ShopStorage is { } shop) store.SavePart(player.AccountId, player.Slot, "shop_storage", shop.ToSave());
+    }
 
     public async Task RunAsync(CancellationToken cancel)
     {

@@ -40,8 +40,8 @@ public static class ItemRules
         // occupied overlap): AddCopy would then merge, or reject, instead of filling the
         // fresh empty cell this handler's callers watch, which lets the same bag item be
         // poured onto a slot repeatedly. So take the stack first and compare.
-        var cellsBefore = previous == null ? 0 : inventory.CountOf(previous.Id);
         inventory.Take(index);
+        var cellsBefore = previous == null ? 0 : inventory.CountOf(previous.Id);
         // Only when the old item cannot take the freed cell does it go elsewhere in the bag; if
         // that fails too, the equip is undone.
         if (previous != null && !inventory.Fits(index, previousInfo) && !inventory.AddCopy(previous.ToStack()))

@@ -76,7 +76,7 @@ public sealed partial class GameWorld
 
     private readonly Dictionary<(int, int, string), double> _pvpEventStamp = new();
 
-    // Local chat, owned by the world.
+    // Chat; the host hands all its worlds one hub, and map chat stays with the players nearby.
     public ChatHub Chat { get; set; } = new();
 
     private MailDirectory _mail = new();

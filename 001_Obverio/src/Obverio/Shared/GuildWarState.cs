@@ -49,12 +49,12 @@ public sealed class GuildWarLive
 }
 
 /// <summary>
-/// Whether guild skills work: during a fight, or anywhere while <see cref="Active"/> is on.
+/// Whether guild skills work: only during a fight, as the world drops their boosts outside one.
 /// </summary>
 public static class GuildWarState
 {
-    /// <summary>Lets guild skills work outside a fight. Off by default.</summary>
+    /// <summary>Read by the client's guild window; off by default. The server's rule does not use it.</summary>
     public static bool Active { get; set; }
 
-    public static bool IsActive(bool inWar) => inWar || Active;
+    public static bool IsActive(bool inWar) => inWar;
 }

@@ -8,7 +8,7 @@ namespace Obverio.Shared;
 /// - Ninja: Dolch, Bogen und Einhand
 /// - Nekromant: Sichel und Einhand
 /// <para/>
-/// Hacke, Sense und Giesskanne darf jede Klasse benutzen.
+/// Hacke, Sense, Angel und Giesskanne darf jede Klasse benutzen.
 /// </summary>
 public static class ClassWeapons
 {
@@ -27,7 +27,7 @@ public static class ClassWeapons
     /// <summary>Werkzeug greift ohne Tabelle, jede andere Art nur aus ihrer Reihe.</summary>
     public static bool IsTool(WeaponKind kind)
     {
-        return kind is WeaponKind.Pickaxe or WeaponKind.Scythe;
+        return kind is WeaponKind.Pickaxe or WeaponKind.Scythe or WeaponKind.Rod;
     }
 
     public static IReadOnlyList<WeaponKind> For(ClassId classId) =>

@@ -23,10 +23,10 @@ public sealed class GuildSkillDef
 /// </summary>
 public sealed class GuildSkillFile
 {
-    public int MaxLevel { get; set; } = 10;
+    public int MaxLevel { get; set; } = 20;
     /// <summary>Bank gold per level reached: reaching level 3 costs three times this.</summary>
     public long LevelCost { get; set; } = 1_000_000;
-    public int MaxPointsPerSkill { get; set; } = 5;
+    public int MaxPointsPerSkill { get; set; } = 10;
     public long GoldPerMana { get; set; } = 10;
     public long ManaMax { get; set; } = 1000;
     public List<GuildSkillDef> Skills { get; set; } = new();

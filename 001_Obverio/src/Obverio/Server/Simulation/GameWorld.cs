@@ -693,7 +693,8 @@ public sealed partial class GameWorld
         {
             MeleeHitbox.WorldToLocal(px - player.X, pz - player.Z, sin, cos,
                 out float forward, out float right);
-            return MathF.Abs(forward) <= reach && MathF.Abs(right) <= MeleeHitbox.HalfWidth;
+            return forward >= -(HitShapes.SwingBack + reach) && forward <= HitShapes.SwingReach + reach
+                && MathF.Abs(right) <= MeleeHitbox.HalfWidth;
         }
         int hits = 0;
         // The collections are copied because hits can kill entities or change what these sets hold
