@@ -156,4 +156,17 @@ public class RestartTests
         var view = TestWorld.Drain(mara).OfType<StorageStateMsg>().Last().View;
         Assert.Equal("potion_hp", Assert.Single(view.Items).ItemId);
     }
+
+    [Fact]
+    public void ACharacterSavedWhereItMayNotComeBackStartsInTown()
+    {
+        _ = new TestWorld();
+        var host = new WorldHost(new CharacterStore(Directory.CreateTempSubdirectory("obverio-resume").FullName), new Billing());
+        host.Enter(this, 1, new HelloMsg { Create = new CreateRequest { Name = "Ari" } }, out var world, out var ari);
+        ari.Sheet.MapLevel = GuildArenaSite.FirstLevel;
+        host.Disconnect(this, world, ari);
+
+        host.Enter(this, 1, new HelloMsg(), out world, out ari);
+        Assert.Equal((1, 1), (world.Level, TestWorld.Drain(ari).OfType<WelcomeMsg>().Single().MapLevel));
+    }
 }

@@ -43,6 +43,10 @@ public class ProgressWorldTests
         return player;
     }
 
+    /// <summary>Level 20 with most of its bar filled, enough experience for many reads.</summary>
+    private static void Seasoned(ServerPlayer player)
+        => player.Sheet.Stats.Import(player.Sheet.Class, new StatsSnapshot { Level = 20, Exp = 20_000, Hp = 1000, Quarters = 3 });
+
     private List<ServerMsg> Send(ServerPlayer player, ClientMsg message, float seconds = 0.6f)
     {
         _world.Handle(player, message);
@@ -178,13 +182,36 @@ public class ProgressWorldTests
     public void RebirthAtTheTopLevelStartsOverWithItsBonusesAndRank()
     {
         var player = Join("Phoenix", level: RebirthConfig.MinLevel);
-        int attack = player.Sheet.Stats.Attack;
         var got = Send(player, new RebirthDoMsg());
         Assert.Contains("rebirth_ok", Codes(got));
         var stats = LastSheet(got).Stats;
         Assert.True(stats.Reborn);
         Assert.Equal(RebirthConfig.ResetLevel, stats.Level);
         Assert.Equal("rebirth", GameWorld.RankShownFor(player));
+    }
+
+    [Fact]
+    public void RebirthIsRefusedBelowTheLevelTwiceAndWhileBusyAndItsMalusHalvesExp()
+    {
+        var low = Join("Lowly", level: RebirthConfig.MinLevel - 1);
+        Assert.Equal(["rebirth_level"], Codes(Send(low, new RebirthDoMsg())));
+        var dead = Join("Ghost", level: RebirthConfig.MinLevel);
+        dead.Sheet.Stats.TakeDamage(dead.Sheet.Stats.Hp);
+        Assert.Contains("rebirth_busy", Codes(Send(dead, new RebirthDoMsg(), 0f)));
+
+        var player = Join("Again", level: RebirthConfig.MinLevel);
+        var stats = player.Sheet.Stats;
+        int hp = stats.MaxHp;
+        Send(player, new RebirthDoMsg());
+        Assert.Equal(["rebirth_done"], Codes(Send(player, new RebirthDoMsg())));
+        Assert.Equal(hp - (RebirthConfig.MinLevel - RebirthConfig.ResetLevel) * 30 + RebirthConfig.BonusHp, stats.MaxHp);
+        // Below the malus level experience is halved and levels pay rebirth points, not regular ones.
+        stats.AddExp(ExpTable.ToNext(1) - 1);
+        Assert.Equal((ExpTable.ToNext(1) - 1) / 2, stats.Exp);
+        int statPoints = stats.StatPoints;
+        stats.AddExp(2 * Enumerable.Range(1, RebirthConfig.ExtraPointEveryLevels - 1).Sum(l => ExpTable.ToNext(l)));
+        Assert.Equal(RebirthConfig.ExtraPointEveryLevels, stats.Level);
+        Assert.Equal(statPoints + RebirthConfig.ExtraPointsPerStep, stats.StatPoints);
     }
 
     // --- prestige ---
@@ -251,6 +278,24 @@ public class ProgressWorldTests
         Assert.Equal(["bestiary_unknown"], Codes(Send(player, new BestiaryTeleportMsg { Monster = "dragon" }, 0f)));
     }
 
+    [Fact]
+    public void RankPointsComeWithTimeOutsideTheTownAndShowTheirTier()
+    {
+        var townie = Join("Townie");
+        var roamer = Join("Roamer", x: Wild, z: Wild);
+        _test.Run(RankConfig.PositiveSecondsPerPoint + 1f);
+        Assert.Equal(0, townie.Sheet.Stats.RankPoints);
+        Assert.Equal(1, roamer.Sheet.Stats.RankPoints);
+
+        roamer.Sheet.Stats.AddRankPoints(RankConfig.PointTiers.First(t => t.Id == "brave").MinPoints);
+        townie.Sheet.Stats.AddRankPoints(-600);
+        roamer.X = 2f; roamer.Z = 22f;
+        _test.Run(0.2f);
+        var seen = TestWorld.Drain(townie).OfType<SnapMsg>().Last().Players;
+        Assert.Equal("brave", seen.Single(p => p.Id == roamer.Id).Rank);
+        Assert.Equal("aggressive", seen.Single(p => p.Id == townie.Id).Rank);
+    }
+
     // --- skill levels, professions and languages ---
 
     private int Slot(ServerPlayer player, string itemId)
@@ -274,39 +319,68 @@ public class ProgressWorldTests
         Assert.Equal(points - 2, player.Sheet.Stats.SkillPoints);
     }
 
+    private string SkillItem(ServerPlayer player, string itemId, string skill = "")
+        => Assert.Single(Send(player, new SkillItemMsg { Index = Slot(player, itemId), Skill = skill }).OfType<SkillResultMsg>()).Code;
+
     [Fact]
-    public void SkillBooksTrainAMasteredSkillAndTheTeacherResets()
+    public void SkillBooksTrainAMasteredSkillOfABranchedCharacter()
     {
-        var player = Join("Reader", level: 12);
+        var player = Join("Reader");
+        Seasoned(player);
         var skills = player.Sheet.Skills;
+        int mastered = SkillLevels.NormalMax + 1;
         _world.SkillNow = () => 1000;
         skills.SetLevel("whirl", SkillLevels.NormalMax);
-        var got = Send(player, new SkillItemMsg { Index = Slot(player, "skillbook_whirl") });
-        Assert.Equal("skill_not_mastered", Assert.Single(got.OfType<SkillResultMsg>()).Code);
+        Assert.Equal("skill_not_mastered", SkillItem(player, "skillbook_whirl"));
 
-        skills.SetLevel("whirl", SkillLevels.NormalMax + 1);
-        player.Sheet.Stats.AddExp(5000);
+        // Without a branch the book is spent for nothing.
+        skills.SetLevel("whirl", mastered);
         long exp = player.Sheet.Stats.Exp;
-        got = Send(player, new SkillItemMsg { Index = Slot(player, "skillbook_whirl") });
-        Assert.Equal("skill_no_branch", Assert.Single(got.OfType<SkillResultMsg>()).Code);
-        Assert.Equal(0, player.Sheet.Inventory.CountOf("skillbook_whirl"));
-        Assert.Equal(exp, player.Sheet.Stats.Exp);
+        Assert.Equal("skill_no_branch", SkillItem(player, "skillbook_whirl"));
+        Assert.Equal((0, exp), (player.Sheet.Inventory.CountOf("skillbook_whirl"), player.Sheet.Stats.Exp));
 
         player.Sheet.ClassBranch = "warrior_body";
         var codes = new List<string>();
-        for (int i = 0; i < 30 && skills.Level("whirl") == SkillLevels.NormalMax + 1; i++)
+        for (int i = 0; i < 30 && skills.Level("whirl") == mastered; i++)
         {
             skills.ClearWaits();
-            codes.Add(Assert.Single(Send(player, new SkillItemMsg { Index = Slot(player, "skillbook_whirl") }).OfType<SkillResultMsg>()).Code);
+            codes.Add(SkillItem(player, "skillbook_whirl"));
         }
         Assert.Equal("skill_advanced", codes[^1]);
         Assert.All(codes[..^1], code => Assert.Equal("skill_failed", code));
-        Assert.Equal(exp - codes.Count * SkillLevels.TrainingFor(SkillLevels.NormalMax + 1).ExpCost, player.Sheet.Stats.Exp);
-        got = Send(player, new SkillItemMsg { Index = Slot(player, "skillbook_whirl") });
-        Assert.Equal("skill_waiting", Assert.Single(got.OfType<SkillResultMsg>()).Code);
+        Assert.Equal(exp - codes.Count * SkillLevels.TrainingFor(mastered).ExpCost, player.Sheet.Stats.Exp);
+        Assert.Equal("skill_waiting", SkillItem(player, "skillbook_whirl"));
+    }
 
-        // The teacher takes back every paid rank for gold.
+    [Fact]
+    public void SkillItemsKeepToTheirStageTheClassAndUnmasteredRanks()
+    {
+        var player = Join("Forgetful");
+        Seasoned(player);
+        var skills = player.Sheet.Skills;
+        player.Sheet.ClassBranch = "warrior_body";
+        skills.SetLevel("whirl", SkillLevels.NormalMax + SkillLevels.Tiers[1].Count + 1);
+        Assert.Equal("skill_wrong_stage", SkillItem(player, "skillbook_whirl"));
+        Assert.Equal("skill_not_learned", SkillItem(player, "soul_stone", "aura"));
+        Assert.Equal("skill_forget_mastered", SkillItem(player, "skill_forget", "whirl"));
+        Assert.Equal("skill_wrong_class", SkillItem(player, "skill_forget", "fireball"));
+        skills.SetLevel("aura", 4);
+        int points = player.Sheet.Stats.SkillPoints;
+        Assert.Equal("skill_forgotten", SkillItem(player, "skill_forget", "aura"));
+        Assert.Equal((3, points + 1), (skills.Level("aura"), player.Sheet.Stats.SkillPoints));
+        Assert.Equal(0, player.Sheet.Inventory.CountOf("skill_forget"));
+    }
+
+    [Fact]
+    public void TheTeacherTakesBackPaidRanksForGoldBelowItsLevelCap()
+    {
+        var player = Join("Resetter", level: 12);
+        var skills = player.Sheet.Skills;
+        string Reset() => Assert.Single(Send(player, new SkillTeacherResetMsg()).OfType<SkillResultMsg>()).Code;
+        Assert.Equal("skill_nothing_to_reset", Reset());
         skills.SetLevel("whirl", 3);
+        Assert.Equal("skill_teacher_no_gold", Reset());
+
         player.Sheet.Inventory.AddGold(SkillLevels.TeacherResetGold(12));
         int points = player.Sheet.Stats.SkillPoints;
         long gold = player.Sheet.Inventory.Gold;
@@ -314,13 +388,17 @@ public class ProgressWorldTests
         Assert.Equal(("skill_teacher_done", 3), (reset.Code, reset.Points));
         Assert.Equal((0, points + 3), (skills.Level("whirl"), player.Sheet.Stats.SkillPoints));
         Assert.Equal(gold - SkillLevels.TeacherResetGold(12), player.Sheet.Inventory.Gold);
+
+        var veteran = Join("Veteran", level: SkillLevels.TeacherResetMaxLevel + 1);
+        veteran.Sheet.Skills.SetLevel("whirl", 3);
+        Assert.Equal("skill_teacher_too_high", Assert.Single(Send(veteran, new SkillTeacherResetMsg()).OfType<SkillResultMsg>()).Code);
     }
 
     [Fact]
     public void ProfessionBooksRaiseTheirProfessionInOrder()
     {
-        var player = Join("Miner", level: 3);
-        player.Sheet.Stats.AddExp(2000);
+        var player = Join("Miner");
+        Seasoned(player);
         var mine = Assert.Single(Send(player, new UseItemMsg { Index = Slot(player, "mining_book_master") }).OfType<MineReadMsg>());
         Assert.Equal(("mine_wrong_book", "mining"), (mine.Code, mine.Profession));
         var codes = new List<string>();
@@ -356,6 +434,9 @@ public class ProgressWorldTests
         var wait = Assert.Single(Send(player, new UseItemMsg { Index = Slot(player, "lang_book_red") }).OfType<LangReadMsg>());
         Assert.Equal("lang_waiting", wait.Code);
         Assert.InRange(wait.WaitSeconds, 3600, 7200);
+        // The advanced ranks want the pro book.
+        player.Sheet.Languages.Set("red", Languages.ProFromRank, 0, 0);
+        Assert.Equal("lang_need_pro", Assert.Single(Send(player, new UseItemMsg { Index = Slot(player, "lang_book_red") }).OfType<LangReadMsg>()).Code);
     }
 
     // --- leadership ---
@@ -381,5 +462,96 @@ public class ProgressWorldTests
         Assert.Equal(0.5f, Assert.Single(got.OfType<LeadBonusMsg>()).Attack);
         Assert.Equal(5f, Assert.Single(TestWorld.Drain(member).OfType<LeadBonusMsg>()).Attack);
         Assert.Equal(attack + 5, member.Sheet.Stats.Attack);
+    }
+
+    [Fact]
+    public void LeadershipRolesFollowRankBranchLimitAndRange()
+    {
+        var (leader, member) = Party("Chief", "Grunt");
+        var third = Join("Third");
+        Send(leader, new PartyInviteMsg { Name = "Third" });
+        Send(third, new PartyAnswerMsg { Accept = true });
+        TestWorld.Drain(leader);
+        List<string> Role(ServerPlayer from, int id, string role) => Codes(Send(from, new LeadRoleMsg { MemberId = id, Role = role }));
+
+        Assert.Equal(["party_leader_only"], Role(member, third.Id, "attacker"));
+        Assert.Equal(["lead_role_self"], Role(leader, leader.Id, "attacker"));
+        Assert.Equal(["lead_role_not_member"], Role(leader, 9999, "attacker"));
+        Assert.Equal(["lead_role_unknown"], Role(leader, member.Id, "bard"));
+        Assert.Equal(["lead_role_locked"], Role(leader, member.Id, "healer"));
+        Assert.Equal(["lead_role_no_branch"], Role(leader, third.Id, "tank"));
+        third.Sheet.ClassBranch = "warrior_body";
+        Assert.Equal(["lead_role_set"], Role(leader, member.Id, "tank"));
+        Assert.Equal(["lead_role_taken"], Role(leader, third.Id, "tank"));
+        Assert.Equal(["lead_role_set"], Role(leader, third.Id, "attacker"));
+        Assert.Equal(100, member.Sheet.Stats.LeadMaxHp);
+
+        // A member out of the leader's reach loses the bonus until back; a removed role ends it.
+        member.X = leader.X + Leadership.Range + 1f;
+        _test.Run(1.1f);
+        Assert.Equal(0, member.Sheet.Stats.LeadMaxHp);
+        member.X = leader.X;
+        _test.Run(1.1f);
+        Assert.Equal(100, member.Sheet.Stats.LeadMaxHp);
+        Assert.Equal(["lead_role_removed"], Role(leader, member.Id, ""));
+        Assert.Equal(0, member.Sheet.Stats.LeadMaxHp);
+        Assert.Equal(5, third.Sheet.Stats.LeadAttack);
+    }
+
+    [Fact]
+    public void ALeadershipBookRaisesTheRankAndWithItTheBonuses()
+    {
+        var (leader, member) = Party("Marshal", "Private");
+        Send(leader, new LeadRoleMsg { MemberId = member.Id, Role = "attacker" });
+        leader.Sheet.Stats.AddExp(ExpTable.ToNext(0) - 1);
+        Assert.Equal("lead_no_exp", Assert.Single(Send(leader, new UseItemMsg { Index = Slot(leader, "lead_book") }).OfType<LeadReadMsg>()).Code);
+        leader.Sheet.ClassBranch = "warrior_body";
+        Seasoned(leader);
+        var codes = new List<string>();
+        for (int i = 0; i < 30 && leader.Sheet.Leadership.Rank == 0; i++)
+        {
+            leader.Sheet.Leadership.SetNextRead(0);
+            codes.Add(Assert.Single(Send(leader, new UseItemMsg { Index = Slot(leader, "lead_book") }).OfType<LeadReadMsg>()).Code);
+        }
+        Assert.Equal("lead_advanced", codes[^1]);
+        Assert.All(codes[..^1], code => Assert.Equal("lead_failed", code));
+        Assert.Equal(Leadership.Value("attacker", 1), member.Sheet.Stats.LeadAttack);
+    }
+
+    // --- saving ---
+
+    [Fact]
+    public void ProgressOutlivesASaveAndALoad()
+    {
+        var player = Join("Keeper", level: RebirthConfig.MinLevel);
+        var sheet = player.Sheet;
+        Send(player, new QuestAcceptMsg { Id = "q_dogs" });
+        sheet.Quests.OnKill("MONSTER_DOG");
+        Send(player, new QuestAcceptMsg { Id = "q_message" });
+        Send(player, new QuestTalkMsg { Npc = "Blacksmith" });
+        Send(player, new QuestTurnInMsg { Id = "q_message" });
+        Send(player, new RebirthDoMsg());
+        sheet.ClassBranch = "warrior_body";
+        sheet.Bestiary.AddKill("wolf");
+        sheet.Prestige.Add("kills:dog", 25);
+        Send(player, new PrestigeClaimMsg { Task = "hunt_dogs" });
+        sheet.Languages.Set("blue", 4, 1, 99);
+        sheet.Leadership.Set(2, 1, 77);
+        sheet.Riding.Set(3, 55, 2);
+        sheet.Stats.AddRankPoints(600);
+        _test.Host.Save(player);
+
+        var loaded = CharacterSheet.FromSave(_test.Host.Store.Load(player.AccountId, player.Slot)!);
+        Assert.Equal(1, loaded.Quests.Find("q_dogs")!.Progress);
+        Assert.True(loaded.Quests.IsDone("q_message"));
+        Assert.True(loaded.Stats.Reborn);
+        Assert.Equal("warrior_body", loaded.ClassBranch);
+        Assert.Equal(1, loaded.Bestiary.Kills("wolf"));
+        Assert.True(loaded.Prestige.IsClaimed("hunt_dogs"));
+        Assert.Equal("dog_hunter", loaded.Stats.ShownPrestigeRank);
+        Assert.Equal((4, 1, 99L), (loaded.Languages.Rank("blue"), loaded.Languages.Done("blue"), loaded.Languages.NextRead("blue")));
+        Assert.Equal((2, 1, 77L), (loaded.Leadership.Rank, loaded.Leadership.Done, loaded.Leadership.NextRead));
+        Assert.Equal((3, 2, 55L), (loaded.Riding.Rank, loaded.Riding.Done, loaded.Riding.NextRead));
+        Assert.Equal(600, loaded.Stats.RankPoints);
     }
 }

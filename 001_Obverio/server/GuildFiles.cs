@@ -1,12 +1,13 @@
 using System.Text.Json;
 using Obverio.Shared;
+using ObverioServer.Shared;
 
 namespace Obverio.Server.Host;
 
 /// <summary>
 /// The guilds as JSON files in one folder: per guild its record, bank, bank log and skills
 /// (<c>ID.guild.json</c>, <c>ID.bank.json</c>, <c>ID.log.json</c>, <c>ID.skills.json</c>), and the
-/// leave times of former members (<c>leaves.json</c>).
+/// leave times of former members (<c>leaves.json</c>) and the finished wars (<c>wars.json</c>).
 /// </summary>
 public sealed class GuildFiles(string folder)
 {
@@ -17,6 +18,7 @@ public sealed class GuildFiles(string folder)
 
     private string PathOf(int id, string part) => Path.Combine(folder, $"{id}.{part}.json");
     private string LeavesPath => Path.Combine(folder, "leaves.json");
+    private string WarsPath => Path.Combine(folder, "wars.json");
 
     private static T? Read<T>(string path) => File.Exists(path) ? JsonSerializer.Deserialize<T>(File.ReadAllText(path)) : default;
 
@@ -32,6 +34,7 @@ public sealed class GuildFiles(string folder)
             (id, Read<GuildBankSave>(PathOf(id, "bank"))!, Read<List<GuildBankLogEntry>>(PathOf(id, "log")) ?? new())));
         guilds.RestoreSkills(_ids.Where(id => File.Exists(PathOf(id, "skills")))
             .Select(id => (id, Read<GuildSkillsView>(PathOf(id, "skills"))!)));
+        guilds.Wars.Restore(Read<List<GuildWarResult>>(WarsPath) ?? new());
     }
 
     /// <summary>Writes what changed since the last save; what could not be written is tried again next time.</summary>
@@ -77,6 +80,11 @@ public sealed class GuildFiles(string folder)
             }
         }
         catch (IOException) { }
+        // Finished wars are added to the war history.
+        if (!guilds.Wars.HasFinished) return;
+        var wars = guilds.Wars.TakeFinished();
+        try { File.WriteAllText(WarsPath, JsonSerializer.Serialize((Read<List<GuildWarResult>>(WarsPath) ?? new()).Concat(wars))); }
+        catch (IOException) { guilds.Wars.Requeue(wars); }
     }
 
     private void WriteChanged(string path, string json)

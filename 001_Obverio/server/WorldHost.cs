@@ -93,6 +93,8 @@ public sealed class WorldHost(CharacterStore store, Billing billing)
                 channel = Enumerable.Range(1, Net.Channels).FirstOrDefault(c => !SessionRules.IsFull(PlayersOn(c)), channel);
             // A fighter of a war with its own map enters that war's room of the arena.
             if (GuildArenaSite.Is(sheet.MapLevel) && Guilds.Wars.RoomChannelOf(sheet.Name) is > 0 and var room) channel = room;
+            // A map one may not come back to (an arena after its war, the staff's island) starts in town.
+            else if (!MapLevels.CanResume(sheet.MapLevel, false, sheet.Kingdom)) (sheet.MapLevel, position) = (1, null);
             var (x, z) = position is [var px, _, var pz] ? (px, pz) : MapLevels.TownStart;
             _visits.Remove((account, hello.Slot), out var visit);
             world = WorldFor(sheet.MapLevel, visit == default || visit == sheet.Kingdom ? sheet.Kingdom : visit, channel);

@@ -17,7 +17,7 @@ public static class PremiumTip
         if (dynamic != null) return "\n" + dynamic;
         // From here on, stack is only read after a non-null item, and item can only be non-null
         // when stack is non-null.
-        if (item != null && item.Kind == WeaponKind.FishingRod)
+        if (item != null && item.Kind == WeaponKind.Rod)
             return "\n" + FishingUi.RodLine(item.Id, stack.Charge);
         if (item != null && item.Kind == WeaponKind.Pickaxe)
             return "\n" + MiningUi.PickLine(stack.Charge);

@@ -13,7 +13,7 @@ public enum ItemSlot
 public enum WeaponKind
 {
     None, OneHand, TwoHand, Staff, Dagger, Bow, Sickle, ShortStaff, Rod, Pickaxe,
-    Watering, Scythe, Sword, Club, Spear, Axe, Crossbow, Rope, FishingRod, Pair, Magic, Holy, Dark, Unarmed, Wand,
+    Watering, Scythe, Sword, Club, Spear, Axe, Crossbow, Rope, Pair, Magic, Holy, Dark, Unarmed, Wand,
 }
 
 /// Działanie przedmiotu po użyciu.
