@@ -4,7 +4,7 @@ namespace Obverio.Tests;
 public class GuildTests(ServerFixture server)
 {
     /// <summary>A player of founding level with the gold given, standing at the guild guard of the town.</summary>
-    private static ServerPlayer AtGuard(TestWorld test, GameWorld world, string name, long gold = 2_000_000)
+    internal static ServerPlayer AtGuard(TestWorld test, GameWorld world, string name, long gold = 2_000_000)
     {
         var player = test.Join(world, name, x: GuildFounding.GuardX, z: GuildFounding.GuardZ);
         var stats = player.Sheet.Stats.Export();
@@ -15,7 +15,7 @@ public class GuildTests(ServerFixture server)
     }
 
     /// <summary>A guild founded by the first player, the others joined through invite and answer.</summary>
-    private static ServerPlayer[] Founded(TestWorld test, GameWorld world, string guild, params string[] names)
+    internal static ServerPlayer[] Founded(TestWorld test, GameWorld world, string guild, params string[] names)
     {
         var players = names.Select(name => AtGuard(test, world, name)).ToArray();
         world.Handle(players[0], new GuildCreateMsg { Name = guild });
@@ -35,7 +35,7 @@ public class GuildTests(ServerFixture server)
         => TestWorld.Drain(player).OfType<GuildBankStateMsg>().Last().View;
 
     /// <summary>The error code the message answers with, null when none.</summary>
-    private static string? Error(GameWorld world, ServerPlayer player, ClientMsg message)
+    internal static string? Error(GameWorld world, ServerPlayer player, ClientMsg message)
     {
         TestWorld.Drain(player);
         world.Handle(player, message);
@@ -43,7 +43,7 @@ public class GuildTests(ServerFixture server)
     }
 
     /// <summary>Puts the guilds on a clock of their own; the action moves it on.</summary>
-    private static Action<long> Clock(TestWorld test)
+    internal static Action<long> Clock(TestWorld test)
     {
         long now = 1_000_000;
         test.Host.Guilds.Clock = () => now;

@@ -3,47 +3,6 @@ namespace Obverio.Tests;
 [Collection("server")]
 public class WarTests(ServerFixture server)
 {
-    /// <summary>A player of founding level with gold, standing at the guild guard of the town.</summary>
-    private static ServerPlayer AtGuard(TestWorld test, GameWorld world, string name)
-    {
-        var player = test.Join(world, name, x: GuildFounding.GuardX, z: GuildFounding.GuardZ);
-        var stats = player.Sheet.Stats.Export();
-        stats.Level = GuildConfig.FoundMinLevel;
-        player.Sheet.Stats.Import(player.Sheet.Class, stats);
-        player.Sheet.Inventory.AddGold(2_000_000);
-        return player;
-    }
-
-    /// <summary>A guild founded by the first player, the others joined through invite and answer.</summary>
-    private static ServerPlayer[] Founded(TestWorld test, GameWorld world, string guild, params string[] names)
-    {
-        var players = names.Select(name => AtGuard(test, world, name)).ToArray();
-        world.Handle(players[0], new GuildCreateMsg { Name = guild });
-        foreach (var member in players.Skip(1))
-        {
-            world.Handle(players[0], new GuildInviteMsg { Name = member.Sheet.Name });
-            world.Handle(member, new GuildAnswerMsg { Accept = true });
-        }
-        foreach (var player in players) TestWorld.Drain(player);
-        return players;
-    }
-
-    /// <summary>Puts the guilds (and their wars) on a clock of their own; the action moves it on.</summary>
-    private static Action<long> Clock(TestWorld test)
-    {
-        long now = 1_000_000;
-        test.Host.Guilds.Clock = () => now;
-        return seconds => now += seconds;
-    }
-
-    /// <summary>The error code the message answers with, null when none.</summary>
-    private static string? Error(GameWorld world, ServerPlayer player, ClientMsg message)
-    {
-        TestWorld.Drain(player);
-        world.Handle(player, message);
-        return TestWorld.Drain(player).OfType<ErrorMsg>().LastOrDefault()?.Code;
-    }
-
     /// <summary>A war challenged by a's leader and accepted by b's; answers its id.</summary>
     private static long Accepted(GameWorld world, ServerPlayer a, ServerPlayer b, string guildB, WarKind kind, int minutes = 0, int limit = 0)
     {
@@ -75,8 +34,8 @@ public class WarTests(ServerFixture server)
     private static (GameWorld Arena, ServerPlayer A, ServerPlayer B, long Id) InArena(TestWorld test, Action<long> advance, WarKind kind, string guildA, string nameA, string guildB, string nameB)
     {
         var town = test.World();
-        var a = Founded(test, town, guildA, nameA)[0];
-        var b = Founded(test, town, guildB, nameB)[0];
+        var a = GuildTests.Founded(test, town, guildA, nameA)[0];
+        var b = GuildTests.Founded(test, town, guildB, nameB)[0];
         long id = Accepted(town, a, b, guildB, kind);
         Started(test, advance, town, id, a, b);
         var (arena, inA) = Reenter(test, a);
@@ -132,10 +91,10 @@ public class WarTests(ServerFixture server)
     public void AChallengeReachesTheRivalLeaderWithItsTerms()
     {
         var test = new TestWorld();
-        Clock(test);
+        GuildTests.Clock(test);
         var town = test.World();
-        var a = Founded(test, town, "Otters", "Olga");
-        var b = Founded(test, town, "Owls", "Oskar");
+        var a = GuildTests.Founded(test, town, "Otters", "Olga");
+        var b = GuildTests.Founded(test, town, "Owls", "Oskar");
         town.Handle(a[0], new WarChallengeMsg { GuildName = "owls", Kind = WarKind.Arena, PointLimit = 50 });
         var invite = TestWorld.Drain(b[0]).OfType<WarInviteMsg>().Single();
         Assert.Equal(("Otters", WarKind.Arena, GuildWarConfig.DefaultMinutes(WarKind.Arena), 50, (float)GuildWarConfig.RequestSeconds),
@@ -148,10 +107,10 @@ public class WarTests(ServerFixture server)
     public void AnAcceptedChallengeIsAnnouncedToBothGuilds()
     {
         var test = new TestWorld();
-        Clock(test);
+        GuildTests.Clock(test);
         var town = test.World();
-        var a = Founded(test, town, "Hawks", "Hanna", "Henrik");
-        var b = Founded(test, town, "Hares", "Harald");
+        var a = GuildTests.Founded(test, town, "Hawks", "Hanna", "Henrik");
+        var b = GuildTests.Founded(test, town, "Hares", "Harald");
         long id = Accepted(town, a[0], b[0], "Hares", WarKind.Field);
         Assert.Contains(b[0].Outbox, m => m is WarInviteEndMsg);
         foreach (var player in new[] { a[1], b[0] })
@@ -167,10 +126,10 @@ public class WarTests(ServerFixture server)
     public void SignedUpFightersScoreKillsUntilTheLimitDecidesTheWar()
     {
         var test = new TestWorld();
-        var advance = Clock(test);
+        var advance = GuildTests.Clock(test);
         var town = test.World();
-        var a = Founded(test, town, "Lynxes", "Lars", "Lene");
-        var b = Founded(test, town, "Moles", "Mads");
+        var a = GuildTests.Founded(test, town, "Lynxes", "Lars", "Lene");
+        var b = GuildTests.Founded(test, town, "Moles", "Mads");
         long id = Accepted(town, a[0], b[0], "Moles", WarKind.Field, 30, 2 * GuildConfig.FoundMinLevel);
         advance(GuildWarConfig.AnnounceSeconds);
         test.Run(0.1f);
@@ -198,15 +157,15 @@ public class WarTests(ServerFixture server)
     public void ALeaderCancelsTheAnnouncedWarAndBothGuildsAreFreeAgain()
     {
         var test = new TestWorld();
-        Clock(test);
+        GuildTests.Clock(test);
         var town = test.World();
-        var a = Founded(test, town, "Crows", "Carla");
-        var b = Founded(test, town, "Cranes", "Conrad");
+        var a = GuildTests.Founded(test, town, "Crows", "Carla");
+        var b = GuildTests.Founded(test, town, "Cranes", "Conrad");
         long id = Accepted(town, a[0], b[0], "Cranes", WarKind.Field);
         TestWorld.Drain(a[0]);
         town.Handle(b[0], new WarCancelMsg { Id = id });
         Assert.Equal("cancelled", TestWorld.Drain(a[0]).OfType<WarEndMsg>().Single().Result);
-        Assert.Null(Error(town, a[0], new WarChallengeMsg { GuildName = "Cranes", Kind = WarKind.Field }));
+        Assert.Null(GuildTests.Error(town, a[0], new WarChallengeMsg { GuildName = "Cranes", Kind = WarKind.Field }));
         Assert.Empty(test.Host.Guilds.Wars.HistoryOf(test.Host.Guilds.GuildIdOf(a[0])));
     }
 
@@ -214,10 +173,10 @@ public class WarTests(ServerFixture server)
     public void FlagWarTakesTheFightersIntoTheArenaAndBack()
     {
         var test = new TestWorld();
-        var advance = Clock(test);
+        var advance = GuildTests.Clock(test);
         var town = test.World();
-        var a = Founded(test, town, "Falcons", "Fenja");
-        var b = Founded(test, town, "Ferrets", "Fritz");
+        var a = GuildTests.Founded(test, town, "Falcons", "Fenja");
+        var b = GuildTests.Founded(test, town, "Ferrets", "Fritz");
         long id = Accepted(town, a[0], b[0], "Ferrets", WarKind.Flags);
         Started(test, advance, town, id, a[0], b[0]);
         var msgs = TestWorld.Drain(a[0]);
@@ -258,61 +217,61 @@ public class WarTests(ServerFixture server)
     public void ChallengesAreRefusedWithTheirReason()
     {
         var test = new TestWorld();
-        Clock(test);
+        GuildTests.Clock(test);
         var town = test.World();
-        var a = Founded(test, town, "Ants", "Anke", "Arne");
-        Founded(test, town, "Bees", "Berta");
-        var away = Founded(test, town, "Beetles", "Bela")[0];
+        var a = GuildTests.Founded(test, town, "Ants", "Anke", "Arne");
+        GuildTests.Founded(test, town, "Bees", "Berta");
+        var away = GuildTests.Founded(test, town, "Beetles", "Bela")[0];
         town.Leave(away);
-        var loner = AtGuard(test, town, "Lothar");
+        var loner = GuildTests.AtGuard(test, town, "Lothar");
         ClientMsg To(string guild, WarKind kind = WarKind.Field, int minutes = 0, int limit = 0)
             => new WarChallengeMsg { GuildName = guild, Kind = kind, Minutes = minutes, PointLimit = limit };
 
-        Assert.Equal("war_not_in_guild", Error(town, loner, To("Bees")));
-        Assert.Equal("war_not_leader", Error(town, a[1], To("Bees")));
-        Assert.Equal("war_minutes", Error(town, a[0], To("Bees", minutes: 5)));
-        Assert.Equal("war_minutes", Error(town, a[0], To("Bees", WarKind.Shield, minutes: 30)));
-        Assert.Equal("war_points", Error(town, a[0], To("Bees", WarKind.Flags, limit: 11)));
-        Assert.Equal("war_guild_not_found", Error(town, a[0], To("Wasps")));
-        Assert.Equal("war_self", Error(town, a[0], To("ants")));
-        Assert.Equal("war_leader_offline", Error(town, a[0], To("Beetles")));
-        Assert.Null(Error(town, a[0], To("Bees")));
-        var rival = Founded(test, town, "Bugs", "Bruno")[0];
-        Assert.Equal("war_busy", Error(town, rival, To("Bees")));
-        Assert.Equal("war_busy", Error(town, a[0], To("Bugs")));
+        Assert.Equal("war_not_in_guild", GuildTests.Error(town, loner, To("Bees")));
+        Assert.Equal("war_not_leader", GuildTests.Error(town, a[1], To("Bees")));
+        Assert.Equal("war_minutes", GuildTests.Error(town, a[0], To("Bees", minutes: 5)));
+        Assert.Equal("war_minutes", GuildTests.Error(town, a[0], To("Bees", WarKind.Shield, minutes: 30)));
+        Assert.Equal("war_points", GuildTests.Error(town, a[0], To("Bees", WarKind.Flags, limit: 11)));
+        Assert.Equal("war_guild_not_found", GuildTests.Error(town, a[0], To("Wasps")));
+        Assert.Equal("war_self", GuildTests.Error(town, a[0], To("ants")));
+        Assert.Equal("war_leader_offline", GuildTests.Error(town, a[0], To("Beetles")));
+        Assert.Null(GuildTests.Error(town, a[0], To("Bees")));
+        var rival = GuildTests.Founded(test, town, "Bugs", "Bruno")[0];
+        Assert.Equal("war_busy", GuildTests.Error(town, rival, To("Bees")));
+        Assert.Equal("war_busy", GuildTests.Error(town, a[0], To("Bugs")));
     }
 
     [Fact]
     public void AnswersSignUpsAndCancelsKeepToTheirSideAndPhase()
     {
         var test = new TestWorld();
-        var advance = Clock(test);
+        var advance = GuildTests.Clock(test);
         var town = test.World();
-        var a = Founded(test, town, "Pikes", "Paula", "Piet");
-        var b = Founded(test, town, "Perches", "Peer");
-        var loner = AtGuard(test, town, "Lotte");
+        var a = GuildTests.Founded(test, town, "Pikes", "Paula", "Piet");
+        var b = GuildTests.Founded(test, town, "Perches", "Peer");
+        var loner = GuildTests.AtGuard(test, town, "Lotte");
         town.Handle(a[0], new WarChallengeMsg { GuildName = "Perches", Kind = WarKind.Field });
         long id = TestWorld.Drain(b[0]).OfType<WarInviteMsg>().Single().Id;
 
-        Assert.Equal("war_no_request", Error(town, a[0], new WarAnswerMsg { Id = id, Accept = true }));
-        Assert.Equal("war_no_request", Error(town, b[0], new WarAnswerMsg { Id = id + 1, Accept = true }));
-        Assert.Equal("war_not_leader", Error(town, b[0], new WarCancelMsg { Id = id }));
-        Assert.Equal("war_not_leader", Error(town, a[1], new WarCancelMsg { Id = id }));
+        Assert.Equal("war_no_request", GuildTests.Error(town, a[0], new WarAnswerMsg { Id = id, Accept = true }));
+        Assert.Equal("war_no_request", GuildTests.Error(town, b[0], new WarAnswerMsg { Id = id + 1, Accept = true }));
+        Assert.Equal("war_not_leader", GuildTests.Error(town, b[0], new WarCancelMsg { Id = id }));
+        Assert.Equal("war_not_leader", GuildTests.Error(town, a[1], new WarCancelMsg { Id = id }));
         town.Handle(b[0], new WarAnswerMsg { Id = id, Accept = false });
         Assert.Equal("declined", TestWorld.Drain(a[0]).OfType<WarEndMsg>().Single().Result);
-        Assert.Equal("war_no_request", Error(town, b[0], new WarAnswerMsg { Id = id, Accept = true }));
+        Assert.Equal("war_no_request", GuildTests.Error(town, b[0], new WarAnswerMsg { Id = id, Accept = true }));
 
         id = Accepted(town, a[0], b[0], "Perches", WarKind.Field);
         advance(GuildWarConfig.AnnounceSeconds);
         test.Run(0.1f);
-        Assert.Equal("war_not_in_guild", Error(town, loner, new WarJoinMsg { Id = id, Join = true }));
+        Assert.Equal("war_not_in_guild", GuildTests.Error(town, loner, new WarJoinMsg { Id = id, Join = true }));
         a[1].Sheet.Stats.TakeDamage(a[1].Sheet.Stats.Hp);
-        Assert.Equal("war_dead", Error(town, a[1], new WarJoinMsg { Id = id, Join = true }));
+        Assert.Equal("war_dead", GuildTests.Error(town, a[1], new WarJoinMsg { Id = id, Join = true }));
         town.Handle(a[0], new WarJoinMsg { Id = id, Join = true });
         town.Handle(b[0], new WarJoinMsg { Id = id, Join = true });
         advance(GuildWarConfig.JoinSeconds);
         test.Run(0.1f);
-        Assert.Equal("war_running", Error(town, a[0], new WarCancelMsg { Id = id }));
+        Assert.Equal("war_running", GuildTests.Error(town, a[0], new WarCancelMsg { Id = id }));
         TestWorld.Drain(a[0]);
         town.Handle(a[0], new WarJoinMsg { Id = id, Join = false });
         var messages = TestWorld.Drain(a[0]);
@@ -324,26 +283,26 @@ public class WarTests(ServerFixture server)
     public void AnUnansweredChallengeRunsOut()
     {
         var test = new TestWorld();
-        var advance = Clock(test);
+        var advance = GuildTests.Clock(test);
         var town = test.World();
-        var a = Founded(test, town, "Seals", "Selma");
-        var b = Founded(test, town, "Swans", "Sören");
+        var a = GuildTests.Founded(test, town, "Seals", "Selma");
+        var b = GuildTests.Founded(test, town, "Swans", "Sören");
         town.Handle(a[0], new WarChallengeMsg { GuildName = "Swans", Kind = WarKind.Field });
         advance(GuildWarConfig.RequestSeconds);
         test.Run(0.1f);
         Assert.Equal("expired", TestWorld.Drain(a[0]).OfType<WarEndMsg>().Single().Result);
         Assert.Contains(TestWorld.Drain(b[0]), m => m is WarInviteEndMsg);
-        Assert.Null(Error(town, a[0], new WarChallengeMsg { GuildName = "Swans", Kind = WarKind.Field }));
+        Assert.Null(GuildTests.Error(town, a[0], new WarChallengeMsg { GuildName = "Swans", Kind = WarKind.Field }));
     }
 
     [Fact]
     public void EmptySidesCancelOrForfeitAndTimeEndsInADraw()
     {
         var test = new TestWorld();
-        var advance = Clock(test);
+        var advance = GuildTests.Clock(test);
         var town = test.World();
-        var a = Founded(test, town, "Geese", "Gesa");
-        var b = Founded(test, town, "Gulls", "Gustav");
+        var a = GuildTests.Founded(test, town, "Geese", "Gesa");
+        var b = GuildTests.Founded(test, town, "Gulls", "Gustav");
         int idA = test.Host.Guilds.GuildIdOf(a[0]), idB = test.Host.Guilds.GuildIdOf(b[0]);
 
         long id = Accepted(town, a[0], b[0], "Gulls", WarKind.Field);
@@ -372,16 +331,16 @@ public class WarTests(ServerFixture server)
     public void GuildSkillBoostsLastOnlyAsLongAsTheWar()
     {
         var test = new TestWorld();
-        var advance = Clock(test);
+        var advance = GuildTests.Clock(test);
         var town = test.World();
-        var a = Founded(test, town, "Stags", "Stella");
-        var b = Founded(test, town, "Boars", "Bernd");
+        var a = GuildTests.Founded(test, town, "Stags", "Stella");
+        var b = GuildTests.Founded(test, town, "Boars", "Bernd");
         town.Handle(a[0], new GuildBankGoldInMsg { Amount = 1_500_000 });
         town.Handle(a[0], new GuildLevelUpMsg());
         town.Handle(a[0], new GuildSkillPointMsg { Skill = "g_attack" });
         town.Handle(a[0], new GuildManaFillMsg { Amount = 500 });
         int attack = a[0].Sheet.Stats.Attack;
-        Assert.Equal("guild_skill_no_war", Error(town, a[0], new GuildSkillUseMsg { Skill = "g_attack" }));
+        Assert.Equal("guild_skill_no_war", GuildTests.Error(town, a[0], new GuildSkillUseMsg { Skill = "g_attack" }));
 
         long id = Accepted(town, a[0], b[0], "Boars", WarKind.Field, 10);
         Started(test, advance, town, id, a[0], b[0]);
@@ -396,7 +355,7 @@ public class WarTests(ServerFixture server)
     public void FlagsDropWithTheirCarrierAndCountOnlyWhileTheOwnFlagIsHome()
     {
         var test = new TestWorld();
-        var advance = Clock(test);
+        var advance = GuildTests.Clock(test);
         var (arena, fenja, fritz, _) = InArena(test, advance, WarKind.Flags, "Foxes", "Frida", "Finches", "Falk");
         int level = arena.Level;
         (fenja.X, fenja.Z) = GuildArenaSite.StartPoint(level, 1);
@@ -428,14 +387,14 @@ public class WarTests(ServerFixture server)
     public void ArenaFightersStrikeOnlyOpponentsOutsideTheirStartZone()
     {
         var test = new TestWorld();
-        var advance = Clock(test);
+        var advance = GuildTests.Clock(test);
         var (arena, anna, bert, _) = InArena(test, advance, WarKind.Arena, "Adders", "Anna", "Bisons", "Bert");
         var stranger = test.Join(arena, "Stranger", x: 1f, z: 5f);
         (anna.X, anna.Z) = (0f, 5f);
         (bert.X, bert.Z) = GuildArenaSite.StartPoint(arena.Level, 1);
         anna.Stealth = bert.Stealth = stranger.Stealth = 0;
-        Assert.Equal("pvp_safe_zone", Error(arena, anna, new AttackMsg { Target = bert.Id }));
-        Assert.Equal("pvp_not_opponent", Error(arena, anna, new AttackMsg { Target = stranger.Id }));
+        Assert.Equal("pvp_safe_zone", GuildTests.Error(arena, anna, new AttackMsg { Target = bert.Id }));
+        Assert.Equal("pvp_not_opponent", GuildTests.Error(arena, anna, new AttackMsg { Target = stranger.Id }));
         (bert.X, bert.Z) = (1f, 5f);
         anna.AttackReadyIn = 0;
         Kill(arena, anna, bert);
@@ -446,13 +405,13 @@ public class WarTests(ServerFixture server)
     public void TheShieldFallsToTheAttackersOrHoldsForTheDefendersUntilTheRoundEnds()
     {
         var test = new TestWorld();
-        var advance = Clock(test);
+        var advance = GuildTests.Clock(test);
         var (arena, sina, sven, _) = InArena(test, advance, WarKind.Shield, "Sharks", "Sina", "Snakes", "Sven");
         var shield = Objectives(arena, sina).Single();
         var (attacker, defender) = shield.Side == 1 ? (sina, sven) : (sven, sina);
         Assert.Equal(("attack", "defend"), (arena.Wars.StateFor(attacker)!.Role, arena.Wars.StateFor(defender)!.Role));
         (defender.X, defender.Z) = (shield.X - 1f, shield.Z);
-        Assert.Equal("war_not_yours", Error(arena, defender, new AttackMsg { Target = shield.Id }));
+        Assert.Equal("war_not_yours", GuildTests.Error(arena, defender, new AttackMsg { Target = shield.Id }));
 
         Destroy(arena, attacker, shield.Id);
         var messages = TestWorld.Drain(attacker);
@@ -472,7 +431,7 @@ public class WarTests(ServerFixture server)
     public void DestroyedCannonsScoreTheirPointsAndComeBackElsewhere()
     {
         var test = new TestWorld();
-        var advance = Clock(test);
+        var advance = GuildTests.Clock(test);
         var (arena, ada, _, _) = InArena(test, advance, WarKind.Annihilation, "Apes", "Ada", "Asps", "Arno");
         var cannons = Objectives(arena, ada);
         Assert.Equal(WarArenaConfig.AnnihilationActive, cannons.Count(c => c.Active));
@@ -491,13 +450,13 @@ public class WarTests(ServerFixture server)
     public void TheSideThatFellsItsThreeTowersWinsTheTimeAttack()
     {
         var test = new TestWorld();
-        var advance = Clock(test);
+        var advance = GuildTests.Clock(test);
         var (arena, tim, tom, _) = InArena(test, advance, WarKind.TimeAttack, "Terns", "Tim", "Toads", "Tom");
         var towers = Objectives(arena, tim);
         Assert.Equal(6, towers.Count);
         var enemy = towers.First(t => t.Side == 1);
         (tim.X, tim.Z) = (enemy.X - 1f, enemy.Z);
-        Assert.Equal("war_not_yours", Error(arena, tim, new AttackMsg { Target = enemy.Id }));
+        Assert.Equal("war_not_yours", GuildTests.Error(arena, tim, new AttackMsg { Target = enemy.Id }));
         foreach (var tower in towers.Where(t => t.Side == 0)) Destroy(arena, tim, tower.Id);
         test.Run(0.1f);
         Assert.Equal(("won", 3), TestWorld.Drain(tim).OfType<WarEndMsg>().Select(e => (e.Result, e.ScoreOwn)).Single());
@@ -508,10 +467,10 @@ public class WarTests(ServerFixture server)
     public void LeavingTheWarSendsAFighterHomeAndLeavingTheWorldDropsHim()
     {
         var test = new TestWorld();
-        var advance = Clock(test);
+        var advance = GuildTests.Clock(test);
         var town = test.World();
-        var a = Founded(test, town, "Mice", "Mia", "Max");
-        var b = Founded(test, town, "Rats", "Rolf");
+        var a = GuildTests.Founded(test, town, "Mice", "Mia", "Max");
+        var b = GuildTests.Founded(test, town, "Rats", "Rolf");
         long id = Accepted(town, a[0], b[0], "Rats", WarKind.Arena);
         Started(test, advance, town, id, a[0], a[1], b[0]);
         var (arena, mia) = Reenter(test, a[0]);
@@ -532,10 +491,10 @@ public class WarTests(ServerFixture server)
         var folder = Directory.CreateTempSubdirectory("obverio-wars").FullName;
         var test = new TestWorld();
         test.Host.LoadGuilds(folder);
-        var advance = Clock(test);
+        var advance = GuildTests.Clock(test);
         var town = test.World();
-        var a = Founded(test, town, "Moths", "Malte");
-        var b = Founded(test, town, "Mules", "Mara");
+        var a = GuildTests.Founded(test, town, "Moths", "Malte");
+        var b = GuildTests.Founded(test, town, "Mules", "Mara");
         long id = Accepted(town, a[0], b[0], "Mules", WarKind.Field);
         Started(test, advance, town, id, a[0]);
         advance(GuildWarConfig.ForfeitSeconds);
