@@ -181,7 +181,7 @@ public class CometTests
         world.Handle(player, new AttackMsg { Target = comet.Id });
         var answers = TestWorld.Drain(player);
         Assert.Equal("cooldown", Assert.Single(answers.OfType<ErrorMsg>()).Code);
-        Assert.Single(answers.OfType<HitMsg>());
+        Assert.Single(answers.OfType<HitMsg>(), h => h.Target == comet.Id);
     }
 
     [Fact]
