@@ -33,8 +33,9 @@ var app = builder.Build();
 app.UseWebSockets();
 _ = host.RunAsync(app.Lifetime.ApplicationStopping);
 
-SignIn.Account? Bearer(HttpRequest request)
-    => request.Headers.Authorization.ToString() is { } value && value.StartsWith("Bearer ") ? signIn.Find(value["Bearer ".Length..]) : null;
+string? Token(HttpRequest request)
+    => request.Headers.Authorization.ToString() is { } value && value.StartsWith("Bearer ") ? value["Bearer ".Length..] : null;
+SignIn.Account? Bearer(HttpRequest request) => signIn.Find(Token(request));
 
 app.MapPost("/api/login", async (HttpRequest request) =>
 {
@@ -49,7 +50,7 @@ app.MapGet("/api/me", (HttpRequest request)
     => Bearer(request) is { } account ? Results.Json(new { name = account.Name }) : Results.StatusCode(401));
 app.MapPost("/api/logout", (HttpRequest request) =>
 {
-    signIn.Logout(request.Headers.Authorization.ToString().Replace("Bearer ", ""));
+    signIn.Logout(Token(request));
     return Results.Ok();
 });
 

@@ -133,18 +133,17 @@ public sealed class WorldHost(CharacterStore store, Billing billing)
 
     public void Tick()
     {
-        // Friend requests wait on players in any world, so the host ages them once a tick.
-        lock (Gate) Friends.Tick(TickSeconds);
         lock (Gate)
+        {
+            // Friend requests wait on players in any world, so the host ages them once a tick.
+            Friends.Tick(TickSeconds);
             foreach (var world in _worlds.Values.ToList())
             {
                 world.Tick(TickSeconds);
                 foreach (var player in world.Players.ToList()) CarryOut(world, player);
             }
-        // Guild invites and handovers run out on time; once a second leaders long away hand over
-        // and the guilds' changes are saved.
-        lock (Gate)
-        {
+            // Guild invites and handovers run out on time; once a second leaders long away hand over,
+            // old letters expire, and guilds, letters and friendships are saved.
             Guilds.Expire();
             if (++_guildTicks % 20 == 0)
             {
@@ -246,8 +245,7 @@ public sealed class WorldHost(CharacterStore store, Billing billing)
     private void Move(GameWorld world, ServerPlayer player, int level, float x, float z, int channel, KingdomId? visit)
     {
         player.TravelStarted = true;
-        world.Leave(player);
-        _owners.Remove(player);
+        Leave(world, player);
         player.Sheet.MapLevel = level;
         SaveAt(player, x, z);
         if (visit is { } kingdom && kingdom != player.Sheet.Kingdom) _visits[(player.AccountId, player.Slot)] = kingdom;
@@ -279,10 +277,16 @@ public sealed class WorldHost(CharacterStore store, Billing billing)
 
     private void Remove(GameWorld world, ServerPlayer player)
     {
+        Leave(world, player);
+        Save(player);
+    }
+
+    /// <summary>Takes the player out of its world and its connection, saving the letters it changed.</summary>
+    private void Leave(GameWorld world, ServerPlayer player)
+    {
         world.Leave(player);
         _owners.Remove(player);
         SaveSocial([player]);
-        Save(player);
     }
 
     public void Save(ServerPlayer player) => SaveAt(player, player.X, player.Z);
