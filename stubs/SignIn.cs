@@ -1,10 +1,13 @@
-// Stand-in for the sign-in service, which is not available here: it keeps accounts (name and a
-// salted password hash) in one JSON file, registers a new name at its first login, and issues the
-// login tokens that HelloMsg carries. A new account gets its character delete code once, in the
-// answer to its first login (a real service would mail it). Tokens come from SecurityTokenRules and only their hashes are
-// kept; repeated wrong passwords are slowed down by AttemptLimiter.
+// Stand-in for the sign-in service, which is not available here: it keeps accounts (name, a salted
+// password hash and a role) in one JSON file, registers a new name at its first login as a "player",
+// and issues the login tokens that HelloMsg carries. A new account's character delete code is
+// written to the console, where a real service would mail it. An operator makes an account staff by
+// setting its Role to "gm" or "admin" in the file while the server is stopped. Tokens come from
+// SecurityTokenRules and only their hashes are kept; repeated wrong passwords are slowed down by
+// AttemptLimiter.
 using System.Security.Cryptography;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using Obverio.Shared;
 
 namespace Obverio.Server.Host;
@@ -18,6 +21,8 @@ public sealed class SignIn(string file)
         public string Salt { get; set; } = "";
         public string Hash { get; set; } = "";
         public string DeleteCodeHash { get; set; } = "";
+        public string Role { get; set; } = "player";
+        [JsonIgnore] public bool IsStaff => Role is "gm" or "admin";
     }
 
     private readonly object _gate = new();
@@ -26,9 +31,8 @@ public sealed class SignIn(string file)
     private readonly Dictionary<string, Account> _tokens = new();
     private readonly AttemptLimiter _limiter = new();
 
-    /// <summary>The account, its new token and, for a new account, its delete code; or null with
-    /// "locked" or "wrong" as the reason.</summary>
-    public (Account Account, string Token, string? DeleteCode)? Login(string name, string password, out string reason)
+    /// <summary>The account and its new token; or null with "locked" or "wrong" as the reason.</summary>
+    public (Account Account, string Token)? Login(string name, string password, out string reason)
     {
         reason = "wrong";
         var now = DateTime.UtcNow;
@@ -38,11 +42,10 @@ public sealed class SignIn(string file)
             if (_limiter.IsLocked(key, now)) { reason = "locked"; return null; }
             if (!NameRules.ValidCharacterName(name) || password.Length == 0) return null;
             var account = _accounts.Find(a => NameRules.Key(a.Name) == key);
-            string? deleteCode = null;
             if (account == null)
             {
                 var salt = RandomNumberGenerator.GetBytes(16);
-                deleteCode = DeleteCodeRules.Generate();
+                var deleteCode = DeleteCodeRules.Generate();
                 account = new Account
                 {
                     Id = _accounts.Count + 1, Name = name, Salt = Convert.ToHexString(salt), Hash = Hash(password, salt),
@@ -50,6 +53,7 @@ public sealed class SignIn(string file)
                 };
                 _accounts.Add(account);
                 File.WriteAllText(file, JsonSerializer.Serialize(_accounts));
+                Console.WriteLine($"mail to {name}: your character delete code is {deleteCode}");
             }
             else if (Hash(password, Convert.FromHexString(account.Salt)) != account.Hash)
             {
@@ -58,7 +62,7 @@ public sealed class SignIn(string file)
             }
             var token = SecurityTokenRules.NewToken();
             _tokens[SecurityTokenRules.HashToken(token)] = account;
-            return (account, token, deleteCode);
+            return (account, token);
         }
     }
 

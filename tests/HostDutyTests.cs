@@ -79,6 +79,63 @@ public class HostDutyTests(ServerFixture server)
     }
 
     [Fact]
+    public async Task TeleporterTravelsToAListedLevelForItsPrice()
+    {
+        var (client, welcome) = await server.EnterNewAsync("Tilda");
+        await client.SendAsync(new TeleporterTravelMsg { Level = 2 });
+        Assert.Equal(2, (await client.ExpectAsync<TravelMsg>()).Level);
+        await client.CloseAsync();
+
+        var again = await server.ConnectAsync(new HelloMsg { Token = await server.LoginAsync("Tilda") });
+        var arrived = await again.ExpectAsync<WelcomeMsg>();
+        Assert.Equal((2, welcome.Sheet.Gold - 1000), (arrived.MapLevel, arrived.Sheet.Gold));
+        await again.CloseAsync();
+    }
+
+    [Fact]
+    public async Task ApplyingAPotionAsAToolKeepsTheConnection()
+    {
+        var (client, welcome) = await server.EnterNewAsync("Pottu");
+        int potion = welcome.Sheet.Inventory.First(s => s.ItemId == "potion_hp").Slot;
+        await client.SendAsync(new ApplyItemMsg { Tool = potion, Target = potion + 1 });
+        await client.SendAsync(new PingMsg { T = 5 });
+        Assert.Equal(5, (await client.ExpectAsync<PongMsg>()).T);
+        await client.CloseAsync();
+    }
+
+    [Fact]
+    public async Task ACharacterWithALetterWaitingIsWelcomedFirst()
+    {
+        var (otto, _) = await server.EnterNewAsync("Otto");
+        await otto.CloseAsync();
+        var (wendy, _) = await server.EnterNewAsync("Wendy");
+        await wendy.SendAsync(new MailSendMsg { To = "Otto", Subject = "Hi", Text = "Hello" });
+        Assert.Equal("sent", (await wendy.ExpectAsync<MailResultMsg>()).Code);
+
+        var again = await server.ConnectAsync(new HelloMsg { Token = await server.LoginAsync("Otto") });
+        Assert.IsType<WelcomeMsg>(await again.ExpectAsync<ServerMsg>());
+        Assert.Equal(1, (await again.ExpectAsync<MailNoticeMsg>()).Unread);
+        await again.CloseAsync();
+        await wendy.CloseAsync();
+    }
+
+    [Fact]
+    public async Task AStaffAccountsItemCommandGivesTheItemAndAPlayersIsRefused()
+    {
+        Assert.Equal("gm", (await server.LoginJsonAsync("Gamma")).GetProperty("role").GetString());
+        var gm = await server.ConnectAsync(new HelloMsg { Token = await server.LoginAsync("Gamma"), Create = new CreateRequest { Name = "Gamma" } });
+        await gm.ExpectAsync<WelcomeMsg>();
+        await gm.SendAsync(new ChatSendMsg { Text = "/item chest_key 3" });
+        await gm.ExpectAsync<SheetMsg>(s => s.Sheet.Inventory.Any(i => i.ItemId == "chest_key" && i.Count == 3));
+        await gm.CloseAsync();
+
+        var (player, _) = await server.EnterNewAsync("Pia");
+        await player.SendAsync(new ChatSendMsg { Text = "/item chest_key 3" });
+        Assert.Equal("admin_only", (await player.ExpectAsync<ErrorMsg>()).Code);
+        await player.CloseAsync();
+    }
+
+    [Fact]
     public async Task StatusCharactersDeleteAndDataAnswerAsTheClientReadsThem()
     {
         var status = (await server.CallAsync(HttpMethod.Get, "/api/status", "")).Body;
@@ -86,8 +143,7 @@ public class HostDutyTests(ServerFixture server)
         Assert.Equal(Net.ChannelCapacity, status.GetProperty("channelCapacity").GetInt32());
         Assert.True(status.GetProperty("time").TryGetDateTime(out _));
 
-        var login = await server.LoginJsonAsync("Delia");
-        string token = login.GetProperty("token").GetString()!, code = login.GetProperty("deleteCode").GetString()!;
+        string token = await server.LoginAsync("Delia"), code = await server.DeleteCodeAsync("Delia");
         var client = await server.ConnectAsync(new HelloMsg
         {
             Token = token, Create = new CreateRequest { Name = "Delia", Class = ClassId.Ninja, Kingdom = KingdomId.Blue },

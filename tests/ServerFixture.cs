@@ -18,6 +18,8 @@ public sealed class ServerFixture : IDisposable
     public readonly string Url;
     public readonly string Saves = Directory.CreateTempSubdirectory("obverio-saves").FullName;
     public readonly HttpClient Http = new();
+    /// <summary>What the server wrote to its console, line by line.</summary>
+    public readonly System.Collections.Concurrent.ConcurrentQueue<string> Output = new();
     private readonly Process _server;
 
     public ServerFixture()
@@ -27,6 +29,10 @@ public sealed class ServerFixture : IDisposable
         int port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
         Url = $"http://127.0.0.1:{port}";
+        // An operator's staff account: registered through the sign-in stand-in, then made "gm" in its file.
+        var accounts = Path.Combine(Saves, "accounts.json");
+        new SignIn(accounts).Login("Gamma", "secret", out _);
+        File.WriteAllText(accounts, File.ReadAllText(accounts).Replace("\"Role\":\"player\"", "\"Role\":\"gm\""));
         var start = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "ObverioServer.dll"))
         {
             RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = Root,
@@ -34,7 +40,7 @@ public sealed class ServerFixture : IDisposable
         start.Environment["OBVERIO_PORT"] = port.ToString();
         start.Environment["OBVERIO_SAVES"] = Saves;
         _server = Process.Start(start)!;
-        _server.OutputDataReceived += (_, _) => { };
+        _server.OutputDataReceived += (_, e) => { if (e.Data != null) Output.Enqueue(e.Data); };
         _server.ErrorDataReceived += (_, _) => { };
         _server.BeginOutputReadLine();
         _server.BeginErrorReadLine();
@@ -59,6 +65,14 @@ public sealed class ServerFixture : IDisposable
         var response = await Http.PostAsJsonAsync(Url + "/api/login", new { name, password });
         response.EnsureSuccessStatusCode();
         return JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement;
+    }
+
+    /// <summary>The character delete code that the sign-in stand-in "mailed" to a new account on the console.</summary>
+    public async Task<string> DeleteCodeAsync(string name)
+    {
+        for (int i = 0; i < 50; i++, await Task.Delay(100))
+            if (Output.FirstOrDefault(line => line.StartsWith($"mail to {name}:")) is { } line) return line.Split(' ')[^1];
+        throw new TimeoutException("no delete code for " + name);
     }
 
     public async Task<string> LoginAsync(string name, string password = "secret")

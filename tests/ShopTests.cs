@@ -97,6 +97,14 @@ public class ShopWorldTests
     }
 
     [Fact]
+    public void AWrenchChestIsAnsweredWithItsCreditStillPending()
+    {
+        var chest = Send(new UseItemMsg { Index = Put("wrench_chest") }).OfType<WrenchChestMsg>().Single();
+        Assert.Equal((0, true), (chest.Amount, chest.Pending));
+        Assert.Equal(100, _player.Sheet.PendingWrenches.Single().Amount);
+    }
+
+    [Fact]
     public void ApplyItemSocketsRefinesEnchantsForgesAndOpensChests()
     {
         int helmet = Put("helmet_1");

@@ -44,7 +44,7 @@ app.MapPost("/api/login", async (HttpRequest request) =>
     string password = body.TryGetProperty("password", out var w) ? w.GetString() ?? "" : "";
     if (signIn.Login(name, password, out var reason) is not { } login)
         return Results.StatusCode(reason == "locked" ? 429 : 401);
-    return Results.Json(new { token = login.Token, id = login.Account.Id, name = login.Account.Name, role = "player", deleteCode = login.DeleteCode });
+    return Results.Json(new { token = login.Token, id = login.Account.Id, name = login.Account.Name, role = login.Account.Role });
 });
 app.MapGet("/api/me", (HttpRequest request)
     => Bearer(request) is { } account ? Results.Json(new { name = account.Name }) : Results.StatusCode(401));
@@ -101,7 +101,7 @@ app.MapPost("/api/characters/{slot:int}/delete", async (HttpRequest request, int
     }
     lock (host.Gate)
         error ??= host.Worlds.Any(w => w.Players.Any(pl => pl.AccountId == account.Id && pl.Slot == slot)) ? "char_in_world"
-            : AccountDeleteRules.Blocker(new AccountDeleteFacts(false, false, host.Guilds.InGuild(save.CharacterName),
+            : AccountDeleteRules.Blocker(new AccountDeleteFacts(account.IsStaff, false, host.Guilds.InGuild(save.CharacterName),
                 save.PendingWrenches.Count, save.ShopDeliveries.Count));
     if (error != null) return Results.Json(new { error }, statusCode: 400);
     store.AskDelete(account.Id, slot, DateTime.UtcNow);
@@ -149,7 +149,7 @@ sealed class Session(WebSocket socket, WorldHost host, SignIn signIn)
             : hello.Slot is < 0 or >= Net.MaxCharacters ? "slot"
             : null;
         if (error == null)
-            lock (host.Gate) error = host.Enter(this, account!.Id, hello, out _world, out _player);
+            lock (host.Gate) error = host.Enter(this, account!.Id, hello, out _world, out _player, account.IsStaff);
         if (error != null)
         {
             await SendAsync(new ErrorMsg { Code = error }, cancel);

@@ -54,10 +54,10 @@ public sealed class WorldHost(CharacterStore store, Billing billing)
     public int PlayersOn(int channel) => _worlds.Where(w => w.Key.Channel == channel).Sum(w => w.Value.Players.Count);
 
     /// <summary>
-    /// Puts the character of a hello into its world for the connection <paramref name="owner"/>;
-    /// an error code, or null with the world and the player.
+    /// Puts the character of a hello into its world for the connection <paramref name="owner"/>,
+    /// as staff when the account is; an error code, or null with the world and the player.
     /// </summary>
-    public string? Enter(object owner, int account, HelloMsg hello, out GameWorld world, out ServerPlayer player)
+    public string? Enter(object owner, int account, HelloMsg hello, out GameWorld world, out ServerPlayer player, bool staff = false)
     {
         world = null!;
         player = null!;
@@ -94,7 +94,7 @@ public sealed class WorldHost(CharacterStore store, Billing billing)
             // A fighter of a war with its own map enters that war's room of the arena.
             if (GuildArenaSite.Is(sheet.MapLevel) && Guilds.Wars.RoomChannelOf(sheet.Name) is > 0 and var room) channel = room;
             // A map one may not come back to (an arena after its war, the staff's island) starts in town.
-            else if (!MapLevels.CanResume(sheet.MapLevel, false, sheet.Kingdom)) (sheet.MapLevel, position) = (1, null);
+            else if (!MapLevels.CanResume(sheet.MapLevel, staff, sheet.Kingdom)) (sheet.MapLevel, position) = (1, null);
             var (x, z) = position is [var px, _, var pz] ? (px, pz) : MapLevels.TownStart;
             _visits.Remove((account, hello.Slot), out var visit);
             world = WorldFor(sheet.MapLevel, visit == default || visit == sheet.Kingdom ? sheet.Kingdom : visit, channel);
@@ -104,7 +104,11 @@ public sealed class WorldHost(CharacterStore store, Billing billing)
             if (store.LoadPart<StorageSave>(account, hello.Slot, "shop_storage") is { } shop) player.ShopStorage = StorageData.FromSave(shop);
             Save(player);
         }
+        player.IsStaff = staff;
         _owners[player] = owner;
+        // The welcome is the connection's first message; what joining queued (a mail notice, ...) follows it.
+        var joined = player.Outbox.ToArray();
+        player.Outbox.Clear();
         player.Send(new WelcomeMsg
         {
             PlayerId = player.Id, Sheet = player.Sheet.ToSave(player.X, player.Z), X = player.X, Z = player.Z,
@@ -112,6 +116,7 @@ public sealed class WorldHost(CharacterStore store, Billing billing)
             MapKingdom = (int)(MapLevels.IsSharedRoom(world.Level) ? player.Sheet.Kingdom : world.Kingdom),
             ServerTime = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
         });
+        foreach (var message in joined) player.Send(message);
         return null;
     }
 
@@ -236,8 +241,10 @@ public sealed class WorldHost(CharacterStore store, Billing billing)
         if (player.WrenchCreditDue)
         {
             player.WrenchCreditDue = false;
-            if (player.Sheet.PendingWrenches.RemoveAll(credit => billing.Credit(player.AccountId, credit)) > 0)
-                player.SheetDirty = true;
+            var pending = player.Sheet.PendingWrenches;
+            var credited = pending.Where(credit => billing.Credit(player.AccountId, credit)).ToList();
+            if (pending.RemoveAll(credited.Contains) > 0) player.SheetDirty = true;
+            player.Send(new WrenchChestMsg { Amount = credited.Sum(credit => credit.Amount), Pending = pending.Count > 0 });
         }
     }
 

@@ -120,9 +120,9 @@ public static class ServerClient
         }
         try
         {
-            // The request is built while Account is still empty, so no Authorization header is
-            // attached here.
-            using var response = await Http.SendAsync(Request(HttpMethod.Get, "/api/me"));
+            var request = Request(HttpMethod.Get, "/api/me");
+            request.Headers.TryAddWithoutValidation("Authorization", "Bearer " + saved.Token);
+            using var response = await Http.SendAsync(request);
             if (response.IsSuccessStatusCode)
             {
                 using var me = JsonDocument.Parse(await response.Content.ReadAsStringAsync());

@@ -16,7 +16,7 @@ public static class ItemToolRules
         // An index outside 0..179 looks up a null id, so a bad tool slot yields the default
         // outcome with an empty code rather than throwing.
         ItemInfo? tool = ItemDatabase.Get(toolIndex is >= 0 and < InventorySlots ? inventory[toolIndex]?.ItemId : null);
-        if (tool is null) return default;
+        if (tool is null) return new ToolOutcome("");
         if (EnchantRules.IsTool(tool))
         {
             EnchantResult result = EnchantRules.Apply(inventory, toolIndex, targetIndex, rng);
@@ -41,7 +41,7 @@ public static class ItemToolRules
         // Forge scrolls and hammers are handled here; other tools, such as forge kits and polish,
         // fall through to the default outcome.
         if (tool.Use is ItemUse.ForgeScroll or ItemUse.ForgeStone) return Forge(inventory, toolIndex, tool, targetIndex, rng);
-        return default;
+        return new ToolOutcome("");
     }
 
     private static ToolOutcome Forge(Inventory inventory, int toolIndex, ItemInfo tool, int targetIndex, IRandom rng)
