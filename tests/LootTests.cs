@@ -46,7 +46,8 @@ public class LootTests
     {
         var test = new TestWorld();
         var world = test.World();
-        var dog = world.Monsters.First(m => m.Brain.Info.Id == "dog");
+        // A dog alone, so no neighbour struck by the swings drops gold beside its own.
+        var dog = world.AddMonsterForTest(MonsterData.Get("dog")!, 0f, -150f);
         var hunter = test.Join(world, "Hunter", x: dog.Brain.X, z: dog.Brain.Z);
 
         Kill(test, world, dog, hunter);
