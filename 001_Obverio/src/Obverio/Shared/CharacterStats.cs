@@ -693,6 +693,7 @@ public sealed class CharacterStats
     {
         int before = _rankPoints;
         _rankPoints = (int)System.Math.Clamp((long)_rankPoints + delta, (long)RankConfig.MinPoints, (long)RankConfig.MaxPoints);
+        Changed?.Invoke();
         return _rankPoints - before;
     }
 
