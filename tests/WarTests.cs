@@ -384,6 +384,29 @@ public class WarTests(ServerFixture server)
     }
 
     [Fact]
+    public void AFlagCarrierWhoLeavesHisGuildDropsTheFlag()
+    {
+        var test = new TestWorld();
+        var advance = GuildTests.Clock(test);
+        var town = test.World();
+        var a = GuildTests.Founded(test, town, "Hares", "Hanna", "Hugo");
+        var b = GuildTests.Founded(test, town, "Herons", "Heide")[0];
+        long id = Accepted(town, a[0], b, "Herons", WarKind.Flags);
+        Started(test, advance, town, id, a[0], a[1], b);
+        var (arena, hugo) = Reenter(test, a[1]);
+        var (_, hanna) = Reenter(test, a[0]);
+        Reenter(test, b);
+        (hugo.X, hugo.Z) = GuildArenaSite.StartPoint(arena.Level, 1);
+        test.Run(0.1f);
+        Assert.Equal(0.6f, arena.Wars.MoveFactor(hugo));
+
+        arena.Handle(hugo, new GuildLeaveMsg());
+        advance(1);
+        test.Run(0.1f);
+        Assert.Contains(TestWorld.Drain(hanna), m => m is WarNoticeMsg { Code: "flag_dropped" });
+    }
+
+    [Fact]
     public void ArenaFightersStrikeOnlyOpponentsOutsideTheirStartZone()
     {
         var test = new TestWorld();

@@ -1080,7 +1080,7 @@ public sealed class GuildWarDirectory
             {
                 // A member who has left the guild is also removed from the room and origin maps.
                 // They are not moved home, because their guild no longer matches.
-                if (_guilds.GuildIdOfKey(key) != side.GuildId) { side.Participants.Remove(key); _byKey.Remove(key); war.Dirty = true; _roomChannels.Remove(key); _origins.Remove(key); }
+                if (_guilds.GuildIdOfKey(key) != side.GuildId) { if (war.Arena?.Objectives.FirstOrDefault(o => o.Type == WarObjectiveType.Flag && o.Carrier == key) is { } carried) DropFlag(war, key, carried.X, carried.Z, Now); side.Participants.Remove(key); _byKey.Remove(key); war.Dirty = true; _roomChannels.Remove(key); _origins.Remove(key); }
             }
         }
         Scan(war.A);
