@@ -344,7 +344,7 @@ public sealed class Inventory
             _slots[to] = item;
         }
         else if (owner >= 0 && owner != from && _slots[owner]!.ItemId == item.ItemId
-            && ItemDatabase.Get(item.ItemId)!.MaxStack > 1)
+            && (ItemDatabase.Get(item.ItemId)?.MaxStack ?? 1) > 1)
         {
             var target = _slots[owner]!;
             var free = ItemDatabase.Get(item.ItemId)!.MaxStack - target.Count;
