@@ -235,10 +235,13 @@ public class CombatTests(ServerFixture server)
         var world = test.World();
         var dog = Put(world, "dog", Wild, Wild - 1.5f);
         var player = Fighter(test, world, "Watcher");
+        dog.Brain.ApplyStatus(MonsterStatus.Poison, 600f, 5f);   // still running when it dies
         dog.Brain.TakeDamage(dog.Brain.Hp);
 
         test.Run(1f);
-        Assert.Equal((int)MonsterBrain.Mode.Dead, TestWorld.Drain(player).OfType<SnapMsg>().Last().Monsters.Single(m => m.Id == dog.Id).Mode);
+        var dying = TestWorld.Drain(player);
+        Assert.DoesNotContain(dying.OfType<HitMsg>(), hit => hit.Status);
+        Assert.Equal((int)MonsterBrain.Mode.Dead, dying.OfType<SnapMsg>().Last().Monsters.Single(m => m.Id == dog.Id).Mode);
         test.Run(MonsterBrain.DeathLinger);
         Assert.DoesNotContain(TestWorld.Drain(player).OfType<SnapMsg>().Last().Monsters, m => m.Id == dog.Id);
         test.Run(dog.Brain.Info.RespawnSeconds);

@@ -122,6 +122,7 @@ public sealed class MonsterBrain
             return false;
         }
         State = Mode.Dead;
+        _poisonTime = _bleedTime = _dotTick = 0;
         _timer = DeathLinger + Info.RespawnSeconds;
         Moving = false;
         return true;
