@@ -119,7 +119,7 @@ public sealed class WalkGrid
                 new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
             // Caps the cell count at four million before allocating, so a crafted header cannot
             // force a huge array.
-            if (dto == null || dto.Width <= 0 || dto.Height <= 0 || dto.Width * dto.Height > 4_000_000
+            if (dto == null || dto.Width <= 0 || dto.Height <= 0 || (long)dto.Width * dto.Height > 4_000_000
                 || dto.Cell <= 0f)
                 return null;
             using var raw = new MemoryStream(Convert.FromBase64String(dto.Data));
