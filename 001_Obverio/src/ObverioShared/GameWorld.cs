@@ -407,6 +407,7 @@ public sealed partial class GameWorld
         switch (result)
         {
             case MountResult.Ok:
+                player.SheetDirty = true;
                 // The success notice goes out through the error channel as a code, which is how
                 // these handlers report results.
                 Fail(player, "mount_unlocked");
