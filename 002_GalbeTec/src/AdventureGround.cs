@@ -201,9 +201,9 @@ public static class AdventureGround
         }
         if (lava < 0f)
         {
-            // Blend is 1 deep in the basin (below -2) and 0 at -0.3, so ash shows only at the
+            // Blend is 0 deep in the basin (below -2) and 1 at -0.3, so ash shows only at the
             // basin's edge.
-            return (LavaId, AshId, 1f - Mathf.SmoothStep(-2f, -0.3f, lava));
+            return (LavaId, AshId, Mathf.SmoothStep(-2f, -0.3f, lava));
         }
         if (lava < 5f)
         {
