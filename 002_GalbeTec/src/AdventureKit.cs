@@ -122,7 +122,7 @@ public static class AdventureKit
         // Atan2(X, Y) turns yaw so +Z faces the direction, with its Y read as world Z; (0, 1)
         // gives yaw 0.
         float yaw = Mathf.Atan2(direction.X, direction.Y);
-        return new Transform3D(new Basis(Vector3.Up, yaw).Scaled(scale), position);
+        return new Transform3D(new Basis(Vector3.Up, yaw) * Basis.FromScale(scale), position);
     }
 
     public static void AddLight(Node3D root, string name, Vector3 position, Color color, float energy, float range)
