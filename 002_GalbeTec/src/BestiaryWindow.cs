@@ -112,7 +112,10 @@ public partial class BestiaryWindow : DarkWindow
         _tab = tab;
         // SetPressedNoSignal keeps the ButtonGroup state in step without firing Pressed again,
         // which would call SelectTab a second time.
-        _tabs[(int)tab].SetPressedNoSignal(true);
+        for (var i = 0; i < _tabs.Length; i++)
+        {
+            _tabs[i].SetPressedNoSignal(i == (int)tab);
+        }
         // SelectTab can run before the pages are built, so the page swap and refresh wait until
         // they exist.
         if (_bestiaryPage != null)
