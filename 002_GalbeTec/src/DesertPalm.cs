@@ -62,8 +62,8 @@ public static class DesertPalm
                 Vector3 p01 = RingPoint(height, lean, t0, a1);
                 Vector3 p10 = RingPoint(height, lean, t1, a0);
                 Vector3 p11 = RingPoint(height, lean, t1, a1);
-                AddTriangle(st, p00, p10, p11, new Color(0.9f, 0.9f, 0.9f));
-                AddTriangle(st, p00, p11, p01, new Color(0.9f, 0.9f, 0.9f));
+                AddTriangle(st, p00, p11, p10, new Color(0.9f, 0.9f, 0.9f));
+                AddTriangle(st, p00, p01, p11, new Color(0.9f, 0.9f, 0.9f));
             }
         }
         st.GenerateNormals(); // smoothed across the grid, kinks hidden
