@@ -157,13 +157,33 @@ void fragment() {
         var pool = new MeshInstance3D
         {
             Name = "LavaPool",
-            Mesh = new CylinderMesh { TopRadius = radius, BottomRadius = radius, Height = 0.05f,
-                RadialSegments = 20, Rings = 1 },
+            Mesh = Disc(radius, 20),
             MaterialOverride = material,
             Position = new Vector3(x, ground + 0.3f, z),
         };
         pool.CastShadow = GeometryInstance3D.ShadowCastingSetting.Off;
         root.AddChild(pool);
+    }
+
+    /// <summary>A flat disc whose UV.y is 0.5 at the centre and 0 on the rim, so the shader's edge
+    /// fade only softens the border.</summary>
+    static ArrayMesh Disc(float radius, int segments)
+    {
+        var st = new SurfaceTool();
+        st.Begin(Mesh.PrimitiveType.Triangles);
+        for (int i = 0; i < segments; i++)
+        {
+            float a0 = Mathf.Tau * i / segments, a1 = Mathf.Tau * (i + 1) / segments;
+            foreach (var (point, v) in new[] { (Vector3.Zero, 0.5f),
+                (new Vector3(Mathf.Cos(a0) * radius, 0f, Mathf.Sin(a0) * radius), 0f),
+                (new Vector3(Mathf.Cos(a1) * radius, 0f, Mathf.Sin(a1) * radius), 0f) })
+            {
+                st.SetNormal(Vector3.Up);
+                st.SetUV(new Vector2(0f, v));
+                st.AddVertex(point);
+            }
+        }
+        return st.Commit();
     }
 
     /// <summary>Die Steinbrücken: Decke und Brüstungen beidseits je Spannfeld; die Brüstungen der
@@ -301,7 +321,7 @@ void fragment() {
             float height = 1.8f + AdventureKit.Hash01(i + 400) * 0.6f;
             // Each stake leans 0.25 rad about the tangent of the arc.
             stakes.Add(new Transform3D(new Basis(new Vector3(-Mathf.Sin(angle), 0, Mathf.Cos(angle)), 0.25f)
-                    .Scaled(new Vector3(0.18f, height, 0.18f)),
+                    * Basis.FromScale(new Vector3(0.18f, height, 0.18f)),
                 new Vector3(px, AdventureKit.Ground(terrain, px, pz) + height * 0.45f, pz)));
         }
         AdventureKit.AddMulti(root, "Tents", new CylinderMesh { TopRadius = 0f, BottomRadius = 1f, Height = 1f,
