@@ -188,7 +188,7 @@ public static class GuildArenaGround
                 // toward the rim.
                 if (lava < 0f)
                     return (LavaId, AshId,
-                            1f - Mathf.SmoothStep(-2.5f, -0.5f, lava));
+                            Mathf.SmoothStep(-2.5f, -0.5f, lava));
                 if (lava < 2.5f)
                     return (AshId, DarkRockId, 0.4f);
                 // Checked after lava, so a channel crossing the centre still paints as lava and
