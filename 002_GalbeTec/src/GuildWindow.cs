@@ -929,6 +929,7 @@ public partial class GuildWindow : GameWindow
 			// Another kind has other duration bounds; the old number is not
 			// carried over.
 			_warMinutes = "";
+			Rebuild();
 		};
 		_content.AddChild(kinds);
 
