@@ -31,9 +31,9 @@ public static class ItemIcon
 
     private static string Fallback(ItemInfo info)
     {
-        // Without a picture flag the entry's own path is used as it stands; only a flagged entry
-        // with a missing file gets a category picture.
-        if (!info.HasPicture)
+        // An entry whose own picture exists keeps its own path; any other entry gets a category
+        // picture.
+        if (HasPicture(info))
         {
             return info.IconPath;
         }
