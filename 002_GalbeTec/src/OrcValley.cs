@@ -85,7 +85,7 @@ public static class OrcValley
                         Vector3 along = top - prev;
                         // A unit box is stretched along its local Z to the post distance, so the
                         // rail joins the two post tops even on a slope.
-                        Basis bar = Basis.LookingAt(along.Normalized(), Vector3.Up).Scaled(new Vector3(0.1f, 0.1f, along.Length()));
+                        Basis bar = Basis.LookingAt(along.Normalized(), Vector3.Up) * Basis.FromScale(new Vector3(0.1f, 0.1f, along.Length()));
                         rails.Add(new Transform3D(bar, middle));
                     }
                     prev = top;
@@ -152,7 +152,7 @@ public static class OrcValley
                 Basis basis = new Basis(new Vector3(-Mathf.Sin(angle), 0, Mathf.Cos(angle)), 0.18f);
                 // The stake centre is set at 0.45 of its length, so about 0.05 of it sinks into
                 // the ground.
-                stake.Add(new Transform3D(basis.Scaled(new Vector3(0.18f, length, 0.18f)), new Vector3(ox, AdventureKit.Ground(terrain, ox, oz) + length * 0.45f, oz)));
+                stake.Add(new Transform3D(basis * Basis.FromScale(new Vector3(0.18f, length, 0.18f)), new Vector3(ox, AdventureKit.Ground(terrain, ox, oz) + length * 0.45f, oz)));
             }
         }
         AdventureKit.AddMulti(root, "Tents", new CylinderMesh { TopRadius = 0, BottomRadius = 1f, Height = 1f, RadialSegments = 7, Rings = 1 },
