@@ -32,8 +32,9 @@ public partial class PingArrow : Control
         Player player = Player.Current;
         if (!MapPing.Visible || player == null)
         {
-            if (_arrow != null)
+            if (GodotObject.IsInstanceValid(_arrow))
                 _arrow.Visible = false;
+            QueueRedraw();
             return;
         }
 
@@ -109,7 +110,7 @@ public partial class PingArrow : Control
     {
         Camera3D cam = GetViewport().GetCamera3D();
         // Skips drawing on frames where the arrow is hidden or not yet created.
-        if (!MapPing.Visible || cam == null || _arrow == null || !_arrow.Visible || Player.Current == null)
+        if (!MapPing.Visible || cam == null || !GodotObject.IsInstanceValid(_arrow) || !_arrow.Visible || Player.Current == null)
             return;
         Vector3 p = Player.Current.GlobalPosition;
         float distance = new Vector2(MapPing.X - p.X, MapPing.Z - p.Z).Length();
