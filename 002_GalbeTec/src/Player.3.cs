@@ -467,6 +467,7 @@ public partial class Player : CharacterBody3D
         }
         if (collider is Monster monster && monster.IsAlive)
         {
+            _npcTarget = null;
             _attackTarget = monster;
             Target = monster;
             _target = null;
@@ -487,6 +488,7 @@ public partial class Player : CharacterBody3D
         {
             _pickupTarget = drop;
             drop.RevealName();
+            _npcTarget = null;
             _attackTarget = null;
             _target = null;
             return;
