@@ -157,9 +157,9 @@ public partial class PostReadWindow : PaintedWindow
             ? TKeys.Tr("MAIL_ATTACHMENT") + ": " + MailUi.AttachmentLine(gold, items)
             : string.Empty;
         _footer.Text = MailUi.DaysLeft(_letter.Expires);
-        // Resets the delete label to plain text after a redraw, while the armed warning flag stays
-        // set.
+        // Resets the delete label to plain text after a redraw and disarms the warning with it.
         _delete.Text = TKeys.Tr("MAIL_DELETE");
+        _deleteAsked = false;
 
         if (gold > 0)
             _items.AddChild(AttachmentRow(null, string.Format(TKeys.Tr("MAIL_GOLD_LINE"), gold.ToString("N0"))));
@@ -252,8 +252,8 @@ public partial class PostReadWindow : PaintedWindow
         }
 
         // The first press on a letter with an attachment only arms the warning and marks the
-        // button; the second press deletes. The flag resets only when Open is called again, not
-        // when ShowAttachment restores the button text.
+        // button; the second press deletes. The flag resets when Open is called again or when
+        // ShowAttachment restores the button text.
         if (hasAttachment && !_deleteAsked)
         {
             _deleteAsked = true;
