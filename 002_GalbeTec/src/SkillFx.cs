@@ -50,13 +50,13 @@ public static class SkillFx
     public static void Streak(Node3D caster, Color color, float length, float delay = 0f, float seconds = 0.5f)
     {
         MeshInstance3D mesh = Shape(caster, new BoxMesh { Size = new Vector3(0.9f, 1.5f, 1f) }, color, 0.45f);
-        mesh.Position = new Vector3(0, 0.95f, 0.4f); mesh.Scale = new Vector3(1f, 1f, 0.2f);
+        mesh.Position = new Vector3(0, 0.95f, -0.4f); mesh.Scale = new Vector3(1f, 1f, 0.2f);
         Run(mesh, delay, seconds, tween =>
         {
             tween.TweenProperty(mesh, "scale", new Vector3(0.25f, 0.5f, length), seconds);
             // Moves the center forward half the length so the near end stays in front of the
             // caster while the box stretches.
-            tween.Parallel().TweenProperty(mesh, "position:z", 0.4f + length * 0.5f, seconds);
+            tween.Parallel().TweenProperty(mesh, "position:z", -0.4f - length * 0.5f, seconds);
         });
     }
 
