@@ -24,7 +24,12 @@ public partial class SpeechBubble : Label3D
             return null;
         }
         // At most one bubble per owner: a new one replaces the old under the same node name.
-        owner.GetNodeOrNull(NodeName)?.QueueFree();
+        var old = owner.GetNodeOrNull(NodeName);
+        if (old != null)
+        {
+            owner.RemoveChild(old);
+            old.QueueFree();
+        }
         // Text past 160 characters is cut off, not wrapped further.
         text = text.Length > MaxChars ? text[..MaxChars] : text;
         // Lifetime example: 50 chars gives 3.5 + 50*0.04 = 5.5 s, capped at 8 s, plus 0.6 s of
