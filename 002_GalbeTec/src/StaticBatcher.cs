@@ -12,7 +12,7 @@ public static class StaticBatcher
     {
         // Surface transforms are expressed relative to the parent.
         var inv = parent.GlobalTransform.AffineInverse();
-        // Keyed by a texture/cull/color signature rather than by reference, so distinct standard
+        // Keyed by a texture/render-settings signature rather than by reference, so distinct standard
         // materials that look alike share one surface and one draw call.
         var groups = new Dictionary<string, (Material Material, SurfaceTool Tool)>();
         var consumed = new List<MeshInstance3D>();
@@ -59,6 +59,9 @@ public static class StaticBatcher
         {
             // Sources are freed only after the bake, because AppendFrom still reads their meshes
             // during the loop.
+            // Children such as collision bodies or skinned meshes are kept under the mesh's parent.
+            foreach (var child in mesh.GetChildren())
+                child.Reparent(mesh.GetParent(), true);
             mesh.GetParent().RemoveChild(mesh);
             mesh.QueueFree();
         }
@@ -92,10 +95,22 @@ public static class StaticBatcher
     private static string KeyOf(Material material)
     {
         if (material is BaseMaterial3D standard)
-            return $"{standard.AlbedoTexture?.ResourcePath}|{standard.NormalTexture?.ResourcePath}"
-                + $"|{standard.MetallicTexture?.ResourcePath}|{standard.CullMode}|{standard.AlbedoColor}";
+            return $"{TextureKey(standard.AlbedoTexture)}|{TextureKey(standard.NormalTexture)}"
+                + $"|{TextureKey(standard.MetallicTexture)}|{standard.CullMode}|{standard.AlbedoColor}"
+                + $"|{standard.Transparency}|{standard.Roughness}|{standard.EmissionEnabled}"
+                + $"|{standard.Emission}|{standard.ShadingMode}";
         // Non-standard materials group only with the same instance; a null material falls under
         // one shared key.
         return material?.GetInstanceId().ToString() ?? "none";
+    }
+
+    // Textures without a resource path are told apart by instance.
+    private static string TextureKey(Texture2D texture)
+    {
+        if (texture == null)
+            return "";
+        return string.IsNullOrEmpty(texture.ResourcePath)
+            ? "#" + texture.GetInstanceId()
+            : texture.ResourcePath;
     }
 }
