@@ -43,7 +43,10 @@ public static class StylizedPreview
                 stats += $" {mesh.Name}={tris}";
                 // Only the LOD0 mesh is kept; the lower LODs are freed.
                 if (!mesh.Name.ToString().EndsWith("LOD0"))
+                {
+                    mesh.GetParent().RemoveChild(mesh);
                     mesh.QueueFree();
+                }
                 else
                     ApplyMaterials((MeshInstance3D)mesh, item, colored);
             }
@@ -64,8 +67,8 @@ public static class StylizedPreview
                 // three more trees on the same ring
                 for (int copy = 1; copy < 4; copy++)
                 {
-                    // Copies take the source's materials and scale; the lower LODs are only queued
-                    // for freeing, so Duplicate runs while they are still children.
+                    // Copies take the source's materials and scale; the lower LODs are already
+                    // detached, so Duplicate copies only the LOD0 mesh.
                     var clone = (Node3D)model.Duplicate();
                     parent.AddChild(clone);
                     // The copies sit at quarter turns from the first tree, putting four trees
