@@ -360,7 +360,7 @@ internal static class TempleIsleDecor
                     // Lanterns stand 3 in from the far end and 6 in from the start, 6.5 to each
                     // side.
                     Lantern(group, materials, new Vector3(isle.X + isle.HalfX - 3.0f, deck, isle.Z + side * 6.5f));
-                    Lantern(group, materials, new Vector3(isle.X + 6.0f, deck, isle.Z + side * 6.5f));
+                    Lantern(group, materials, new Vector3(isle.X - isle.HalfX + 6.0f, deck, isle.Z + side * 6.5f));
                 }
                 return;
             case TempleIsleSite.IsleKind.Wild:
