@@ -31,8 +31,8 @@ public partial class TouchControls : Control
     Vector2 _stickPosition;
     int _cameraFinger = -1;
     /// <summary>
-    /// Tracks every finger that is down, including stick and camera fingers, so the pinch sees all
-    /// of them.
+    /// Tracks every finger that is down apart from the stick finger, including the camera finger,
+    /// so the pinch sees all of them.
     /// </summary>
     readonly Godot.Collections.Dictionary<int, Vector2> _fingers = new();
     /// <summary>
@@ -75,6 +75,7 @@ public partial class TouchControls : Control
             if (_stickFinger < 0 && InStickZone(touch.Position, viewport) && !IsOverControl(touch.Position))
             {
                 _stickFinger = touch.Index;
+                _fingers.Remove(touch.Index);
                 _stickCenter = touch.Position;
                 _stickPosition = touch.Position;
                 QueueRedraw();
@@ -111,14 +112,15 @@ public partial class TouchControls : Control
 
     void OnDrag(InputEventScreenDrag drag)
     {
-        _fingers[drag.Index] = drag.Position;
         if (drag.Index == _stickFinger)
         {
             _stickPosition = drag.Position;
             ApplyStick();
             QueueRedraw();
+            return;
         }
-        else if (drag.Index == _cameraFinger && _fingers.Count < 2)
+        _fingers[drag.Index] = drag.Position;
+        if (drag.Index == _cameraFinger && _fingers.Count < 2)
         {
             // Kamera-Finger dreht nur allein; sonst gehört die Bewegung dem Zoomen.
             Player.Current?.RotateCamera(drag.Relative);
