@@ -110,7 +110,7 @@ public static class TownBuilder {
                 var center = side * Radius + direction * along;
                 // A segment is dropped when its centre lies within GateClearance of the path. The
                 // gap is decided per whole segment, so a gate is always a multiple of 5.75 wide.
-                keep[i] = MapShape.DistanceToPath(center.X, center.Z) >= GateClearance;
+                keep[i] = MapShape.DistanceToPath(center.X + MapShape.Town.X, center.Z + MapShape.Town.Y) >= GateClearance;
                 if (!keep[i]) continue;
 
                 AddWallSegment(root, visuals, materials, center, yaw, segmentLength);
