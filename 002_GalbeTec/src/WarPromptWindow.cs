@@ -13,6 +13,7 @@ public abstract partial class WarPromptWindow : PaintedWindow
     private Button _yes;
     private Button _no;
     private Label _note;
+    private static ulong _tickedFrame = ulong.MaxValue;
 
     public override void _Ready()
     {
@@ -37,9 +38,14 @@ public abstract partial class WarPromptWindow : PaintedWindow
 
     public override void _Process(double delta)
     {
-        // Each prompt window calls Tick, so with both windows in the tree the client's timers
-        // advance twice per frame.
-        WarClient.Tick((float)delta);
+        // Only the first prompt window processed in a frame calls Tick, so with both windows in
+        // the tree the client's timers still advance once per frame.
+        ulong frame = Engine.GetProcessFrames();
+        if (frame != _tickedFrame)
+        {
+            _tickedFrame = frame;
+            WarClient.Tick((float)delta);
+        }
         string text = Prompt(out float seconds);
         // Prompt returning null means no pending question; the window hides and the note and timer
         // are left as they were.
