@@ -40,14 +40,14 @@ public static class DoctorConfig
         get
         {
             BoostKind kind = DataFiles.ParseEnum(Data.BuffKind, BoostKind.Attack);
-            // An enum that parses but isn't Attack, Defense or Speed falls back to Attack.
+            // An enum that parses but isn't Attack, Defense or Intelligence falls back to Attack.
             return IsBuffKind(kind) ? kind : BoostKind.Attack;
         }
     }
 
     public static int BuffPercent => Math.Clamp(Data.BuffPercent, 0, 500);
 
-    // Boosts de bónus aceites (ATQ/DEF/VEL).
+    // Boosts de bónus aceites (ATQ/DEF/INT).
     public static bool IsBuffKind(BoostKind kind) =>
-        kind == BoostKind.Attack || kind == BoostKind.Defense || kind == BoostKind.Speed;
+        kind == BoostKind.Attack || kind == BoostKind.Defense || kind == BoostKind.Intelligence;
 }
