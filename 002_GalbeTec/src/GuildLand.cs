@@ -62,7 +62,7 @@ public static class GuildLand
             // The scale factor runs from 0.8 to 1.3, so the footprint ranges from 0.44×0.36 to
             // 0.72×0.59.
             var size = new Vector3(0.55f, 0.32f, 0.45f) * (0.8f + Hash01(plot.Number * 53 + slot) * 0.5f);
-            var basis = new Basis(Vector3.Up, angle + Hash01(slot + plot.Number) * 0.6f).Scaled(size);
+            var basis = new Basis(Vector3.Up, angle + Hash01(slot + plot.Number) * 0.6f) * Basis.FromScale(size);
             // Each stone is set on the ground under itself rather than under the plot centre, sunk
             // by 0.2 of its height, so the ring follows sloped terrain.
             stones.Add(new Transform3D(basis, new Vector3(x, Ground(terrain, x, z) + size.Y * 0.3f, z)));
@@ -92,7 +92,7 @@ public static class GuildLand
         // The yaw is negated because Godot's rotation about +Y turns X toward −Z, while forward is
         // built with +sin in Z. This keeps the quad's width lined up with the direction it is
         // pushed out along.
-        var basis = new Basis(Vector3.Up, -yaw).Scaled(new Vector3(size.X, size.Y, 1f));
+        var basis = new Basis(Vector3.Up, -yaw) * Basis.FromScale(new Vector3(size.X, size.Y, 1f));
         // The cloth's top edge sits level with the pole top (height − 0.1), and it is pushed out
         // by half its width plus 0.06, about the pole radius, so it hangs beside the pole rather
         // than through it.
@@ -125,7 +125,7 @@ public static class GuildLand
             float sx = x + Mathf.Cos(angle) * 13f;
             float sz = z + Mathf.Sin(angle) * 13f;
             var size = new Vector3(0.7f, 0.4f, 0.5f);
-            stones.Add(new Transform3D(new Basis(Vector3.Up, angle).Scaled(size), new Vector3(sx, Ground(terrain, sx, sz) + 0.12f, sz)));
+            stones.Add(new Transform3D(new Basis(Vector3.Up, angle) * Basis.FromScale(size), new Vector3(sx, Ground(terrain, sx, sz) + 0.12f, sz)));
         }
         root.AddChild(new Label3D
         {

@@ -97,7 +97,7 @@ public static class SpiderDen
                 // The rotation about Forward lays the cylinder on its side; k·1.1 turns the three
                 // bones apart from each other.
                 bones.Add(new Transform3D(new Basis(Vector3.Up, k * 1.1f) * new Basis(Vector3.Forward, Mathf.Pi / 2f)
-                    .Scaled(new Vector3(0.08f, 0.7f, 0.08f)), new Vector3(bx, floor + 0.08f, bz)));
+                    * Basis.FromScale(new Vector3(0.08f, 0.7f, 0.08f)), new Vector3(bx, floor + 0.08f, bz)));
             }
         }
         // Ein Netz quer in jedem dritten Gang, an dessen mittlerem Punkt.

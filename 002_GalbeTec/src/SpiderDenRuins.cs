@@ -73,7 +73,7 @@ public static class SpiderDenRuins
                 // Plates that remain have a roll of 0.35 to 1, so heights of about 2.3 to 4.4 m.
                 float wallHeight = 1.2f + roll * 3.2f;
                 rubble.Add(new Transform3D(new Basis(Vector3.Up, -arc + Mathf.Pi / 2f)
-                    .Scaled(new Vector3(3.2f, wallHeight, 0.7f)),
+                    * Basis.FromScale(new Vector3(3.2f, wallHeight, 0.7f)),
                     new Vector3(wx, ch.H + wallHeight * 0.5f, wz)));
                 if (roll > 0.8f)
                 {
