@@ -385,12 +385,12 @@ public sealed partial class GameWorld
             // slots on the other.
             var columnDistance = settings.TeamSpacing * (1 + (pioneer.Slot - 1) / 2);
             var nominalLateral = settings.TeamSpacing * MoveSlack * side;
-            // The back vector is the unit vector opposite the leader's facing, so subtracting it
+            // The ahead vector is the leader's facing (yaw 0 faces -Z), so subtracting it
             // times columnDistance places the target behind the leader.
-            var backX = -MathF.Sin(leader.Yaw);
-            var backZ = -MathF.Cos(leader.Yaw);
-            tx = leader.X - backX * columnDistance + MathF.Cos(leader.Yaw) * nominalLateral;
-            tz = leader.Z - backZ * columnDistance - MathF.Sin(leader.Yaw) * nominalLateral;
+            var aheadX = -MathF.Sin(leader.Yaw);
+            var aheadZ = -MathF.Cos(leader.Yaw);
+            tx = leader.X - aheadX * columnDistance + MathF.Cos(leader.Yaw) * nominalLateral;
+            tz = leader.Z - aheadZ * columnDistance - MathF.Sin(leader.Yaw) * nominalLateral;
             var gap = Distance(pioneer.X, pioneer.Z, tx, tz);
             // Beyond three spacings the follower runs; the resulting speed is above 1.2 times walk
             // speed, so the mode below reports Run.
