@@ -3,7 +3,7 @@ using Obverio.Shared.Monster;
 
 namespace Obverio.Tests;
 
-/// <summary>The jobs of issue 11 through the real server: quests.</summary>
+/// <summary>The progress jobs through the real server: quests.</summary>
 [Collection("server")]
 public class ProgressTests(ServerFixture server)
 {
@@ -24,7 +24,7 @@ public class ProgressTests(ServerFixture server)
     }
 }
 
-/// <summary>The jobs of issue 11 and the rules they rest on, in worlds built as the server builds them.</summary>
+/// <summary>The progress jobs and the rules they rest on, in worlds built as the server builds them.</summary>
 public class ProgressWorldTests
 {
     // A corner of level 1 away from the town, the spawn zones and the pioneers.

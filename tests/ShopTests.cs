@@ -1,6 +1,6 @@
 namespace Obverio.Tests;
 
-/// <summary>The jobs of issue 10 through the real server: the NPC shop and the storage.</summary>
+/// <summary>The shop jobs through the real server: the NPC shop and the storage.</summary>
 [Collection("server")]
 public class ShopTests(ServerFixture server)
 {
@@ -50,7 +50,7 @@ public class ShopTests(ServerFixture server)
     }
 }
 
-/// <summary>The jobs of issue 10 and the rules they rest on, in worlds built as the server builds them.</summary>
+/// <summary>The shop jobs and the rules they rest on, in worlds built as the server builds them.</summary>
 public class ShopWorldTests
 {
     private readonly TestWorld _test = new();
