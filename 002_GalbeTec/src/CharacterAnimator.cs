@@ -276,9 +276,9 @@ public sealed class CharacterAnimator
         {
             // With more than one clip, excluding only the last one always leaves at least one
             // choice.
-            var unlucky = _monsterAttacks.Where(clip => clip != _lastMonsterAttack).ToList();
+            var others = _monsterAttacks.Where(clip => clip != _lastMonsterAttack).ToList();
             // The modulo keeps the random index in range of the remaining clips.
-            name = unlucky[(int)(GD.Randi() % (uint)unlucky.Count)];
+            name = others[(int)(GD.Randi() % (uint)others.Count)];
         }
         _lastMonsterAttack = name;
 

@@ -179,14 +179,14 @@ public static class DesertCavePortal
     {
         // The flag marks that the first mesh was already taken, so the empty starting AABB is not
         // merged in.
-        bool first = false;
+        bool found = false;
         Aabb bounds = new Aabb();
         var meshes = model.FindChildren("*", "MeshInstance3D", true, false);
         foreach (MeshInstance3D mesh in meshes)
         {
             Aabb child = ToRoot(mesh, root) * mesh.GetAabb();
-            bounds = first ? bounds.Merge(child) : child;
-            first = true;
+            bounds = found ? bounds.Merge(child) : child;
+            found = true;
         }
         return bounds;
     }

@@ -318,9 +318,9 @@ public partial class GmPortal : Npc
         var box = new Aabb();
         foreach (MeshInstance3D mesh in node.FindChildren("*", "MeshInstance3D", true, false))
         {
-            var box2 = mesh.GlobalTransform * mesh.GetAabb();
+            var meshBox = mesh.GlobalTransform * mesh.GetAabb();
             // The first mesh sets the box so the default origin box is not merged in.
-            box = found ? box.Merge(box2) : box2;
+            box = found ? box.Merge(meshBox) : meshBox;
             found = true;
         }
         return box;

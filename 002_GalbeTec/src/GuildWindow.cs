@@ -562,14 +562,14 @@ public partial class GuildWindow : GameWindow
 		GuildPermission current = info.Permissions;
 		foreach (GuildPermission bit in GuildUi.AllPermissions)
 		{
-			var box2 = new CheckBox
+			var check = new CheckBox
 			{
 				Text = TKeys.Tr(GuildUi.PermissionKey(bit)),
 				ButtonPressed = (info.Permissions & bit) != 0,
 				FocusMode = Control.FocusModeEnum.None,
 				CustomMinimumSize = new Vector2(0, RowHeight),
 			};
-			box2.Toggled += on =>
+			check.Toggled += on =>
 			{
 				// Setting or clearing just this bit leaves the others as they were: with bits 1
 				// and 4 on, turning 4 off sends 1.
@@ -578,7 +578,7 @@ public partial class GuildWindow : GameWindow
 				// Saving goes straight away with the whole set of rights.
 				GameSession.GuildService.SetRankPermissions(rank, current);
 			};
-			flags.AddChild(box2);
+			flags.AddChild(check);
 		}
 		box.AddChild(flags);
 

@@ -14,7 +14,7 @@ public static class ItemTile
         tile.AddThemeStyleboxOverride("panel", dark ? DarkStyle.ItemPlate(bonuses) : UiStyle.ItemPlate(bonuses));
         // The icon is inset by 1 px on each side so the plate's border stays visible. For a 48x48
         // tile the icon is 46x46 at (1, 1).
-        TextureRect icon2 = new TextureRect
+        TextureRect iconRect = new TextureRect
         {
             Texture = icon, Modulate = tint,
             ExpandMode = TextureRect.ExpandModeEnum.IgnoreSize,
@@ -23,7 +23,7 @@ public static class ItemTile
             Position = new Vector2(1f, 1f), Size = area.Size - new Vector2(2f, 2f),
             MouseFilter = Control.MouseFilterEnum.Ignore,
         };
-        tile.AddChild(icon2);
+        tile.AddChild(iconRect);
 
         // Mauszeigerring, nur im Hover sichtbar: macht das Anklicken kenntlich.
         Panel ring = new Panel

@@ -428,12 +428,12 @@ public partial class KingdomSelect : Control
 
         // Das gewählte Reich glüht auf, das überfahrene schwach; der Rest der
         // Karte wird abgedunkelt.
-        float judge = Mathf.Min(1, (float)delta * 9);
-        float looked = 0;
+        float blend = Mathf.Min(1, (float)delta * 9);
+        float selectedLevel = 0;
         for (int i = 0; i < _level.Length; i++)
         {
             float wanted = i == _selected ? 1 : (i == _hover ? 0.4f : 0f);
-            _level[i] = Mathf.Lerp(_level[i], wanted, judge);
+            _level[i] = Mathf.Lerp(_level[i], wanted, blend);
             // Levels under 0.01 are treated as zero so a lerp that only approaches zero still
             // hides the cut layer once it has faded out.
             float level = _level[i] < 0.01f ? 0 : _level[i];
@@ -451,10 +451,10 @@ public partial class KingdomSelect : Control
             _cut[i].Scale = new Vector2(scale, scale);
             if (i == _selected)
             {
-                looked = level;
+                selectedLevel = level;
             }
         }
-        _dim.Color = new Color(0.02f, 0.03f, 0.06f, 0.4f * looked);
+        _dim.Color = new Color(0.02f, 0.03f, 0.06f, 0.4f * selectedLevel);
     }
 
     private int HitTest(Vector2 local)
