@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Godot;
-using GGVector3 = Godot.Vector3;
 
 /// <summary>One model instance: the visible root for placement and its animation player.</summary>
 public sealed record ModelInstance(Node3D Root, CharacterAnimator? Animator);
@@ -34,7 +33,7 @@ public static class CharacterModel
         (float height, float lowest, bool fromBones) = Measure(root, instance, measureBones);
         // Uniform scale to the target: a measured height of 1.8 with target 0.9 gives scale 0.5.
         // Measure never returns zero height, so this never divides by zero.
-        root.Scale = GGVector3.One * (targetHeight / height);
+        root.Scale = Vector3.One * (targetHeight / height);
         if (DebugEnv.Get("OBVERIO_MODELDEBUG") == "1")
         {
             GD.Print($"[MODEL] {scenePath}: Höhe {height:0.000}, unten {lowest:0.000}, "
@@ -43,9 +42,9 @@ public static class CharacterModel
         }
         // bone sets stop at the soles: animations move them, so the lift is a constant
         // fraction of the height, not a measured distance to the end of the toes
-        instance.Position = GGVector3.Up * (-lowest + (fromBones ? height * BoneFootLift : 0f));
+        instance.Position = Vector3.Up * (-lowest + (fromBones ? height * BoneFootLift : 0f));
         // Turned half a turn about Y so the model faces the other way along Z.
-        root.Rotation = new GGVector3(0f, Mathf.Pi, 0f);
+        root.Rotation = new Vector3(0f, Mathf.Pi, 0f);
 
         // Paint runs before the armor is shown and before animations are added; it only swaps
         // materials.

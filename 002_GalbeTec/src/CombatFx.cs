@@ -1,5 +1,4 @@
 using Godot;
-using GVector3 = Godot.Vector3;
 
 /// <summary>Combat feedback: floating damage numbers, skill markers and model motion.</summary>
 public static class CombatFx
@@ -27,11 +26,11 @@ public static class CombatFx
         };
         anchor.AddChild(label);
         // A random sideways offset of up to 0.3 keeps numbers from stacking on each other.
-        GVector3 start = anchor.GlobalPosition + GVector3.Up * height
-            + new GVector3((float)GD.RandRange(-0.3, 0.3), 0, 0);
+        Vector3 start = anchor.GlobalPosition + Vector3.Up * height
+            + new Vector3((float)GD.RandRange(-0.3, 0.3), 0, 0);
         label.GlobalPosition = start;
         Tween tween = label.CreateTween().SetParallel(true);
-        tween.TweenProperty(label, "global_position", start + GVector3.Up * TextRise, TextTime);
+        tween.TweenProperty(label, "global_position", start + Vector3.Up * TextRise, TextTime);
         // Fading starts halfway through, so the text is fully visible for the first 0.5 s and gone
         // at 1 s.
         tween.TweenProperty(label, "modulate:a", 0f, TextTime).SetDelay(TextTime * 0.5f);
@@ -60,16 +59,16 @@ public static class CombatFx
             case SkillShape.Circle:
                 marker.Mesh = new TorusMesh { InnerRadius = 0.9f, OuterRadius = 1f,
                     Rings = 48, RingSegments = 6 };
-                marker.Position = new GVector3(0, 0.15f, 0);
-                marker.Scale = new GVector3(0.2f, 0.05f, 0.2f);
+                marker.Position = new Vector3(0, 0.15f, 0);
+                marker.Scale = new Vector3(0.2f, 0.05f, 0.2f);
                 marker.CreateTween().TweenProperty(marker, "scale",
-                    new GVector3(skill.Range, 0.05f, skill.Range), fade);
+                    new Vector3(skill.Range, 0.05f, skill.Range), fade);
                 break;
             case SkillShape.Buff:
                 marker.Mesh = new TorusMesh { InnerRadius = 0.7f, OuterRadius = 0.85f,
                     Rings = 32, RingSegments = 6 };
-                marker.Position = new GVector3(0, 0.1f, 0);
-                marker.Scale = new GVector3(1f, 0.1f, 1f);
+                marker.Position = new Vector3(0, 0.1f, 0);
+                marker.Scale = new Vector3(1f, 0.1f, 1f);
                 // The self ring rises 1.9 units in 0.6 s, and the fade is lengthened to match.
                 marker.CreateTween().TweenProperty(marker, "position:y",
                     2f, 0.6f);
@@ -79,9 +78,9 @@ public static class CombatFx
                 // Line skills use twice the half-width; other shapes take 1.2 times the range as
                 // width.
                 float width = skill.Shape == SkillShape.Line ? skill.Width * 2f : skill.Range * 1.2f;
-                marker.Mesh = new BoxMesh { Size = new GVector3(width, 0.08f, skill.Range) };
+                marker.Mesh = new BoxMesh { Size = new Vector3(width, 0.08f, skill.Range) };
                 // Shifted half the range forward along -Z so the box starts at the caster.
-                marker.Position = new GVector3(0, 0.4f, -skill.Range * 0.5f);
+                marker.Position = new Vector3(0, 0.4f, -skill.Range * 0.5f);
                 break;
         }
         Tween tween = marker.CreateTween();
@@ -96,12 +95,12 @@ public static class CombatFx
         Tween tween = model.CreateTween();
         // Moves to absolute positions, so the model must sit at the origin of its parent; it
         // returns to zero, not to any earlier offset.
-        tween.TweenProperty(model, "position", new GVector3(0, 0, -0.4f), 0.08f);
-        tween.TweenProperty(model, "position", GVector3.Zero, 0.14f);
+        tween.TweenProperty(model, "position", new Vector3(0, 0, -0.4f), 0.08f);
+        tween.TweenProperty(model, "position", Vector3.Zero, 0.14f);
     }
 
     /// <summary>A tiny squash so the blow is visible even without an attack animation.</summary>
-    public static void Hurt(Node3D model, GVector3 scale)
+    public static void Hurt(Node3D model, Vector3 scale)
     {
         Tween tween = model.CreateTween();
         // The caller passes the rest scale; starting mid-squash with the current scale would make
