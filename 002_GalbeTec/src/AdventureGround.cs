@@ -263,8 +263,7 @@ public static class AdventureGround
                 // below 4 m.
                 return new Color(0.05f, 0.05f, 0.06f, 1f).Lerp(new Color(0.16f, 0.15f, 0.15f, 1f), Mathf.Clamp((height - 4f) / 30f, 0f, 1f));
             }
-            var colour = new Color(0.52f, 0.5f, 0.46f, 1f).Lerp(new Color(0.4f, 0.38f, 0.34f, 1f), patch * 0.5f);
-            return colour;
+            return new Color(0.52f, 0.5f, 0.46f, 1f).Lerp(new Color(0.4f, 0.38f, 0.34f, 1f), patch * 0.5f);
         }
         if (level == 16)
         {

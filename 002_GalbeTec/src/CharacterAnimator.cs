@@ -282,7 +282,7 @@ public sealed class CharacterAnimator
         }
         _lastMonsterAttack = name;
 
-        float length = (float)_player.GetAnimation(name).Length;
+        float length = _player.GetAnimation(name).Length;
         // For example, a 2 s clip with a 1 s interval plays at speed 2. With a 4 s interval it
         // stays at 1, because Max never lets it slow below normal.
         float speed = Mathf.Max(1f, length / interval);

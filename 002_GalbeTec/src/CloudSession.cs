@@ -114,7 +114,7 @@ public static class ServerSheet
         GameSession.Doctor.Import(data.Doctor);
         GameSession.Leadership.Import(data.Leadership);
         GameSession.Transform.Import(data.Transform);
-        ((ProfessionBook)GameSession.Mining).Import(data.Mining);
+        GameSession.Mining.Import(data.Mining);
         GameSession.Fishing.Import(data.Fishing);
         GameSession.Riding.Import(data.Riding);
         GameSession.Pet.Import(data.Pet);

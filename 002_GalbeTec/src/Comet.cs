@@ -93,7 +93,7 @@ public partial class Comet : Node3D
     /// <summary>Spawn-Welle → Aufsteigen aus dem Boden; ohne Alter oder spaet Angekommene stehen gleich.</summary>
     void StartRise(float? age)
     {
-        float seconds = Mathf.Max(0f, (float)CometData.Settings.RiseSeconds);
+        float seconds = Mathf.Max(0f, CometData.Settings.RiseSeconds);
         // A missing age, an age past the rise time, or a rise time of 0.05 s or less makes the
         // comet stand at once with no rise effect.
         if (!age.HasValue || age.Value >= seconds || seconds <= 0.05f) { _rise = 1f; return; }

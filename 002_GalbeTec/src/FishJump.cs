@@ -101,8 +101,7 @@ public partial class FishJump : Node3D
 
         // The arc adds 4·h·t·(1−t) above the straight line, which is zero at both ends and peaks
         // at t = 0.5 with exactly ArcHeight: 1.6 · 4 · 0.25 = 1.6.
-        var position = _from.Lerp(_to, t) + Vector3.Up * (ArcHeight * 4f * t * (1f - t));
-        GlobalPosition = position;
+        GlobalPosition = _from.Lerp(_to, t) + Vector3.Up * (ArcHeight * 4f * t * (1f - t));
 
         // The wiggle doubles once the flight is over, and the yaw spin drops to zero, so the fish
         // only wriggles in place during the hold.

@@ -113,8 +113,7 @@ public partial class FishingWindow : Control
     {
         if (_game == null) return;
 
-        var viewport = GetViewportRect();
-        var vp = viewport.Size;
+        var vp = GetViewportRect().Size;
         float barX = vp.X - RightMargin - BarWidth;
         float barY = (vp.Y - BarHeight) / 2f + 25f;
         var rect = new Rect2(barX, barY, BarWidth, BarHeight);

@@ -293,7 +293,7 @@ public static class GameSession
         Regen.Clear();
         Leadership.Set(0, 0, 0L);
         Transform.Import(null);
-        ((ProfessionBook)Mining).Import(null);
+        Mining.Import(null);
         Fishing.Import(null);
         Riding.Import(null);
         Pet.Import(null);

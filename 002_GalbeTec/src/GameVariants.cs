@@ -58,7 +58,7 @@ public static class GmIsland
                     var distance = new Vector2(x - patch.Center.X, z - patch.Center.Y).Length();
                     // Noise shifts the measured distance by up to about 4 m either way, so the
                     // patch edge wobbles instead of forming a clean circle.
-                    distance += (float)EdgeNoise.GetNoise2D(x, z) * 4f;
+                    distance += EdgeNoise.GetNoise2D(x, z) * 4f;
                     // Cells beyond radius + 8 m stay untouched, and so does anything within 4 m of
                     // a path edge; the +0.5 samples the path at the cell centre.
                     if (distance > patch.Radius + 8.0f || TerrainBuilder.PathEdgeDistance(x + 0.5f, z + 0.5f) < 4.0f)

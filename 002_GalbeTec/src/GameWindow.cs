@@ -78,7 +78,7 @@ public abstract partial class GameWindow : PanelContainer
         if (!Visible || Size.X < 1f || Size.Y < 1f) return;
         // On touch the parent's rect keeps the UI inside the design view.
         // Desktop windows keep the old root-viewport behaviour.
-        Rect2 safe = GetParent() as Control is Control parent && TouchUi.Active
+        Rect2 safe = GetParent() is Control parent && TouchUi.Active
             ? parent.GetGlobalRect()
             : new Rect2(Vector2.Zero, GetViewportRect().Size);
         Vector2 avail = safe.Size;

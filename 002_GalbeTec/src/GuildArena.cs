@@ -306,8 +306,7 @@ public static class GuildArena
 		// Example: alpha 0.8 scales the colour to 80%.
 		if (!translucent)
 			material.AlbedoColor = color.Lerp(Colors.Black, 1f - alpha);
-		var instance = new MeshInstance3D { Mesh = mesh, MaterialOverride = material, CastShadow = GeometryInstance3D.ShadowCastingSetting.Off };
-		return instance;
+		return new MeshInstance3D { Mesh = mesh, MaterialOverride = material, CastShadow = GeometryInstance3D.ShadowCastingSetting.Off };
 	}
 
 	static float Ground(Terrain3D terrain, float x, float z)

@@ -184,8 +184,7 @@ public partial class InventoryWindow : DarkWindow
         // Example: a parent 900 px tall gives (900 - 97) / 9 - 2 = 87.2, which floors to 87 px.
         // Anything under 40 px is raised to 40, so very short screens overflow instead of
         // shrinking the cells.
-        float floor = Mathf.Max(40f, (height - TouchChrome) / 9f - 2f);
-        return Mathf.Floor(floor);
+        return Mathf.Floor(Mathf.Max(40f, (height - TouchChrome) / 9f - 2f));
     }
 
     /// <summary>

@@ -112,8 +112,7 @@ public partial class LoadingOverlay : CanvasLayer
     {
         Show(failsafeSeconds: DefaultFailsafe, showMapName: showMapName);
         // Ohne SceneTree gibt es keinen Bildzyklus, auf den gewartet werden könnte: dann sofort weiter.
-        MainLoop loop = Engine.GetMainLoop();
-        if (loop is SceneTree tree)
+        if (Engine.GetMainLoop() is SceneTree tree)
         {
             // Waiting three process frames gives the deferred AddChild, _Ready and the first
             // render time to run before the blocking load starts.
