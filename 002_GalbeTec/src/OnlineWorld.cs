@@ -446,7 +446,7 @@ public partial class OnlineWorld : Node
                     if (hit.Killed) { comet.ShowDeath(); Sfx.Play("death", 0.5f, CorrectionPause); }
                     else if (hit.Attacker == Online.PlayerId) Sfx.Play("hit", 0.9f, 0.06f);
                 }
-                else if (hit.Target != Online.PlayerId && _players.TryGetValue(hit.Target, out var vampire)) { vampire.ShowHit(hit.Damage, hit.Crit); if (hit.Attacker == Online.PlayerId) Sfx.Play("hit", 0.9f, 0.06f); }
+                else if (hit.Target != Online.PlayerId && _players.TryGetValue(hit.Target, out var remote)) { remote.ShowHit(hit.Damage, hit.Crit); if (hit.Attacker == Online.PlayerId) Sfx.Play("hit", 0.9f, 0.06f); }
                 break;
             case MonsterSkillMsg skillTelegraph:
                 // Only the "slam" skill shows a telegraph. Other skills, and monsters that are
@@ -457,8 +457,8 @@ public partial class OnlineWorld : Node
                 break;
             case HurtMsg hurt:
                 Player.Current?.ShowHurt(hurt.Damage, hurt.Dodged);
-                if (_monsters.TryGetValue(hurt.From, out Monster el) && GodotObject.IsInstanceValid(el))
-                    el.ShowRemoteStrike();
+                if (_monsters.TryGetValue(hurt.From, out Monster attacker) && GodotObject.IsInstanceValid(attacker))
+                    attacker.ShowRemoteStrike();
                 else if (!ShowPioneerStrike(hurt.From) && Player.Current != null && !_players.ContainsKey(hurt.From))
                     Monster.ShowStrikeNear(Player.Current.GlobalPosition);
                 break;

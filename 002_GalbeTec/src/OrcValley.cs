@@ -130,11 +130,11 @@ public static class OrcValley
                     1.5f + AdventureKit.Hash01(posts * 7 + i) * 0.5f, default, tent, pole);
             }
             // Ein Ring aus schräg stehenden Pflöcken um das Lager, mit einer Lücke.
-            float loo = AdventureKit.Hash01(posts * 11) * (float)(Math.PI * 2.0);
+            float gapAngle = AdventureKit.Hash01(posts * 11) * (float)(Math.PI * 2.0);
             for (int i = 0; i < 34; i++)
             {
                 float angle = i * (float)(Math.PI * 2.0 / 34);
-                if (Mathf.Abs(Mathf.AngleDifference(angle, loo)) < 0.9f)
+                if (Mathf.Abs(Mathf.AngleDifference(angle, gapAngle)) < 0.9f)
                 {
                     continue;
                 }

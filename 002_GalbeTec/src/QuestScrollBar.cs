@@ -81,16 +81,16 @@ public partial class QuestScrollBar : VBoxContainer
         entry.AddChild(button);
 
         // 수행률 숫자.
-        var barcode = new Label
+        var countLabel = new Label
         {
             Text = count,
             HorizontalAlignment = HorizontalAlignment.Center,
             MouseFilter = MouseFilterEnum.Ignore,
         };
-        barcode.AddThemeFontSizeOverride("font_size", 11);
-        barcode.AddThemeColorOverride("font_outline_color", Godot.Colors.Black);
-        barcode.AddThemeConstantOverride("outline_size", 4);
-        entry.AddChild(barcode);
+        countLabel.AddThemeFontSizeOverride("font_size", 11);
+        countLabel.AddThemeColorOverride("font_outline_color", Godot.Colors.Black);
+        countLabel.AddThemeConstantOverride("outline_size", 4);
+        entry.AddChild(countLabel);
 
         return entry;
     }

@@ -30,14 +30,11 @@ public static class TempleBridges
         AddBridge(root, StoneModel,
             new Vector3(s1.X, stoneDeckY, s1.Y), new Vector3(e1.X, stoneDeckY, e1.Y),
             -0.0699f, 29.39324f);
-        const float chainDeckY = 11.3f, width = 2.0f;
+        const float chainDeckY = 11.3f, endDeckY = 2.0f;
         Vector2 s2 = TempleLayout.Bridge2Start, e2 = TempleLayout.Bridge2End;
 
-        // The end point's Y is the width constant, not a deck height, so the hanging bridge's
-        // model tilts from the chain deck height down toward 2.0; the walkway slab later clamps
-        // heights between the start and end Y values.
         AddBridge(root, HangingModel,
-            new Vector3(s2.X, chainDeckY, s2.Y), new Vector3(e2.X, width, e2.Y),
+            new Vector3(s2.X, chainDeckY, s2.Y), new Vector3(e2.X, endDeckY, e2.Y),
             -0.007f, 22f, 1.7f);
         AddFisherHouse(root, terrain);
         if (DebugEnv.Get("OBVERIO_BRIDGEWALK") == "1")
@@ -390,7 +387,7 @@ public static class TempleBridges
                 Shape = new ConvexPolygonShape3D { Points = slab.ToArray() },
             });
             // Seitliche Wände an beiden Rändern des Stegs, 35 cm breit.
-            foreach (float act in new[] { -1f, 1f })
+            foreach (float side in new[] { -1f, 1f })
             {
                 List<Vector3> rail = new List<Vector3>();
                 foreach (var station in new[] {
@@ -403,7 +400,7 @@ public static class TempleBridges
                     foreach (float r in reach)
                     {
                         Vector2 xz = new Vector2(start.X, start.Z) +
-                            along * station.Along + across * (act * r);
+                            along * station.Along + across * (side * r);
                         rail.Add(new Vector3(xz.X, station.H - 0.6f, xz.Y));
                         rail.Add(new Vector3(xz.X, station.H + 2.0f, xz.Y));
                     }

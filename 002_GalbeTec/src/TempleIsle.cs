@@ -337,13 +337,13 @@ public static class TempleIsle
             float foundation = bottom - WallFoot;
             // The wall's centre is pushed outward by half its thickness less 0.05, so the inner
             // face sits just inside the floor edge.
-            Vector2 centor = a + along * mid + outward * (WallThickness / 2f - 0.05f);
+            Vector2 center = a + along * mid + outward * (WallThickness / 2f - 0.05f);
             Box(group, wall,
-                new Vector3(centor.X, (top + foundation) / 2f, centor.Y),
+                new Vector3(center.X, (top + foundation) / 2f, center.Y),
                 Size(span, top - foundation, WallThickness), slope);
-            Solid(group, new Vector3(centor.X, (top + foundation) / 2f, centor.Y),
+            Solid(group, new Vector3(center.X, (top + foundation) / 2f, center.Y),
                 Size(span, top - foundation, WallThickness), slope);
-            Box(group, cap, new Vector3(centor.X, top + WallGap, centor.Y),
+            Box(group, cap, new Vector3(center.X, top + WallGap, center.Y),
                 Size(span + WallGap, 0.22f, WallThickness + 0.35f), slope);
 
             // a walk along the inner face, level with the floor

@@ -22,15 +22,15 @@ public static class TouchDemo
         {
             return;
         }
-        SceneTree prufTree = host.GetTree();
+        SceneTree tree = host.GetTree();
         if (DebugEnv.Get("OBVERIO_TOUCHMENU") == "1")
         {
             // The one second delay gives the scene time to finish building before the menu opens.
-            prufTree.CreateTimer(1.0).Timeout += menu.Open;
+            tree.CreateTimer(1.0).Timeout += menu.Open;
         }
         if (DebugEnv.Get("OBVERIO_TOUCHSELECT") == "1")
         {
-            prufTree.CreateTimer(1.0).Timeout += () =>
+            tree.CreateTimer(1.0).Timeout += () =>
             {
                 showInventory();
                 Inventory inv = GameSession.Inventory;
@@ -51,7 +51,7 @@ public static class TouchDemo
         {
             // Starts half a second after the other commands, so an opened menu or inventory is
             // already in place.
-            prufTree.CreateTimer(1.5).Timeout += () => Run(prufTree, menu, opener, pad);
+            tree.CreateTimer(1.5).Timeout += () => Run(tree, menu, opener, pad);
         }
     }
 

@@ -35,8 +35,8 @@ public partial class TradeInviteWindow : PaintedWindow
         Visible = false;
 
         // A non-empty OBVERIO_TRADEINVITE injects a 30-second invite from that name.
-        string he = DebugEnv.Get("OBVERIO_TRADEINVITE");
-        if (he.Length > 0) TradeClient.Handle(new TradeInviteMsg { From = he, FromId = 99, Seconds = 30 });
+        string inviter = DebugEnv.Get("OBVERIO_TRADEINVITE");
+        if (inviter.Length > 0) TradeClient.Handle(new TradeInviteMsg { From = inviter, FromId = 99, Seconds = 30 });
     }
 
     public override void _Process(double delta)
