@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Godot;
-using BCol = Godot.Collections.Dictionary;
 
 /// <summary>Move / size / turn handles shown on the selected thing; client-only (picking its own box
 /// layer). Move: three axis arrows. Turn: whole-object rings about the world axes. Size: an axis bar;
@@ -74,7 +73,7 @@ public partial class MapGizmo : Node3D
         Vector3 origin = camera.ProjectRayOrigin(mouse);
         // The ray is cut at 1500 units; handles farther than that cannot be picked.
         Vector3 to = origin + camera.ProjectRayNormal(mouse) * 1500f;
-        BCol hit = GetWorld3D().DirectSpaceState.IntersectRay(
+        Godot.Collections.Dictionary hit = GetWorld3D().DirectSpaceState.IntersectRay(
             PhysicsRayQueryParameters3D.Create(origin, to, PickLayer));
         if (hit.Count == 0) return null;
         ulong id = hit["collider"].AsGodotObject().GetInstanceId();

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using GodotRandom = Godot.RandomNumberGenerator;
 using Godot;
 using GalbeTec;
 
@@ -48,7 +47,7 @@ public partial class Monster : Node3D
     private GalbeTec.Terrain3D _terrain;
     private MonsterInfo _info;
     private MonsterBrain _brain;
-    private GodotRandom _rng;
+    private RandomNumberGenerator _rng;
     private IRandom _random;
     private System.Func<float, float, bool> _canWalk;
     private CharacterAnimator _animator;
@@ -110,7 +109,7 @@ public partial class Monster : Node3D
         _home = home;
         _height = info.Height;
 
-        _rng = new GodotRandom { Seed = seed };
+        _rng = new RandomNumberGenerator { Seed = seed };
         _random = GameBootstrap.AsRandom(_rng);
         _canWalk = (x, z) => TerrainBuilder.HeightAt(_terrain, new Vector3(x, 0f, z)) >= MinWanderHeight;
         _brain = new MonsterBrain(info, wanderRadius, home.X, home.Z, _random);
