@@ -13,7 +13,7 @@ public partial class MediaCamera : Node3D
     {
         if (!OS.IsDebugBuild() || (DebugEnv.Get("OBVERIO_MEDIASHOTS").Length == 0
                                    && DebugEnv.Get("OBVERIO_FLYTHROUGH") != "1")) return;
-        (map as Node).AddChild(new MediaCamera { Name = "MediaCamera", _terrain = terrain,
+        map.AddChild(new MediaCamera { Name = "MediaCamera", _terrain = terrain,
                 ProcessMode = ProcessModeEnum.Always });
     }
 

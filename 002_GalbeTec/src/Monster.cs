@@ -217,7 +217,7 @@ public partial class Monster : Node3D
         _overhead.Visible = false;
         ShowGrounding(false);
         if (ShowDeathBurst(hurtsHero: false)) return;
-        ((Node)_model).CreateTween()
+        _model.CreateTween()
             .TweenProperty(_model, "rotation", _modelRotation + new Vector3(Mathf.Pi * 0.5f, 0f, 0f), 0.5);
     }
 
@@ -234,7 +234,7 @@ public partial class Monster : Node3D
         _modelScale = _model.Scale;
         _modelRotation = _model.Rotation;
         BuildGrounding();
-        BuildMotion((ulong)GetInstanceId());
+        BuildMotion(GetInstanceId());
         _animator.SetMoving(false, false);
 
         if (DebugEnv.Get("OBVERIO_DEBUGMONSTERS") == "1")
@@ -389,7 +389,7 @@ public partial class Monster : Node3D
         // A bursting monster replaces the fall-over tween with its swell-and-burst sequence; loot
         // drops either way, before the effects.
         if (ShowDeathBurst(hurtsHero: true)) return;
-        ((Node)_model).CreateTween()
+        _model.CreateTween()
             .TweenProperty(_model, "rotation", _modelRotation + new Vector3(Mathf.Pi * 0.5f, 0f, 0f), 0.5);
     }
 
@@ -487,7 +487,7 @@ public partial class Monster : Node3D
     private bool ShowDeathBurst(bool hurtsHero)
     {
         if (!_info.BurstsOnDeath) return false;
-        var tween = ((Node)_model).CreateTween();
+        var tween = _model.CreateTween();
         tween.TweenProperty(_model, "scale", _modelScale * SwellFactor, 0.7f)
             .SetEase(Tween.EaseType.In)
             .SetTrans(Tween.TransitionType.Quad);

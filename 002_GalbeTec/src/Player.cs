@@ -865,7 +865,7 @@ public partial class Player : CharacterBody3D
     {
         // An explicit target has priority over a selected node. The ring is only re-aimed when the
         // shown node changes; monsters get a radius of at least 0.45.
-        Node3D shown = Target ?? (Node3D)_selected;
+        Node3D shown = Target ?? _selected;
         if (shown != null && !GodotObject.IsInstanceValid(shown))
         {
             shown = null;

@@ -118,7 +118,7 @@ public partial class PostComposeWindow : DarkWindow
         _subject.MaxLength = MailClient.SubjectMax;
         Show();
         RefreshDraft();
-        (string.IsNullOrEmpty(to) ? (Control)_to : _subject).GrabFocus();
+        (string.IsNullOrEmpty(to) ? _to : _subject).GrabFocus();
     }
 
     private void Submit()
@@ -204,9 +204,7 @@ public partial class PostComposeWindow : DarkWindow
                 FocusMode = Control.FocusModeEnum.None,
             };
             DarkStyle.Slot(tile);
-            // The loop variable is copied so each tile's handler toggles its own slot.
-            int slot = index;
-            tile.Pressed += () => MailClient.ToggleAttachment(slot);       // click = detach
+            tile.Pressed += () => MailClient.ToggleAttachment(index);       // click = detach
             _tiles.AddChild(tile);
         }
         _postage.Text = string.Format(TKeys.Tr("MAIL_POSTAGE"), MailClient.DraftPostage.ToString("N0"));

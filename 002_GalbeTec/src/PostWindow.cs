@@ -131,9 +131,7 @@ public partial class PostWindow : DarkWindow
         DarkStyle.Button(button, 12);
         if (!letter.Read) button.AddThemeColorOverride("font_color", DarkStyle.Gold);
         ClickFlash.Attach(button);
-        // Copies the letter into a local so each button's handler keeps its own letter.
-        var chosen = letter;
-        button.Pressed += () => LetterChosen?.Invoke(chosen);
+        button.Pressed += () => LetterChosen?.Invoke(letter);
         return button;
     }
 }

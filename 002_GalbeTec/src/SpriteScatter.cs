@@ -191,10 +191,9 @@ public static class SpriteScatter
 
     private static bool IsOnPath(float x, float z, int seed)
     {
-        bool onPath = MapShape.DistanceToPath(x, z) < PathClearHalfWidth
+        return MapShape.DistanceToPath(x, z) < PathClearHalfWidth
             || MapShape.InTown(x, z, 4f)
             || MapShape.DistanceToPortal(x, z) < 9f;
-        return onPath;
     }
 
     private static Transform3D MakeTransform(Vector3 position, float width,
