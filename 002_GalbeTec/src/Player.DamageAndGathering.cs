@@ -125,7 +125,7 @@ public partial class Player : CharacterBody3D
             _model.Rotation = _modelRotation;
             _animator?.EndDeath();
             // Three seconds of shield after reviving, matching the local revive path.
-            _shield = 3f;
+            _shield = ReviveShield;
             Sfx.Play("boost", 0.8f, 0.06f);
         }
     }
@@ -172,8 +172,8 @@ public partial class Player : CharacterBody3D
             GameSession.Chat.AddSystem(TKeys.Tr("DEATH_EXP_LOST"));
         }
         // Starting at 6 marks the hero as out of combat right after reviving.
-        _sinceCombat = 6f;
-        _shield = 3f;
+        _sinceCombat = RegenDelay;
+        _shield = ReviveShield;
         _attackTarget = null;
         _target = null;
         Sfx.Play("boost", 0.8f, 0.06f);
@@ -240,7 +240,7 @@ public partial class Player : CharacterBody3D
         {
             // A cast not answered within 5 seconds, or a death while waiting, drops the attempt.
             _castPending += delta;
-            if (_castPending > 5f || IsDead) StopFishing();
+            if (_castPending > CastAnswerTimeout || IsDead) StopFishing();
             return;
         }
 
@@ -421,7 +421,7 @@ public partial class Player : CharacterBody3D
         _fishing.Finish(phase, result.Result == "too_early");
         if (phase != FishingPhase.Caught)
             GameSession.Chat.AddSystem(TKeys.Tr(phase == FishingPhase.TooLate ? "FISH_TOOLATE" : _fishing.EarlyPull ? "FISH_TOOEARLY" : "FISH_ESCAPED"));
-        _fishResultTimer = 1.4f;
+        _fishResultTimer = FishResultSeconds;
     }
 
     private void OnCastRefused(string code)
@@ -455,7 +455,7 @@ public partial class Player : CharacterBody3D
         direction = direction.Normalized();
         // Steps from 0.8 to 5 in 0.5 steps; the first ground below 0.65 counts as water and the
         // bobber lands 2.2 farther out at height 0.8.
-        for (float d = 0.8f; d <= 5f; d += 0.5f)
+        for (float d = CastMinDistance; d <= CastMaxDistance; d += 0.5f)
         {
             var ground = GlobalPosition + direction * d;
             if (TerrainBuilder.HeightAt(FishTerrain, ground) < 0.65f)
@@ -518,7 +518,7 @@ public partial class Player : CharacterBody3D
         bool success = _fishing.Phase == FishingPhase.Caught;
         FishingActions.Reel(success, GlobalPosition);
         if (!success) GameSession.Chat.AddSystem(TKeys.Tr(_fishing.Phase == FishingPhase.TooLate ? "FISH_TOOLATE" : _fishing.EarlyPull ? "FISH_TOOEARLY" : "FISH_ESCAPED"));
-        _fishResultTimer = 1.4f;
+        _fishResultTimer = FishResultSeconds;
     }
 
     private void OnFishResult(FishResultMsg result)
@@ -595,7 +595,7 @@ public partial class Player : CharacterBody3D
     {
         GroundItem nearest = null;
         // Only items within 3.2 count; the nearest of them wins.
-        float best = 3.2f;
+        float best = PickupKeyRange;
         foreach (var node in GetTree().GetNodesInGroup("ground_items"))
         {
             if (node is GroundItem g)
@@ -698,12 +698,12 @@ public partial class Player : CharacterBody3D
         {
             _mineAnswerWait += delta;
             // An unanswered start after 5 seconds, or a death, gives up the attempt.
-            if (_mineAnswerWait > 5f || IsDead) StopMining(true);
+            if (_mineAnswerWait > MineAnswerTimeout || IsDead) StopMining(true);
             return;
         }
         if (!_mineActive) return;
         // Tod, Klicken oder Weggehen unterbrechen den Abbau.
-        if (IsDead || GlobalPosition.DistanceTo(_mineFrom) > 0.8f
+        if (IsDead || GlobalPosition.DistanceTo(_mineFrom) > MineWalkAway
             || (!GameInput.Blocked && Input.IsActionJustPressed("attack")))
         {
             StopMining(true);
@@ -715,7 +715,7 @@ public partial class Player : CharacterBody3D
         if (_mineHitTimer <= 0f && GodotObject.IsInstanceValid(_mineVein))
         {
             // Hits the vein every 0.8 seconds; the first hit comes 0.2 seconds after the start.
-            _mineHitTimer = 0.8f;
+            _mineHitTimer = MineHitInterval;
             _mineVein.Hit();
         }
     }
@@ -729,7 +729,7 @@ public partial class Player : CharacterBody3D
         var previous = _veinTarget.GlobalPosition - GlobalPosition;
         previous.Y = 0f;
         // Walks until within 2.4 on the ground plane, then faces the vein and starts.
-        if (previous.Length() > 2.4f) { direction = previous.Normalized(); return true; }
+        if (previous.Length() > MineWalkRange) { direction = previous.Normalized(); return true; }
         var vein = _veinTarget;
         _veinTarget = null;
         Rotation = new Vector3(0f, Mathf.Atan2(-previous.X, -previous.Z), 0f);

@@ -37,7 +37,7 @@ public partial class Player : CharacterBody3D
     public string MountId { get; private set; } = string.Empty;
 
     // Reiten und Speed-Boost beschleunigen.
-    private float MoveSpeedFactor => (Riding ? 1.6f : 1f) * BoostRules.SpeedFactor(GameSession.Boosts);
+    private float MoveSpeedFactor => (Riding ? MountSpeedFactor : 1f) * BoostRules.SpeedFactor(GameSession.Boosts);
 
     /// <summary>Reittier rufen: es steht neben dem Helden, ohne dass er aufsteigt.</summary>
     public void CallMount(string mountId)
@@ -98,7 +98,7 @@ public partial class Player : CharacterBody3D
         var gap = _mount.GlobalPosition - GlobalPosition;
         gap.Y = 0;
         // Distance is measured flat, ignoring height; more than 5 units away is refused.
-        if (gap.Length() > 5f)
+        if (gap.Length() > MountReach)
         {
             GameSession.Chat.AddSystem(TKeys.Tr("MOUNT_TOO_FAR"));
             return;
@@ -220,9 +220,9 @@ public partial class Player : CharacterBody3D
             else if (button is { ButtonIndex: MouseButton.Left, Pressed: true } && !TouchControls.IsAvailable)
                 MoveToMouse();
             else if (button is { ButtonIndex: MouseButton.WheelUp, Pressed: true })
-                _distanceTarget = Mathf.Clamp(_distanceTarget - 1f, 4f, MaxDistance);
+                _distanceTarget = Mathf.Clamp(_distanceTarget - 1f, MinDistance, MaxDistance);
             else if (button is { ButtonIndex: MouseButton.WheelDown, Pressed: true })
-                _distanceTarget = Mathf.Clamp(_distanceTarget + 1f, 4f, MaxDistance);
+                _distanceTarget = Mathf.Clamp(_distanceTarget + 1f, MinDistance, MaxDistance);
         }
         else if (@event is InputEventMouseMotion motion && motion.ButtonMask.HasFlag(MouseButtonMask.Right))
         {
@@ -241,11 +241,11 @@ public partial class Player : CharacterBody3D
 
         // Framerate-independent smoothing: at 60 fps, 1 − e^(−0.2) ≈ 18% of the remaining gap is
         // closed per frame.
-        _distance = Mathf.Lerp(_distance, _distanceTarget, 1f - Mathf.Exp(-12f * dt));
+        _distance = Mathf.Lerp(_distance, _distanceTarget, 1f - Mathf.Exp(-ZoomSmoothing * dt));
         if (!GameInput.Blocked)
         {
-            _yaw -= Input.GetAxis("camera_left", "camera_right") * 1.6f * dt;
-            _pitch = Mathf.Clamp(_pitch + Input.GetAxis("camera_pitch_down", "camera_pitch_up") * 1.6f * dt,
+            _yaw -= Input.GetAxis("camera_left", "camera_right") * CameraTurnSpeed * dt;
+            _pitch = Mathf.Clamp(_pitch + Input.GetAxis("camera_pitch_down", "camera_pitch_up") * CameraTurnSpeed * dt,
                                   MinPitch, MaxPitch);
         }
         UpdateCamera();
@@ -273,7 +273,7 @@ public partial class Player : CharacterBody3D
         if (direction.LengthSquared() > 0.0001f)
         {
             // Nur um Y drehen, weich zur Laufrichtung hin.
-            float yaw = Mathf.LerpAngle(Rotation.Y, Mathf.Atan2(-direction.X, -direction.Z), 12f * (float)delta);
+            float yaw = Mathf.LerpAngle(Rotation.Y, Mathf.Atan2(-direction.X, -direction.Z), TurnSpeed * (float)delta);
             Rotation = new Vector3(0, yaw, 0);
         }
 
@@ -330,7 +330,7 @@ public partial class Player : CharacterBody3D
                 toDrop.Y = 0;
                 // Beyond 1.6 units the hero keeps walking to the drop; inside that range it is
                 // picked up once.
-                if (toDrop.Length() > 1.6f) return toDrop.Normalized();
+                if (toDrop.Length() > PickupWalkRange) return toDrop.Normalized();
                 Collect(_pickupTarget); // nah genug: aufheben
                 _pickupTarget = null;
             }
@@ -575,7 +575,7 @@ public partial class Player : CharacterBody3D
     {
         // Diagnoseschalter: ohne Bodenschatten unter dem Helden.
         if (DebugEnv.Get("OBVERIO_NOHEROSHADOW") == "1") return;
-        var shadow = GroundContact.CreateShadow(1.15f);
+        var shadow = GroundContact.CreateShadow(ShadowSize);
         shadow.Position = new Vector3(0f, 0.03f, 0f);
         AddChild(shadow, false, Node.InternalMode.Disabled);
     }
@@ -593,7 +593,7 @@ public partial class Player : CharacterBody3D
 
         var to = _npcTarget.GlobalPosition - GlobalPosition;
         to.Y = 0;
-        if (to.Length() > 3f)
+        if (to.Length() > NpcInteractRange)
         {
             direction = to.Normalized();
             return true;
@@ -679,9 +679,9 @@ public partial class Player : CharacterBody3D
             return true;
         }
 
-        float castRange = skill.Shape == SkillShape.Line ? skill.Range : 6f;
+        float castRange = skill.Shape == SkillShape.Line ? skill.Range : SkillAimReach;
         // Auto-aim looks no farther than 6 units, even for long directional skills.
-        var target = NearestMonster(Mathf.Min(castRange, 6f));
+        var target = NearestMonster(Mathf.Min(castRange, SkillAimReach));
         if (target != null) { FaceFlat(target.GlobalPosition); Target = target; }
 
         PlaySkillMotion(skill);

@@ -92,9 +92,9 @@ public partial class Player : CharacterBody3D
 		_sinceCombat = 0;
 		Sfx.Play(SkillDatabase.ProjectileOf(skill.Id).HasValue ? "shot" : "cast", 1f, 0.06f);
 
-		float reach = skill.Shape == SkillShape.Line ? skill.Range : 6f;
+		float reach = skill.Shape == SkillShape.Line ? skill.Range : SkillAimReach;
 		// Auto-aim never looks further than 6 m, even for long projectile ranges.
-		var monster = NearestMonster(Mathf.Min(reach, 6f));
+		var monster = NearestMonster(Mathf.Min(reach, SkillAimReach));
 		if (monster != null)
 		{
 			FaceFlat(monster.GlobalPosition);
@@ -109,7 +109,7 @@ public partial class Player : CharacterBody3D
 		int target = monster != null && monster.IsRemote ? monster.RemoteId : 0;
 		if (target == 0)
 		{
-			var comet = CometForSwing(Mathf.Min(reach, 6f));
+			var comet = CometForSwing(Mathf.Min(reach, SkillAimReach));
 			if (comet != null)
 			{
 				FaceFlat(comet.GlobalPosition);
@@ -160,7 +160,7 @@ public partial class Player : CharacterBody3D
 	{
 		Npc nearest = null;
 		// Starts at 4 m so nothing farther is ever returned; null when no NPC is closer.
-		float best = 4f;
+		float best = NpcKeyRange;
 		foreach (var node in GetTree().GetNodesInGroup("npcs"))
 		{
 			if (node is not Npc npc)
@@ -229,7 +229,7 @@ public partial class Player : CharacterBody3D
 			{
 				if (!_animator.PlaySkill("Skill_Whirl", false))
 					return false;
-				SkillMotion.Spin(_model, WhirlDelay, WhirlSeconds, 0,
+				SkillMotion.Spin(_model, WhirlDelay, WhirlSeconds, WhirlTurns,
 					() => { _whirling = true; }, () => { _whirling = false; });
 				SkillFx.Pillar(this, SkillFx.Blue, 12.5f/60f, 0.4f, 0.5f);
 				SkillFx.Ring(this, SkillFx.Blue, skill.Range, WhirlDelay, 0.45f);
@@ -268,7 +268,7 @@ public partial class Player : CharacterBody3D
 				// The body moves forward while striking.
 				if (!_animator.PlaySkill("Skill_Ambush", true))
 					return false;
-				Travel(WhirlDelay, 0.125f, 1.4f);
+				Travel(WhirlDelay, 0.125f, AmbushMeters);
 				SkillFx.Orb(this, SkillFx.Green, new Vector3(0, 1, -1.3f), 1.6f, 0.375f, 0.35f);
 				SkillFx.Ring(this, SkillFx.Green, MountSide, 0.375f, 0.35f);
 				return true;
