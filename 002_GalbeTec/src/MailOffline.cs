@@ -92,7 +92,7 @@ public static class MailOffline
         to.Clear();
         to.UnlockedPages = from.UnlockedPages;
         // Walks the fixed range of 180 slots; stacks are copied so the two bags never share one.
-        for (int i = 0; i < 180; i++)
+        for (int i = 0; i < Inventory.Size; i++)
         {
             var stack = from[i];
             if (stack != null) to.Set(i, stack.Copy(stack.Count));

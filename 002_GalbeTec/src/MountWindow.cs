@@ -45,7 +45,7 @@ public partial class MountWindow : DarkWindow
         VBoxContainer body = BuildDarkLayout(TKeys.Tr("MOUNT_TITLE"),
                 Control.LayoutPreset.CenterLeft, false);
         // The width fits exactly five grid cards and four gaps between them: 5 × 72 − 4 = 356.
-        body.CustomMinimumSize = new Vector2(5 * (CardWidth + Gap) - Gap, 0);
+        body.CustomMinimumSize = new Vector2(Columns * (CardWidth + Gap) - Gap, 0);
         body.AddChild(BuildCategoryRow());
 
         _mountPage = new VBoxContainer();

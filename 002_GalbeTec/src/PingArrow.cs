@@ -40,7 +40,7 @@ public partial class PingArrow : Control
 
         Vector2 delta2 = new(MapPing.X - player.GlobalPosition.X, MapPing.Z - player.GlobalPosition.Z);
         // Within 4 units the ping counts as reached and is cleared, so the arrow hides next frame.
-        if (delta2.Length() < 4f)
+        if (delta2.Length() < MapPing.ReachedDistance)
         {
             MapPing.Clear();
             return;

@@ -28,7 +28,7 @@ public static class ProfessionActions
         if (info.Use != ItemUse.MiningBook && info.Use != ItemUse.ProfessionBook) return false;
         // Indices outside the 180 inventory slots give no stack, so Professions.OfItem sees null
         // and the method returns false.
-        var stack = index >= 0 && index < 180 ? GameSession.Inventory[index] : null;
+        var stack = index >= 0 && index < Inventory.Size ? GameSession.Inventory[index] : null;
         if (Professions.OfItem(stack?.ItemId) is not { } found) return false;
         var book = GameSession.Profession(found.Item1);
         if (book == null) return false;

@@ -311,7 +311,7 @@ public partial class RemotePlayer : Node3D
         Vector3 next = dist > 15f ? _target : pos.Lerp(_target, 1f - Mathf.Exp(-10f * d));
         // Height is resampled from the terrain each frame; the server only sends X and Z.
         Position = new Vector3(next.X, TerrainBuilder.HeightAt(_terrain, next), next.Z);
-        Rotation = new Vector3(0, Mathf.LerpAngle(Rotation.Y, _targetYaw, 1f - Mathf.Exp(-10f * d)), 0);
+        Rotation = new Vector3(0, Mathf.LerpAngle(Rotation.Y, _targetYaw, 1f - Mathf.Exp(-TurnSpeed * d)), 0);
 
         var move = !_dead && dist > 0.15f;
         // Running when the gap exceeds what a frame covers: at 60 fps, 6·0.016·1.2 + 0.5 ≈ 0.62

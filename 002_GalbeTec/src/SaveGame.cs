@@ -171,7 +171,7 @@ public static class SaveGame
             Position = position is { } pos ? [pos.X, pos.Y, pos.Z] : null,
         };
         // Only occupied slots are written, each with its slot index, so the list is sparse.
-        for (var slot = 0; slot < 180; slot++)
+        for (var slot = 0; slot < Inventory.Size; slot++)
         {
             var stack = GameSession.Inventory[slot];
             if (stack != null) data.Inventory.Add(StackSave.From(slot, stack));
@@ -215,7 +215,7 @@ public static class SaveGame
         {
             // Stacks with an out-of-range slot, an unknown item or a count of zero or less are
             // dropped.
-            if (saved.Slot >= 0 && saved.Slot < 180
+            if (saved.Slot >= 0 && saved.Slot < Inventory.Size
                 && ItemDatabase.Get(saved.ItemId) != null && saved.Count > 0)
                 GameSession.Inventory.Set(saved.Slot, saved.ToStack());
         }

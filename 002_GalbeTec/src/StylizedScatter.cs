@@ -274,7 +274,7 @@ public static class StylizedScatter
 		public Aabb Bounds;
 		public Transform3D NearTransform = Transform3D.Identity, FarTransform = Transform3D.Identity;
 
-		public void Emit(Node3D root, string name, List<Transform3D> instances, float farRange, float nearRange = 55f)
+		public void Emit(Node3D root, string name, List<Transform3D> instances, float farRange, float nearRange = NearRange)
 		{
 			if (instances.Count == 0) return;
 			// With no far mesh, the near mesh covers the whole farRange on its own. Otherwise it

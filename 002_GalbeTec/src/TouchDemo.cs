@@ -36,7 +36,7 @@ public static class TouchDemo
                 Inventory inv = GameSession.Inventory;
                 // Only the first 45 slots are checked; the first filled slot is selected and the
                 // loop stops.
-                for (int i = 0; i < 45; i++)
+                for (int i = 0; i < Inventory.PageSize; i++)
                 {
                     if (inv[i] != null)
                     {

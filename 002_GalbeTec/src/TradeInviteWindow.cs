@@ -36,7 +36,7 @@ public partial class TradeInviteWindow : PaintedWindow
 
         // A non-empty OBVERIO_TRADEINVITE injects a 30-second invite from that name.
         string inviter = DebugEnv.Get("OBVERIO_TRADEINVITE");
-        if (inviter.Length > 0) TradeClient.Handle(new TradeInviteMsg { From = inviter, FromId = 99, Seconds = 30 });
+        if (inviter.Length > 0) TradeClient.Handle(new TradeInviteMsg { From = inviter, FromId = 99, Seconds = TradeRules.InviteSeconds });
     }
 
     public override void _Process(double delta)
