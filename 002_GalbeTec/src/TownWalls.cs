@@ -4,7 +4,7 @@ using Godot;
 using GalbeTec;
 
 /// <summary>
-/// Die quadratische Stadtmauer (Blog 86): eine Mauerlinie, die die Hausinseln
+/// Die quadratische Stadtmauer: eine Mauerlinie, die die Hausinseln
 /// umschließt — vier Ecktürme, zwölf Mauerstücke je Seite, drei schmale Tore.
 /// Die Steine stehen mit ihrem eigenen Kollisionskörper, der Spieler geht nicht
 /// hindurch, der Weg hat die Tore.

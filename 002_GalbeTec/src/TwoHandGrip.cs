@@ -1,7 +1,7 @@
 using Godot;
 
 /// <summary>
-/// Die linke Hand am Griff des Waffenarms (Blog 104). Der Knochen-Attachment hält
+/// Die linke Hand am Griff des Waffenarms. Der Knochen-Attachment hält
 /// die Waffe, die Hand des Arms bleibt leer — dieser Block setzt die linke Hand
 /// hinzu, jede Welle neu: der Griff des Waffenarms bekommt seine Lage im Raum,
 /// die Kette Schulter–Ellbogen–Hand zeigt auf denselben Punkt (Zweigelenk-IK).

@@ -1,7 +1,7 @@
 using Godot;
 
 /// <summary>
-/// Sichtweiten (Blog 59): weit weg wird nicht gerendert — der Abstand folgt der
+/// Sichtweiten: weit weg wird nicht gerendert — der Abstand folgt der
 /// Sichtweite aus den Grafik-Optionen. Was weiter weg ist als der Ferne-Fog
 /// (ViewDistanceMeters x 1,1), kommt nie zu sehen und wird nicht gerendert.
 /// </summary>

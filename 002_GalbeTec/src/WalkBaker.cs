@@ -3,7 +3,7 @@ using Godot;
 using GalbeTec;
 
 /// <summary>
-/// Bäcker für das Gehflächenraster (Blog 33): rastert das Terrain, fragt die
+/// Bäcker für das Gehflächenraster: rastert das Terrain, fragt die
 /// Kollision, ob Wände oder Baustämme dastehen, und schreibt eine Datei nach
 /// res://data/ neben das Level. Das Spiel liest die Datei beim Start und läuft
 /// dagegen.
@@ -58,7 +58,7 @@ public static class WalkBaker
                     bad++;
                     continue;
                 }
-                // Gelaende-Gehflaechen haben ihre Regeln (Blog 233b): der Kachelrechner
+                // Gelaende-Gehflaechen haben ihre Regeln: der Kachelrechner
                 // und die Hausflächen bauen ihr Raster selbst, die Welt-Karten nach
                 // Hoehe und Neigung.
                 if (!HasOwnWalkRules() && surface >= PlayerHeight && !MapShape.OnBridge(x, z)
@@ -89,7 +89,7 @@ public static class WalkBaker
                     }
             }
         GD.Print($"[WALK] Hindernis-Zellen: {bad}, zu steil: {flat}");
-        // Portale (Blog 65 Welle 3): Liste der Karte mit Ziel-Level und Zielposition — der
+        // Portale: Liste der Karte mit Ziel-Level und Zielposition — der
         // Makro-Weltgraph liest das auf der Konsole und baut Kanten. Rundung auf Zehntel.
         if (level <= 3)
         {
@@ -111,18 +111,18 @@ public static class WalkBaker
             }
             GD.Print("[PORTALS] " + System.Text.Json.JsonSerializer.Serialize(new { kingdom = kingdom.ToString(), level, portals }));
         }
-        // Quest-Punkt (Blog 65): der zufaellige Boss-Ort pro Reich × Level 1.
+        // Quest-Punkt: der zufaellige Boss-Ort pro Reich × Level 1.
         if (level == 1)
             GD.Print($"[QUEST] {kingdom} {MapShape.QuestSpot.X:0.0} {MapShape.QuestSpot.Y:0.0}");
         Bake(terrain, kingdom, level, blocked);
-        // Die Spawnmarken fuer die NPC-Baender (Blog 220) — dieselbe Mechanik, ein File.
+        // Die Spawnmarken fuer die NPC-Baender — dieselbe Mechanik, ein File.
         NpcSpotBaker.Write(kingdom, level);
         // The process ends here, so the grid and the spot files have to be written first.
         tree.Quit(0);
     }
 
     /// <summary>Die Mauer- und Haus-Inseln stehen auf eigenem Gehflächen-Raster
-    /// (Blog 126 + 127b) — ein Schutzturm lange vor der Mauer, die Wüstenpiste
+    /// — ein Schutzturm lange vor der Mauer, die Wüstenpiste
     /// hat ihre Form, die Ballon-Insel ist zum Platzen klein.</summary>
     private static bool HasOwnWalkRules()
     {
@@ -133,7 +133,7 @@ public static class WalkBaker
     }
 
     /// <summary>
-    /// Ein Kettenhemd greift nicht für immer am Grat (Blog 143): Godots
+    /// Ein Kettenhemd greift nicht für immer am Grat: Godots
     /// „floor_max_angle" setzt die Normalen-Schwelle auf ~63 Grad, hart am Rand
     /// zwischen Grund und Grat, und der Spieler rollt rückwärts eine steile Flanke
     /// hinunter. 40 Grad bleibt flach genug für jeden normalen Grund (die Täler
@@ -157,8 +157,8 @@ public static class WalkBaker
         return false;
     }
 
-    /// <summary>Die Stadt hat ihre Gehflächen-Regel obendrauf (Blog 126): die
-    /// Insel-Gassen nach der Hausraster-Form (Blog 127b) — eine Mauernnische
+    /// <summary>Die Stadt hat ihre Gehflächen-Regel obendrauf: die
+    /// Insel-Gassen nach der Hausraster-Form — eine Mauernnische
     /// außen ist baugleich mit einem überstehenden Giebel und sperrt sich nie
     /// aus, die quadratische Mauer steht zu jeder Zeit.</summary>
     private static bool OutsideSite(float x, float z, float height)
@@ -173,7 +173,7 @@ public static class WalkBaker
             return !DesertSite.IsWalkable(x, z);
         if (SummitAbyssSite.Is(GameSession.MapLevel))
             return !SummitAbyssSite.IsWalkable(x, z);
-        // Wüstentempel / Schwarzes Portal (Blog 207): die Schlachtfelder haben ihren
+        // Wüstentempel / Schwarzes Portal: die Schlachtfelder haben ihren
         // eigenen Grundriss — runder Hof mit Meilern am Rand und Ehrenplatz auf dem Berg.
         if (GuildArenaSite.Is(GameSession.MapLevel))
             return !GuildArenaSite.IsWalkable(GameSession.MapLevel, x, z);
@@ -208,15 +208,15 @@ public static class WalkBaker
             // Der Wächterhang außerhalb des Mauerrings: Streifen am Fuße der Kopfsteine.
             if (TowerSite.IsTower(GameSession.MapLevel) && !TowerSite.InsideArena(x, z))
                 return 0;
-            // Die Ballon-Insel (Blog 127b): ein Gelaender-Meter seeseits Außenwand
+            // Die Ballon-Insel: ein Gelaender-Meter seeseits Außenwand
             // gehört zum anderen Raum, der Schwimmer findets am Geländerpfosten —
             // gleiche Regel für den Kachelrechner.
             if (TempleIsleSite.Is(GameSession.MapLevel) && !TempleIsleSite.IsWalkable(x, z))
                 return 0;
-            // Auf dem Steg zaehlt die Planke (Blog 128): immer eine Ufer-Zelle,
+            // Auf dem Steg zaehlt die Planke: immer eine Ufer-Zelle,
             // auch ueber dem Wasser.
             if (MapShape.OnBridge(x, z)) return 1;
-            // Die Blockaden der Tempelinsel (Blog 127b) sperren nach der Hoehe des Grundes.
+            // Die Blockaden der Tempelinsel sperren nach der Hoehe des Grundes.
             if (TempleLayout.IsBlocked(x, z, surface))
                 return 0;
             // Cell kinds: 0 means not walkable, 1 means shore (walkable by the player only), 2
@@ -226,7 +226,7 @@ public static class WalkBaker
             // Ueber dem Wasserspiegel Ufer, darunter nicht begehbar.
             return (byte)(surface >= PlayerHeight ? 1 : 0);
         });
-        // Gelaender-Karten sperren ihre unerreichbaren Inseln (Blog 220): ein Zaunstueck,
+        // Gelaender-Karten sperren ihre unerreichbaren Inseln: ein Zaunstueck,
         // das einen Quartierplatz vom Wegenetz schneidet, erbt Blockade statt gemalter Leere.
         if (!HasOwnWalkRules())
         {
