@@ -244,11 +244,11 @@ public static class AdventureMaps
         var queue = new PriorityQueue<(int X, int Z), float>();
         distance[start.X, start.Z] = 0f;
         queue.Enqueue(start, 0f);
-        while (queue.TryDequeue(out var current, out var distance_))
+        while (queue.TryDequeue(out var current, out var queuedDistance))
         {
             // Stale queue entries are skipped, because the queue keeps older and worse priorities
             // for cells that were relaxed again.
-            if (distance_ > distance[current.X, current.Z]) continue;
+            if (queuedDistance > distance[current.X, current.Z]) continue;
             for (var dZ = -1; dZ <= 1; dZ++)
             for (var dX = -1; dX <= 1; dX++)
             {
@@ -260,7 +260,7 @@ public static class AdventureMaps
                 if (dX != 0 && dZ != 0 && (!grid[current.X + dX, current.Z] || !grid[current.X, current.Z + dZ])) continue;
                 // A diagonal step costs √2 times the cell size: 2.83 units against 2 units for a
                 // straight step.
-                var cost = distance_ + (dX != 0 && dZ != 0 ? 1.4142135f : 1f) * PathCell;
+                var cost = queuedDistance + (dX != 0 && dZ != 0 ? 1.4142135f : 1f) * PathCell;
                 if (cost >= distance[next.X, next.Z]) continue;
                 distance[next.X, next.Z] = cost;
                 previous[next.X, next.Z] = current;

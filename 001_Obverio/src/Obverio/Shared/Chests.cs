@@ -115,12 +115,12 @@ public static class ChestRules
         // Schluessel und Truhe sind beide verbraucht; der Gewinn passt nur, wenn ihm ihr Platz bleibt.
         inventory.RemoveOne(chestIndex);
         if (keyIndex >= 0) inventory.RemoveOne(keyIndex);
-        var room = inventory.Add(entry.Item, amount);
-        if (room > 0)
+        var left = inventory.Add(entry.Item, amount);
+        if (left > 0)
         {
             // Only the part that fit is taken back, since Add returned the amount that did not
             // fit.
-            inventory.RemoveItems(entry.Item, amount - room);
+            inventory.RemoveItems(entry.Item, amount - left);
             // The chest and key are returned and nothing is granted.
             inventory.Add(chestId, 1);
             // Passt der Gewinn nicht, kommen Truhe und Schluessel zurueck.

@@ -154,7 +154,7 @@ public static class CometCallRules
         CometSettingsDto settings = CometData.Settings;
         // The distance is at least 1, so a zero or negative setting still places the comet ahead
         // of the caller.
-        float base_ = Math.Max(1f, settings.CallDistance);
+        float callDistance = Math.Max(1f, settings.CallDistance);
         // Three rings: the base distance, then 2 and 4 units beyond it.
         var offsets = new[] { 0f, 2f, 4f };
         foreach (float extra in offsets)
@@ -168,8 +168,8 @@ public static class CometCallRules
                 {
                     float angle = request.Yaw + sign * step * MathF.PI / 6f;
                     // With yaw 0, a caller at (X, Z) and distance 5, the first try is (X, Z - 5).
-                    float x = request.X - MathF.Sin(angle) * (base_ + extra);
-                    float z = request.Z - MathF.Cos(angle) * (base_ + extra);
+                    float x = request.X - MathF.Sin(angle) * (callDistance + extra);
+                    float z = request.Z - MathF.Cos(angle) * (callDistance + extra);
                     if (valid != null && !valid(x, z))
                     {
                         continue;

@@ -112,12 +112,12 @@ public static class IceLandSite
 			var uz = dZ / length;
 
 			// Walked along the line from the island's centre, out to where that leaves the island.
-			var outB = RimReach(first, ux, uz) - BridgeLandReach;
-			var outA = RimReach(second, -ux, -uz) - BridgeLandReach;
+			var outA = RimReach(first, ux, uz) - BridgeLandReach;
+			var outB = RimReach(second, -ux, -uz) - BridgeLandReach;
 
 			bridges.Add(new Bridge(
-				(first.X + ux * outB, first.Z + uz * outB),
-				(second.X - ux * outA, second.Z - uz * outA),
+				(first.X + ux * outA, first.Z + uz * outA),
+				(second.X - ux * outB, second.Z - uz * outB),
 				a, b,
 				first.Base, second.Base));
 		}

@@ -163,29 +163,29 @@ public static class MailRules
                 continue;
 
             var stack = save.ToStack();
-            int taken = save.Count;
+            int left = save.Count;
 
             // Простые предметы кладутся стопкой, особые - по одной копии.
             if (info.MaxStack > 1 && stack.Plus == 0 && stack.Bonuses.Count == 0
                 && stack.Charge == 0 && !stack.Active)
             {
-                // After this, taken holds what is left over, not what was added.
-                taken = inventory.Add(save.ItemId, save.Count);
+                // After this, left holds what is left over, not what was added.
+                left = inventory.Add(save.ItemId, save.Count);
             }
             else
             {
-                taken = save.Count;
-                while (taken > 0 && inventory.AddCopy(stack))
-                    taken--;
+                left = save.Count;
+                while (left > 0 && inventory.AddCopy(stack))
+                    left--;
             }
 
-            if (taken < save.Count)
+            if (left < save.Count)
                 any = true;
 
-            if (taken <= 0)
+            if (left <= 0)
                 letter.Items.Remove(save);
             else
-                save.Count = taken;
+                save.Count = left;
         }
 
         if (!any)

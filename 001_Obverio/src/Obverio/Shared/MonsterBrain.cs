@@ -328,11 +328,11 @@ public sealed class MonsterBrain
         {
             // Targets are drawn from the square around home of side twice the radius, not a
             // circle.
-            var c = HomeX + Range(-1, 1) * _wanderRadius;
-            var d = HomeZ + Range(-1, 1) * _wanderRadius;
-            if (canWalk(c, d))
+            var targetX = HomeX + Range(-1, 1) * _wanderRadius;
+            var targetZ = HomeZ + Range(-1, 1) * _wanderRadius;
+            if (canWalk(targetX, targetZ))
             {
-                _target = (c, d);
+                _target = (targetX, targetZ);
                 _wanderRun = _rng.Next() < WanderRunChance;
                 Moving = true;
                 Running = _wanderRun;

@@ -234,15 +234,15 @@ public static class OrcValleySite
             // Each span is lengthened by 6 (matching BridgeLandReach) at both ends, so the deck
             // runs on under the shore. Its end heights are then read from the plateau at those
             // extended points.
-            var (e, f) = Extend(span.A, span.B, 6f); // bank foundations reach under the shore edge
-            float d = AdventureMaps.SegmentDistance(x, z, e.X, e.Z, f.X, f.Z, out float t);
+            var (start, end) = Extend(span.A, span.B, 6f); // bank foundations reach under the shore edge
+            float d = AdventureMaps.SegmentDistance(x, z, start.X, start.Z, end.X, end.Z, out float t);
             if (d < best)
             {
                 best = d;
                 // The deck height is interpolated along the span between the two plateau heights,
                 // using t from SegmentDistance. A deck therefore slopes to meet both banks it
                 // joins.
-                deck = AdventureMaps.Lerp(Plateau(e.X, e.Z), Plateau(f.X, f.Z), t);
+                deck = AdventureMaps.Lerp(Plateau(start.X, start.Z), Plateau(end.X, end.Z), t);
             }
         }
         return best;
@@ -258,8 +258,7 @@ public static class OrcValleySite
         // fully under the drawn half-width 3.2 and fading to plain land at 5.7. MathF.Max means a
         // bridge only raises ground and never cuts into a higher bank.
         if (bd < 5.7f) h = MathF.Max(h, AdventureMaps.Lerp(deck - 0.05f, h, AdventureMaps.Smooth(BridgeHalf, 5.7f, bd)));
-        h = TempleGateSite.Flatten(x, z, h);
-        return h;
+        return TempleGateSite.Flatten(x, z, h);
     }
 
     public static ((float X, float Z), (float X, float Z)) Extend((float X, float Z) a, (float X, float Z) b, float reach)

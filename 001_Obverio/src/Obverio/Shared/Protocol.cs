@@ -168,7 +168,7 @@ public sealed class MonsterState
     /// A plain int so the client needs no server type; values must stay in step with the server's
     /// mode numbering.
     /// </summary>
-    public int Mode { get; set; }        // MonsterAi.Mode of the server, for the client animation
+    public int Mode { get; set; }        // MonsterBrain.Mode of the server, for the client animation
     public bool Moving { get; set; }
     public bool Running { get; set; }
 }

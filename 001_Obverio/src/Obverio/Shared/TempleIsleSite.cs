@@ -262,13 +262,13 @@ public static class TempleIsleSite
 				float dx = jx - isle.X, dz = jz - isle.Z;
 				// This matches a way end on an X edge of the isle, within half a metre, and inside
 				// its Z extent. The next test does the same for the Z edges.
-				bool westPlate = MathF.Abs(MathF.Abs(dx) - isle.HalfX) < 0.5f
+				bool eastWest = MathF.Abs(MathF.Abs(dx) - isle.HalfX) < 0.5f
 					&& MathF.Abs(dz) < isle.HalfZ;
 				bool northSouth = MathF.Abs(MathF.Abs(dz) - isle.HalfZ) < 0.5f
 					&& MathF.Abs(dx) < isle.HalfX;
 				// The strip starts at the edge and reaches across the isle until it is round
 				// metres past the centre on the far side.
-				if (westPlate && MathF.Abs(z - jz) < round
+				if (eastWest && MathF.Abs(z - jz) < round
 					&& (x - isle.X) * MathF.Sign(dx) > -round)
 					return true;
 				if (northSouth && MathF.Abs(x - jx) < round
@@ -318,7 +318,7 @@ public static class TempleIsleSite
 		if (terrace >= 0) return Terraces[terrace].Height;
 		int isle = IsleAt(x, z);
 		if (isle >= 0) return Isles[isle].Height;
-		return OnCauseway(x, z, 0f, out float b) ? b : SeaBed;
+		return OnCauseway(x, z, 0f, out float wayHeight) ? wayHeight : SeaBed;
 	}
 
 	/// <summary>Whether flora and props may be planted at a point.</summary>

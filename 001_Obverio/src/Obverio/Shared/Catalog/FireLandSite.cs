@@ -203,8 +203,7 @@ public static class FireLandSite
     /// <summary>The terrain height at a world position.</summary>
     public static float Height(float x, float z)
     {
-        var basic = Ground(x, z);
-        var y = basic;
+        var y = Ground(x, z);
 
         var lava = LavaDistance(x, z);
         var bridge = BridgeDistance(x, z, out _);

@@ -70,16 +70,16 @@ public static class LootRules
         // Doubling is applied after both factors, so a double-gold roll always gives an even
         // amount.
         drops.Add(new LootDrop(null, CombatRules.Chance(doubleGoldChance, rng) ? gold * 2 : gold));
-        var catalog = info.Drops.Select(drop => (drop, chance: ChanceOf(drop, comet, dropFactor) * scale, endLevel: 0)).ToList();
+        var catalog = info.Drops.Select(drop => (drop, chance: ChanceOf(drop, comet, dropFactor) * scale, minPlayerLevel: 0)).ToList();
         // Global rules ignore chanceScale and the static DropFactor; their MinLevel becomes the
         // gate's minimum player level.
         if (global && recipientLevels is not null) catalog.AddRange(GlobalLoot.Active.Select(rule => (new DropEntry(rule.Item, rule.Chance, rule.Min, rule.Max, 0, 0, rule.MaxAbove, rule.MaxBelow), Math.Min(1f, rule.Chance * Math.Max(1f, dropFactor)), rule.MinLevel)));
-        foreach (var (drop, chance, endLevel) in catalog)
+        foreach (var (drop, chance, minPlayerLevel) in catalog)
         {
             LootGate? gate = null;
             if (sourceLevel > 0 && recipientLevels is not null)
             {
-                gate = new LootGate(sourceLevel, drop.MaxAbove, drop.MaxBelow, endLevel);
+                gate = new LootGate(sourceLevel, drop.MaxAbove, drop.MaxBelow, minPlayerLevel);
                 // The drop is skipped when no recipient is inside the window, and the chance roll
                 // is then not made.
                 if (!recipientLevels.Any(gate.Allows)) continue;
@@ -90,23 +90,23 @@ public static class LootRules
             var itemId = ItemDatabase.ResolveAny(drop.ItemId, rng);
             if (itemId is null) continue;
             var count = rng.Range(drop.MinCount, drop.MaxCount);
-            var single = CombatRules.Chance(doubleDropChance, rng) ? 2 : 1;
+            var dropMultiplier = CombatRules.Chance(doubleDropChance, rng) ? 2 : 1;
             var item = ItemDatabase.Get(itemId);
             // Equippable items are added one per stack entry, each with its own bonus and plus
             // roll, so a doubled count of 3 yields 6 entries.
             if (item is not null && item.Slot is not ItemSlot.None)
-                for (var i = 0; i < single * count; i++) drops.Add(new LootDrop(itemId, 1, ItemBonusDatabase.Roll(item.Slot, rng), drop.RollPlus(rng), gate));
+                for (var i = 0; i < dropMultiplier * count; i++) drops.Add(new LootDrop(itemId, 1, ItemBonusDatabase.Roll(item.Slot, rng), drop.RollPlus(rng), gate));
             else
-                drops.Add(new LootDrop(itemId, count * single, null, 0, gate));
+                drops.Add(new LootDrop(itemId, count * dropMultiplier, null, 0, gate));
         }
         if (comet && sourceLevel > 0 && recipientLevels is not null && CometGuaranteedBook(sourceLevel, recipientLevels, dropFactor, rng) is { } book) drops.Add(book);
         // This gate uses the default level window around the source level and sets no minimum
         // player level.
-        var gate150 = new LootGate(sourceLevel, MinPlayerLevel: 0);
+        var pouchGate = new LootGate(sourceLevel, MinPlayerLevel: 0);
         // The pouch is rolled only when the item exists in the database and some recipient is in
         // the window.
-        if (comet && sourceLevel > 0 && recipientLevels is not null && ItemDatabase.Get(StonePouchItemId) is not null && recipientLevels.Any(gate150.Allows) && rng.Next() < CometPouchChance(dropFactor))
-            drops.Add(new LootDrop(StonePouchItemId, 1, null, 0, gate150));
+        if (comet && sourceLevel > 0 && recipientLevels is not null && ItemDatabase.Get(StonePouchItemId) is not null && recipientLevels.Any(pouchGate.Allows) && rng.Next() < CometPouchChance(dropFactor))
+            drops.Add(new LootDrop(StonePouchItemId, 1, null, 0, pouchGate));
         return drops;
     }
 
