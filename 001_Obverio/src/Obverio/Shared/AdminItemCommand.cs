@@ -26,7 +26,7 @@ public static class AdminItemCommand
             // A plus level outside 0 to 9 is clamped, not rejected; an argument that parses as
             // neither is ignored.
             if (args[i].StartsWith('+') && int.TryParse(args[i].AsSpan(1), out int lv))
-                plus = Math.Clamp(lv, 0, 9);
+                plus = Math.Clamp(lv, 0, ItemInfo.MaxPlus);
             else if (int.TryParse(args[i], out int n))
                 count = Math.Clamp(n, 1, MaxCount);
         }

@@ -17,8 +17,8 @@ public static class AdventureMaps
     /// </summary>
     public static float HalfSizeOf(int level) => SpiderDungeonSite.Is(level) ? 80f : level switch
     {
-        15 => 100f,
-        16 => 256f,
+        FirstLevel => 100f,
+        OrcValleySite.Level => 256f,
         _ => 256f
     };
     /// <summary>
@@ -34,8 +34,8 @@ public static class AdventureMaps
     {
         FirstLevel => SpiderDenSite.Height(x, z),
         20 or 21 => SpiderDungeonSite.Height(x, z),
-        16 => OrcValleySite.Height(x, z),
-        22 => IceLandSite.Height(x, z),
+        OrcValleySite.Level => OrcValleySite.Height(x, z),
+        IceLandSite.Level => IceLandSite.Height(x, z),
         _ => FireLandSite.Height(x, z)
     };
 
@@ -46,8 +46,8 @@ public static class AdventureMaps
     {
         FirstLevel => SpiderDenSite.IsWalkable(x, z),
         20 or 21 => SpiderDungeonSite.IsWalkable(level, x, z),
-        16 => OrcValleySite.IsWalkable(x, z),
-        22 => IceLandSite.IsWalkable(x, z),
+        OrcValleySite.Level => OrcValleySite.IsWalkable(x, z),
+        IceLandSite.Level => IceLandSite.IsWalkable(x, z),
         _ => FireLandSite.IsWalkable(x, z)
     };
 
@@ -62,9 +62,9 @@ public static class AdventureMaps
     {
         FirstLevel => SpiderDenSite.SpawnSpots,
         20 or 21 => SpiderDungeonSite.SpawnSpots(level),
-        16 => OrcValleySite.SpawnSpots,
-        17 => FireLandSite.SpawnSpots,
-        22 => IceLandSite.SpawnSpots,
+        OrcValleySite.Level => OrcValleySite.SpawnSpots,
+        FireLandSite.Level => FireLandSite.SpawnSpots,
+        IceLandSite.Level => IceLandSite.SpawnSpots,
         _ => Array.Empty<AdventureSpot>()
     };
 
@@ -72,9 +72,9 @@ public static class AdventureMaps
     {
         FirstLevel => SpiderDenSite.Portals,
         20 or 21 => SpiderDungeonSite.Portals(level),
-        16 => OrcValleySite.Portals,
-        17 => FireLandSite.Portals,
-        22 => IceLandSite.Portals,
+        OrcValleySite.Level => OrcValleySite.Portals,
+        FireLandSite.Level => FireLandSite.Portals,
+        IceLandSite.Level => IceLandSite.Portals,
         _ => Array.Empty<AdventurePortalSpot>()
     };
 
@@ -360,8 +360,8 @@ public static class AdventureMaps
     {
         FirstLevel => SpiderDenSite.RouteWaypoints(),
         20 or 21 => SpiderDungeonSite.RouteWaypoints(level),
-        16 => OrcValleySite.RouteWaypoints(),
-        22 => IceLandSite.RouteWaypoints(),
+        OrcValleySite.Level => OrcValleySite.RouteWaypoints(),
+        IceLandSite.Level => IceLandSite.RouteWaypoints(),
         _ => FireLandSite.RouteWaypoints()
     };
 

@@ -147,7 +147,7 @@ public sealed class BestiaryBook
             foreach (var (id, kills) in save.Kills ?? new())
                 if (MonsterData.Get(id) is not null && kills > 0) _kills[id] = Math.Min(kills, 100_000_000);
             foreach (var (id, points) in save.Bonus ?? new())
-                if (MonsterData.Get(id) is not null && points > 0) _bonus[id] = Math.Min(points, 100_000_000);
+                if (MonsterData.Get(id) is not null && points > 0) _bonus[id] = Math.Min(points, BestiaryRules.MaxPoints);
             TeleportDay = Math.Max(0, save.TeleportDay);
             // The teleport count is clamped to 0 to 1,000, so a corrupt save cannot stop or flood
             // daily teleports.

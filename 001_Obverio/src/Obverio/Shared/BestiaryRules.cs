@@ -162,7 +162,7 @@ public static class BestiaryRules
         if (!Settings.Enabled) return BestiaryResult.Off;
         // 180 is the bag size used throughout these rules; an index outside it is treated as an
         // empty slot.
-        ItemStack? stack = index >= 0 && index < 180 ? sheet.Inventory[index] : null;
+        ItemStack? stack = index >= 0 && index < Inventory.Size ? sheet.Inventory[index] : null;
         if (stack is null || ItemDatabase.Get(stack.ItemId) is not { Use: ItemUse.BestiaryCard })
             return BestiaryResult.NotACard;
         var info = MonsterOfCard(stack.ItemId);

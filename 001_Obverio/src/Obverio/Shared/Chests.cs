@@ -81,7 +81,7 @@ public static class ChestRules
         count = 0;
         // For a slot below 180 that belongs to another slot's item, the target is moved to that
         // owning slot.
-        if (chestIndex >= 0 && chestIndex < 180 && inventory.OwnerOf(chestIndex) is var owner and >= 0)
+        if (chestIndex >= 0 && chestIndex < Inventory.Size && inventory.OwnerOf(chestIndex) is var owner and >= 0)
             chestIndex = owner;
         // Key and chest on the same slot are refused.
         if (!IsKey(ItemDatabase.Get(Stack(inventory, keyIndex)?.ItemId)) || keyIndex == chestIndex)
@@ -148,5 +148,5 @@ public static class ChestRules
     /// Slots outside 0..179 read as empty.
     /// </summary>
     private static ItemStack? Stack(Inventory inventory, int index) =>
-        index < 0 || index >= 180 ? null : inventory[index];
+        index < 0 || index >= Inventory.Size ? null : inventory[index];
 }

@@ -24,7 +24,7 @@ public sealed class FriendListMsg : ServerMsg
     /// <summary>
     /// Defaults to 50 so a list built without setting Max still reports a cap.
     /// </summary>
-    public int Max { get; set; } = 50;
+    public int Max { get; set; } = FriendRules.MaxFriends;
 }
 /// <summary>Incoming friend request.</summary>
 public sealed class FriendRequestRecvMsg : ServerMsg

@@ -12,7 +12,7 @@ public static class HitShapes
 
     public static bool InSwing(float localX, float localZ, float radius)
         => Math.Abs(localX) <= SwingHalfWidth + radius
-            && localZ <= 0.5f + radius
+            && localZ <= SwingBack + radius
             && localZ >= -(SwingReach + radius);
 
     // A point inside a skill area, x sideways and z ahead along the caster's

@@ -17,7 +17,7 @@ public sealed class LanguageBook
     /// A language with no entry reads as rank 1, never 0, because the default of 0 is raised to the
     /// minimum.
     /// </summary>
-    public int Rank(string language) => Math.Max(1, Read(language, entry => entry.Rank));
+    public int Rank(string language) => Math.Max(Languages.MinRank, Read(language, entry => entry.Rank));
     public int Done(string language) => Read(language, entry => entry.Done);
     public long NextRead(string language) => Read(language, entry => entry.NextRead);
     public int Percent(KingdomId own, string language) =>
@@ -42,7 +42,7 @@ public sealed class LanguageBook
             // Creates the entry on first write, so Set works both for a new language and for an
             // update.
             var entry = _entries.TryGetValue(language, out var old) ? old : _entries[language] = new();
-            entry.Rank = Math.Clamp(rank, 1, Languages.MaxRank);
+            entry.Rank = Math.Clamp(rank, Languages.MinRank, Languages.MaxRank);
             entry.Done = Math.Max(0, done);
             // Every entry written here is stamped with the current scale, so a later Export and
             // Import does not convert it again.
@@ -345,7 +345,7 @@ public static class LanguageRules
     {
         // Slots outside the range 0 to 179 are treated as empty rather than indexing the
         // inventory.
-        var stack = index is >= 0 and < 180 ? inventory[index] : null;
+        var stack = index is >= 0 and < Inventory.Size ? inventory[index] : null;
         var lang = Languages.OfBook(stack?.ItemId);
         if (lang is null) return new LangReadOutcome(LangReadResult.NotBook);
         var id = lang.Id;

@@ -154,7 +154,7 @@ public static class LeadershipRules
         int index, string branch, long now, IRandom rng)
     {
         // An index outside 0..179 gives no stack and is reported as NotBook.
-        var stack = index >= 0 && index < 180 ? inventory[index] : null;
+        var stack = index >= 0 && index < Inventory.Size ? inventory[index] : null;
         var training = Leadership.BookFor(stack?.ItemId);
         if (training == null)
             return new LeadReadOutcome(LeadReadResult.NotBook);

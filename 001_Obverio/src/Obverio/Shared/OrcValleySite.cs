@@ -234,7 +234,7 @@ public static class OrcValleySite
             // Each span is lengthened by 6 (matching BridgeLandReach) at both ends, so the deck
             // runs on under the shore. Its end heights are then read from the plateau at those
             // extended points.
-            var (start, end) = Extend(span.A, span.B, 6f); // bank foundations reach under the shore edge
+            var (start, end) = Extend(span.A, span.B, BridgeLandReach); // bank foundations reach under the shore edge
             float d = AdventureMaps.SegmentDistance(x, z, start.X, start.Z, end.X, end.Z, out float t);
             if (d < best)
             {

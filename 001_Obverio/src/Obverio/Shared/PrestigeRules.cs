@@ -223,7 +223,7 @@ public static class PrestigeRules
         // earlier rewards use up space for later ones.
         var copy = new Inventory { UnlockedPages = inventory.UnlockedPages };
         // Only slots 0 to 179 are copied. Any slots beyond that do not count toward the fit.
-        for (var i = 0; i < 180; i++)
+        for (var i = 0; i < Inventory.Size; i++)
         {
             if (inventory[i] is { } stack)
             {

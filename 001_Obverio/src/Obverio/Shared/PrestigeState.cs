@@ -38,7 +38,7 @@ public sealed class PrestigeBook
 
         var current = _counters.TryGetValue(key, out var value) ? value : 0;
         // The cap also stops long overflow here: any sum that would pass 10^18 is stored as 10^18.
-        _counters[key] = Math.Min(1_000_000_000_000_000L, current + amount);
+        _counters[key] = Math.Min(PrestigeRules.MaxCounter, current + amount);
         Changed?.Invoke();
     }
 
@@ -85,7 +85,7 @@ public sealed class PrestigeBook
             // Such counters read as 0.
             if (!string.IsNullOrEmpty(key) && key.Length <= 80 && amount > 0)
             {
-                _counters[key] = Math.Min(amount, 1_000_000_000_000_000L);
+                _counters[key] = Math.Min(amount, PrestigeRules.MaxCounter);
             }
         }
 

@@ -19,7 +19,7 @@ public sealed class QuickSlotData
         // Wraps negative groups too, so group -1 maps to group 3 (page 1, second row).
         int g = ((group % TouchGroups) + TouchGroups) % TouchGroups;
         int p = g / 2, row = g % 2;
-        return IndexOf(p, row * 4 + Math.Clamp(button, 0, 3));
+        return IndexOf(p, row * TouchGroupSize + Math.Clamp(button, 0, TouchGroupSize - 1));
     }
     private readonly QuickEntry[] _entries = new QuickEntry[Count];
     public event Action Changed;

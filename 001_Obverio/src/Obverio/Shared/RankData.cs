@@ -188,7 +188,7 @@ public static class RankRules
                 // Candidates are rebuilt on each pick because RemoveOne may empty a stack, so the
                 // same slot can be picked again while it still holds items.
                 var candidates = new List<int>();
-                for (int s = 0; s < 180; s++)
+                for (int s = 0; s < Inventory.Size; s++)
                 {
                     var st = sheet.Inventory[s];
                     if (st != null && Droppable(st.ItemId)) candidates.Add(s);

@@ -95,7 +95,7 @@ public static class RebirthRules
     public static RebirthResult Respec(CharacterStats stats, Inventory inventory, int index)
     {
         if (!stats.Reborn) return RebirthResult.NotReborn;
-        var item = index >= 0 && index < 180 ? inventory[index] : null;
+        var item = index >= 0 && index < Inventory.Size ? inventory[index] : null;
         var def = item != null ? ItemDatabase.Get(item.ItemId) : null;
         // Item and refund checks come before RemoveOne, so a failed respec never consumes the
         // item.

@@ -66,7 +66,7 @@ public sealed class StorageData
         // Items are only filled for an open, existing storage, so a locked view never carries
         // contents.
         if (view.Unlocked)
-            for (var i = 0; i < 180; i++)
+            for (var i = 0; i < Inventory.Size; i++)
             {
                 var stack = Grid[i];
                 if (stack != null) view.Items.Add(StackSave.From(i, stack));
@@ -107,7 +107,7 @@ public sealed class StorageData
         };
         // Walks all 180 slots, not just the unlocked pages, so stacks beyond Usable are written
         // too.
-        for (var i = 0; i < 180; i++)
+        for (var i = 0; i < Inventory.Size; i++)
         {
             var stack = Grid[i];
             if (stack != null) save.Items.Add(StackSave.From(i, stack));
@@ -152,7 +152,7 @@ public sealed class StorageData
         {
             // Entries with a bad slot, no count or an item kind no longer in the database are
             // dropped.
-            if (entry.Slot >= 0 && entry.Slot < 180
+            if (entry.Slot >= 0 && entry.Slot < Inventory.Size
                 && entry.Count > 0 && ItemDatabase.Get(entry.ItemId) != null)
                 Grid.Set(entry.Slot, entry.ToStack());
         }

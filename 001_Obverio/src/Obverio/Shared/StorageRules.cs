@@ -216,7 +216,7 @@ public static class StorageRules
         if (open != StorageResult.Ok) return open;
         // The inventory index is checked against 180 slots, while the storage grid is checked
         // against its Usable slots.
-        if (inventoryIndex < 0 || inventoryIndex >= 180
+        if (inventoryIndex < 0 || inventoryIndex >= Inventory.Size
             || inventory[inventoryIndex] is not { } stack)
             return StorageResult.NoItem;
         var left = Transfer(stack, storage.Grid, to);

@@ -327,7 +327,7 @@ public static class TempleIsleSite
 		int terrace = TerraceAt(x, z);
 		// This is the literal value of GardenTerrace. It reads Terraces[terrace + 1], so it needs
 		// a terrace inside it.
-		if (terrace == 1)
+		if (terrace == GardenTerrace)
 		{
 			float reach = MathF.Max(MathF.Abs(x), MathF.Abs(z));
 			float higher = Terraces[terrace].Half, lower = Terraces[terrace + 1].Half;

@@ -51,7 +51,7 @@ public static class WrenchChestRules
     {
         credit = null;
         // Indexes outside 0..179 are treated as an empty slot, not passed to the inventory.
-        var slot = index >= 0 && index < 180 ? inventory[index] : null;
+        var slot = index >= 0 && index < Inventory.Size ? inventory[index] : null;
         var info = ItemDatabase.Get(slot?.ItemId);
         var amount = AmountOf(info);
         // Every check happens before any change, so a rejected call leaves inventory and pending

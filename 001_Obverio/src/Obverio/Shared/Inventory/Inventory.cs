@@ -27,7 +27,7 @@ public sealed class Inventory
 
     /// <summary>Freigeschaltet sind zuerst zwei Seiten; jede Erhöhung
     /// legt eine dazu bis zum Maximum <see cref="Pages"/>.</summary>
-    public int UnlockedPages { get; set; } = 2;
+    public int UnlockedPages { get; set; } = InventoryExpansion.BasePages;
 
     /// <summary>Plätze, die der Spieler freigespielt hat.</summary>
     public int Usable => PageSize * UnlockedPages;
