@@ -1,7 +1,7 @@
 namespace Obverio.Shared;
 
-/// <summary>Level, HP, SP, leveling and allocatable attributes (Part 2).</summary>
-// Potion buffs boost the final attack/defense by a percentage (Part 10).
+/// <summary>Level, HP, SP, leveling and allocatable attributes.</summary>
+// Potion buffs boost the final attack/defense by a percentage.
 // Every level grants +30 HP and +10 SP; every completed quarter of a level earns one stat point.
 public sealed class CharacterStats
 {
@@ -151,7 +151,7 @@ public sealed class CharacterStats
     public int EquipSp { get; private set; }
     public int EquipCrit { get; private set; }
 
-    // The attribute that drives damage, depending on class (Part 2.4):
+    // The attribute that drives damage, depending on class:
     // warrior/ninja use strength, mage and necromancer
     // use intelligence as their primary stat.
     public int PrimaryStat

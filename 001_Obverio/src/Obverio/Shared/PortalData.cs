@@ -1,7 +1,7 @@
 namespace Obverio.Shared;
 
-/// Hexagon framework entry 650 edited / new entries 216, 217.  Builds the
-/// client handoff for one kingdom/level: entry 649's relative tuning plus
+/// Builds the
+/// client handoff for one kingdom/level: the relative tuning plus
 /// `MapPortals.MarketFor`'s local green ring.  Built lazily per
 /// (kingdom, level) - nothing is paid until a portal is touched - and
 /// cached; switching the market portals clears the cache.  The same entries
@@ -15,8 +15,8 @@ public static class PortalData
     /// tiles the tour puts between two steps.
     public const float UseRadius = 9f;
 
-    /// Whether the plain market portals - entry 217 - run for everyone even
-    /// when no event is open.  Defaults on (entry 302 follow-up: the framework
+    /// Whether the plain market portals run for everyone even
+    /// when no event is open.  Defaults on (the framework
     /// rule "mounts all attach to the identical structure"); `Program` wires
     /// this to the same toggle that shows the glowing ring, so the switch
     /// stays one knob and a switched-off ring is never walkable.  Flipping it
@@ -74,7 +74,7 @@ public static class PortalData
 
     /// The index of the nearest portal that brings the hero to `targetLevel`,
     /// or -1 when that level has no portal here - which, for the black start
-    /// room, means the character runs it from the hotbar instead (entry 650).
+    /// room, means the character runs it from the hotbar instead.
     public static int IndexTo(KingdomId kingdom, int level, int targetLevel)
     {
         var portals = For(kingdom, level);
@@ -91,7 +91,7 @@ public static class PortalData
         return -1;
     }
 
-    /// The kingdom a character answers to after a handoff (entries 638/649).
+    /// The kingdom a character answers to after a handoff.
     /// Null keeps the current one.  Only a character whose own kingdom is
     /// not black and who heads for level 1 or 2 gets a new one: a named
     /// target kingdom other than its own and black, or else the room it
@@ -123,10 +123,10 @@ public static class PortalData
     }
 
     /// Which kingdom's catalog the portals list answers with: the shared
-    /// level is one world, everything else the room you stand in (entry
-    /// 649) - the room travels with the character as a sticky visit scope
-    /// until its own world hands it back (entry 650), so a graduated
-    /// special keeps its rows on its own maps and slots (entry 652).
+    /// level is one world, everything else the room you stand in -
+    /// the room travels with the character as a sticky visit scope
+    /// until its own world hands it back, so a graduated
+    /// special keeps its rows on its own maps and slots.
     public static KingdomId ListKingdom(KingdomId own, KingdomId room, int level) =>
         MapLevels.IsSharedRoom(level) ? own : room;
 
@@ -145,7 +145,7 @@ public static class PortalData
         var map = Maps.FirstOrDefault(m =>
             m.Level == level && !string.IsNullOrEmpty(m.Kingdom) && KingdomNames.Matches(m.Kingdom, kingdom));
         var specs = new List<PortalSpec>();
-        // Entry 640 - a raw level-level JSON entry (the visual editor's save
+        // A raw level-level JSON entry (the visual editor's save
         // shape) keeps every field the editor wrote, gates included: for the
         // black start the arrival is wherever that portal is (info-dialog
         // fallback, launcher row).
@@ -159,7 +159,7 @@ public static class PortalData
         // the same as in the file.
         if (level == 1)
         {
-            // Entry 217 - the market opening's own green ring, a local
+            // The market opening's own green ring, a local
             // relative handoff pointed back at the level's one real arrival,
             // retired while the market portals are switched off.
             specs.AddRange(MapPortals.MarketFor(kingdom, !marketPortals));
@@ -174,7 +174,7 @@ public static class PortalData
     static IReadOnlyList<PortalDto> Build(KingdomId kingdom, int level) =>
         Specs(kingdom, level).Select(spec => ToDto(spec, kingdom)).ToList();
 
-    /// The wire form (entries 650/701/749).  The target is RELATIVE
+    /// The wire form.  The target is RELATIVE
     /// (targetLevel/targetKingdom); the absolute arrival is additionally
     /// computed here through MapPortals.Arrival.  StaffOnly/ServerOnly
     /// stay raw so the client can show its disabled state and gate its own

@@ -1,6 +1,6 @@
 namespace Obverio.Shared;
 
-/// A prestige-task reward entry (entry 457): mirrors `TrainingItemDto` - an
+/// A prestige-task reward entry: mirrors `TrainingItemDto` - an
 /// item-database name plus a per-step count.
 public sealed class PrestigeItemDto
 {
@@ -11,7 +11,7 @@ public sealed class PrestigeItemDto
     public int Count { get; set; } = 1;
 }
 
-/// One prestige task (entry 457) - the shared shape of the data file and the
+/// One prestige task - the shared shape of the data file and the
 /// OBVERIO Admin `GetDataResponse.Prestige` list.  `Kind` is the triangle box
 /// (Character/Event/Monster) and makes the sub-line; `Metric` + `Target` pick
 /// the counter that fills the bar (see `PrestigeRules.CounterKey`);
@@ -23,7 +23,7 @@ public sealed class PrestigeTaskDto
 {
     public string Id { get; set; } = "";
 
-    /// The wire/storage enabled flag (entry 457 disable row) - a disabled
+    /// The wire/storage enabled flag - a disabled
     /// task cannot be claimed; past claims keep.
     public bool Enabled { get; set; } = true;
     /// <summary>
@@ -31,7 +31,7 @@ public sealed class PrestigeTaskDto
     /// </summary>
     public string Kind { get; set; } = "monster";
 
-    /// The tier tag (entry 447) - the admin maps it to the existing tier
+    /// The tier tag - the admin maps it to the existing tier
     /// names when it builds this data; the client no longer needs it.
     public string Tier { get; set; } = "copper";
     public string Metric { get; set; } = "kills";
@@ -48,26 +48,26 @@ public sealed class PrestigeTaskDto
     /// How much progress the bar needs - kills, points, or event cycles.
     public long Amount { get; set; } = 1;
 
-    /// The showroom name (entries 453/457): `text.<lang>` id (wins over the
+    /// The showroom name: `text.<lang>` id (wins over the
     /// German fallback) plus the sidecar `NameDe` value.
     public string NameKey { get; set; } = "";
     public string NameDe { get; set; } = "";
 
     public List<PrestigeItemDto> RewardItems { get; set; } = [];
 
-    /// Prestige rank id (entry 454) lighted for the hero's character on
+    /// Prestige rank id lighted for the hero's character on
     /// claim; empty = no rank.
     public string RewardRank { get; set; } = "";
     public long RewardGold { get; set; }
 }
 
-/// prestige.json's settings block (entry 457 disable row).
+/// prestige.json's settings block.
 public sealed class PrestigeSettingsDto
 {
     public bool Enabled { get; set; } = true;
 }
 
-/// The whole `prestige.json` (entry 457): the settings flag, the tier
+/// The whole `prestige.json`: the settings flag, the tier
 /// catalogue and the task tree.
 public sealed class PrestigeFile
 {

@@ -2,17 +2,17 @@ using System.Text.Json.Serialization;
 
 namespace Obverio.Shared;
 
-/// One translated showroom-name caption (entry 652).
+/// One translated showroom-name caption.
 public sealed class PrestigeNameDto
 {
     public string Lang { get; set; } = "";
     public string Text { get; set; } = "";
 }
 
-/// A prestige rank as authored in prestige_ranks.json (entry 652): the row
+/// A prestige rank as authored in prestige_ranks.json: the row
 /// id (also the sub-line the panel shows under the line art), the
-/// fail-languages name key with an embedded German display name (the entry
-/// 466 pattern), the translated names, and the identity color the title
+/// fail-languages name key with an embedded German display name,
+/// the translated names, and the identity color the title
 /// line is tinted with.  Enabled is the admin's release toggle - a disabled
 /// rank cannot be granted.
 public sealed class PrestigeRankDto
@@ -28,15 +28,15 @@ public sealed class PrestigeRankDto
     public List<PrestigeNameDto> Names { get; set; } = [];
 }
 
-/// The whole prestige_ranks.json (entry 652).
+/// The whole prestige_ranks.json.
 public sealed class PrestigeRankFile
 {
     public List<PrestigeRankDto> Ranks { get; set; } = [];
 }
 
-/// Prestige ranking - aka `title` - (entry 652): the catalog and its
-/// rules.  Loaded on demand from `prestige_ranks.json` (entry 660), exactly
-/// like professions.json and potions.json (entry 618).  Client + server
+/// Prestige ranking - aka `title`: the catalog and its
+/// rules.  Loaded on demand from `prestige_ranks.json`, exactly
+/// like professions.json and potions.json.  Client + server
 /// call this exactly alike.
 public static class PrestigeRanks
 {
@@ -99,12 +99,12 @@ public static class PrestigeRanks
     /// True when the ranking is known and admin-enabled.
     public static bool IsReleased(string? id) => Find(id) is { Enabled: true };
 
-    /// The ranking's prestige level (entry 098): its character tier.
+    /// The ranking's prestige level: its character tier.
     /// Defaults to copper for an unrecognized string.
     public static PrestigeTier TierOf(PrestigeRankDto? rank) =>
         DataFiles.ParseEnum(rank?.Tier, PrestigeTier.Copper);
 
-    /// The ranking's own translated name (entry 652): the caller's language
+    /// The ranking's own translated name: the caller's language
     /// first, then English, then German - null when the catalog row has no
     /// usable name.
     public static string? NameFromData(PrestigeRankDto? rank, string language)
@@ -136,7 +136,7 @@ public static class PrestigeRanks
     }
 }
 
-/// Prestige ranking show/grant logic (entry 652) on the shared live
+/// Prestige ranking show/grant logic on the shared live
 /// `CharacterStats`, so the headless parity runner drives the same rulings
 /// the server applies.
 public static class PrestigeRankRules
@@ -150,7 +150,7 @@ public static class PrestigeRankRules
     /// A prestige switch is already in flight for that character.
     public const string CodeBusy = "prestige_busy";
 
-    /// Unlock-rank handoff (entry 582 shape): refuse unknown and disabled
+    /// Unlock-rank handoff: refuse unknown and disabled
     /// ids, otherwise mark the rank owned through the character's stats.
     public static PrestigeGrantResult Grant(CharacterStats stats, string? rankId)
     {

@@ -1,9 +1,9 @@
 namespace Obverio.Shared;
 
 
-/// The prestige system (entry 457): a task tree in `prestige.json`, counters
+/// The prestige system: a task tree in `prestige.json`, counters
 /// fed from the zone systems, and a shared ladder: a character clears it once
-/// and every hero with that character shows it (entry 471: tasks stay
+/// and every hero with that character shows it (tasks stay
 /// class-gated for the same tree).
 public static class PrestigeRules
 {
@@ -13,7 +13,7 @@ public static class PrestigeRules
 
     public const string CodeClaimOk = "ptask_claim_ok";
 
-    // Data lives in prestige.json (entry 471, DataFiles), read on first use.
+    // Data lives in prestige.json (DataFiles), read on first use.
     static PrestigeFile? _data;
     /// <summary>
     /// The ??= is not locked, so two threads reading for the first time may each read the file, and
@@ -22,21 +22,21 @@ public static class PrestigeRules
     static PrestigeFile Data => _data ??= DataFiles.Read<PrestigeFile>("prestige.json");
 
     /// Drop the cached file so the next Data access rereads it (the server
-    /// host's "reload data" button, entry 511).
+    /// host's "reload data" button).
     public static void Reload()
     {
         _data = null;
     }
 
-    /// Swap in a parsed file (the server's breach-file writer, entry 546):
+    /// Swap in a parsed file (the server's breach-file writer):
     /// the next GetDataResponse ships exactly what was written - the same
-    /// idea as BestiaryZones.Override (entries 363/381).
+    /// idea as BestiaryZones.Override.
     public static void Override(PrestigeFile file)
     {
         _data = file;
     }
 
-    /// The wire Enabled flag (prestige.json settings block, entry 457):
+    /// The wire Enabled flag (prestige.json settings block):
     /// false = the prestige menu is disabled system-wide.
     public static bool Enabled => Data.Settings?.Enabled ?? true;
 
@@ -67,10 +67,10 @@ public static class PrestigeRules
     }
 
     /// The classes a task applies to.  Empty Classes means every class.  For
-    /// a damage-metric task with a weapon-kind target (entry 862), the result
+    /// a damage-metric task with a weapon-kind target, the result
     /// is narrowed to just the classes that wield that kind - so creating a
     /// weapon-kind damage task with no explicit classes yields the right
-    /// class set instead of falling back to all of them (entry 463).
+    /// class set instead of falling back to all of them.
     public static List<ClassId> EffectiveClasses(PrestigeTaskDto task)
     {
         var listed = task.Classes
@@ -252,7 +252,7 @@ public static class PrestigeRules
 
     /// The fixed menu values (shared with the panel and OBVERIO Admin).  The
     /// editable string + enum form puts no limit on which pairs are legal;
-    /// this catalogue is the working enum (entry 47 rule), extendable.
+    /// this catalogue is the working enum, extendable.
     public static readonly string[] Kinds = ["character", "event", "monster"];
     public static readonly string[] Metrics = ["damage", "kills", "event"];
     public static readonly string[] Events = ["comet", "duel_win", "war_kill"];

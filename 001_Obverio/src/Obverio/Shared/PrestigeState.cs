@@ -8,10 +8,10 @@ public sealed class PrestigeSave
     public List<string> Claimed { get; set; } = [];
 }
 
-/// A hero's prestige progress (entry 457) - the counters the zone systems
+/// A hero's prestige progress - the counters the zone systems
 /// feed (kill per monster id, damage per weapon kind, event cycles per event
 /// id) and the claimed task ids.  Persisted whole as
-/// CharacterData.Prestige (entry 540 - the data DB's own prestige table is
+/// CharacterData.Prestige (the data DB's own prestige table is
 /// the other half).  Counters are long, capped so a tampered save cannot
 /// overflow later additions.
 public sealed class PrestigeBook

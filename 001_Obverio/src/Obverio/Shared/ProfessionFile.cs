@@ -13,18 +13,18 @@ public sealed class ProfessionTrainingDto
     public float Chance { get; set; } = 100;
     public long ExpCost { get; set; }
 
-    /// Lock-mode waiting room (entry 629): the shortest / longest real
+    /// Lock-mode waiting room: the shortest / longest real
     /// minutes from buying a cookbook to waking with its page - one roll per
-    /// training (the completion value entry 596 theorized).  Carried over
+    /// training (the completion value theorized).  Carried over
     /// from the old per-book rolls: 15 - 480 minutes profession training,
     /// 1440 - 3000 race race.  0 = the built-in default (60 - 480).
     public float WaitMinHours { get; set; }
     public float WaitMaxHours { get; set; }
 }
 
-/// One skill's books (entry 541, book-name model since entry 683).  The book
+/// One skill's books (book-name model).  The book
 /// names are the `professions` rows themselves - teaching is the one purchase
-/// flow.  The `Tree` / `Level` fields are the retired pre-683 resolved target
+/// flow.  The `Tree` / `Level` fields are the retired resolved target
 /// and are no longer emitted or read (a legacy file's values are simply
 /// ignored).
 public sealed class ProfessionDto
@@ -33,7 +33,7 @@ public sealed class ProfessionDto
     public List<string> Books { get; set; } = [];
 }
 
-/// The full professions/training file (entry 541; entry 660 switched it to
+/// The full professions/training file (switched to
 /// DataFiles loading - shipped with the game instead of its former
 /// GameConfig/professions.json home).  A file that fails to
 /// parse (or has no usable content) falls back whole to the upstream

@@ -1,7 +1,7 @@
 namespace Obverio.Shared;
 
-/// The potion regen carried over a reconnect (entry 501) - the aggregate
-/// personal status's duration entry (entry 658) is the seconds left.
+/// The potion regen carried over a reconnect - the aggregate
+/// personal status's duration entry is the seconds left.
 public sealed class RegenSave
 {
     public double HpLeft { get; set; }
@@ -10,7 +10,7 @@ public sealed class RegenSave
     public double SpRate { get; set; }
 }
 
-/// Potion over-time heal (entries 084/180): rate = potionTotal / durationSec,
+/// Potion over-time heal: rate = potionTotal / durationSec,
 /// remainder carried per bar like the manaPerSec accumulator.
 public sealed class PotionRegen
 {
@@ -119,7 +119,7 @@ public sealed class PotionRegen
         SpLeft = SpRate = _spCarry = 0;
     }
 
-    /// Persistence snapshot (entry 556); null when nothing is left.
+    /// Persistence snapshot; null when nothing is left.
     public RegenSave? Export()
     {
         return Active
