@@ -25,10 +25,10 @@ public static class EnchantRules
             targetIndex = owner;
 
         var tool = Stack(inventory, toolIndex);
-        var tinfo = ItemDatabase.Get(tool?.ItemId);
+        var toolInfo = ItemDatabase.Get(tool?.ItemId);
         // Compared after the container redirect above, so a scroll can never be applied to its own
         // slot.
-        if (!IsTool(tinfo) || targetIndex == toolIndex)
+        if (!IsTool(toolInfo) || targetIndex == toolIndex)
             return EnchantResult.NotTool;
 
         var targetStack = Stack(inventory, targetIndex);
@@ -46,7 +46,7 @@ public static class EnchantRules
         var sockets = targetStack.Bonuses.Where(SocketRules.IsSocketEntry).ToList();
 
         System.Collections.Generic.List<ItemBonus> rolled;
-        if (tinfo.Use == ItemUse.RerollBonuses)
+        if (toolInfo.Use == ItemUse.RerollBonuses)
         {
             // Same count of bonuses, all drawn anew.
             if (kept.Count == 0) return EnchantResult.NoBonuses;

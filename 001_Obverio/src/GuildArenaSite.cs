@@ -90,11 +90,11 @@ public static class GuildArenaSite
         // The mask is 0 near the starts, the centre and both return portals, and it rises to 1
         // further out, so the hills flatten at those points. The portal is mirrored to match the
         // symmetric terrain.
-        float s2 = Smooth(cfg.StartRadius + 2f, cfg.StartRadius + 10f, MathF.Min(Dist(x, z, startA.X, startA.Z), Dist(x, z, startB.X, startB.Z)))
+        float flatMask = Smooth(cfg.StartRadius + 2f, cfg.StartRadius + 10f, MathF.Min(Dist(x, z, startA.X, startA.Z), Dist(x, z, startB.X, startB.Z)))
                  * Smooth(cfg.CenterRadius - 2f, cfg.CenterRadius + 10f, Dist(x, z, 0, 0))
                  * Smooth(5f, 13f, MathF.Min(Dist(x, z, ret.X, ret.Z), Dist(x, z, -ret.X, -ret.Z)));
 
-        float h = cfg.BaseHeight + hillV * cfg.RollAmplitude * s2;
+        float h = cfg.BaseHeight + hillV * cfg.RollAmplitude * flatMask;
         // Вздымание центра: h = base + centerRise·(1 − smoothstep(r, r+8, d)).
         if (cfg.CenterRise > 0f)
         {
@@ -107,10 +107,10 @@ public static class GuildArenaSite
         // it. Squaring the gate softens how it begins.
         float rampGate = Smooth(cfg.HalfSize - 3f, cfg.HalfSize + 10f, r);
         int kSide = 120 + idx;
-        float bzyb = 0.5f * (SummitAbyssSite.Value(x * 0.08f, z * 0.08f, kSide) + SummitAbyssSite.Value(-x * 0.08f, -z * 0.08f, kSide));
+        float edgeNoise = 0.5f * (SummitAbyssSite.Value(x * 0.08f, z * 0.08f, kSide) + SummitAbyssSite.Value(-x * 0.08f, -z * 0.08f, kSide));
         // Edge rise is 34·gate²·(0.8 + 0.4·noise). With noise in 0..1 at full gate, that is
         // between 27.2 and 40.8.
-        h += 34f * rampGate * rampGate * (MaxWalkSlope + 0.4f * bzyb);
+        h += 34f * rampGate * rampGate * (MaxWalkSlope + 0.4f * edgeNoise);
 
         // Близнецы: за пределами островов земля поднимается.
         if (IsTwinIslands(level))
@@ -132,9 +132,9 @@ public static class GuildArenaSite
     {
         // A central difference over ±1 gives the slope per unit of distance. That is the value
         // compared with MaxWalkSlope.
-        float g = (Height(level, x + 1f, z) - Height(level, x - 1f, z)) * 0.5f;
+        float gx = (Height(level, x + 1f, z) - Height(level, x - 1f, z)) * 0.5f;
         float gz = (Height(level, x, z + 1f) - Height(level, x, z - 1f)) * 0.5f;
-        return MathF.Sqrt(g * g + gz * gz);
+        return MathF.Sqrt(gx * gx + gz * gz);
     }
 
     /// <summary>Внутри поля: |x| и |z| &lt; HalfSize − 2.</summary>

@@ -295,15 +295,15 @@ public static class GuildLandSite
     /// </summary>
     static Design BlueDesign()
     {
-        var designs = new Design { Seed = 163 };
+        var design = new Design { Seed = 163 };
 
         // the landing stage at the far corner of the mainland
-        designs.Portal = (-140f, -150f);
+        design.Portal = (-140f, -150f);
 
         // the guild centre on the mainland
-        designs.Center = (PortalRadius, -75f);
+        design.Center = (PortalRadius, -75f);
 
-        designs.Plots = new[]
+        design.Plots = new[]
         {
             (-80f, -135f, "festland"), (-30f, -135f, "festland"),
             (30f, -135f, "festland"), (85f, -135f, "festland"),
@@ -322,7 +322,7 @@ public static class GuildLandSite
         // 0 landing stage to the centre, 1 centre to the crossing, 2 the road along
         // the mainland, 3 the west tongue, 4 the middle tongue out to the island,
         // 5 the east tongue out to the island, 6 from the centre along the mainland.
-        designs.Paths = new[]
+        design.Paths = new[]
         {
             new[] { (-140f, -150f), (-100f, -112f), (-50f, -90f), (PortalRadius, -75f) },
             new[] { (PortalRadius, -75f), (6f, -40f), (0f, -10f) },
@@ -336,9 +336,9 @@ public static class GuildLandSite
             new[] { (PortalRadius, -75f), (60f, -98f), (120f, -105f), (160f, -110f) }
         };
 
-        designs.Raw = BlueRaw;
-        designs.Route = BlueRoute;
-        return designs;
+        design.Raw = BlueRaw;
+        design.Route = BlueRoute;
+        return design;
     }
 
     /// <summary>The land distance of the blue level, negative is sea.</summary>
@@ -424,13 +424,13 @@ public static class GuildLandSite
         VisitPlot(points, data, 22);
         Walk(points, ring, bay, 0);
 
-        var seck = data.Paths[2];
+        var road = data.Paths[2];
         // Along the mainland road from the east tongue's junction westward to where the west
         // tongue branches off.
-        Walk(points, seck, Nearest(seck, RedTopEdge, -8f), Nearest(seck, -126f, -6f));
+        Walk(points, road, Nearest(road, RedTopEdge, -8f), Nearest(road, -126f, -6f));
 
-        var wok = data.Paths[3];
-        Walk(points, wok, 0, Nearest(wok, -130f, YellowRingZ));
+        var westTongue = data.Paths[3];
+        Walk(points, westTongue, 0, Nearest(westTongue, -130f, YellowRingZ));
         VisitPlot(points, data, 11);
 
         return points;
@@ -1033,17 +1033,17 @@ public static class GuildLandSite
         // one river, from near the ring out past the edge
         var rivers = new[] { new[] { (50f, 6f), (88f, 12f), (130f, 4f), (170f, -12f), (215f, -18f), (275f, -15f) } };
 
-        var designs = new Design { Seed = 161 };
-        designs.Portal = portal;
-        designs.Center = (0f, 0f);
-        designs.Plots = plots.ToArray();
-        designs.Paths = paths.ToArray();
-        designs.Rivers = rivers;
+        var design = new Design { Seed = 161 };
+        design.Portal = portal;
+        design.Center = (0f, 0f);
+        design.Plots = plots.ToArray();
+        design.Paths = paths.ToArray();
+        design.Rivers = rivers;
 
-        designs.Raw = YellowRaw;
-        designs.Route = YellowRoute;
+        design.Raw = YellowRaw;
+        design.Route = YellowRoute;
 
-        return designs;
+        return design;
     }
 
     static float YellowRaw(SiteData data, float x, float z)
@@ -1082,18 +1082,18 @@ public static class GuildLandSite
 
         // onto the ring and along it to the third group
         WalkAll(points, data, 1, skipStart: 10);
-        // Nk finds the ring index nearest a given angle, so walks along the ring follow the
+        // RingIndexAt finds the ring index nearest a given angle, so walks along the ring follow the
         // sampled points between two angles.
-        Walk(points, ring, Nk(148), Nk(YellowGroupAngles[2]));
+        Walk(points, ring, RingIndexAt(148), RingIndexAt(YellowGroupAngles[2]));
         WalkAll(points, data, 6);
         VisitPlot(points, data, 14);
 
         // back, along the ring, through the middle and on to the first group
         WalkAll(points, data, 6, reverse: true);
-        Walk(points, ring, Nk(YellowGroupAngles[2]), Nk(270f));
+        Walk(points, ring, RingIndexAt(YellowGroupAngles[2]), RingIndexAt(270f));
         WalkAll(points, data, 2);
         WalkAll(points, data, 3, reverse: true);
-        Walk(points, ring, Nk(YellowRingZ), Nk(YellowGroupAngles[0]));
+        Walk(points, ring, RingIndexAt(YellowRingZ), RingIndexAt(YellowGroupAngles[0]));
         WalkAll(points, data, 4);
         VisitPlot(points, data, 4);
 
@@ -1101,14 +1101,14 @@ public static class GuildLandSite
         WalkAll(points, data, 4, reverse: true);
         // Across the ring's seam: to index 0, then on from the last index, which is the same
         // point.
-        Walk(points, ring, Nk(YellowGroupAngles[0]), 0);
-        Walk(points, ring, ring.Length - 1, Nk(YellowGroupAngles[4]));
+        Walk(points, ring, RingIndexAt(YellowGroupAngles[0]), 0);
+        Walk(points, ring, ring.Length - 1, RingIndexAt(YellowGroupAngles[4]));
         WalkAll(points, data, 8);
         VisitPlot(points, data, 24);
 
         return points;
 
-        int Nk(float degrees) { var (x, z) = YellowRing(degrees); return Nearest(ring, x, z); }
+        int RingIndexAt(float degrees) { var (x, z) = YellowRing(degrees); return Nearest(ring, x, z); }
     }
 
     /// <summary>Mountains rising along the outer edge of the level, scaled by a factor.</summary>

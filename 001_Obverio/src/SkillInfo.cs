@@ -67,9 +67,9 @@ public record SkillInfo(string Id, string NameKey, ClassId Class, SkillShape Sha
         // Damage follows the table's attack ratio to rank 1, e.g. Damage 2 with attack 100 at rank
         // 1 and 130 at this rank gives 2.6. Buff skills and tables without a positive rank-1
         // attack fall back to the level power formula.
-        if (Shape != SkillShape.Buff && RankValue(SkillRankValue.Attack, 1) is { } a1 && a1 > 0
-            && RankValue(SkillRankValue.Attack, level) is { } al)
-            return Damage * al / a1;
+        if (Shape != SkillShape.Buff && RankValue(SkillRankValue.Attack, 1) is { } attackAtRank1 && attackAtRank1 > 0
+            && RankValue(SkillRankValue.Attack, level) is { } attackAtLevel)
+            return Damage * attackAtLevel / attackAtRank1;
         // Fallback also covers a table with rank-1 attack but no value at this level.
         return Damage * SkillLevels.Power(level);
     }

@@ -233,22 +233,22 @@ public sealed partial class GameWorld
         float best = float.MaxValue;
         // The nearest live, non-summoned monster of that kind is chosen; summoned ones are
         // skipped, as in kill counting.
-        foreach (var item in _monsters)
+        foreach (var monster in _monsters)
         {
-            if (item.Brain.Info.Id != info.Id || !item.Brain.IsAlive || item.Summoned)
+            if (monster.Brain.Info.Id != info.Id || !monster.Brain.IsAlive || monster.Summoned)
                 continue;
-            float itemDistance = Distance(player.X, player.Z, item.Brain.X, item.Brain.Z);
-            if (itemDistance < best) { target = item; best = itemDistance; }
+            float monsterDistance = Distance(player.X, player.Z, monster.Brain.X, monster.Brain.Z);
+            if (monsterDistance < best) { target = monster; best = monsterDistance; }
         }
         if (target == null) { Fail(player, "bestiary_no_monster"); return; }
 
-        var offset = BestiaryRules.Settings;
+        var settings = BestiaryRules.Settings;
         var dx = player.X - target.Brain.X;
         var dz = player.Z - target.Brain.Z;
         var distance = MathF.Sqrt(dx * dx + dz * dz);
         // Arrival is at least one unit from the monster, along the line back toward the player;
         // e.g. player 10 units east with offset 3 lands 3 units east.
-        float distanceUnits = MathF.Max(1f, offset.TeleportOffset);
+        float distanceUnits = MathF.Max(1f, settings.TeleportOffset);
         // When the player already stands on the monster, the direction is undefined, so the
         // arrival point is placed on the +X side.
         float x = distance > 0.01f ? target.Brain.X + dx / distance * distanceUnits : target.Brain.X + distanceUnits;

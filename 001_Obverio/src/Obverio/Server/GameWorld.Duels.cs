@@ -408,11 +408,11 @@ public sealed partial class GameWorld
     void OpenChest(ServerPlayer player, int index)
     {
         var sheet = player.Sheet;
-        var result = ChestRules.OpenPlain(sheet.Inventory, index, _rng, out var typedItem, out var typedAmount);
+        var result = ChestRules.OpenPlain(sheet.Inventory, index, _rng, out var itemId, out var count);
         if (result == ChestOpenResult.Ok)
         {
             sheet.Quests.SyncCollect(sheet.Inventory);
-            player.Send(new ErrorMsg { Code = $"chest_opened:{typedItem}:{typedAmount}" });
+            player.Send(new ErrorMsg { Code = $"chest_opened:{itemId}:{count}" });
         }
         else
         {
@@ -486,9 +486,9 @@ public sealed partial class GameWorld
             case KingdomChangeMsg kingdomChange:
             {
                 // An index outside 0 to 179 looks up no item, so the rules get null and reject it.
-                var change = ItemDatabase.Get(kingdomChange.Index is >= 0 and < 180
+                var item = ItemDatabase.Get(kingdomChange.Index is >= 0 and < 180
                     ? sheet.Inventory[kingdomChange.Index]?.ItemId : null);
-                var result = KingdomChangeRules.Check(change, sheet.Kingdom, kingdomChange.Kingdom, Guilds?.InGuild(sheet.Name) == true, player.Party is not null, out var target);
+                var result = KingdomChangeRules.Check(item, sheet.Kingdom, kingdomChange.Kingdom, Guilds?.InGuild(sheet.Name) == true, player.Party is not null, out var target);
                 if (result != KingdomChangeResult.Ok) { player.Send(new ErrorMsg { Code = KingdomChangeRules.Code(result) }); return; }
                 // The item is only taken once every check has passed.
                 sheet.Inventory.RemoveOne(kingdomChange.Index);
@@ -501,10 +501,10 @@ public sealed partial class GameWorld
             }
             case RenameMsg rename:
             {
-                var name = ItemDatabase.Get(rename.Index is >= 0 and < 180
+                var item = ItemDatabase.Get(rename.Index is >= 0 and < 180
                     ? sheet.Inventory[rename.Index]?.ItemId : null);
                 var friends = Friends?.FriendsOf(sheet.Name).Count ?? 0;
-                var result = RenameRules.Check(name, sheet.Name, rename.Name, Guilds?.InGuild(sheet.Name) == true, player.Party is not null, friends);
+                var result = RenameRules.Check(item, sheet.Name, rename.Name, Guilds?.InGuild(sheet.Name) == true, player.Party is not null, friends);
                 if (result != RenameResult.Ok) { player.Send(new ErrorMsg { Code = RenameRules.Code(result) }); return; }
                 // A change only in case of your own name skips the taken check, since that name is
                 // your own.

@@ -103,9 +103,9 @@ public sealed partial class GameWorld
 
     private void TickGuild()
     {
-        foreach (var pair in _players.Values)
-            if (pair.GuildItemRefund > 0)
-                RefundSuccessor(pair, Interlocked.Exchange(ref pair.GuildItemRefund, 0), canDrop: true);
+        foreach (var player in _players.Values)
+            if (player.GuildItemRefund > 0)
+                RefundSuccessor(player, Interlocked.Exchange(ref player.GuildItemRefund, 0), canDrop: true);
     }
 
     private void RefundSuccessor(ServerPlayer player, int count, bool canDrop)
@@ -449,8 +449,8 @@ public sealed partial class GameWorld
     private void HandleUnequip(ServerPlayer player, UnequipMsg message)
     {
         if (player.Dead || !Enum.TryParse<ItemSlot>(message.Slot, out var slot) || slot is ItemSlot.None) return;
-        // inventory_full is sent only when Unequip fails and reports changed.
-        if (!ItemRules.Unequip(player.Sheet.Inventory, player.Sheet.Equipment, slot, out bool changed) && changed)
+        // inventory_full is sent only when Unequip fails and reports full.
+        if (!ItemRules.Unequip(player.Sheet.Inventory, player.Sheet.Equipment, slot, out bool full) && full)
             player.Send(new ErrorMsg { Code = "inventory_full" });
         player.SheetDirty = true;
     }

@@ -46,13 +46,13 @@ public sealed partial class GameWorld
     /// <summary>혜성핵은 함께한 무리가 나눈다. 멀어진 무리원은 받지 않는다</summary>
     private void DistributeCometLoot(ServerPlayer killer, CometInstance comet)
     {
-        CometInfo p = comet.Info;
+        CometInfo info = comet.Info;
         ServerPlayer owner = LootOwnerOf(comet.Damage, killer);
         var group = LootGroupOf(owner, comet.Damage, comet.X, comet.Z);
         Equipment gear = owner.Sheet.Equipment;
         BoostBook boosts = owner.Sheet.Boosts;
-        float mult = CometRules.LootFactor(owner.Sheet.Stats.Level, p.Level);
-        List<LootDrop> drops = LootRules.Roll(p.Loot, gear.BonusTotal("double_gold"), gear.BonusTotal("double_drop"), _rng, BoostRules.DropFactor(boosts) * RankRules.DropFactor(owner.Sheet.Stats.RankPoints), mult, p.Level, group.Select(m => m.Sheet.Stats.Level).ToList(), true, false);
+        float mult = CometRules.LootFactor(owner.Sheet.Stats.Level, info.Level);
+        List<LootDrop> drops = LootRules.Roll(info.Loot, gear.BonusTotal("double_gold"), gear.BonusTotal("double_drop"), _rng, BoostRules.DropFactor(boosts) * RankRules.DropFactor(owner.Sheet.Stats.RankPoints), mult, info.Level, group.Select(m => m.Sheet.Stats.Level).ToList(), true, false);
         comet.Damage.Clear();
         Distribute(drops, group, owner, comet.X, comet.Z, spread: 1.6f);
     }

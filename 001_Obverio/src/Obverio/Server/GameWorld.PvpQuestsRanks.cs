@@ -510,15 +510,15 @@ public sealed partial class GameWorld
             return 0;
         }
         if (result.SpLost > 0) victim.Sheet.Stats.TrySpendSp(result.SpLost);
-        bool attackerAlive = ApplyPvpDamage(attacker, victim, result.Damage, result.Crit,
+        bool victimKilled = ApplyPvpDamage(attacker, victim, result.Damage, result.Crit,
                                             verdict.Reason, false);
         int leech = CombatRules.LifeDrain(result.Damage,
             sheet.Equipment.BonusTotal("dmg_to_hp") + sheet.Stats.RebirthLifesteal);
         // Lifesteal is applied only if the attacker is still alive.
         if (leech > 0 && !attacker.Dead) { stats.Heal(leech); attacker.SheetDirty = true; }
-        // attackerAlive is actually true when the victim died. Statuses are applied only to a
+        // victimKilled is actually true when the victim died. Statuses are applied only to a
         // victim who survived.
-        if (!attackerAlive) ApplyPvpStatuses(attacker, victim);
+        if (!victimKilled) ApplyPvpStatuses(attacker, victim);
         return result.Damage;
     }
 
@@ -562,12 +562,12 @@ public sealed partial class GameWorld
     {
 
         if (!RequireTown(player) || QuestDatabase.Get(message.Id) is not
-                { } qa || !RequireNpc(player, qa.Giver)) return;
+                { } quest || !RequireNpc(player, quest.Giver)) return;
         // This strike applies even when Accept fails, which limits how fast accept requests can be
         // sent.
         Strike(player, BlockedCorrectionInterval);
         CharacterSheet sheet = player.Sheet;
-        if (sheet.Quests.Accept(qa, sheet.Stats.Level)) { sheet.Quests.SyncCollect(sheet.Inventory); player.SheetDirty = true; }
+        if (sheet.Quests.Accept(quest, sheet.Stats.Level)) { sheet.Quests.SyncCollect(sheet.Inventory); player.SheetDirty = true; }
     }
 
     /// <summary>Квест сдаётся у того, кто его дал.</summary>

@@ -650,16 +650,16 @@ public sealed class GuildDirectory : IGuildDirectory
         {
             if (!TryActor(actor, out var record, out var self)) return GuildResult.NotInGuild;
             if (!record.Can(self, GuildPermission.Invite)) return GuildResult.NoRight;
-            var tk = KeyOf(target);
+            var targetKey = KeyOf(target);
             // Someone already in a guild, or already holding any invite, can't be invited.
-            if (_byMember.ContainsKey(tk) || _invites.ContainsKey(tk)) return GuildResult.Busy;
+            if (_byMember.ContainsKey(targetKey) || _invites.ContainsKey(targetKey)) return GuildResult.Busy;
             if (target.Sheet.Kingdom != record.Kingdom) return GuildResult.Kingdom;
             // Pending invites reserve seats. For example, with 48 members, 2 pending invites and a
             // limit of 50, a further invite is refused as full.
             var reserved = _invites.Values.Count(o => o.GuildId == record.Id);
             if (record.Members.Count + reserved >= GuildConfig.MaxMembers) return GuildResult.Full;
             // Keyed by the invited player, so each player holds at most one invite.
-            _invites[tk] = new Offer { GuildId = record.Id, From = self.Name, FromKey = self.Key, Expires = Now + GuildConfig.InviteSeconds };
+            _invites[targetKey] = new Offer { GuildId = record.Id, From = self.Name, FromKey = self.Key, Expires = Now + GuildConfig.InviteSeconds };
             target.Send(new GuildInviteRecvMsg { Guild = record.Name, From = self.Name, Seconds = GuildConfig.InviteSeconds });
             return GuildResult.Ok;
         }

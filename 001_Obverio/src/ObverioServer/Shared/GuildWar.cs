@@ -36,7 +36,7 @@ public static class GuildWarRank
     public static int EffectiveDelta(long points, int delta) => (int)(Apply(points, delta) - points);
 
     /// <summary>Rank changes for guild A and guild B for the outcome.</summary>
-    public static (int winner, int loser) For(WarOutcome outcome) => outcome switch
+    public static (int A, int B) For(WarOutcome outcome) => outcome switch
     {
         WarOutcome.A => (GuildWarConfig.RankWin, GuildWarConfig.RankLoss),
         WarOutcome.B => (GuildWarConfig.RankLoss, GuildWarConfig.RankWin),

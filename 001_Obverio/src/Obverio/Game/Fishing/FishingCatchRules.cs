@@ -115,9 +115,9 @@ public static class FishingCatchRules
         // Bait is spent before the roll, so it is consumed even when the roll comes up empty.
         inventory.RemoveOne(index);
 
-        var rarity = RodMastery.Level(rod.Id, rod.Charge);
+        var rodLevel = RodMastery.Level(rod.Id, rod.Charge);
         // The book check runs after bait removal, on the pack as it is after the cast.
-        var catch_ = RollCatch(rarity, bait, HasBook(inventory), rng);
+        var catch_ = RollCatch(rodLevel, bait, HasBook(inventory), rng);
         session = new FishingSession
         {
             Catch = catch_,
