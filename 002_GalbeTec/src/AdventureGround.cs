@@ -70,9 +70,9 @@ public static class AdventureGround
                 // at the cell's corner position below.
                 var band = level switch
                 {
-                    15 => SpiderDen(x + 0.5f, z + 0.5f, heights[ci, cj]),
-                    16 => OrcValley(x + 0.5f, z + 0.5f, slope),
-                    22 => IceLandGround.Choose(x + 0.5f, z + 0.5f, slope),
+                    SpiderDenSite.Level => SpiderDen(x + 0.5f, z + 0.5f, heights[ci, cj]),
+                    OrcValleySite.Level => OrcValley(x + 0.5f, z + 0.5f, slope),
+                    IceLandSite.Level => IceLandGround.Choose(x + 0.5f, z + 0.5f, slope),
                     _ => FireLand(x + 0.5f, z + 0.5f, slope),
                 };
                 int id = band.Item1;
@@ -255,7 +255,7 @@ public static class AdventureGround
         {
             return IceLandGround.MapColor(x, z, height, slope);
         }
-        if (level == 15)
+        if (level == SpiderDenSite.Level)
         {
             if (!SpiderDenSite.Inside(x, z))
             {
@@ -265,7 +265,7 @@ public static class AdventureGround
             }
             return new Color(0.52f, 0.5f, 0.46f, 1f).Lerp(new Color(0.4f, 0.38f, 0.34f, 1f), patch * 0.5f);
         }
-        if (level == 16)
+        if (level == OrcValleySite.Level)
         {
             if (OrcValleySite.BridgeDistance(x, z, out _) < OrcValleySite.BridgeHalf + 1.2f)
             {

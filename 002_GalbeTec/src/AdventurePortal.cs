@@ -16,7 +16,7 @@ public partial class AdventurePortal : GmPortal
 	// you came from). Ice Land is the one big map with four entrances, one near
 	// each corner - you arrive at the one nearest your home town. Every other
 	// level has a single gate and uses slot 0 (its centre).
-	protected override int ArrivalPortal => _spot.Level == 22
+	protected override int ArrivalPortal => _spot.Level == IceLandSite.Level
 		? IceLandSite.CornerOf(GameSession.Kingdom)
 		: 0;
 

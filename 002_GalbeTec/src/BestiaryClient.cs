@@ -68,7 +68,7 @@ public static class BestiaryClient
     public static List<int> MapsOf(string monsterId)
     {
         List<int> maps = new List<int>();
-        for (int level = 1; level <= 22; level++)
+        for (int level = 1; level <= MapShape.MaxLevel; level++)
         {
             if (MonsterData.ZonesFor(level).Any(z => z.Monster.Id == monsterId)) maps.Add(level);
         }

@@ -15,11 +15,11 @@ public partial class CharacterScreen : Control
 	private readonly List<CharacterEntry> _chars = new();
 
 	// Listen-Panel
-	private readonly Control[] _plateGroups = new Control[4];
-	private readonly TextureRect[] _plateSelected = new TextureRect[4];
-	private readonly TextureRect[] _platePortrait = new TextureRect[4];
-	private readonly Label[] _plateLevel = new Label[4];
-	private readonly Label[] _plateName = new Label[4];
+	private readonly Control[] _plateGroups = new Control[ListRows];
+	private readonly TextureRect[] _plateSelected = new TextureRect[ListRows];
+	private readonly TextureRect[] _platePortrait = new TextureRect[ListRows];
+	private readonly Label[] _plateLevel = new Label[ListRows];
+	private readonly Label[] _plateName = new Label[ListRows];
 	private readonly Control[] _kingdomGems = new Control[3];
 
 	// Mitte: Klassenkarussell
@@ -30,8 +30,8 @@ public partial class CharacterScreen : Control
 	private int _listStart;
 	private Label _infoHeader, _infoLevel, _infoKingdom, _infoText, _infoGuild;
 	private TextureRect _infoPortrait;
-	private readonly Label[] _statName = new Label[7];
-	private readonly Label[] _statValue = new Label[7];
+	private readonly Label[] _statName = new Label[StatRows];
+	private readonly Label[] _statValue = new Label[StatRows];
 
 	// Buttons + Hinweise
 	private Label _notice;

@@ -162,7 +162,7 @@ public partial class CharacterSelect : Control
         // 1493 ≈ 630 template pixels tall.
         AddChild(ClassCarousel.MakeTexture(
             ClassCarousel.Tex("char_list", "png"),
-            _t.R(PanelOrigin.X, PanelOrigin.Y, PanelWidth, 2000f * PanelWidth / 1493f)));
+            _t.R(PanelOrigin.X, PanelOrigin.Y, PanelWidth, 2000f * PanelWidth / FrameUnits)));
 
         MakeLabel(
             TKeys.Tr("NAME_PLACEHOLDER"),
@@ -177,7 +177,7 @@ public partial class CharacterSelect : Control
         _nameEdit = new LineEdit
         {
             PlaceholderText = TKeys.Tr("NAME_PLACEHOLDER"),
-            MaxLength = 16,
+            MaxLength = GameSession.MaxNameLength,
             Alignment = HorizontalAlignment.Center,
             Position = new Vector2(
                 namePlate.Position.X + namePlate.Size.X * 0.06f,
@@ -354,7 +354,7 @@ public partial class CharacterSelect : Control
         int length = CleanName().Length;
         // The name is judged after trimming outer whitespace, so padding cannot reach the
         // 3-character minimum. The 16 upper bound matches the field's MaxLength.
-        return !_busy && length >= 3 && length <= 16
+        return !_busy && length >= GameSession.MinNameLength && length <= GameSession.MaxNameLength
             && NameRules.IsAsciiWord(CleanName());
     }
 

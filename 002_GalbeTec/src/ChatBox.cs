@@ -603,7 +603,7 @@ public partial class ChatBox : VBoxContainer
             TooltipText = TKeys.Tr("CHAT_HELP"),
             CustomMinimumSize = new Vector2(0, slot),
             SizeFlagsHorizontal = SizeFlags.ExpandFill,
-            MaxLength = 200,   // a chat line, not a document
+            MaxLength = GameWorld.MaxChatLength,   // a chat line, not a document
         };
         var inputBox = new StyleBoxFlat
         {

@@ -40,7 +40,7 @@ public static class ServerSheet
             // Saved entries with a slot outside 0..179, an unknown item id or a count of zero or
             // less are dropped silently instead of failing the whole sheet.
             GameSession.Inventory.ReplaceAll(data.Gold, InventoryExpansion.Clamp(data.InventoryPages),
-                data.Inventory.Where(saved => saved.Slot is >= 0 and < 180
+                data.Inventory.Where(saved => saved.Slot is >= 0 and < Inventory.Size
                                               && ItemDatabase.Get(saved.ItemId) != null && saved.Count > 0)
                     .Select(saved => (saved.Slot, saved.ToStack())));
         }
@@ -90,7 +90,7 @@ public static class ServerSheet
         {
             GameSession.QuickSlots.Clear();
             // At most 16 quick slots are read; extra entries from the server are ignored.
-            for (int i = 0; i < Math.Min(16, data.QuickSlots.Count); i++)
+            for (int i = 0; i < Math.Min(QuickSlotData.Count, data.QuickSlots.Count); i++)
             {
                 // Entries are "kind:id" split at the first colon only, so ids may themselves
                 // contain colons; entries without a colon or with an unknown id leave that slot

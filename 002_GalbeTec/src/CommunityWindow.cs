@@ -161,7 +161,7 @@ public partial class CommunityWindow : DarkWindow
         _name = new LineEdit
         {
             PlaceholderText = TKeys.Tr("COMMUNITY_NAME_HINT"),
-            MaxLength = 32,
+            MaxLength = FriendRules.MaxNameLength,
             SizeFlagsHorizontal = SizeFlags.ExpandFill,
             CustomMinimumSize = new Vector2(0, RowHeight),
         };

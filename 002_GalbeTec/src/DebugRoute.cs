@@ -26,7 +26,7 @@ public partial class DebugRoute : Node
             // Die Stationen der Arena dieser Karte.
             if (!GuildArenaSite.Is(GameSession.MapLevel))
             {
-                GD.Print($"[ROUTE] Karte {GameSession.MapLevel}: Route arena gilt nur auf den Karten {10} bis {14}");
+                GD.Print($"[ROUTE] Karte {GameSession.MapLevel}: Route arena gilt nur auf den Karten {GuildArenaSite.FirstLevel} bis {GuildArenaSite.LastLevel}");
                 return;
             }
             foreach (var (x, z) in GuildArenaSite.Route(GameSession.MapLevel))
@@ -39,7 +39,7 @@ public partial class DebugRoute : Node
             // Nur auf den Abenteuer-Karten.
             if (!AdventureMaps.Is(GameSession.MapLevel))
             {
-                GD.Print($"[ROUTE] Karte {GameSession.MapLevel}: Route adventure gilt nur auf den Karten {15} bis {17}");
+                GD.Print($"[ROUTE] Karte {GameSession.MapLevel}: Route adventure gilt nur auf den Karten {AdventureMaps.FirstLevel} bis {AdventureMaps.LastLevel}");
                 return;
             }
             route._adventure = true;   // ausgelegt wird erst, wenn das Wegraster fertig ist
@@ -51,7 +51,7 @@ public partial class DebugRoute : Node
             // Die Strecke durch das Gildenland des aktuellen Königreichs.
             if (!GuildLandSite.Is(GameSession.MapLevel))
             {
-                GD.Print($"[ROUTE] Karte {GameSession.MapLevel}: Route guildland gilt nur auf Karte {18}");
+                GD.Print($"[ROUTE] Karte {GameSession.MapLevel}: Route guildland gilt nur auf Karte {GuildLandSite.Level}");
                 return;
             }
             foreach (var (x, z) in GuildLandSite.Route(MapShape.CurrentKingdom))
@@ -64,7 +64,7 @@ public partial class DebugRoute : Node
             // Nach oben ("summit") bzw. nach unten ("abyss").
             if (!SummitAbyssSite.Is(GameSession.MapLevel))
             {
-                GD.Print($"[ROUTE] Karte {GameSession.MapLevel}: Route {spec} gilt nur auf Karte {9}");
+                GD.Print($"[ROUTE] Karte {GameSession.MapLevel}: Route {spec} gilt nur auf Karte {SummitAbyssSite.Level}");
                 return;
             }
             foreach (var (x, z) in SummitAbyssSite.Route(kind == "summit", 6f))

@@ -23,7 +23,7 @@ public static class Desert
         // The facing angle comes from the direction from the spot back toward the world origin.
         Npc.Create(root, terrain, teleporterSpot, Mathf.Atan2(-teleporterSpot.X, -teleporterSpot.Z),
             NpcKind.Teleporter, DialogWindow.NpcNameKey(NpcKind.Teleporter), new Color("7fb6e8"));
-        int portalIndex = PortalData.IndexTo(GameSession.Kingdom, 8, 15);
+        int portalIndex = PortalData.IndexTo(GameSession.Kingdom, DesertSite.Level, SpiderDenSite.Level);
         root.AddChild(DesertCave.Create(caveAt, caveYaw, portalIndex));
     }
 

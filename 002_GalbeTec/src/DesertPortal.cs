@@ -8,9 +8,9 @@ using GalbeTec;
 public partial class DesertPortal : GmPortal
 {
     static readonly Vector2 PlazaOffset =
-        new(MapPortals.MarketSpotOf(8).X, MapPortals.MarketSpotOf(8).Z);
+        new(MapPortals.MarketSpotOf(DesertSite.Level).X, MapPortals.MarketSpotOf(DesertSite.Level).Z);
 
-    protected override int TargetLevel => 8;
+    protected override int TargetLevel => DesertSite.Level;
     /// <summary>
     /// Which desert corner portal is the arrival point depends on the current kingdom.
     /// </summary>

@@ -33,7 +33,7 @@ public static class EffectItemPrompt
         var box = Begin(TKeys.Tr("EFFECT_NAME_PROMPT"));
         // Prefilled with the current name and selected so typing replaces it; at most 20
         // characters.
-        var edit = new LineEdit { MaxLength = 20, CustomMinimumSize = new Vector2(280, 46), Text = GameSession.CharacterName ?? string.Empty };
+        var edit = new LineEdit { MaxLength = NameRules.CharacterMax, CustomMinimumSize = new Vector2(280, 46), Text = GameSession.CharacterName ?? string.Empty };
         box.AddChild(edit);
         edit.TextSubmitted += _ => Submit();
         box.AddChild(PopupMenuKit.Button(TKeys.Tr("EFFECT_CONFIRM"), Submit));

@@ -314,7 +314,7 @@ public static class GameSession
         // a null id.
         Equipment.Set(ItemSlot.Weapon, ItemDatabase.GearFor(classId, ItemSlot.Weapon, 1)?.Id);
         Equipment.Set(ItemSlot.Armor, ItemDatabase.GearFor(classId, ItemSlot.Armor, 1)?.Id);
-        Inventory.AddGold(2500);  // starting bundle
+        Inventory.AddGold(CharacterSheet.StartGold);  // starting bundle
         Inventory.Add("potion_hp", 5);
         Inventory.Add("potion_sp", 3);
         CharacterSheet.AddTestStartItems(Inventory, classId);

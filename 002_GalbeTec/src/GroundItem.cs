@@ -47,14 +47,14 @@ public partial class GroundItem : Node3D
     /// Counts up from zero only when protection started at 45 seconds; a drop created with less
     /// left starts part way in.
     /// </summary>
-    public float OwnerAge => 45f - OwnerLeft;      // seconds into the loot protection
+    public float OwnerAge => LootOwnership.OwnerSeconds - OwnerLeft;      // seconds into the loot protection
 
     public void MakeRemote(int id) => RemoteId = id;
 
     // Gold drops carry no item id; their node is named "Gold".
     public static GroundItem Create(Node parent, Vector3 position, string itemId, int count,
                                     IReadOnlyList<ItemBonus> bonuses = null, int plus = 0,
-                                    string owner = null, float ownerLeft = 45f)
+                                    string owner = null, float ownerLeft = LootOwnership.OwnerSeconds)
     {
         // The node name falls back to "Gold" when there is no item id.
         var it = new GroundItem { ItemId = itemId, Count = count, Name = itemId ?? "Gold",

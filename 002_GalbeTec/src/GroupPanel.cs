@@ -105,7 +105,7 @@ public partial class GroupPanel : PanelContainer
                 MouseFilter = MouseFilterEnum.Stop,
                 TooltipText = currentRole == null ? TKeys.Tr("LEAD_MENU_TITLE") : TKeys.Tr(TKeys.LeadRole(currentRole.Id)),
             };
-            btn.AddThemeConstantOverride("icon_max_width", 18);
+            btn.AddThemeConstantOverride("icon_max_width", (int)RoleIconSize);
             btn.AddThemeFontSizeOverride("font_size", 12);
             btn.AddThemeColorOverride("font_color", tint);
             btn.AddThemeColorOverride("font_hover_color", Colors.White);

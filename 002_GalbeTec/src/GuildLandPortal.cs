@@ -6,9 +6,9 @@ public partial class GuildLandPortal : GmPortal
     /// <summary>
     /// Read once when the type is first loaded, so it is the market spot of level 18 at that time.
     /// </summary>
-    private static readonly Vector2 PlazaOffset = new Vector2(MapPortals.MarketSpotOf(18).X, MapPortals.MarketSpotOf(18).Z);
+    private static readonly Vector2 PlazaOffset = new Vector2(MapPortals.MarketSpotOf(GuildLandSite.Level).X, MapPortals.MarketSpotOf(GuildLandSite.Level).Z);
 
-    protected override int TargetLevel => 18;
+    protected override int TargetLevel => GuildLandSite.Level;
 
     protected override string Model => "res://assets/buildings/portal_leer.glb";
 

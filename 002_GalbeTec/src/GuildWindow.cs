@@ -436,7 +436,7 @@ public partial class GuildWindow : GameWindow
 			};
 			// Ranks are always 0 to 14, shown to the player as 1 to 15; the picker and the ranks
 			// panel use the same count.
-			for (int rank = 0; rank < 15; rank++)
+			for (int rank = 0; rank < GuildRules.RankCount; rank++)
 			{
 				// The server's rank list may be shorter than 15; a missing entry gets an empty
 				// name, and RankName supplies the label.
@@ -499,7 +499,7 @@ public partial class GuildWindow : GameWindow
 		list.AddThemeConstantOverride("separation", 4);
 		scroll.AddChild(list);
 
-		for (int rank = 0; rank < 15; rank++)
+		for (int rank = 0; rank < GuildRules.RankCount; rank++)
 		{
 			list.AddChild(BuildRankRow(guild, rank));
 		}

@@ -9,7 +9,7 @@ using System;
 /// </summary>
 public partial class InventoryWindow : DarkWindow
 {
-    private readonly Button[] _tabs = new Button[4];
+    private readonly Button[] _tabs = new Button[Inventory.Pages];
     private ItemGrid _grid;
     private Control _locked;
     private int _page;
@@ -184,7 +184,7 @@ public partial class InventoryWindow : DarkWindow
         // Example: a parent 900 px tall gives (900 - 97) / 9 - 2 = 87.2, which floors to 87 px.
         // Anything under 40 px is raised to 40, so very short screens overflow instead of
         // shrinking the cells.
-        return Mathf.Floor(Mathf.Max(40f, (height - TouchChrome) / 9f - 2f));
+        return Mathf.Floor(Mathf.Max(40f, (height - TouchChrome) / ItemGrid.Rows - 2f));
     }
 
     /// <summary>

@@ -173,7 +173,7 @@ public partial class KingdomSelect : Control
                 "gold" or "yellow" or "gelb" => 0,
                 "blue" => 1,
                 "red" => 2,
-                "neutral" => 3,
+                "neutral" => Neutral,
                 _ => -1,
             };
             if (pick >= 0)
@@ -500,7 +500,7 @@ public partial class KingdomSelect : Control
         // Only indices 0 to 2 show the choose panel; index 3 shows the neutral note, and -1 hides
         // both and brings the hint back.
         _panel.Visible = index is >= 0 and <= 2;
-        _soon.Visible = index == 3;
+        _soon.Visible = index == Neutral;
         _hint.Visible = index < 0;
         if (_panel.Visible)
         {
