@@ -145,7 +145,7 @@ public static class SessionDemo
             host.GetTree().CreateTimer(0.6).Timeout += () => menu.ShowWithChannelList();
         }
 
-        // Lade-Overlay zur Bildpruefung (Dokument 181): OBVERIO_SHOWLOADING=1 spielt es ab.
+        // Lade-Overlay zur Bildpruefung: OBVERIO_SHOWLOADING=1 spielt es ab.
         if (DebugEnv.Get("OBVERIO_SHOWLOADING").Length > 0)
         {
             host.GetTree().CreateTimer(0.5).Timeout += () => LoadingOverlay.Show(true, 45f);
@@ -546,7 +546,7 @@ public static class TradeDemo
 }
 
 /// <summary>
-/// Automatisches Gildenkrieg-System (Dokument 161). Fensterstand, Einladungen, Beitritte und die
+/// Automatisches Gildenkrieg-System. Fensterstand, Einladungen, Beitritte und die
 /// Schritte des Gildenmeisters im laufenden Krieg. Alle Bilder kommen vom Server.
 /// </summary>
 public static class WarClient
@@ -825,7 +825,7 @@ public static class WarClient
 
     private static void Say(string text) => GameSession.Chat.AddSystem(text);
 
-    /// <summary>Fehlercode in klare Worte (Dokument 161 Kap.21).</summary>
+    /// <summary>Fehlercode in klare Worte.</summary>
     public static string? ErrorText(string code)
         => code switch
         {

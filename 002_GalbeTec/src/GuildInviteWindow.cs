@@ -1,7 +1,7 @@
 using Godot;
 
 /// <summary>
-/// Einladungsdialog (P17) — erscheint bei einer eingehenden Gildeneinladung oder einem
+/// Einladungsdialog — erscheint bei einer eingehenden Gildeneinladung oder einem
 /// Nachfolger-Angebot, Annahme/Ablehnung mit einer sichtbaren Frist.
 /// </summary>
 public partial class GuildInviteWindow : PaintedWindow
