@@ -84,8 +84,7 @@ public static class TeleporterRules
 		z = 0;
 		var destination = Find(level, fromLevel);
 		if (destination is null) return TeleportCheck.Closed;
-		var price = Price;
-		if (gold < price) return TeleportCheck.NoGold;
+		if (gold < Price) return TeleportCheck.NoGold;
 		(x, z) = MapPortals.Arrival(kingdom, level, level == 1 ? destination.Portal : Math.Max(0, destination.Portal));
 		return TeleportCheck.Ok;
 	}
