@@ -325,7 +325,7 @@ public static class TempleIsleSite
 	public static bool AllowsPlants(float x, float z)
 	{
 		int terrace = TerraceAt(x, z);
-		// This is the literal value of GardenTerrace. It reads Terraces[terrace + 1], so it needs
+		// The garden terrace reads Terraces[terrace + 1], so it needs
 		// a terrace inside it.
 		if (terrace == GardenTerrace)
 		{
