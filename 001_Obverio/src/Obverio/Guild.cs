@@ -378,7 +378,7 @@ public static class GuildConfig
     public static int MaxRankNameLength => Data.MaxRankNameLength;
     public static int MaxNoticeLength => Data.MaxNoticeLength;
     public static GuildPermission DefaultRankPermissions =>
-        (GuildPermission)(Data.DefaultRankPermissions & 63);
+        (GuildPermission)(Data.DefaultRankPermissions & (int)GuildPermission.All);
 }
 
 public record GuildMember(
@@ -480,7 +480,7 @@ public sealed class GuildData
         MaxMembers = view.MaxMembers > 0 ? view.MaxMembers : GuildConfig.MaxMembers;
         Skills = GuildSkillState.From(view.Skills);
         _ranks = (view.Ranks ?? new List<GuildRankView>())
-            .Select(rank => new GuildRankInfo(rank.Name ?? "", (GuildPermission)(rank.Permissions & 63)))
+            .Select(rank => new GuildRankInfo(rank.Name ?? "", (GuildPermission)(rank.Permissions & (int)GuildPermission.All)))
             .ToList();
         _members = (view.Members ?? new List<GuildMemberView>())
             .Select(member => new GuildMember(

@@ -486,7 +486,7 @@ public sealed partial class GameWorld
             case KingdomChangeMsg kingdomChange:
             {
                 // An index outside 0 to 179 looks up no item, so the rules get null and reject it.
-                var item = ItemDatabase.Get(kingdomChange.Index is >= 0 and < 180
+                var item = ItemDatabase.Get(kingdomChange.Index is >= 0 and < Inventory.Size
                     ? sheet.Inventory[kingdomChange.Index]?.ItemId : null);
                 var result = KingdomChangeRules.Check(item, sheet.Kingdom, kingdomChange.Kingdom, Guilds?.InGuild(sheet.Name) == true, player.Party is not null, out var target);
                 if (result != KingdomChangeResult.Ok) { player.Send(new ErrorMsg { Code = KingdomChangeRules.Code(result) }); return; }
@@ -501,7 +501,7 @@ public sealed partial class GameWorld
             }
             case RenameMsg rename:
             {
-                var item = ItemDatabase.Get(rename.Index is >= 0 and < 180
+                var item = ItemDatabase.Get(rename.Index is >= 0 and < Inventory.Size
                     ? sheet.Inventory[rename.Index]?.ItemId : null);
                 var friends = Friends?.FriendsOf(sheet.Name).Count ?? 0;
                 var result = RenameRules.Check(item, sheet.Name, rename.Name, Guilds?.InGuild(sheet.Name) == true, player.Party is not null, friends);
@@ -545,7 +545,7 @@ public sealed partial class GameWorld
         BuffRules.ApplyToStats(player.Effects, player.Sheet.Stats);
         // A two-second resend timer, restarted whenever state goes out, so periodic resends only
         // fill gaps.
-        player.EffectsStateIn = 2f;
+        player.EffectsStateIn = EffectsStateInterval;
         player.Send(new BuffStateMsg
         {
             Buffs = player.Effects.Buffs.Select(buff => new BuffEntry
@@ -560,7 +560,7 @@ public sealed partial class GameWorld
 
     static void SendStatusState(ServerPlayer player)
     {
-        player.EffectsStateIn = 2f;
+        player.EffectsStateIn = EffectsStateInterval;
         player.Send(new StatusStateMsg
         {
             Statuses = player.Effects.Statuses.Select(status => new StatusEntry
@@ -798,7 +798,7 @@ public sealed partial class GameWorld
         // hooked.
         if (game.Phase != phaseBefore || (game.Phase is FishingPhase.Bite or FishingPhase.Reeling && session.StateIn <= 0f))
         {
-            session.StateIn = 0.1f;
+            session.StateIn = FishStateInterval;
             SendFishState(player, game);
         }
     }

@@ -196,7 +196,7 @@ public sealed partial class GameWorld
         var inv = player.Sheet.Inventory;
         // The index must be an inventory slot (0 to 179) and that slot must hold the successor
         // item. The item is removed only after the handover actually starts.
-        if (message.Index is not (>= 0 and < 180) || inv[message.Index]?.ItemId != GuildConfig.SuccessorItem)
+        if (message.Index is not (>= 0 and < Inventory.Size) || inv[message.Index]?.ItemId != GuildConfig.SuccessorItem)
             return GuildResult.NoItem;
         var result = Guilds.StartHandover(player, message.Name);
         if (result == GuildResult.Ok) { inv.RemoveOne(message.Index); player.SheetDirty = true; }
@@ -394,7 +394,7 @@ public sealed partial class GameWorld
     {
         var sheet = player.Sheet;
         // The index must be an inventory slot (0 to 179) that holds an item.
-        if (player.Dead || use.Index is < 0 or >= 180 || sheet.Inventory[use.Index] is null) return;
+        if (player.Dead || use.Index is < 0 or >= Inventory.Size || sheet.Inventory[use.Index] is null) return;
         var def = ItemDatabase.Get(sheet.Inventory[use.Index]!.ItemId);
         if (def == null) return; // 클라이언트가 모르는 ID는 건드리지 않는다
         if (def.Use == ItemUse.GuildSuccessor) return;
@@ -460,7 +460,7 @@ public sealed partial class GameWorld
         var inv = player.Sheet.Inventory;
         // From may be any of the 180 slots, but To must be below the usable count, so items can be
         // moved out of locked slots but not into them.
-        if (message.From < 0 || message.To < 0 || message.From >= 180
+        if (message.From < 0 || message.To < 0 || message.From >= Inventory.Size
             || message.To >= inv.Usable || message.From == message.To) return;
         inv.Move(message.From, message.To);
         player.SheetDirty = true;

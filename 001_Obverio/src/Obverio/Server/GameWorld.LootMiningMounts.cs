@@ -141,7 +141,7 @@ public sealed partial class GameWorld
             LootDrop other = loot.Drop;
             // A pile is only joined if it is plain, has the same owner id, is at most 5 s old and
             // lies within 3 units. Older piles stay separate.
-            if (other.ItemId != drop.ItemId || other.Bonuses is { Count: > 0 } || other.Plus > 0 || loot.OwnerId != ownerId || loot.Age > 5f || Distance(loot.X, loot.Z, x, z) > 3f)
+            if (other.ItemId != drop.ItemId || other.Bonuses is { Count: > 0 } || other.Plus > 0 || loot.OwnerId != ownerId || loot.Age > LootMergeMaxAge || Distance(loot.X, loot.Z, x, z) > LootMergeRadius)
                 continue;
             // For gold, max is 0 but the stack check below is skipped, so gold piles have no size
             // limit.
@@ -340,7 +340,7 @@ public sealed partial class GameWorld
     {
         CharacterSheet s = player.Sheet;
         // Slot indexes outside 0..179 are treated as empty instead of read.
-        ItemStack? stack = index is >= 0 and < 180 ? s.Inventory[index] : null;
+        ItemStack? stack = index is >= 0 and < Inventory.Size ? s.Inventory[index] : null;
         (string Id, int Item)? found = Professions.OfItem(stack?.ItemId);
         if (found == null)
             return;
@@ -395,7 +395,7 @@ public sealed partial class GameWorld
             return;
         foreach (MiningVein vein in _mining.Veins)
         {
-            if (Distance(player.X, player.Z, vein.X, vein.Z) > 140f)
+            if (Distance(player.X, player.Z, vein.X, vein.Z) > Net.ViewRadius)
                 continue;
             snapshot.Veins.Add(new VeinState { Id = vein.Id, Kind = vein.Kind, X = vein.X, Z = vein.Z });
         }
@@ -459,7 +459,7 @@ public sealed partial class GameWorld
         player.RidingMount = message.Id;
         // A mount state refresh is sent every 5 s while riding. Here it is reset because the state
         // was just sent.
-        player.MountStateIn = 5f;
+        player.MountStateIn = MountStateInterval;
         SendMountState(player);
     }
 
@@ -527,7 +527,7 @@ public sealed partial class GameWorld
         player.MountStateIn -= dt;
         if (player.MountStateIn <= 0f)
         {
-            player.MountStateIn = 5f;
+            player.MountStateIn = MountStateInterval;
             SendMountState(player);
         }
     }
@@ -596,7 +596,7 @@ public sealed partial class GameWorld
         player.Strikes += points;
         // Strikes only ever accumulate here. When the total passes 40 the player is flagged to be
         // kicked, so each handler's weight sets how many requests it tolerates.
-        if (player.Strikes > 40f)
+        if (player.Strikes > MaxStrikes)
             player.Kicked = true;
     }
 
@@ -612,7 +612,7 @@ public sealed partial class GameWorld
         if (player.Effects.IsStunned)
         {
             player.LastMoveTime = _time;
-            if (_time - player.LastBlockedCorrection >= 0.2f)
+            if (_time - player.LastBlockedCorrection >= BlockedCorrectionInterval)
             {
                 player.LastBlockedCorrection = _time;
                 player.Send(new CorrectMsg { X = player.X, Z = player.Z });
@@ -622,7 +622,7 @@ public sealed partial class GameWorld
 
         // The move_speed bonus is a percentage. Its factor never drops below 0.1, so even heavy
         // negative bonuses leave some speed (for example, -150% still gives 7 × 0.1 = 0.7).
-        float speed = 7f * Math.Max(0.1f, 1f + player.Sheet.Equipment.BonusTotal("move_speed") / 100f)
+        float speed = PlayerSpeed * Math.Max(0.1f, 1f + player.Sheet.Equipment.BonusTotal("move_speed") / 100f)
             * (player.RidingMount.Length > 0 ? 1.6f : 1f)
             * GuildWarBuffs.MoveFactor(player.GuildBuffs) * Wars.MoveFactor(player)
             * BoostRules.SpeedFactor(player.Sheet.Boosts) * BuffRules.SpeedFactor(player.Effects)
@@ -653,22 +653,22 @@ public sealed partial class GameWorld
         {
             if (reason == MoveRejectReason.Speed)
             {
-                Strike(player, 1f);
+                Strike(player, SpeedStrike);
                 player.Send(new CorrectMsg { X = player.X, Z = player.Z });
             }
             else
             {
-                Strike(player, 0.1f);
+                Strike(player, BlockedStrike);
                 // Blocked and outside corrections are throttled to one per 0.2 s, so a client
                 // pushing into a wall is not flooded. Speed corrections are always sent.
-                if (_time - player.LastBlockedCorrection >= 0.2f)
+                if (_time - player.LastBlockedCorrection >= BlockedCorrectionInterval)
                 {
                     player.LastBlockedCorrection = _time;
                     player.Send(new CorrectMsg { X = player.X, Z = player.Z });
                 }
             }
             // Reject logging is throttled to one event per 5 s per player.
-            if (_time - player.LastRejectLog >= 5d)
+            if (_time - player.LastRejectLog >= RejectLogInterval)
             {
                 player.LastRejectLog = _time;
                 MoveRejected?.Invoke(player, reason, move.X, move.Z);
@@ -709,7 +709,7 @@ public sealed partial class GameWorld
     {
         foreach (ServerPlayer player in _players.Values)
         {
-            if (Distance(player.X, player.Z, x, z) <= 140f)
+            if (Distance(player.X, player.Z, x, z) <= Net.ViewRadius)
                 player.Send(message);
         }
     }
@@ -740,7 +740,7 @@ public sealed partial class GameWorld
                 // Stealthed players are left out of everyone else's view but still see themselves.
                 if (other != player && other.Stealth > 0f)
                     continue;
-                if (Distance(player.X, player.Z, other.X, other.Z) > 140f)
+                if (Distance(player.X, player.Z, other.X, other.Z) > Net.ViewRadius)
                     continue;
                 var state = new PlayerState
                 {
@@ -762,14 +762,14 @@ public sealed partial class GameWorld
             {
                 MonsterBrain b = monster.Brain;
                 float d = Distance(player.X, player.Z, b.X, b.Z);
-                if (!b.Hidden && d <= 140f)
+                if (!b.Hidden && d <= Net.ViewRadius)
                     _nearby.Add((d, monster));
             }
             // 가까운 것만 보낸다
-            if (_nearby.Count > 72)
+            if (_nearby.Count > Net.MaxVisibleMonsters)
             {
                 _nearby.Sort((a, b) => a.D.CompareTo(b.D));
-                _nearby.RemoveRange(72, _nearby.Count - 72);
+                _nearby.RemoveRange(Net.MaxVisibleMonsters, _nearby.Count - Net.MaxVisibleMonsters);
             }
             foreach ((float _, ServerMonster monster) in _nearby)
             {
@@ -782,7 +782,7 @@ public sealed partial class GameWorld
             }
             foreach (GroundLoot loot in _loot.Values)
             {
-                if (Distance(player.X, player.Z, loot.X, loot.Z) <= 140f)
+                if (Distance(player.X, player.Z, loot.X, loot.Z) <= Net.ViewRadius)
                     snapshot.Loot.Add(new LootState
                     {
                         Id = loot.Id, Item = loot.Drop.ItemId, Count = loot.Drop.Count, X = loot.X, Z = loot.Z,

@@ -110,7 +110,7 @@ public sealed partial class GameWorld
             Strike(player, 0.3f); // spam pins don't relight themselves
             return;
         }
-        player.PartyPingReadyIn = 2f;
+        player.PartyPingReadyIn = PartyPingCooldown;
         var relayed = new PartyPingRecvMsg
         {
             From = player.Sheet.Name,
@@ -128,7 +128,7 @@ public sealed partial class GameWorld
             player.Blocked.Clear();
             // Only the first 200 entries are read; names are trimmed and lowercased, and blank
             // names or names over 32 characters are skipped.
-            foreach (var name in (message.Names ?? new List<string>()).Take(200))
+            foreach (var name in (message.Names ?? new List<string>()).Take(MaxBlocked))
             {
                 var key = (name ?? "").Trim().ToLowerInvariant();
                 if (key.Length > 0 && key.Length <= 32) player.Blocked.Add(key);
@@ -156,7 +156,7 @@ public sealed partial class GameWorld
         var text = TextSafety.Strip(argument[(space + 1)..].Trim());
         // The text is cut to 200 characters after stripping and trimming; a message that ends up
         // empty sends nothing.
-        if (text.Length > 200) text = text[..200];
+        if (text.Length > MaxChatLength) text = text[..MaxChatLength];
         if (text.Length == 0) return;
         var whisper = new WhisperMsg
         {
@@ -202,7 +202,7 @@ public sealed partial class GameWorld
         _partyStateIn -= dt;
         if (_partyStateIn > 0f) return;
         // Full party state is resent once per second and deduplicated per party.
-        _partyStateIn = 1f;
+        _partyStateIn = PartyStateInterval;
         foreach (var party in _players.Values.Select(player => player.Party)
                      .Where(party => party != null).Distinct())
         {
@@ -238,7 +238,7 @@ public sealed partial class GameWorld
     public void SpawnPioneers()
     {
         _pioneers.Clear();
-        var id = 1_790_000_000;
+        var id = PioneerRules.IdBase;
         var settings = PioneerRules.Settings;
         foreach (var route in PioneerRules.RoutesFor(Kingdom, Level))
         {
@@ -626,7 +626,7 @@ public sealed partial class GameWorld
         if (_map.InSafeZone(pioneer.X, pioneer.Z)) return false;
         // The horn only sounds when a living player is within 140 units, the same radius snapshots
         // use to show pioneers.
-        if (NearestPlayerAnywhere(pioneer.X, pioneer.Z, 140f) == null)
+        if (NearestPlayerAnywhere(pioneer.X, pioneer.Z, Net.ViewRadius) == null)
             return false;
         // HornMinMonsters is the minimum pack size; when the pack is smaller, the caller waits
         // five seconds before checking again.
@@ -764,7 +764,7 @@ public sealed partial class GameWorld
     {
         foreach (var pioneer in _pioneers)
         {
-            if (Distance(player.X, player.Z, pioneer.X, pioneer.Z) > 140f) continue;
+            if (Distance(player.X, player.Z, pioneer.X, pioneer.Z) > Net.ViewRadius) continue;
             // An Attack mode whose swing clip has finished is sent as Idle, so clients do not
             // replay a swing between strikes.
             var mode = pioneer.Mode == PioneerMode.Attack && pioneer.ActLeft <= 0f
@@ -833,17 +833,17 @@ public sealed partial class GameWorld
         { Notice(player, "busy", target.Sheet.Name); return; }
         if (player.Blocked.Contains(target.Sheet.Name.ToLowerInvariant()))
         { Notice(player, "blocked", target.Sheet.Name); return; }
-        if (Distance(player.X, player.Z, target.X, target.Z) > 10f)
+        if (Distance(player.X, player.Z, target.X, target.Z) > TradeRules.RequestRange)
         { Notice(player, "far", target.Sheet.Name); return; }
         // The strike applies even when the target has blocked the requester, and in that case the
         // request is dropped without notice.
         Strike(player, 0.5f);
         if (target.Blocked.Contains(player.Sheet.Name.ToLowerInvariant())) return; // silence
-        var trade = new ServerTrade { From = player, To = target, Left = 30f };
+        var trade = new ServerTrade { From = player, To = target, Left = TradeRules.InviteSeconds };
         player.Trade = trade;
         target.Trade = trade;
         _trades.Add(trade);
-        target.Send(new TradeInviteMsg { From = player.Sheet.Name, FromId = player.Id, Seconds = 30f });
+        target.Send(new TradeInviteMsg { From = player.Sheet.Name, FromId = player.Id, Seconds = TradeRules.InviteSeconds });
     }
 
     private void HandleTradeAnswer(ServerPlayer player, TradeAnswerMsg message)

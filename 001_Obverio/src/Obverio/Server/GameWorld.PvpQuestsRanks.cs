@@ -34,7 +34,7 @@ public sealed partial class GameWorld
         // CheckItem may resolve the sent index to another one, and an offer holds each resolved
         // index at most once.
         if (offer.Items.Any(item => item.Index == index)) return;
-        if (offer.Items.Count >= 10)
+        if (offer.Items.Count >= TradeRules.MaxItems)
         {
             Notice(player, "too_many"); return;
         }
@@ -53,7 +53,7 @@ public sealed partial class GameWorld
         // Gold has to be non-negative, within what the player holds, and at most one trillion. On
         // rejection the state is resent so the client drops its own value.
         if (message.Gold < 0 || message.Gold > player.Sheet.Inventory.Gold
-            || message.Gold > 1_000_000_000_000L)
+            || message.Gold > TradeRules.MaxGold)
         {
             Notice(player, "gold"); SendTradeState(trade); return;
         }
@@ -202,7 +202,7 @@ public sealed partial class GameWorld
             }
             else if (trade.From.Dead || trade.To.Dead) EndTrade(trade, "dead", null);
             else if (Distance(trade.From.X, trade.From.Z, trade.To.X, trade.To.Z)
-                     > 14f)
+                     > TradeRules.KeepRange)
                 EndTrade(trade, "far", null);
             else if (!TradeRules.Matches(trade.From.Sheet.Inventory, trade.OfferFrom)
                      || !TradeRules.Matches(trade.To.Sheet.Inventory, trade.OfferTo))

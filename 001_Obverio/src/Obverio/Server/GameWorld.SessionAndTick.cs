@@ -24,7 +24,7 @@ public sealed partial class GameWorld
         if (busy) { Fail(player, "rescue_busy"); return; }
         // The 5-second wait after SinceCombat matches the 6 that HandleRevive sets, so a freshly
         // revived player can rescue right away.
-        if (InCombat(player) || player.SinceCombat < 5f)
+        if (InCombat(player) || player.SinceCombat < RescueCombatWait)
         { Fail(player, "rescue_combat"); return; }
         Strike(player, 0.5f);
         CancelMining(player);
@@ -76,8 +76,8 @@ public sealed partial class GameWorld
         }
         player.DiedByPlayer = false;
         player.DiedByRescue = false;
-        player.Shield = 3f;
-        player.Stealth = 5f;
+        player.Shield = ReviveShield;
+        player.Stealth = StealthSeconds;
         player.SinceCombat = 6f;  // keine 5-Sekunden-Kampfsperre
         player.LastMoveTime = _time; // ignore stale inputs from before death
         player.SheetDirty = true;
@@ -160,7 +160,7 @@ public sealed partial class GameWorld
 
     private bool IsRoamSite(float x, float z)
     {
-        if (!_map.Inside(x, z) || !_map.CanWalk(x, z) || _map.NearSafeZone(x, z, 40)) return false;
+        if (!_map.Inside(x, z) || !_map.CanWalk(x, z) || _map.NearSafeZone(x, z, RoamKeepClear)) return false;
         // Auf Abenteuerkarten: rings um die Stelle begehbar und fern von Portalen.
         if (AdventureMaps.Is(Level))
         {
@@ -169,8 +169,8 @@ public sealed partial class GameWorld
                 || !AdventureMaps.IsWalkable(Level, x - 3, z) || !AdventureMaps.IsWalkable(Level, x, z + 3)
                 || !AdventureMaps.IsWalkable(Level, x, z - 3)) return false;
             foreach (var portal in AdventureMaps.Portals(Level))
-                if (Distance(x, z, portal.X, portal.Z) < 40) return false;
-            if (Level == 16 && TempleGateSite.Near(x, z, 40)) return false;
+                if (Distance(x, z, portal.X, portal.Z) < RoamKeepClear) return false;
+            if (Level == 16 && TempleGateSite.Near(x, z, RoamKeepClear)) return false;
         }
         return true;
     }
@@ -528,8 +528,8 @@ public sealed partial class GameWorld
             {
                 float dx = item.X - player.X, dz = item.Z - player.Z;
                 if (!item.Active || !HitShapes.InSkillShape(skill, dx * cos - dz * sin, dx * sin + dz * cos,
-                        1.6f)) continue;
-                if (Wars.HitObjective(player, item.Id, damage, range + 1.6f) == null) applied += damage;
+                        WarArenaConfig.ObjectiveRadius)) continue;
+                if (Wars.HitObjective(player, item.Id, damage, range + WarArenaConfig.ObjectiveRadius) == null) applied += damage;
             }
         }
         return applied;
@@ -608,7 +608,7 @@ public sealed partial class GameWorld
         // The push moves in half-metre steps and stops before the first blocked or safe-zone
         // point. For 2 m that means steps of 0.5, 1, 1.5 and 2, with the epsilon keeping the last
         // one.
-        for (float step = 0.5f; step <= meters + 0.001f; step += 0.5f)
+        for (float step = KnockbackStep; step <= meters + 0.001f; step += KnockbackStep)
         {
             float x = player.X + dx * step, z = player.Z + dz * step;
             if (!_map.Inside(x, z) || !_map.CanStand(x, z) || _map.InSafeZone(x, z)) break;
@@ -729,7 +729,7 @@ public sealed partial class GameWorld
         if (view != null)
             foreach (WarObjectiveView item in view.Items)
             {
-                if (item.Id == primaryId || !item.Active || !Within(item.X, item.Z, 1.6f)) continue;
+                if (item.Id == primaryId || !item.Active || !Within(item.X, item.Z, WarArenaConfig.ObjectiveRadius)) continue;
                 // A non-null result means the hit was rejected, so it is not counted.
                 if (Wars.HitObjective(player, item.Id, player.Sheet.Stats.Attack, 5f) != null) continue;
                 hits++;
@@ -761,7 +761,7 @@ public sealed partial class GameWorld
     {
         // On map 8 only dead players are turned away; elsewhere the player must be in town. These
         // checks send their own failures.
-        if (Level == 8 ? player.Dead : !RequireTown(player)) { }
+        if (Level == DesertSite.Level ? player.Dead : !RequireTown(player)) { }
         else if (!RequireNpc(player, NpcKind.Teleporter)) { }
         else if (player.Travel != null || player.TravelStarted || player.Trade != null || InActiveDuel(player)
                  || Wars.IsParticipant(player))
@@ -826,7 +826,7 @@ public sealed partial class GameWorld
         _snapshotIn -= dt;
         if (_snapshotIn <= 0)
         {
-            _snapshotIn = 0.1f;
+            _snapshotIn = SnapshotInterval;
             _tick++;
             SendSnapshots();
         }

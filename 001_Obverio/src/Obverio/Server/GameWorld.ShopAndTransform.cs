@@ -62,7 +62,7 @@ public sealed partial class GameWorld
         TickRank(player, dt);
 
         // Régénération hors combat, pondérée par les bonus d'équipement.
-        if (player.SinceCombat >= 6f && (stats.Hp < stats.MaxHp || stats.Sp < stats.MaxSp))
+        if (player.SinceCombat >= RegenDelay && (stats.Hp < stats.MaxHp || stats.Sp < stats.MaxSp))
         {
             // Regeneration is 2% of the maximum per second, scaled by the equipment bonus. With
             // MaxHp 500 and hp_regen 50, that is 500 × 0.02 × 1.5 = 15 HP per second. The carry
@@ -103,7 +103,7 @@ public sealed partial class GameWorld
         if ((player.SheetDirty || deadChanged) && (player.SheetSendIn <= 0f || deadChanged))
         {
             player.SheetDirty = false;
-            player.SheetSendIn = 0.5f;
+            player.SheetSendIn = SheetInterval;
             // Recording the shown state makes the death-change send fire only once.
             player.SheetShowedDead = player.Dead;
             // Le journal des quêtes est recalé sur l'inventaire à chaque envoi.
@@ -343,7 +343,7 @@ public sealed partial class GameWorld
         if (result == TransformResult.Ok)
         {
             // This restarts the five-second state resend after a new transformation.
-            player.TransformStateIn = 5f;
+            player.TransformStateIn = TransformStateInterval;
             player.SheetDirty = true;
             SendTransformState(player);
         }
@@ -397,7 +397,7 @@ public sealed partial class GameWorld
         player.TransformStateIn -= dt;
         if (player.TransformStateIn <= 0f)
         {
-            player.TransformStateIn = 5f;
+            player.TransformStateIn = TransformStateInterval;
             SendTransformState(player);
         }
     }

@@ -101,7 +101,7 @@ public sealed partial class GameWorld
     public void SpawnMonsters()
     {
         // Level 4 spawns no monster packs at all, roamers included.
-        if (Level == 4) return;
+        if (Level == MapLevels.GmIsland) return;
         var spacing = new PackSpacing();
         foreach (SpawnZone zone in MonsterData.ZonesFor(Level))
         {
@@ -199,7 +199,7 @@ public sealed partial class GameWorld
             Z = z,
             LastMoveTime = _time,
             Channel = Channel,
-            Stealth = 5f
+            Stealth = StealthSeconds
         };
         _players[player.Id] = player;
         Chat.Join(player);
@@ -565,7 +565,7 @@ public sealed partial class GameWorld
         foreach (var comet in _comets.All)
         {
             // Only living comets within 140 units go into a player's snapshot.
-            if (!comet.Alive || !(Distance(player.X, player.Z, comet.X, comet.Z) <= 140f)) continue;
+            if (!comet.Alive || !(Distance(player.X, player.Z, comet.X, comet.Z) <= Net.ViewRadius)) continue;
             // Age is sent only during the rise plus half a second; after that it is null.
             bool rising = comet.Age < CometData.Settings.RiseSeconds + 0.5f;
             snapshot.Comets.Add(new CometState
@@ -596,7 +596,7 @@ public sealed partial class GameWorld
         string text = TextSafety.Strip(message.Text).Trim();
         if (to.Length == 0 || text.Length == 0) return;
         // Text is cut to 200 characters after stripping and trimming.
-        if (text.Length > 200) text = text[..200];
+        if (text.Length > MaxChatLength) text = text[..MaxChatLength];
         // Same bucket as local chat — a DM costs the same to send.
         if (player.ChatTokens < 1f) { Strike(player, 0.5f); Fail(player, "chat_rate"); return; }
         // The token is spent before the lookup, so a DM to an unknown or self name still costs

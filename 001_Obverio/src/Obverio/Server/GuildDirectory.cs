@@ -45,13 +45,13 @@ public sealed class GuildDirectory : IGuildDirectory
 
             switch (message)
             {
-                case GuildBankDepositMsg d: result = GuildBankRules.Deposit(bank, inv, d.From, d.To, out moved, out moveCount); kind = "deposit"; break;
-                case GuildBankWithdrawMsg w: result = GuildBankRules.Withdraw(bank, inv, w.From, w.To, out moved, out moveCount); kind = "withdraw"; break;
+                case GuildBankDepositMsg d: result = GuildBankRules.Deposit(bank, inv, d.From, d.To, out moved, out moveCount); kind = GuildBankLogEntry.KindDeposit; break;
+                case GuildBankWithdrawMsg w: result = GuildBankRules.Withdraw(bank, inv, w.From, w.To, out moved, out moveCount); kind = GuildBankLogEntry.KindWithdraw; break;
                 // Moves inside the bank change only the layout. They leave kind empty, so they are
                 // pushed to watchers but never written to the log.
                 case GuildBankMoveMsg m: result = GuildBankRules.MoveInside(bank, m.From, m.To); guildId = result == GuildBankResult.Ok ? record.Id : 0; break;
-                case GuildBankGoldInMsg gi: result = GuildBankRules.DepositGold(bank, inv, gi.Amount); kind = "gold_in"; gold = gi.Amount; break;
-                case GuildBankGoldOutMsg go: result = GuildBankRules.WithdrawGold(bank, inv, go.Amount); kind = "gold_out"; gold = go.Amount; break;
+                case GuildBankGoldInMsg gi: result = GuildBankRules.DepositGold(bank, inv, gi.Amount); kind = GuildBankLogEntry.KindGoldIn; gold = gi.Amount; break;
+                case GuildBankGoldOutMsg go: result = GuildBankRules.WithdrawGold(bank, inv, go.Amount); kind = GuildBankLogEntry.KindGoldOut; gold = go.Amount; break;
             }
             // Only deposits, withdrawals and gold movements reach the log. A failed operation is
             // neither logged nor pushed.
@@ -115,7 +115,7 @@ public sealed class GuildDirectory : IGuildDirectory
             if (!_banks.TryGetValue(guildId, out var bank)) return null;
             var items = 0;
             // Counts the occupied cells of a fixed 180-cell grid.
-            for (var i = 0; i < 180; i++) if (bank.Grid[i] != null) items++;
+            for (var i = 0; i < Inventory.Size; i++) if (bank.Grid[i] != null) items++;
             return (items, bank.Gold, bank.Log.Count);
         }
     }
@@ -377,7 +377,7 @@ public sealed class GuildDirectory : IGuildDirectory
             if (!TryLeader(actor, out var record, out var denied)) return denied;
             if (!GuildRecord.ValidRank(rank)) return GuildResult.Invalid;
             // Only the low six permission bits are kept; anything above them is dropped.
-            record.Ranks[rank].Permissions = (GuildPermission)(permissions & 63);
+            record.Ranks[rank].Permissions = (GuildPermission)(permissions & (int)GuildPermission.All);
             MarkDirty(record);
             Push(record, null);
             return GuildResult.Ok;
@@ -577,7 +577,7 @@ public sealed class GuildDirectory : IGuildDirectory
                     result = GuildSkillRules.LevelUp(state, bank, out var spent);
                     if (result == GuildSkillResult.Ok)
                     {
-                        bank.AddLog(new GuildBankLogEntry { At = Now, Who = self.Name, Kind = "skill_level", Count = state.Level, Gold = spent });
+                        bank.AddLog(new GuildBankLogEntry { At = Now, Who = self.Name, Kind = GuildBankLogEntry.KindSkillLevel, Count = state.Level, Gold = spent });
                         economy = true;
                     }
                     break;
@@ -593,7 +593,7 @@ public sealed class GuildDirectory : IGuildDirectory
                     result = GuildSkillRules.FillMana(state, manaBank, fill.Amount, out var mana, out var manaGold);
                     if (result == GuildSkillResult.Ok)
                     {
-                        manaBank.AddLog(new GuildBankLogEntry { At = Now, Who = self.Name, Kind = "mana_fill", Count = (int)mana, Gold = manaGold });
+                        manaBank.AddLog(new GuildBankLogEntry { At = Now, Who = self.Name, Kind = GuildBankLogEntry.KindMana, Count = (int)mana, Gold = manaGold });
                         economy = true;
                     }
                     break;
@@ -689,7 +689,7 @@ public sealed class GuildDirectory : IGuildDirectory
             record.Members.Add(new GuildMemberRecord
             {
                 Name = player.Sheet.Name, Level = player.Sheet.Stats.Level,
-                Class = player.Sheet.Class, Rank = 14, LastSeen = Now,
+                Class = player.Sheet.Class, Rank = GuildRules.DefaultRank, LastSeen = Now,
             });
             _byMember[key] = record;
             MarkDirty(record);

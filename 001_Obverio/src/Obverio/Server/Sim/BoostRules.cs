@@ -6,7 +6,7 @@ public static class BoostRules
 {
     public static BoostResult Use(BoostBook book, Inventory inventory, int index)
     {
-        ItemStack? stack = index >= 0 && index < 180 ? inventory[index] : null;
+        ItemStack? stack = index >= 0 && index < Inventory.Size ? inventory[index] : null;
         var info = ItemDatabase.Get(stack?.ItemId);
         // Language rings go through the same drink path as boost items.
         if (info is not { Use: ItemUse.Boost or ItemUse.LanguageRing }
@@ -31,7 +31,7 @@ public static class BoostRules
     /// <summary>Flip a toggle charm and remember it on the stack.</summary>
     public static BoostResult Toggle(BoostBook book, Inventory inventory, int index)
     {
-        ItemStack? stack = index >= 0 && index < 180 ? inventory[index] : null;
+        ItemStack? stack = index >= 0 && index < Inventory.Size ? inventory[index] : null;
         var info = ItemDatabase.Get(stack?.ItemId);
         if (!IsToggle(info))
             return BoostResult.NotBoost;
@@ -78,7 +78,7 @@ public static class BoostRules
     {
         bool changed = false;
         var cast = new HashSet<string>();
-        for (int i = 0; i < 180; i++)
+        for (int i = 0; i < Inventory.Size; i++)
         {
             var stack = inventory[i];
             var info = stack is { Active: true } ? ItemDatabase.Get(stack.ItemId) : null;

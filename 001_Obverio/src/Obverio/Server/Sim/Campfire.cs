@@ -45,7 +45,7 @@ public static class CampfireRules
         float x, float z, float yaw, double now, out PlacedCampfire? fire)
     {
         fire = null;
-        ItemStack? stack = index >= 0 && index < 180 ? inventory[index] : null;
+        ItemStack? stack = index >= 0 && index < Inventory.Size ? inventory[index] : null;
         if (ItemDatabase.Get(stack?.ItemId)?.Use != ItemUse.Campfire)
             return CampfirePlaceResult.NotCampfire;
         if (current is not null && current.Burning(now))
