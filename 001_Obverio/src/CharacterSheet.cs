@@ -136,7 +136,7 @@ public sealed class CharacterSheet
         {
             _rest = data,
             Name = data.CharacterName, Class = data.Class, Kingdom = data.Kingdom,
-            MapLevel = Math.Clamp(data.MapLevel, 1, 22),
+            MapLevel = Math.Clamp(data.MapLevel, MapLevels.Min, MapLevels.Max),
             ClassBranch = data.ClassBranch ?? "",
             LegacyStarterSkills = data.LegacyStarterSkills,
         };
@@ -151,14 +151,14 @@ public sealed class CharacterSheet
             // Old item ids are mapped to current ones first; a stack is kept only if its slot is
             // within 0..179, its item still exists and its count is positive, so bad entries are
             // dropped instead of failing the load.
-            if (s.Slot >= 0 && s.Slot < 180 && ItemDatabase.Get(s.ItemId) != null && s.Count > 0)
+            if (s.Slot >= 0 && s.Slot < Inventory.Size && ItemDatabase.Get(s.ItemId) != null && s.Count > 0)
                 ch.Inventory.Set(s.Slot, s.ToStack());
         }
         // Equipment keys that do not parse as an ItemSlot, and items that no longer exist, are
         // skipped. Plus levels are kept within 0..9.
         foreach (var (key, eq) in data.Equipment)
             if (Enum.TryParse<ItemSlot>(key, out var es) && ItemDatabase.Get(eq.Id) != null)
-                ch.Equipment.Set(es, eq.Id, Math.Clamp(eq.Plus, 0, 9), BonusSave.FromText(eq.Bonuses), eq.Charge);
+                ch.Equipment.Set(es, eq.Id, Math.Clamp(eq.Plus, 0, ItemInfo.MaxPlus), BonusSave.FromText(eq.Bonuses), eq.Charge);
         // Repack runs after both the inventory and the equipment have been restored, so it sees
         // the final contents of every slot.
         ch.Inventory.Repack();
@@ -205,7 +205,7 @@ public sealed class CharacterSheet
         // Reads at most 16 slots. Each entry is "kind:id", split only at the first colon, so an id
         // may contain colons, e.g. "item:potion_hp". Unknown kinds, unknown ids and the empty
         // strings ToSave writes leave the slot unset.
-        for (int i = 0; i < Math.Min(16, data.QuickSlots.Count); i++)
+        for (int i = 0; i < Math.Min(QuickSlotData.Count, data.QuickSlots.Count); i++)
         {
             var p = data.QuickSlots[i].Split(':', 2);
             if (p.Length == 2 && p[0] == "item" && ItemDatabase.Get(p[1]) != null)
@@ -227,7 +227,7 @@ public sealed class CharacterSheet
         Stats = Stats.Export(),
         Gold = Inventory.Gold,
         InventoryPages = Inventory.UnlockedPages,
-        Inventory = Enumerable.Range(0, 180)
+        Inventory = Enumerable.Range(0, Inventory.Size)
             .Select(i => (i, s: Inventory[i])).Where(t => t.s != null)
             .Select(t => StackSave.From(t.i, t.s)).ToList(),
         Equipment = Equipment.All.ToDictionary(p => p.Key.ToString(), p => EquippedSave.From(p.Value)),
@@ -254,7 +254,7 @@ public sealed class CharacterSheet
             .ToList(),
         ShopDeliveries = ShopDeliveries.ToList(),
         Position = new[] { x, 0f, z },
-        QuickSlots = Enumerable.Range(0, 16)
+        QuickSlots = Enumerable.Range(0, QuickSlotData.Count)
             .Select(i => QuickSlots[i] == null ? "" : (QuickSlots[i].Kind == QuickKind.Item ? "item" : "skill") + ":" + QuickSlots[i].Id)
             .ToList(),
         Quests = Quests.Items.Select(quest => new QuestSave { Id = quest.Id, Progress = quest.Progress }).ToList(),

@@ -46,7 +46,7 @@ public static class TeleporterRules
 
 	public static bool Reachable(int level)
 		=> MapLevels.PortalTargetAllowed(level)
-		&& level != 4
+		&& level != MapLevels.GmIsland
 		&& !BlackKingdomSite.Is(level);
 
 	private static readonly TeleporterDestinationDto DesertHome = new() { Level = 1, Enabled = true, Portal = -1 };
@@ -55,7 +55,7 @@ public static class TeleporterRules
 	{
 		// From level 8 the only destination is level 1, and it uses a fixed entry that ignores the
 		// file.
-		if (fromLevel == 8) return level == 1 ? DesertHome : null;
+		if (fromLevel == DesertSite.Level) return level == 1 ? DesertHome : null;
 		if (fromLevel == 2) return null;
 		if (!Reachable(level)) return null;
 		// When several entries share a level, the first enabled one is used.
@@ -67,7 +67,7 @@ public static class TeleporterRules
 	public static List<int> Levels(int fromLevel = 0)
 	{
 		var result = new List<int>();
-		if (fromLevel == 8)
+		if (fromLevel == DesertSite.Level)
 		{
 			result.Add(1);
 			return result;

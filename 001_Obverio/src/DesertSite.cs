@@ -181,7 +181,7 @@ public static class DesertSite
             float distance = Distance(x, z, mountainX, mountainZ) / scale;
             float swell = 0.8f + 0.4f * (1f - MathF.Abs(Value(x * 0.08f, z * 0.08f, 21)));
             // Smooth(62, 82, r) keeps mesas out of the central mountain ring.
-            height += crestHeight * MathF.Exp(-2f * distance * distance) * swell * Smooth(62f, 82f, r);
+            height += crestHeight * MathF.Exp(-2f * distance * distance) * swell * Smooth(MountainRadius, 82f, r);
         }
 
         // The Chebyshev distance makes the border wall square; noise of up to about ±18 bends its
@@ -192,7 +192,7 @@ public static class DesertSite
         // Squaring the border term makes the wall rise slowly at first and then steeply, up to
         // about 62 × 1.3.
         height += 62f * border * border * barrierSwell;
-        float summit = Smooth(17f, 62f, r);
+        float summit = Smooth(SummitRadius, MountainRadius, r);
         // At r ≤ 17 the full +35 lifts the summit to 40 (SummitHeight); the lift fades out by r =
         // 62.
         height += 35f * (1f - summit);

@@ -13,8 +13,8 @@ public record DropEntry(string ItemId, float Chance, int MinCount = 1, int MaxCo
     {
         // Plus and PlusMax come from the data file unchecked, so both are clamped before use; a
         // PlusMax of 12 rolls as if it were 9, and a negative Plus acts as 0.
-        var lo = System.Math.Clamp(Plus, 0, 9);
-        var hi = System.Math.Clamp(PlusMax, 0, 9);
+        var lo = System.Math.Clamp(Plus, 0, ItemInfo.MaxPlus);
+        var hi = System.Math.Clamp(PlusMax, 0, ItemInfo.MaxPlus);
         // A PlusMax at or below Plus means a fixed "+N", so the roll only happens when the range
         // is wider than one value.
         return hi > lo ? rng.Range(lo, hi) : lo;
@@ -138,7 +138,7 @@ public static class ItemDropRules
     {
         // 180 is the bag's cell count used across these rules; out-of-range slots read as empty
         // instead of throwing.
-        if (index < 0 || index >= 180) return "drop_empty";
+        if (index < 0 || index >= Inventory.Size) return "drop_empty";
         // Resolves an overlap cell to the cell that owns the stack, so dropping a big item's
         // second cell drops the whole item.
         var owner = inventory.OwnerOf(index);

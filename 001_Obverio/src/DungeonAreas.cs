@@ -42,7 +42,7 @@ public static class DungeonAreas
     private static Dictionary<int, DungeonArea> Build()
     {
         // Tower levels: a round area, its radius the tower half-size plus the wall margin.
-        float half = 48f + TowerWallMargin;
+        float half = TowerSite.ArenaRadius + TowerWallMargin;
         // Tower levels 5 and 6 get half = 52, passed as both HalfSize and Radius, so they are
         // round.
         return new Dictionary<int, DungeonArea>

@@ -20,7 +20,7 @@ public static class EnchantRules
     public static EnchantResult Apply(Inventory inventory, int toolIndex, int targetIndex, IRandom rng)
     {
         // A container is never the target — the gear inside it is.
-        if (targetIndex is >= 0 and < 180
+        if (targetIndex is >= 0 and < Inventory.Size
             && inventory.OwnerOf(targetIndex) is int owner and >= 0)
             targetIndex = owner;
 
@@ -89,5 +89,5 @@ public static class EnchantRules
 
     /// <summary>The carried stack at <paramref name="index"/>, null outside the carried slots.</summary>
     private static ItemStack Stack(Inventory inventory, int index) =>
-        index is >= 0 and < 180 ? inventory[index] : null;
+        index is >= 0 and < Inventory.Size ? inventory[index] : null;
 }

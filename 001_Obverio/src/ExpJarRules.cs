@@ -39,7 +39,7 @@ public static class ExpJarRules
         // Zero or negative experience passes through untouched.
         if (exp <= 0) return exp;
         // Slots are scanned in index order, and the first active jar with room takes the share.
-        for (int i = 0; i < 180; i++)
+        for (int i = 0; i < Inventory.Size; i++)
         {
             var stack = inventory[i];
             if (stack is not { Active: true }) continue;
@@ -68,7 +68,7 @@ public static class ExpJarRules
         int index, out long gained)
     {
         gained = 0;
-        var stack = index >= 0 && index < 180 ? inventory[index] : null;
+        var stack = index >= 0 && index < Inventory.Size ? inventory[index] : null;
         long capacity = Capacity(ItemDatabase.Get(stack?.ItemId));
         if (stack == null || capacity <= 0) return ExpJarResult.NotJar;
 

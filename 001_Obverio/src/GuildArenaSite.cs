@@ -201,7 +201,7 @@ public static class GuildArenaSite
         var list = new List<ArenaObstacle>();
         for (int i = 0; i < 4; i++)
         {
-            float angle = 0.3926991f + i * 3.1415927f / 4f;
+            float angle = 0.3926991f + i * MathF.PI / 4f;
             Pair(list, ArenaShape.Pillar, MathF.Cos(angle) * 17f, MathF.Sin(angle) * 17f, 1.1f);
         }
         Pair(list, ArenaShape.Wall, -22f, 0, 0.9f, 6.5f);

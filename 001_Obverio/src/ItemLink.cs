@@ -20,7 +20,7 @@ public static class ItemLinkRules
     public static int FindLens(Inventory inventory)
     {
         // Scans in slot order, so the lowest-numbered lens is the one used.
-        for (var index = 0; index < 180; index++)
+        for (var index = 0; index < Inventory.Size; index++)
         {
             var info = ItemDatabase.Get(inventory[index]?.ItemId);
             if (info != null && info.Use == ItemUse.Inspect) return index;
@@ -53,7 +53,7 @@ public static class ItemLinkRules
         {
             // An out-of-range bag index is treated as an empty slot instead of indexing past the
             // bag.
-            var bagOwner = index >= 0 && index < 180 ? inventory.OwnerOf(index) : -1;
+            var bagOwner = index >= 0 && index < Inventory.Size ? inventory.OwnerOf(index) : -1;
             if (bagOwner < 0) return LinkResult.NotGear;
             var stack = inventory[bagOwner]!;
             id = stack.ItemId;
@@ -66,7 +66,7 @@ public static class ItemLinkRules
         link = new ItemLink
         {
             ItemId = id,
-            Plus = Math.Clamp(plus, 0, 9),
+            Plus = Math.Clamp(plus, 0, ItemInfo.MaxPlus),
             Bonuses = BonusSave.ToText(bonuses),
             Owner = owner ?? "",
         };
@@ -112,7 +112,7 @@ public static class ItemLinkRules
         var clean = new ItemLink
         {
             ItemId = info.Id,
-            Plus = Math.Clamp(link.Plus, 0, 9),
+            Plus = Math.Clamp(link.Plus, 0, ItemInfo.MaxPlus),
             Bonuses = BonusSave.ToText(bonuses),
         };
         // Owner is capped at 32 characters; a null owner becomes an empty name.

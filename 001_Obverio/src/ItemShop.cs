@@ -98,7 +98,7 @@ public static class ItemShopRules
     {
         // UnlockedPages is copied so the scratch bag has the same usable room as the real one.
         var scratch = new Inventory { UnlockedPages = inventory.UnlockedPages };
-        for (var i = 0; i < 180; i++)
+        for (var i = 0; i < Inventory.Size; i++)
         {
             var stack = inventory[i];
             // Every stack is copied so adding into the scratch bag cannot change the real bag's

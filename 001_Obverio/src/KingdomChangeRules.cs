@@ -16,7 +16,7 @@ public static class KingdomChangeRules
     /// <summary>Where a character lands after joining <paramref name="kingdom"/>: level, x, z.</summary>
     public static (int Level, float X, float Z) Arrival(KingdomId kingdom) =>
         kingdom == KingdomId.Black
-            ? (19, 0f, 30f)
+            ? (BlackKingdomSite.Level, BlackKingdomSite.SpawnX, BlackKingdomSite.SpawnZ)
             : (1, MapLevels.TownStart.Item1, MapLevels.TownStart.Item2);
 
     /// <summary>

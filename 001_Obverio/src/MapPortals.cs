@@ -49,8 +49,8 @@ public static class MapPortals
             if (m.BlueOnly && kingdom != KingdomId.Blue) continue;
             if (onlineOnly && !m.Online) continue;
             // Wüste und Eisland haben mehrere Einstiege: jedes Königreich kommt an seiner Ecke an.
-            int corner = m.TargetLevel == 8 ? DesertSite.CornerOf(kingdom)
-                       : m.TargetLevel == 22 ? IceLandSite.CornerOf(kingdom) : 0;
+            int corner = m.TargetLevel == DesertSite.Level ? DesertSite.CornerOf(kingdom)
+                       : m.TargetLevel == IceLandSite.Level ? IceLandSite.CornerOf(kingdom) : 0;
             // Level 8 and 22 take the kingdom's own corner as entry portal; every other target
             // arrives at portal 0.
             portals.Add(new PortalSpec(m.X, m.Z, m.TargetLevel, corner, m.StaffOnly));
@@ -91,7 +91,7 @@ public static class MapPortals
             portals.Add(new PortalSpec(-168f, 168f, 16, 4, false));
             return portals;
         }
-        if (level == 8) // Wüste: ein Portal je Ecke und eines in die Höhle
+        if (level == DesertSite.Level) // Wüste: ein Portal je Ecke und eines in die Höhle
         {
             for (var i = 0; i < DesertSite.Corners.Length; i++)
             {
@@ -111,7 +111,7 @@ public static class MapPortals
             portals.Add(new PortalSpec(DesertSite.CavePortal.Item1, DesertSite.CavePortal.Item2, 15, 0, false));
             return portals;
         }
-        if (level == 9)
+        if (level == SummitAbyssSite.Level)
         {
             portals.Add(new PortalSpec(0f, 26f, 1, -1, false));
             portals.Add(new PortalSpec(SummitAbyssSite.SummitPortal.Item1, SummitAbyssSite.SummitPortal.Item2, 5, 1, false));

@@ -15,7 +15,7 @@ public static class ProfessionRules
     ProfessionBook book, CharacterStats stats, Inventory inventory, int index, long now, IRandom rng)
   {
     // Slots outside 0..179 are treated as empty, giving NotBook instead of an index error.
-    var stack = index >= 0 && index < 180 ? inventory[index] : null;
+    var stack = index >= 0 && index < Inventory.Size ? inventory[index] : null;
     if (Professions.OfItem(stack?.ItemId) is not (var profession, var number) || profession != book.Profession)
       return new ProfessionReadOutcome { Result = ProfessionReadResult.NotBook };
     // MaxRank is checked before the book number so a maxed profession reports MaxRank even for a

@@ -76,7 +76,7 @@ public static class ShopRules
     {
         info = null; count = 0; gold = 0;
         // An index outside 0-179 is treated as empty rather than read.
-        var stack = index >= 0 && index < 180 ? inventory[index] : null;
+        var stack = index >= 0 && index < Inventory.Size ? inventory[index] : null;
         info = stack is not null ? ItemDatabase.Get(stack.ItemId) : null;
         if (info is null)
             return false;
@@ -123,7 +123,7 @@ public static class ForgeRules
         if (equipped)
             return UpgradeOutcome.Nothing;
         // An index outside 0-179 is treated as empty.
-        var stack = index >= 0 && index < 180 ? inventory[index] : null;
+        var stack = index >= 0 && index < Inventory.Size ? inventory[index] : null;
         if (stack is null)
             return UpgradeOutcome.Nothing;
         itemId = stack.ItemId;
@@ -135,7 +135,7 @@ public static class ForgeRules
         int target = plus + 1;
         // A plus above 9 is never reached; an item at +9 reports MaxLevel before anything is
         // spent.
-        if (target > 9)
+        if (target > ItemInfo.MaxPlus)
             return UpgradeOutcome.MaxLevel;
         // All materials are checked before any gold or material is taken, so a shortfall costs
         // nothing. Without consumeMaterial no material is asked or taken.

@@ -38,7 +38,7 @@ public static class SkillTrainingRules
         string target = null)
     {
         // Indexes outside 0..179 are refused before the inventory is read.
-        if (index < 0 || index >= 180) return new(SkillItemResult.NotSkillItem, "", 0, 0, 0);
+        if (index < 0 || index >= Inventory.Size) return new(SkillItemResult.NotSkillItem, "", 0, 0, 0);
         var info = ItemDatabase.Get(inventory[index]?.ItemId);
         switch (info?.Use)
         {

@@ -128,14 +128,14 @@ public static class SocketRules
         gear = null;
         early = SocketResult.Ok;
         // A tool index outside 0..179 yields no tool and so NotTool.
-        var tool = toolIndex is >= 0 and < 180 ? inventory[toolIndex] : null;
+        var tool = toolIndex is >= 0 and < Inventory.Size ? inventory[toolIndex] : null;
         var toolInfo = ItemDatabase.Get(tool?.ItemId);
         if (toolInfo == null || (use.HasValue ? toolInfo.Use != use.Value : !IsGem(toolInfo)))
         {
             early = SocketResult.NotTool;
             return null;
         }
-        if (targetIndex is >= 0 and < 180) // a slot owned by another one points to its owner
+        if (targetIndex is >= 0 and < Inventory.Size) // a slot owned by another one points to its owner
         {
             // An index inside a multi-slot item is redirected to the slot holding the item, so the
             // bonuses land on the real stack.
@@ -143,7 +143,7 @@ public static class SocketRules
             if (owner >= 0) targetIndex = owner;
         }
         // The tool itself cannot be its own target.
-        target = targetIndex is >= 0 and < 180 && targetIndex != toolIndex
+        target = targetIndex is >= 0 and < Inventory.Size && targetIndex != toolIndex
             ? inventory[targetIndex] : null;
         gear = ItemDatabase.Get(target?.ItemId);
         // Only a single, equippable item takes sockets; a stack would share one set of bonuses.

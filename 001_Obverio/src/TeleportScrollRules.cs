@@ -42,7 +42,7 @@ public static class TeleportScrollRules
     /// <summary>Turns the blank scroll at <paramref name="index"/> into a marked one.</summary>
     public static string Mark(Inventory inventory, int index, KingdomId kingdom, int level, float x, float z)
     {
-        var stack = index >= 0 && index < 180 ? inventory[index] : null;
+        var stack = index >= 0 && index < Inventory.Size ? inventory[index] : null;
         var info = ItemDatabase.Get(stack?.ItemId);
         if (info is not { Use: ItemUse.TeleportScroll }) return "teleport_not_scroll";
         if (!AllowedLevel(level)) return "teleport_not_here";
@@ -71,7 +71,7 @@ public static class TeleportScrollRules
         level = 0;
         x = 0f;
         z = 0f;
-        var stack = index >= 0 && index < 180 ? inventory[index] : null;
+        var stack = index >= 0 && index < Inventory.Size ? inventory[index] : null;
         var info = ItemDatabase.Get(stack?.ItemId);
         if (info is not { Use: ItemUse.TeleportScrollMarked }) return "teleport_not_scroll";
         if (!AllowedLevel(currentLevel)) return "teleport_not_here";

@@ -56,7 +56,7 @@ public static class TradeRules
         // The owner is -1 on every refusal, so a caller can never take a refused index as a valid
         // stack.
         owner = -1;
-        if (index < 0 || index >= 180)
+        if (index < 0 || index >= Inventory.Size)
             return "trade_no_item";
         // An index may sit inside a stack that starts at another index. The stack is read at its
         // owner, not at the index given.
@@ -104,7 +104,7 @@ public static class TradeRules
             return false;
         foreach (var (slot, stack) in offer.Items)
         {
-            if (slot < 0 || slot >= 180 || !Same(inventory[slot], stack))
+            if (slot < 0 || slot >= Inventory.Size || !Same(inventory[slot], stack))
                 return false;
             // The slot must be the stack's own index and still tradable now, not only when it was
             // offered.
@@ -118,8 +118,8 @@ public static class TradeRules
     {
         // Every one of the 180 indexes is copied, so a rollback restores the whole inventory and
         // not only the traded slots.
-        var items = new ItemStack?[180];
-        for (int i = 0; i < 180; i++)
+        var items = new ItemStack?[Inventory.Size];
+        for (int i = 0; i < Inventory.Size; i++)
             items[i] = inventory[i]?.Copy(inventory[i]!.Count);
         return (items, inventory.Gold);
     }

@@ -297,7 +297,7 @@ public static class TransformRules
     public static TransformResult Start(TransformBook book, Inventory inventory, int index, int heroLevel)
     {
         // An index outside 0-179 reads as no item and gives NotOrb.
-        var stack = index >= 0 && index < 180 ? inventory[index] : null;
+        var stack = index >= 0 && index < Inventory.Size ? inventory[index] : null;
         var item = ItemDatabase.Get(stack?.ItemId);
         var orb = item is not null && item.Use == ItemUse.Transform ? Transformations.OrbFor(item.Id) : null;
         if (orb is null)
@@ -328,7 +328,7 @@ public static class TransformRules
     /// </summary>
     public static TransformReadOutcome Read(TransformBook book, CharacterStats stats, Inventory inventory, int index, long now, IRandom rng)
     {
-        var stack = index >= 0 && index < 180 ? inventory[index] : null;
+        var stack = index >= 0 && index < Inventory.Size ? inventory[index] : null;
         var rung = Transformations.BookFor(stack?.ItemId);
         if (rung is null)
             return new TransformReadOutcome(TransformReadResult.NotBook);

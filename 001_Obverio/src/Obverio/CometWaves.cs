@@ -5,7 +5,7 @@ public static class CometWaves
 {
     /// <summary>Ob auf dieser Stufe Feinde spawnen — Stufe 4 zählt nie dazu.</summary>
     public static bool MapHasMonsters(int level)
-        => level != 4 && MonsterData.ZonesFor(level).Any();
+        => level != MapLevels.GmIsland && MonsterData.ZonesFor(level).Any();
 
     /// <summary>Die Wellennummern, die mit dem letzten Treffer fällig wurden — aufsteigend,
     /// begrenzt auf `maxWavesPerHit` und auf das, was bis `maxWaves` noch fehlt.</summary>

@@ -21,7 +21,7 @@ public static class FishingCatchRules
     public static bool HasBook(Inventory inventory)
     {
         // Scans a fixed 180 pack slots; empty slots give a null item id.
-        for (var i = 0; i < 180; i++)
+        for (var i = 0; i < Inventory.Size; i++)
         {
             if (ItemDatabase.Get(inventory[i]?.ItemId)?.Use == ItemUse.FishBook)
             {
@@ -34,7 +34,7 @@ public static class FishingCatchRules
     /// <summary>The first pack slot holding bait, by slot order; -1 when there is none.</summary>
     public static int FindBait(Inventory inventory)
     {
-        for (var i = 0; i < 180; i++)
+        for (var i = 0; i < Inventory.Size; i++)
         {
             var stack = inventory[i];
             if (stack != null && FishingData.IsBait(stack.ItemId))
