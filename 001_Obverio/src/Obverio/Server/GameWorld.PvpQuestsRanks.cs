@@ -511,13 +511,12 @@ public sealed partial class GameWorld
         }
         if (result.SpLost > 0) victim.Sheet.Stats.TrySpendSp(result.SpLost);
         bool victimKilled = ApplyPvpDamage(attacker, victim, result.Damage, result.Crit,
-                                            verdict.Reason, false);
+                                           verdict.Reason, false);
         int leech = CombatRules.LifeDrain(result.Damage,
             sheet.Equipment.BonusTotal("dmg_to_hp") + sheet.Stats.RebirthLifesteal);
         // Lifesteal is applied only if the attacker is still alive.
         if (leech > 0 && !attacker.Dead) { stats.Heal(leech); attacker.SheetDirty = true; }
-        // victimKilled is actually true when the victim died. Statuses are applied only to a
-        // victim who survived.
+        // Statuses are applied only to a victim who survived.
         if (!victimKilled) ApplyPvpStatuses(attacker, victim);
         return result.Damage;
     }
