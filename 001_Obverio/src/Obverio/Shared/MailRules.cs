@@ -169,7 +169,7 @@ public static class MailRules
             if (info.MaxStack > 1 && stack.Plus == 0 && stack.Bonuses.Count == 0
                 && stack.Charge == 0 && !stack.Active)
             {
-                // After this, left holds what is left over, not what was added.
+                // After this, left holds what is left over.
                 left = inventory.Add(save.ItemId, save.Count);
             }
             else

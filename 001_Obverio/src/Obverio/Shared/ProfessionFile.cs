@@ -15,7 +15,7 @@ public sealed class ProfessionTrainingDto
 
     /// Lock-mode waiting room: the shortest / longest real
     /// minutes from buying a cookbook to waking with its page - one roll per
-    /// training (the completion value theorized).  Carried over
+    /// training.  Carried over
     /// from the old per-book rolls: 15 - 480 minutes profession training,
     /// 1440 - 3000 race race.  0 = the built-in default (60 - 480).
     public float WaitMinHours { get; set; }
