@@ -31,12 +31,7 @@ public static class ItemIcon
 
     private static string Fallback(ItemInfo info)
     {
-        // An entry whose own picture exists keeps its own path; any other entry gets a category
-        // picture.
-        if (HasPicture(info))
-        {
-            return info.IconPath;
-        }
+        // Only an entry without an own picture gets here, so it always gets a category picture.
         string name = info.Slot switch
         {
             ItemSlot.Weapon => info.Kind switch
