@@ -228,6 +228,7 @@ public class ProgressWorldTests
         var stats = LastSheet(got).Stats;
         Assert.Equal(gold + 500, LastSheet(got).Gold);
         Assert.Equal(["dog_hunter"], stats.PrestigeRanks);
+        Assert.Equal(PrestigeGrantResult.AlreadyHas, PrestigeRankRules.Grant(player.Sheet.Stats, "dog_hunter"));
 
         Assert.Equal("", LastSheet(Send(player, new PrestigeShowMsg { RankId = "" })).Stats.PrestigeShown);
         Assert.Equal(["prestige_not_owned"], Codes(Send(player, new PrestigeShowMsg { RankId = "wolf_hunter" })));

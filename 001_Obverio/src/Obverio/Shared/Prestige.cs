@@ -7,4 +7,4 @@ public enum PrestigeTier { Copper, Silver, Gold, Platinum }
 public enum PrestigeResult { Ok, Off, Unknown, WrongClass, NotDone, AlreadyClaimed, BagFull, Disabled }
 
 /// Wynik przyznania prestiżu.
-public enum PrestigeGrantResult { Ok, AlreadyHas, Unknown, NotReleased, Busy }
+public enum PrestigeGrantResult { Ok, AlreadyHas, Unknown, NotReleased }

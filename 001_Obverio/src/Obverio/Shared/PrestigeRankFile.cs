@@ -166,10 +166,10 @@ public static class PrestigeRankRules
         }
 
         // Stores the trimmed id, the same form Find looks up. When AddPrestigeRank returns false,
-        // the result is Busy.
+        // the character owns the rank already.
         return stats.AddPrestigeRank(rank.Id.Trim())
             ? PrestigeGrantResult.Ok
-            : PrestigeGrantResult.Busy;
+            : PrestigeGrantResult.AlreadyHas;
     }
 
     /// Shows the ranking; null on success, the not-owned code otherwise.
